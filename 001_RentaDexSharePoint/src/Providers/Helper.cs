@@ -1,0 +1,21 @@
+using System;
+
+namespace RentaDex.SharePoint.Providers
+{
+    public static class Helper
+    {
+        /// <summary>
+        /// A key without '|' is returned whole. A null key throws.
+        /// </summary>
+        public static string GetFirstSepPart(string key)
+        {
+            return key.Split(new char[] { '|' })[0];
+        }
+
+        public static string GetLastSepPart(string key)
+        {
+            string[] s = key.Split('|');
+            return s[s.Length - 1];
+        }
+    }
+}

@@ -1,0 +1,30 @@
+using System;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.WebPartPages;
+
+namespace RentaDex.SharePoint.WPEditor.Providers
+{
+    /// <summary>
+    /// Wraps a folder or a file of the site addressed by the URL, chosen by the caller.
+    /// </summary>
+    public class FileObjectWrapper : RentaDex.SharePoint.Providers.WebObjectWrapper
+    {
+        public FileObjectWrapper(string url, bool isFolder)
+            : base(url)
+        {
+            // Only the server-relative path is passed to the web, dropping scheme, host and query.
+            string absolutePath = new Uri(url).AbsolutePath;
+
+            if (isFolder)
+            {
+                SPFolder spFolder = Web.GetFolder(absolutePath);
+                PrimaryObject = spFolder;
+            }
+            else
+            {
+                SPFile spFile = Web.GetFile(absolutePath);
+                PrimaryObject = spFile;
+            }
+        }
+    }
+}

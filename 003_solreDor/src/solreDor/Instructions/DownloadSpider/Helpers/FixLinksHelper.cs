@@ -1,0 +1,313 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Installer.Spider;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Publishing;
+using System.Xml.Linq;
+using solreDor.Instructions.SPServer.Taxonomy;
+using solreDor.Instructions.BO;
+
+namespace solreDor.Instructions.DownloadSpider.Helpers
+{
+    /// <summary>
+    /// Repairs links in publishing page HTML after migration. Every loop over pages checks
+    /// StopPending before each page, so setting it from another thread ends the run after the page
+    /// in progress.
+    /// </summary>
+    public class FixLinksHelper : solreDor.Instructions.DTO.LoggedClass
+    {
+        // --------------------------------- Mutable Fields ---------------------------------
+        private solreDor.Instructions.SPServer.Helpers.PageHelper _PageHelper;
+        private QuickLinksHelper _QuickLinksHelper;
+        public bool StopPending;
+        private solreDor.Instructions.SPServer.Helpers.LinkFixer _LinkFixer;
+        private solreDor.Instructions.SPServer.Helpers.PageHelper _PageHelper2;
+
+        // ------------------------------------ Functions ------------------------------------
+        public FixLinksHelper()
+        {
+            _PageHelper = new solreDor.Instructions.SPServer.Helpers.PageHelper();
+            _QuickLinksHelper = new Installer.Spider.QuickLinksHelper();
+            StopPending = false;
+            _LinkFixer = new solreDor.Instructions.SPServer.Helpers.LinkFixer();
+            _PageHelper2 = new solreDor.Instructions.SPServer.Helpers.PageHelper();
+
+            // These helpers pass their log messages up to this class. _PageHelper2 is not hooked
+            // up here, so its messages do not reach this log.
+            _QuickLinksHelper.SetParent(new solreDor.Instructions.DTO.BubbleUpLogEvent(this.NotifyGeneric));
+            _PageHelper.SetParent(new solreDor.Instructions.DTO.BubbleUpLogEvent(this.NotifyGeneric));
+            _LinkFixer.SetParent(new solreDor.Instructions.DTO.BubbleUpLogEvent(this.NotifyGeneric));
+        }
+        internal void FixWebLinks(SPWeb web, string archiveUrlRoot)
+        {
+            if (!web.IsPublishingWeb()) return;
+            var pubWeb = web.PublishingWeb();
+            var pageCollection = pubWeb.GetPublishingPages();
+            foreach (PublishingPage page in pageCollection)
+            {
+                if (this.StopPending == true) break;
+                string pageContent = _PageHelper.GetHTMLFieldString(page);
+                XElement xElement = _QuickLinksHelper.GetQuickLinks(pageContent);
+                // Only elements marked with a quicklink attribute are considered. The images found
+                // here are reported but never changed.
+                var links = xElement.Descendants((XName)"a").Where<XElement>((Func<XElement, bool>)(link => (link.Attribute((XName)"href") != null && link.Attribute((XName)"quicklink") != null)));
+                var images = xElement.Descendants((XName)"img").Where<XElement>((Func<XElement, bool>)(link => (link.Attribute((XName)"src") != null && link.Attribute((XName)"quicklink") != null)));
+                string dbg = "";
+
+                // ToList takes a snapshot, so the query is not re-run against the tree while
+                // looping.
+                foreach (var elem in images.ToList<XElement>())
+                {
+                    XAttribute xAttribute = elem.Attribute((XName)"src");
+                    if (xAttribute == null)
+                        continue;
+                    string str2 = xAttribute.Value;
+
+                    if (str2.StartsWith("http://"))
+                        if (!str2.ToLowerInvariant().Contains(archiveUrlRoot.ToLowerInvariant()))
+                            dbg += "Bad Location: " + str2 + ", ";
+                        else
+                            dbg += "Archive Location: " + str2 + ", ";
+                }
+
+                (links.ToList<XElement>()).ForEach(new Action<XElement>(this._FixLink));
+                if (dbg.HasText())
+                {
+                    this.Log("Bad Urls on {0} to the Archive Site: {1}", (object)page.ListItem.File.ServerRelativeUrl, (object)dbg);
+                }
+            }
+        }
+
+        public void FixLinks(SPWeb web, List<DocEnvelope> documents)
+        {
+            this.Log("Fixing Links on pages in site ", (object)web.EnsureUerUrl());
+            Dictionary<string, string> dictionary = new Dictionary<string, string>();
+            foreach (DocEnvelope doc in documents.Where(new Func<DocEnvelope, bool>(FixLinksHelper.ShouldPageBeRedirected)).ToList())
+            {
+                // The map goes from the new address to the old source address. If two documents
+                // share a destination, the later one wins.
+                dictionary[doc.Destinations.First<Destination>().DestinationUrl] = doc.Source.FullUrl;
+            }
+            PublishingWeb publishingWeb = web.PublishingWeb();
+            PublishingPageCollection publishingPages = publishingWeb.GetPublishingPages();
+            SPList list = web.Site.GetList(string.Concat("/",PublishingPageHelper.STR_PagesLibrary));
+            SPView view = list.DefaultView;
+            
+            foreach (PublishingPage page in publishingPages)
+            {
+                if (this.StopPending) break;
+
+                this.FixLinks(dictionary, page);
+                // This loads the page again by ID after FixLinks has saved it, so the quick-link
+                // update starts from the saved item and not the earlier copy.
+                SPListItem listItem = publishingWeb.GetPublishingPage(page.ListItem.ID).ListItem;
+                try
+                {
+                    // A failure on one page is logged and the loop moves on to the next page.
+                    _QuickLinksHelper.UpdateQuickLinks(listItem);
+                }
+                catch (Exception ex)
+                {
+                    this.Log(ex);
+                }
+            }
+        }
+
+        public void TNCFixLink(PublishingPage page, List<solreDor.Instructions.BO.DownloadDocument> docs)
+        {
+
+            string contentHtml = _PageHelper.GetHTMLFieldString(page);
+
+            SPListItem pageItem = page.ListItem;
+            this.Log("Fixing Links on page  ", (object)pageItem.File.ServerRelativeUrl);
+            
+            XElement xNode = _QuickLinksHelper.GetQuickLinks(pageItem);
+            // Only img elements are handed to _FixLink on this path.
+            List<XElement> links = xNode.Descendants((XName)"img").ToList<XElement>();
+            this.Log("Links count: ", (object)links.Count);
+                            
+            links.ForEach(_FixLink);
+            
+            contentHtml = _QuickLinksHelper.GetHtml(xNode);
+
+            // The page is saved even when no link changed.
+            _PageHelper.SetLockedHtmlField(page, contentHtml);
+            _PageHelper.SafeUpdate(page);
+        }
+
+        internal void FixSiteLinks(SPSite site, string oldUrl, string newUrl)
+        {
+            foreach (string webName in site.AllWebs.Names)
+            {
+                using (SPWeb web = site.OpenWeb(webName))
+                {
+                    // The stop flag is checked after the web is opened. The using block still
+                    // disposes the web when this returns.
+                    if (this.StopPending == true) return;
+                    this.FixWebPages(web, oldUrl, newUrl);
+                }
+
+            }
+        }
+        /// <summary>
+        /// Webs that are not publishing webs are skipped silently.
+        /// </summary>
+        internal void FixWebPages(SPWeb web, string oldUrl, string newUrl)
+        {
+            if (!web.IsPublishingWeb()) return;
+            var pubWeb = web.PublishingWeb();
+            var pageCollection = pubWeb.GetPublishingPages();
+            foreach (PublishingPage page in pageCollection)
+            {
+                if (this.StopPending == true) break;
+                try
+                {
+                    // An error on one page is logged, and the other pages in the web are still
+                    // processed.
+                    this.FixPageLinks(page, oldUrl, newUrl);
+                }
+                catch (Exception ex)
+                {
+                    this.Log(ex);
+                }
+            }
+        }
+
+        public void FixLinks(Dictionary<string, string> docs, PublishingPage page)
+        {
+
+            this.Log("Fixing Links on page ", (object)page.ListItem.File.ServerRelativeUrl);
+
+            // Get the HTML of the page
+            string contentHtml = _PageHelper2.GetHTMLFieldString(page);
+            string FullUrl = string.Empty;
+            try
+            {
+                SPListItem item = page.ListItem;
+                // If the SourceUrl field is missing, this throws. The catch then leaves FullUrl
+                // empty and the page is skipped.
+                FullUrl = item["SourceUrl"].ToString();
+                // SPFieldUrlValue parses the stored "url, description" form. Only the URL part is
+                // kept as the base for resolving relative links.
+                SPFieldUrlValue urlValue = new SPFieldUrlValue(FullUrl);
+                FullUrl = urlValue.Url;
+            }
+            catch (Exception)
+            {
+                FullUrl = string.Empty;
+            }
+            if (FullUrl.IsNoText())
+            {
+                this.Log("Could not build the Source URL, skipping.");
+                return;
+            }
+            // Fix all links on the page
+            contentHtml = this._LinkFixer.RepairSpGeneratedRelativeLinks(FullUrl, contentHtml, docs);
+            // Set item's original content html
+            this._PageHelper2.SetLockedHtmlField(page, contentHtml);
+            // set the keywords
+            page.SetMetaKeywordsNoRepair();
+            // Update with user keywords
+            this._PageHelper2.SafeUpdate(page);
+        }
+
+        public void FixLinks(Dictionary<string, string> docs, SPFile page)
+        {
+
+            SPListItem item = page.Item;
+            this.Log("Fixing Links on page ", (object)page.ServerRelativeUrl);
+
+            // Get the HTML of the page
+            string contentHtml = _PageHelper2.GetHTMLFieldString(item);
+            this.Log("Url lengh: ", (object)contentHtml.Length);
+            
+            // An empty base address is passed, so only links that can be resolved without a page
+            // location are repaired.
+            string url = string.Empty;
+            contentHtml = this._LinkFixer.RepairSpGeneratedRelativeLinks(url, contentHtml, docs);
+            // Set item's original content html
+            this._PageHelper2.SetHTMLFieldNoRepair(item, contentHtml);
+        }
+
+        public void FixLinks(SPFile file, List<solreDor.Instructions.BO.DocEnvelope> documents)
+        {
+            this.Log("Fixing Links on pages in site ", (object)file.Url);
+            Dictionary<string, string> dictionary = new Dictionary<string, string>();
+            foreach (DocEnvelope doc in documents.Where(new Func<DocEnvelope, bool>(FixLinksHelper.ShouldFileBeRedirected)).ToList())
+            {
+                dictionary[doc.Destinations.First<Destination>().DestinationUrl] = doc.Source.FullUrl;
+            }
+            this.FixLinks(dictionary, file);
+        }
+
+        internal void FixPageLinks(PublishingPage page, string oldUrl, string newUrl)
+        {
+            this.Log("Fixing links on page ", (object)page.ListItem.File.ServerRelativeUrl);
+            string contentHtml = _PageHelper2.GetHTMLFieldString(page);
+            // The match is ordinal and case-sensitive. Every occurrence is replaced, and the page
+            // is saved only when at least one was found.
+            if (contentHtml.Contains(oldUrl))
+            {
+                this.Log("Replacing link ", (object)oldUrl);
+                contentHtml = contentHtml.Replace(oldUrl, newUrl);
+                this._PageHelper2.SetLockedHtmlField(page, contentHtml);
+                // Keywords are set before SafeUpdate so that they are saved in the same update as
+                // the new HTML.
+                page.SetMetaKeywordsNoRepair();
+                this._PageHelper2.SafeUpdate(page);
+            }
+        }
+
+        /// <summary>
+        /// A document is redirected only if it was downloaded and its first destination has a
+        /// non-empty address and is marked Migrated. Any later destinations are ignored.
+        /// </summary>
+        private static bool ShouldPageBeRedirected(DocEnvelope doc)
+        {
+            return doc.Source.SourceState == SourceState.Downloaded
+                && doc.Destinations.Count() > 0
+                && !doc.Destinations.ElementAt(0).DestinationUrl.IsNoText()
+                && doc.Destinations.ElementAt(0).MigrationState == MigrationState.Migrated;
+        }
+
+        private void _FixLink(XElement element)
+        {
+            // The attribute name is matched to "src" ignoring case. Elements without a src
+            // attribute are left unchanged.
+            XAttribute attribute = element.Attributes().FirstOrDefault(_IsSourceAttribute);
+            if (attribute == null)
+                return;
+            string url = attribute.Value;
+            // Only root-relative addresses are rewritten. An address is skipped if it ends in a
+            // slash or has no "/Pages/" segment.
+            if (!url.StartsWith("/"))
+                return;
+            if (url.EndsWith("/") || !url.Contains("/Pages/"))
+                return;
+            // Leading and trailing slashes are trimmed before "/Pages/" is removed, and again
+            // after, so the result never starts or ends with a slash.
+            url = url.Trim(new char[] { '/' });
+            url = url.Replace("/Pages/", "").Trim(new char[] { '/' });
+            this.Log("Link changed: ", (object)attribute.Value, (object)url);
+            attribute.Value = url;
+        }
+
+        private static bool _IsSourceAttribute(XAttribute attribute)
+        {
+            return attribute.Name.ToString().Equals("src", StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// This uses the same rule as ShouldPageBeRedirected and is applied to documents that are
+        /// linked from a single file.
+        /// </summary>
+        private static bool ShouldFileBeRedirected(DocEnvelope doc)
+        {
+            return doc.Source.SourceState == SourceState.Downloaded
+                && doc.Destinations.Count() > 0
+                && !doc.Destinations.ElementAt(0).DestinationUrl.IsNoText()
+                && doc.Destinations.ElementAt(0).MigrationState == MigrationState.Migrated;
+        }
+    }
+}

@@ -1,0 +1,47 @@
+namespace solreDor.Instructions.SPServer.BO
+{
+    using System;
+
+    /// <summary>
+    /// Marked serializable so instances can be stored or passed through binary serialization; the
+    /// parameterless constructor lets serializers create it.
+    /// </summary>
+    [Serializable]
+    public class FieldMapRec
+    {
+        private string _DestField;
+        private string _SourceField;
+
+        public FieldMapRec()
+        {
+        }
+
+        public FieldMapRec(string source, string dest)
+        {
+            this._SourceField = source;
+            this._DestField = dest;
+        }
+
+        public string DestField
+        {
+            get => 
+                this._DestField;
+            set => 
+                this._DestField = value;
+        }
+
+        public string SourceField
+        {
+            get => 
+                this._SourceField;
+            set => 
+                this._SourceField = value;
+        }
+
+        /// <summary>
+        /// Null source shows as an empty string rather than throwing.
+        /// </summary>
+        public override string ToString() => 
+            (this.SourceField ?? string.Empty);
+    }
+}

@@ -1,0 +1,114 @@
+namespace solreDor.Instructions.SPServer
+{
+    using Microsoft.SharePoint;
+    using System;
+    using System.Collections.Generic;
+    using System.Linq;
+    using System.Xml.Serialization;
+    using solreDor.Instructions.DownloadSpider.Helpers;
+    using solreDor.Instructions.DTO;
+    using fenmemex.SPServices.Instructions;
+
+    public class FixAllLinks : WebIterator
+    {
+        [XmlIgnore]
+        public Dictionary<string, string> UrlMap = new Dictionary<string, string>();
+        public string UrlMapPath = string.Empty;
+        private FixLinksHelper _flh = new FixLinksHelper();
+
+        public override List<AbstractInstruction> GetSamples() => 
+            new List<AbstractInstruction> { new FixAllLinks { 
+                InstanceId = "1", Tags = new string[] { "links" }, SharePointUrl = "http://inc79987sp13/int/com", UrlMapPath = "c:\\temp\\map.xml", TargetWebs = "test.path1;test.path2".Split(new char[] { ';' }).ToList<string>()
+             } };
+
+        public override void RunWebAction(SPWeb web, LoggedClass logger)
+        {
+            // The map is reloaded from file on every web visited.
+            this.UrlMap = this.UrlMapPath.LoadUrlMap();
+            SPList list = web.Lists["Master Page Settings"];
+            // The message labels do not match these values: they are check-out, moderation and
+            // minor-version flags.
+            object[] args = new object[] { list.ForceCheckout, list.EnableModeration, list.EnableMinorVersions };
+            this.LogDebug("old values: MasterPageUrl({0}), ThemeUrl({1}), css({2})", args);
+            // Each setting is switched off only when it was on, and the flag remembers which ones
+            // to restore.
+            bool flag = list.ForceCheckout;
+            if (flag)
+            {
+                list.ForceCheckout = false;
+            }
+            bool flag2 = list.EnableModeration;
+            if (flag2)
+            {
+                list.EnableModeration = false;
+            }
+            bool flag3 = list.EnableMinorVersions;
+            if (flag3)
+            {
+                list.EnableMinorVersions = false;
+            }
+            // Update is called only when something changed, sparing a write to the list.
+            if (flag2 || (flag || flag3))
+            {
+                list.Update();
+            }
+            try
+            {
+                foreach (SPListItem listItem in list.Items)
+                {
+                    if (base.IsCancelling)
+                    {
+                        break;
+                    }
+                    SPFile file = listItem.File;
+                    // Files checked out by someone are skipped so their pending edits are not
+                    // overwritten.
+                    if (file.CheckOutType != SPFile.SPCheckOutType.None)
+                    {
+                        object[] objArray2 = new object[] { file.Url, file.CheckedOutByUser.LoginName };
+                        this.LogDebug("Ignoring {0} -> {1}", objArray2);
+                    }
+                    else
+                    {
+                        object[] objArray3 = new object[] { listItem.Url };
+                        this.LogDebug("Processing {0}!{1}", objArray3);
+                        SPListItem li = file.Item;
+                        // Modified is captured before link rewriting so the original date can be
+                        // written back.
+                        object version = li["Modified"];
+                        this._flh.UpdateLinks(this.UrlMap, file);
+                        // Reassigning the field marks it changed so the save includes it.
+                        li["Page Content"] = li["Page Content"];
+                        li["Modified"] = version;
+                        // Saves without creating a new version, keeping history and the restored
+                        // Modified value.
+                        li.UpdateOverwriteVersion();
+                    }
+                }
+                // Restore runs only when the loop finishes; an exception skips it, leaving the
+                // settings off.
+                if (flag)
+                {
+                    list.ForceCheckout = true;
+                }
+                if (flag3)
+                {
+                    list.EnableMinorVersions = true;
+                }
+                if (flag2)
+                {
+                    list.EnableModeration = true;
+                }
+                if (flag2 || (flag || flag3))
+                {
+                    list.Update();
+                }
+            }
+            catch (Exception exception1)
+            {
+                // Errors are logged, not rethrown, so iteration over other webs continues.
+                this.LogError(exception1);
+            }
+        }
+    }
+}

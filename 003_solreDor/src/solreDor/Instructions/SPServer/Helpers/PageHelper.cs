@@ -1,0 +1,625 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Web.UI.WebControls.WebParts;
+using System.Xml;
+using Microsoft.SharePoint;
+using Microsoft.SharePoint.Publishing;
+using Microsoft.SharePoint.WebPartPages;
+using solreDor.Instructions.Helpers;
+using solreDor.Instructions.SPServer.Instructions;
+using solreDor.Instructions.SPServer.Logging;
+using WebPart = System.Web.UI.WebControls.WebParts.WebPart;
+
+namespace solreDor.Instructions.SPServer.Helpers
+{
+    public class PageHelper : BaseHelper
+    {
+        public Dictionary<string, PageLayout> _pageLayouts;
+
+        private readonly string CHECK_IN_NOT_NEEDED_ERROR =
+            BaseInstructionLanguage.Instance["Helpers/PageHelper/CHECK_IN_NOT_NEEDED_ERROR"];
+        private readonly string CREATE_PUBLISHING_PAGE_ENTER =
+            BaseInstructionLanguage.Instance["Helpers/PageHelper/CREATE_PUBLISHING_PAGE_ENTER"];
+        private readonly string IMPORT_WEB_PART_ERROR =
+            BaseInstructionLanguage.Instance["Helpers/PageHelper/IMPORT_WEB_PART_ERROR"];
+        private readonly string REMOVE_WEB_PART_LOG_MESSAGE =
+            BaseInstructionLanguage.Instance["Helpers/PageHelper/REMOVE_WEB_PART_LOG_MESSAGE"];
+        private readonly string SET_DEFAULT_PAGE_IGNORE_COMMENT_REAS0N =
+            BaseInstructionLanguage.Instance["Helpers/PageHelper/SET_DEFAULT_PAGE_IGNORE_COMMENT_REAS0N"];
+        private readonly string GET_PAGE_CONTENT_INVALID_PAGE_SPECIFIED_EXCEPTION =
+            BaseInstructionLanguage.Instance["Helpers/PageHelper/GET_PAGE_CONTENT_INVALID_PAGE_SPECIFIED_EXCEPTION"];
+        private readonly string GET_PAGE_CONTENT_PAGE_DOES_NOT_HAVE_ASSOCIATED_CONTENT_EXCEPTION =
+            BaseInstructionLanguage.Instance["Helpers/PageHelper/GET_PAGE_CONTENT_PAGE_DOES_NOT_HAVE_ASSOCIATED_CONTENT_EXCEPTION"];
+        private readonly string COMMIT_CHANGES_PAGE_DEFINITE_SAVE_COMMENT =
+            BaseInstructionLanguage.Instance["Helpers/PageHelper/COMMIT_CHANGES_PAGE_DEFINITE_SAVE_COMMENT"];
+        private readonly string COMMIT_CHANGES_PAGE_APPROVAL_COMMENT_END =
+            BaseInstructionLanguage.Instance["Helpers/PageHelper/COMMIT_CHANGES_PAGE_APPROVAL_COMMENT_END"];
+        private readonly string COMMIT_CHANGES_PAGE_APPROVAL_COMMENT_MIDDLE =
+            BaseInstructionLanguage.Instance["Helpers/PageHelper/COMMIT_CHANGES_PAGE_APPROVAL_COMMENT_MIDDLE"];
+        private readonly string COMMIT_CHANGES_PAGE_APPROVAL_COMMENT_START =
+            BaseInstructionLanguage.Instance["Helpers/PageHelper/COMMIT_CHANGES_PAGE_APPROVAL_COMMENT_START"];
+
+        public PageHelper(PublishingWeb web)
+        {
+            Init(web);
+        }
+        public PageHelper()
+        {
+
+        }
+
+        public Dictionary<string, PageLayout> PageLayouts
+        {
+            get
+            {
+                if (_pageLayouts == null) _pageLayouts = new Dictionary<string, PageLayout>();
+
+                return _pageLayouts;
+            }
+        }
+
+        /// <summary>
+        ///     We use the page layout file name, rather than the page layout title (which is presumably more user-friendly).
+        /// </summary>
+        public PageLayout GetPageLayout(PublishingWeb pubWeb, string name)
+        {
+            Init(pubWeb);
+            // A name that is not among the web's available layouts is logged and returns null
+            // rather than throwing.
+            if (!PageLayouts.ContainsKey(name))
+            {
+                Log("PageHelper/101", new object[] {name, pubWeb.Url});
+                return null;
+            }
+            return PageLayouts[name];
+        }
+
+        private PublishingPage CreateOrUpdatePublishingPage(PublishingWeb web, string title, string url, string content,
+            string rollupImageURL)
+        {
+            PublishingPage publishingPage = null;
+
+            url = SPHelper.AddASPXFileExtension(url);
+
+            publishingPage = SPPublishingWebHelper.GetPageByName(web, title);
+
+            if (publishingPage != null) UpdatePageContent(publishingPage, url, content, rollupImageURL);
+            else
+            {
+                // The layout key is empty, so this is null unless a layout with an empty name
+                // exists.
+                PageLayout pageLayout = GetPageLayout(web, "");
+                
+                publishingPage = CreatePublishingPage(web, title, pageLayout);
+
+                PublishPageAndApprove(publishingPage);
+            }
+
+            return publishingPage;
+        }
+
+        public void UpdatePageContent(PublishingPage page, string url, string title, string html)
+        {
+            // A page already checked out is checked in first, so the CheckOut that follows always
+            // starts from a checked-in state.
+            if (page.ListItem.File.CheckOutType != SPFile.SPCheckOutType.None) page.CheckIn("");
+
+            page.CheckOut();
+
+            // The url is given its extension, but the result is not used after this point, and the
+            // title parameter is not used at all.
+            url = SPHelper.AddASPXFileExtension(url);
+
+            SetPageContent(page, html);
+
+            page.Update();
+
+            PublishPageAndApprove(page);
+        }
+
+        /// <summary>
+        /// The layout cache is cleared and rebuilt for the given web, so it only ever holds that
+        /// web's layouts; when names repeat, the first one found is kept.
+        /// </summary>
+        private void Init(PublishingWeb web)
+        {
+            PageLayouts.Clear();
+
+            PageLayout[] pageLayouts = web.GetAvailablePageLayouts();
+
+            foreach (PageLayout pl in pageLayouts)
+            {
+                if (PageLayouts.ContainsKey(pl.Name) == true) continue;
+
+                PageLayouts.Add(pl.Name, pl);
+            }
+        }
+
+        public SPFile CreatePublishingPage(PublishingWeb publishingWeb, string pageName, PageLayout pageLayout,
+            string title, string oldUrl, List<string> contentTypes)
+        {
+            SPQuery spQuery = new SPQuery();
+
+            SPFile pageFile = null;
+
+            spQuery.Query = string.Format(SPAttributes.URL_LEAF_NAME_LIKE, oldUrl);
+
+            SPListItemCollection li = publishingWeb.PagesList.GetItems(spQuery);
+
+            // A page whose leaf name matches oldUrl is reused as is; pageName, pageLayout and
+            // contentTypes are then ignored.
+            if (li.Count > 0)
+            {
+                pageFile = li[0].File;
+            }
+            else
+            {
+                string cleanedName = pageName.Replace(FileExtension.PAGE, "").Replace(".aspx", "")
+                    .Replace(" ", "");
+
+                // Each character of the name, taken from last to first, is replaced by the first
+                // character of the current cleaned name, passing through ObjectHelper.ForEach.
+                ObjectHelper.ForEach(pageName.Reverse().ToList(), a => cleanedName = cleanedName.Replace(a, cleanedName.First()));
+
+                if (!cleanedName.Contains(FileExtension.ASPX))
+
+                    cleanedName = cleanedName + FileExtension.ASPX;
+
+                SPWeb web = publishingWeb.Web;
+
+                string referringPageUrl = web.ServerRelativeUrl;
+
+                // ".aspx" is appended here even though cleanedName already ends in
+                // FileExtension.ASPX, so the lookup path carries the extension after that suffix.
+                pageFile = web.GetFile(string.Format("{0}/{1}.aspx", referringPageUrl.TrimEnd('/'), cleanedName));
+
+                if (pageFile.Exists)
+                {
+                    string sppath = string.Empty;
+
+                    // Any failure reading or parsing the stored value leaves sppath empty, which
+                    // counts as a mismatch unless oldUrl is also empty.
+                    try
+                    {
+                        sppath = new SPFieldUrlValue(pageFile.Item["vti_parserversion"].ToString()).Url;
+                    }
+                    catch (Exception)
+                    {
+                    }
+
+                    if (!string.Equals(sppath, oldUrl, StringComparison.OrdinalIgnoreCase))
+                    {
+                        // A file with this name already exists but its stored value differs from
+                        // oldUrl, so a second page is created under pageName plus a number from 0
+                        // to 999, with its layout passed through unchanged.
+                        int randomNumber = new Random().Next(1000);
+
+                        pageFile =
+                            CreatePublishingPage(publishingWeb, pageName + randomNumber.ToString(), pageLayout)
+                                .ListItem.File;
+                    }
+                }
+                else
+                {
+                    if (pageLayout == null) pageLayout = publishingWeb.DefaultPageLayout;
+
+                    PublishingPage publishingPage =
+                        SPPublishingWebHelper.AddPage(publishingWeb, cleanedName, pageLayout);
+
+                    if (contentTypes.Count > 0)
+                    {
+                        SPContentType contentType = null;
+
+                        List<SPContentType> spList =
+                            publishingWeb.PagesList.ContentTypes.OfType<SPContentType>()
+                                .ToList();
+
+                        // The first name in contentTypes that matches a content type on the Pages
+                        // list, ignoring case, wins; later names are not checked.
+                        foreach (string ct in contentTypes)
+                        {
+                            contentType = spList.FirstOrDefault(s => s.Name.CaseInsensitiveEquals(ct));
+
+                            if (contentType != null) break;
+                        }
+
+                        if (contentType != null)
+                        {
+                            SPListItem publishingPageListItem = publishingPage.ListItem;
+
+                            publishingPageListItem["ContentTypeId"] = contentType.Id;
+
+                            // UpdateOverwriteVersion changes the content type without adding a new
+                            // version of the item.
+                            publishingPageListItem.UpdateOverwriteVersion();
+                        }
+                    }
+
+                    pageFile = publishingPage.ListItem.File;
+                }
+            }
+
+            // The title and URL fields below are written only after the file is checked out where
+            // the list forces checkout; writing to a file that is not checked out would fail on
+            // such lists.
+            CheckOutIfRequired(pageFile);
+
+            pageFile.Item[SPBuiltInFieldId.Title] = title;
+
+            SPListItem listItem = pageFile.Item;
+
+            string fieldInternalName = "URL_x0020_Leaf_x0020_Name_x0020_Value";
+
+            var url = new SPFieldUrlValue();
+
+            url.Description = title;
+
+            url.Url = oldUrl;
+
+            listItem[fieldInternalName] = url;
+
+            pageFile.Item.Update();
+
+            return pageFile;
+        }
+
+        public SPFile CreateRedirectpage(SPWeb web, string redirectUrl)
+        {
+            PublishingWeb publishingWeb = PublishingWeb.GetPublishingWeb(web);
+
+            SPContentTypeId contentTypeId = new SPContentTypeId("RedirectPage");
+
+            PageLayout[] pageLayouts = publishingWeb.GetAvailablePageLayouts(contentTypeId);
+
+            // This takes the first layout tied to the redirect content type and throws if the web
+            // offers none.
+            PageLayout skipPageLayout = pageLayouts[0];
+
+            PublishingPage pubPage = publishingWeb.GetPublishingPages().Add("RedirectPage", skipPageLayout);
+
+            SPFieldUrlValue url = new SPFieldUrlValue();
+
+            url.Url = redirectUrl;
+            url.Description = redirectUrl;
+
+            pubPage.ListItem["SkipLink"] = url;
+
+            SPFile @file = pubPage.ListItem.File;
+
+            pubPage.ListItem.Update();
+
+            // A checked-out page must be checked in before it can be published.
+            if (@file.CheckOutType != SPFile.SPCheckOutType.None) @file.CheckIn("");
+
+            @file.Publish("");
+            // Approve fails when the list has no content approval, and that failure is ignored so
+            // the page is still returned.
+            try
+            {
+                @file.Approve("");
+            }
+            catch
+            {
+            }
+
+            // The publishing web was opened here, so it is closed here; the returned file still
+            // belongs to the caller's web.
+            publishingWeb.Close();
+
+            return @file;
+        }
+
+        /// <summary>
+        /// This checks out only when the list forces checkout, whereas the overloads for
+        /// PublishingPage and the static SPFile check out whenever the file is not already checked
+        /// out.
+        /// </summary>
+        public void CheckOut(SPListItem page)
+        {
+            bool flag1 = page.ParentList.ForceCheckout;
+
+            if (flag1)
+            {
+                bool flag2 = page.File.CheckOutType ==
+                             SPFile.SPCheckOutType.None;
+
+                if (flag2) page.File.CheckOut();
+            }
+        }
+
+        public void CheckOut(PublishingPage page)
+        {
+            if (page.ListItem.File.CheckOutType ==
+                SPFile.SPCheckOutType.None) page.CheckOut();
+        }
+
+        public void CheckOutIfRequired(SPFile pageFile)
+        {
+            SPListItem listItem = pageFile.Item;
+
+            if (listItem.ParentList.ForceCheckout && pageFile.CheckOutType == SPFile.SPCheckOutType.None)
+            {
+                LogHelper.Debug(this, "PageHelper/40");
+
+                pageFile.CheckOut();
+            }
+        }
+
+        public static void CheckOut(SPFile file)
+        {
+            if (file.CheckOutType == SPFile.SPCheckOutType.None) file.CheckOut();
+        }
+
+        public void SetDefaultPage(SPWeb web, SPFile file)
+        {
+            PublishingWeb publishingWeb = PublishingWeb.GetPublishingWeb(web);
+
+            publishingWeb.DefaultPage = file;
+
+            publishingWeb.Update();
+
+            publishingWeb.Close();
+        }
+
+        public string GetPageContent(PublishingPage page)
+        {
+            // Null arguments throw ArgumentNullException, with the localised text passed as the
+            // parameter name.
+            if (page == null) throw new ArgumentNullException(this.GET_PAGE_CONTENT_INVALID_PAGE_SPECIFIED_EXCEPTION);
+
+            if (page.ListItem == null)
+                throw new ArgumentNullException(this.GET_PAGE_CONTENT_PAGE_DOES_NOT_HAVE_ASSOCIATED_CONTENT_EXCEPTION);
+
+            return GetPageContent(page.ListItem);
+        }
+
+        public string GetPageContent(SPListItem li)
+        {
+            // A missing or null content field gives an empty string, never null.
+            if (li["PublishingPageContent"] != null)
+
+                return li["PublishingPageContent"].ToString();
+
+            return string.Empty;
+        }
+
+        public void SetPageContent(SPListItem li, string content)
+        {
+            string value = content;
+
+            // A failure to set the field is logged and swallowed; nothing is saved here, so the
+            // caller must Update or commit.
+            try
+            {
+                li["PublishingPageContent"] = value;
+            }
+            catch (Exception ex)
+            {
+                this.Log(ex);
+                
+                Trace.WriteLine(ex.Message);
+            }
+        }
+
+        public void SetPageContent(PublishingPage page, string content)
+        {
+            CheckOut(page);
+
+            SetPageContent(page.ListItem, content);
+        }
+
+        public void CommitPageChanges(PublishingPage page)
+        {
+            CommitChanges(page.ListItem.File);
+        }
+
+        /// <summary>
+        /// The three steps fail independently: each exception is logged and the next step still
+        /// runs.
+        /// </summary>
+        public void CommitChanges(SPFile pageFile)
+        {
+            Exception ex;
+
+            try
+            {
+                // A file that is already at the published level is not checked in again.
+                if (pageFile.Level != SPFileLevel.Published)
+                    pageFile.CheckIn(this.COMMIT_CHANGES_PAGE_DEFINITE_SAVE_COMMENT);
+            }
+            catch (Exception ex1)
+            {
+                ex = ex1;
+
+                this.Log(ex);
+            }
+
+            try
+            {
+                string str = this.COMMIT_CHANGES_PAGE_APPROVAL_COMMENT_START;
+
+                DateTime now = DateTime.Now;
+
+                string stringHelper = now.ToShortDateString();
+
+                string cOMMITCHANGESPAGEAPPROVALCOMMENTMIDDLE = this.COMMIT_CHANGES_PAGE_APPROVAL_COMMENT_MIDDLE;
+
+                now = DateTime.Now;
+
+                // The approval comment reads as START + short date + MIDDLE + short time;
+                // DateTime.Now is read twice, so the two parts can differ across a minute
+                // boundary.
+                string str1 = string.Concat(str, stringHelper, cOMMITCHANGESPAGEAPPROVALCOMMENTMIDDLE, now.ToShortTimeString());
+
+                if (pageFile.Item.ParentList.EnableModeration)
+                    pageFile.Approve(str1);
+            }
+            catch (Exception ex2)
+            {
+                ex = ex2;
+
+                this.Log(ex);
+            }
+
+            // This second Approve runs even when moderation is off or the page was just approved,
+            // and its error is only logged.
+            try
+            {
+                pageFile.Approve(this.COMMIT_CHANGES_PAGE_APPROVAL_COMMENT_END);
+            }
+            catch (Exception ex3)
+            {
+                ex = ex3;
+
+                this.Log(ex);
+            }
+        }
+
+        public PublishingPage CreatePublishingPage(PublishingWeb publishingWeb, string pageName, PageLayout pageLayout)
+        {
+            var invalidchars = new Dictionary<string, string>();
+
+            invalidchars.Add("\"", string.Empty);
+            invalidchars.Add("/", string.Empty);
+            invalidchars.Add(":", string.Empty);
+            invalidchars.Add("*", string.Empty);
+            invalidchars.Add("?", string.Empty);
+            invalidchars.Add("'", "-");
+            invalidchars.Add("|", "-");
+            invalidchars.Add("<", "-");
+            invalidchars.Add(">", "-");
+            invalidchars.Add("ASEXX", string.Empty);
+
+            // Quote, slash, colon, star and question mark are removed while apostrophe, pipe and
+            // angle brackets become hyphens, so "A/B|C" turns into "AB-C".
+            foreach (KeyValuePair<string, string> k in invalidchars) pageName = pageName.Replace(k.Key, k.Value);
+
+            ObjectHelper.ForEach(pageName.Reverse().ToList(), a => pageName = pageName.Replace(a, pageName.First()));
+
+            string baseName = pageName;
+
+            int maxnum = 100;
+
+            int newnum = 1;
+
+            PublishingPage pubpage = null;
+
+            while (newnum <= maxnum)
+            {
+                try
+                {
+                    pubpage = publishingWeb.GetPublishingPages().Add(pageName + FileExtension.ASPX, pageLayout);
+                }
+                catch (Exception e)
+                {
+                    newnum++;
+
+                    // Each failed Add bumps the suffix and retries, so "Page" becomes "Page2",
+                    // "Page3" and so on; the failure on the attempt that raises the counter to 100
+                    // is rethrown, so at most 99 names are tried before giving up.
+                    pageName = baseName + newnum.ToString();
+
+                    if (newnum == maxnum) throw e;
+
+                    continue;
+                }
+
+                break;
+            }
+
+            // The new page is checked in right after it is added, so callers receive it not
+            // checked out and must check it out again before editing.
+            pubpage.CheckIn(this.CREATE_PUBLISHING_PAGE_ENTER);
+
+            pubpage.Update();
+
+            return pubpage;
+        }
+
+        public void ImportWebPart(SPListItem page, string zoneId, string xmlWebPart)
+        {
+            SPLimitedWebPartManager webPartManager = page.File.GetLimitedWebPartManager(PersonalizationScope.Shared);
+
+            MemoryStream inputStream = new MemoryStream(Encoding.UTF8.GetBytes(xmlWebPart));
+
+            try
+            {
+                XmlTextReader xmlTextReader = new XmlTextReader(inputStream);
+
+                // With a null resolver the reader does not fetch external DTDs or entities named
+                // in the supplied XML.
+                xmlTextReader.XmlResolver = null;
+
+                string empty = string.Empty;
+
+                WebPart wp = webPartManager.ImportWebPart(xmlTextReader, out empty);
+
+                // The part is inserted at position 0 of the zone, ahead of existing parts, and
+                // SaveChanges persists it at once.
+                webPartManager.AddWebPart(wp, zoneId, 0);
+
+                webPartManager.SaveChanges(wp);
+            }
+            finally
+            {
+                if (inputStream != null)
+                {
+                    inputStream.Dispose();
+                }
+            }
+        }
+
+        public void AddWebPart(SPListItem page, string zoneId, WebPart webPart)
+        {
+            // This uses User scope, so the part is saved as personal to the current user, unlike
+            // the Shared scope used for import and removal.
+            SPLimitedWebPartManager personalizationScope = page.File.GetLimitedWebPartManager(PersonalizationScope.User);
+
+            personalizationScope.AddWebPart(webPart, zoneId, 0);
+
+            personalizationScope.SaveChanges(webPart);
+        }
+
+        public void RemoveWebPartByTitleNType(SPListItem page, string title, Type type)
+        {
+            SPLimitedWebPartManager personalizationScope = page.File.GetLimitedWebPartManager(PersonalizationScope.Shared);
+
+            // Title matching is case-sensitive and the type must match exactly, not a subclass;
+            // only the first match is deleted.
+            WebPart webPart = personalizationScope.WebParts.OfType<WebPart>().FirstOrDefault(x =>
+               x.Title.Equals(title) && x.GetType() == type
+            );
+
+            if (webPart != null)
+            {
+                LogHelper.Debug(this, this.REMOVE_WEB_PART_LOG_MESSAGE, new object[] {title, page.File.Url});
+
+                personalizationScope.DeleteWebPart(webPart);
+            }
+
+            // The manager's web and the manager itself are disposed whether or not a part was
+            // found.
+            personalizationScope.Web.Dispose();
+
+            personalizationScope.Dispose();
+        }
+
+        public void RemoveWebPartByTitle(SPListItem page, string title)
+        {
+            SPLimitedWebPartManager personalizationScope = page.File.GetLimitedWebPartManager(PersonalizationScope.Shared);
+
+            WebPart webPart = personalizationScope.WebParts.OfType<WebPart>().FirstOrDefault(x =>
+               x.Title.Equals(title)
+            );
+
+            if (webPart != null)
+            {
+                personalizationScope.DeleteWebPart(webPart);
+            }
+        }
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+using Microsoft.SharePoint;
+
+namespace solreDor.Instructions.SPServer
+{
+    /// <summary>
+    /// Serializable with implicit numbering, so inserting or reordering members changes stored
+    /// values.
+    /// </summary>
+    [Serializable()]
+    public enum UpdateMethodEnum
+    {
+        SystemUpdate,
+        UpdateOverwriteVersion,
+        Update,
+        None
+    }
+}

@@ -1,0 +1,81 @@
+namespace solreDor.Instructions {
+    using System.Collections.Generic;
+    using solreDor.Instructions.DataSources;
+    using System.ComponentModel;
+    using System.Xml.Serialization;
+    using solreDor.Instructions.Executors;
+    using System.Net.Mail;
+    using System.IO;
+    using solreDor.Instructions.DTO;
+    
+
+    public class FileInstruction : AbstractInstruction {
+        
+        AbstractInstruction instr;
+        
+        public string Path = string.Empty;
+
+        bool bubbleUp = true;
+        public FileInstruction() {
+            this.PropertyChanged += new PropertyChangedEventHandler(this.OnTheFlyInstruction_PropertyChanged);
+        }
+        public override List<AbstractInstruction> GetSamples() {
+            List<AbstractInstruction> instr = new List<AbstractInstruction>();
+
+            FileInstruction gc = new FileInstruction();
+            gc.InstanceId = "File Instruction";
+            instr.Add(gc);
+
+            return instr;
+        }
+
+
+        public override void Run() {
+            // Each Run reloads the definition from Path, replacing any step loaded earlier.
+            instr = InstructionCoordinator.DesearilizeFromFile(Path);
+            instr.ResultTable = this.ResultTable;
+            instr.Response = this.Response;
+            instr.NotifyEvent += new BubbleUpLogEvent(this.NotifyGeneric);
+            instr.PropertyChanged += new PropertyChangedEventHandler((s1, e1) => {
+                if (bubbleUp) {
+                    this.BubbleUpOnPropertyChanged(s1 as AbstractInstruction, e1.PropertyName);
+                }
+            });
+
+            
+            instr.OnInspect += new InspectHandler(instr_OnInspect);
+            
+            instr.Execute();
+            
+
+
+            // Takes back the loaded step's results after Execute returns, replacing what was
+            // handed over.
+            this.ResultTable = instr.ResultTable;
+            this.Response = instr.Response;
+        }
+
+        void instr_OnInspect(object prop, InspectArgs e) {
+            this.Inspect(prop, e);
+        }
+
+        void OnTheFlyInstruction_PropertyChanged(object sender, PropertyChangedEventArgs e) {
+            // Stop requests reach the loaded step only while it exists; before Run loads it, instr
+            // is null and the change is ignored.
+            if (e.PropertyName == "StopPending" && instr != null) {
+                NotifyVerbose("Property Changed : {0}", e.PropertyName);
+                // Copies only on a difference, so no change event is raised when the flags already
+                // match.
+                if (instr.StopPending != StopPending) {
+                    // Suppresses forwarding while the stop flag is pushed down, so the loaded
+                    // step's own PropertyChanged for StopPending is not bubbled back up as if it
+                    // came from inside.
+                    bubbleUp = false;
+                    instr.StopPending = this.StopPending;
+                    bubbleUp = true;
+                }
+            }
+
+        }
+    }
+}

@@ -1,0 +1,412 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
+using System.Collections.Generic;
+
+using System.Data;
+using System.IO;
+using System.Web;
+using System.Net;
+using solreDor.Instructions.DTO;
+using solreDor.Instructions.DTO.Extensions;
+using solreDor.Instructions.DownloadSpider.Helpers;
+
+namespace solreDor.Instructions.Helpers {
+    public abstract class BaseHelper : LoggedClass {
+        static List<char> invalidChars = new List<char>(Path.GetInvalidFileNameChars());
+        static List<char> myInvalidChars = new List<char>("\"#%&*:<>?\\/{|}~".ToList());
+        public string GetFullPath(string link) {
+            string lowerLink = link.ToLower();
+            if (lowerLink.StartsWith("mailto:") || lowerLink.StartsWith("file:")) return link;
+            string host = GetHost(link);
+            string path = GetPath(link);
+            string result = GetFullLink(link, host, path, link);
+
+            result = result.TrimEnd('/');
+
+            if (result.Contains("#")) result = result.Split('#')[0];
+            if (result.Contains("?")) result = result.Split('?')[0];
+            result = result.TrimEnd('/');
+
+            return result;
+
+        }
+
+        public string NormalizeFullUrl(string link) {
+
+            string lowerLink = link.ToLower();
+            if (lowerLink.StartsWith("mailto:") || lowerLink.StartsWith("file:")) return link;
+            string host = GetHost(link);
+            string path = GetPath(link);
+            string result = GetFullLink(link, host, path, link);
+
+            result = result.TrimEnd('/');
+            result = result.TrimEnd('#');
+            result = result.TrimEnd('/');
+
+            return result;
+
+        }
+
+        protected string GetFullLink(string link, string host, string path, string currentUrl) {
+
+            if (link.ToLower().StartsWith("http")) return link.TrimEnd('/');
+            if (link.StartsWith("mailto:") || link.StartsWith("file:") || link.StartsWith("javascript:") || link.Contains("data:")) return link;
+
+            try {
+                string normCurrentUrl = currentUrl.TrimEnd('/');
+                string[] normCutrentUrlParts = normCurrentUrl.Split('/');
+                Uri currentUri = null;
+                if (normCutrentUrlParts[normCutrentUrlParts.Length - 1].Contains(".")) {
+                    currentUri = new Uri(currentUrl);
+                } else {
+                    currentUri = new Uri(currentUrl + "/");
+                }
+
+                Uri relUri = new Uri(link, UriKind.Relative);
+                Uri fullUri = new Uri(currentUri, relUri);
+                string url = fullUri.AbsoluteUri;
+                return url;
+            } catch (Exception) {
+            }
+
+
+
+            if (link.StartsWith("/") || link.StartsWith(".")) {
+                string finalStr1 = host.TrimEnd('/');
+                string final2 = finalStr1 + "/" + link.TrimStart('/');
+                return final2.TrimEnd('/');
+            } else {
+                string finalStr1 = path.TrimEnd('/');
+                string final2 = finalStr1 + "/" + link.TrimStart('/');
+                return final2.TrimEnd('/');
+            }
+        }
+
+        public string GetHost(string url) {
+            string s = url;
+            int start = 0;
+            string[] mmm;
+
+            if (url.Contains("://")) {
+                start = url.IndexOf("://") + 3;
+                s = url.Substring(start);
+            }
+
+            mmm = s.Split('/');
+            string host = mmm[0];
+
+            return url.Substring(0, url.IndexOf(host)) + host;
+        }
+
+        public string NewGetPath(string url) {
+
+            string withuotT = url.Replace("://", string.Empty).TrimEnd('/');
+            if (withuotT.Contains("/")) {
+
+                var parts = withuotT.Split("/".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).ToList();
+                if (parts.Count > 1) {
+
+                    string lastPart = parts.Last();
+                    if (lastPart.Contains(".")) {
+                        var startidx = url.LastIndexOf($"{'/'}{lastPart}");
+                        if (startidx < 0) return url;
+                        return url.Substring(0, startidx);
+                    }
+
+                }
+            }
+            return url;
+        }
+
+        public string GetPath(string url) {
+            string withuotT = url.Replace("://", string.Empty);
+
+            string[] parts = withuotT.Split("/".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length > 1) {
+                string lastPart = parts[parts.Length - 1];
+                var startidx = url.LastIndexOf($"{'/'}{lastPart}");
+                return url.Substring(0, startidx);
+            } else {
+                return url;
+            }
+        }
+
+        public string GetRelativePath(string url) {
+            string withuotT = url.Replace("://", string.Empty);
+            withuotT = withuotT.TrimEnd('/');
+            if (withuotT.Contains("/")) {
+                withuotT = withuotT.Substring(withuotT.IndexOf('/'));
+            } else {
+                withuotT = "/";
+            }
+            return withuotT;
+        }
+
+        public string GetExtension(string input) {
+            try {
+                string fileName = GetFileName(input);
+                var res = Path.GetExtension(fileName);
+                return res;
+            } catch (Exception) {
+                throw;
+            }
+        }
+
+        public string GetFileName(string input) {
+            input = input.Trim().TrimEnd('/');
+
+            if (input.Contains("/")) {
+                string[] parts;
+                string inter = input.Trim('/');
+                parts = inter.Split('/');
+                input = parts[parts.Length - 1];
+            }
+
+            if (input.Contains("?")) {
+                input = input.Substring(0, input.IndexOf('?'));
+            }
+
+            input = input.Replace("&", string.Empty).Replace("*", string.Empty).Replace("~", string.Empty).Replace("?", string.Empty).Replace("#", string.Empty).Replace("%", string.Empty);
+            invalidChars.ForEach(i => {
+                input = input.Replace(i, '_');
+            });
+
+            myInvalidChars.ToList().ForEach(i => {
+                input = input.Replace(i, '_');
+            });
+
+            string returnVal = input;
+            try {
+                returnVal = Path.GetFileName(returnVal);
+            } catch { }
+
+            if (returnVal.Contains("/")) {
+                string[] parts;
+                string inter = returnVal.Trim('/');
+                parts = inter.Split('/');
+                returnVal = parts[parts.Length - 1];
+            }
+            return returnVal.Replace("..", ".");
+        }
+
+    }
+
+    public class ResourceHelper : BaseHelper {
+
+        private PrepareClientHandler preDownload;
+        public event PrepareClientHandler OnPreDownload {
+            add { preDownload += value; }
+            remove { preDownload -= value; }
+        }
+
+        protected byte[] DownloadResource(string url, out string mimeType, out Uri responseUrl) {
+            using (var webClient = new SpiderWebClient()) {
+                byte[] content = null;
+                webClient.UseDefaultCredentials = true;
+                if (preDownload != null) {
+                    preDownload(webClient, url);
+                }
+
+                content = webClient.DownloadData(url);
+
+                responseUrl = webClient.ResponseUri;
+                if (webClient.ResponseHeaders["Content-Type"] != null) {
+                    mimeType = webClient.ResponseHeaders["Content-Type"];
+
+                } else {
+                    mimeType = "Unknown";
+                }
+                return content;
+            }
+        }
+
+        public bool TryDownloadResource(string url, out string mimeType, out byte[] content, out string error, out Uri responseUri) {
+            error = string.Empty;
+            content = null;
+            mimeType = "Unknown";
+
+            responseUri = null;
+            try {
+                Uri rspUri;
+                content = DownloadResource(url, out mimeType, out rspUri);
+                responseUri = rspUri;
+                return true;
+            } catch (Exception Ex) {
+                NotifyException(Ex);
+                error = Ex.Message;
+                return false;
+            }
+        }
+
+        private void SaveResourceToDrive(byte[] bytes, string url, string mimeType) {
+            var parentDir = @"C:\res\";
+            DirectoryInfo dir = new DirectoryInfo(parentDir);
+            if (!dir.Exists) {
+                dir.Create();
+            }
+
+
+            string fileName = GetFileName(url);
+            string fileSavePath = $"{parentDir}{fileName}";
+            var fInf = new FileInfo(fileSavePath);
+
+            File.WriteAllBytes(fileSavePath, bytes);
+        }
+
+
+
+
+        [Obsolete("Not used, obsolete", true)]
+        private void DownloadResourceToDrive(string url) {
+        }
+
+
+
+
+        private string RemoveSpecialCharactersToLower(string input) {
+            string rgx = "\n";
+            var reg = new Regex(rgx, RegexOptions.IgnoreCase);
+            while (reg.Match(input).Success) {
+                input = reg.Replace(input, string.Empty);
+            }
+
+            return input.ToLower();
+        }
+
+        private string RemoveSpecialCharacters(string input) {
+            string rgx = "\n";
+            var reg = new Regex(rgx, RegexOptions.IgnoreCase);
+            while (reg.Match(input).Success) {
+                input = reg.Replace(input, string.Empty);
+            }
+
+            return input;
+        }
+
+
+        private string RemoveScripts(string input) {
+            string str = RemoveSpecialCharactersToLower(input);
+
+            string pattern = @"<(\s?)script[^>]*>(.*?)<(\s?)/(\s?)script(\s?)>";
+            var rg = new Regex(pattern, RegexOptions.IgnoreCase);
+            var mmm = rg.Matches(str);
+            if (rg.Match(str).Success) {
+                str = rg.Replace(str, string.Empty);
+            }
+
+            return str;
+        }
+
+        public ResourceHelper() {
+            this.NotifyEvent += new BubbleUpLogEvent(ResourceHelper_NotifyEvent);
+
+        }
+
+
+        private void ResourceHelper_NotifyEvent(LogEntry entry) {
+            if (entry.Categories.Contains("Stats")) {
+
+            }
+        }
+
+
+
+
+        public string GetHtml(string url) {
+            string html = string.Empty;
+
+            using (WebClient webClient = new WebClient()) {
+                webClient.UseDefaultCredentials = true;
+
+                byte[] bytes = webClient.DownloadData(url);
+
+                html = Encoding.UTF8.GetString(bytes);
+
+            }
+            return html;
+        }
+
+        public List<string> GetLinksFromHtmlElement(string html) {
+            List<string> result = new List<string>();
+
+            var xElem = html.FenmeMex_GetXElem();
+
+            var interRes = xElem.Descendants().Where(i => i.Attributes("src").Count() > 0 || i.Attributes("href").Count() > 0);
+            var attribNames = "href|src".Split('|').ToList();
+            interRes.ToList().ForEach(i => {
+                foreach (string itAttrib in attribNames) {
+                    if (i.Attributes(itAttrib).Count() > 0) {
+                        string val = i.Attribute(itAttrib).Value.Trim();
+                        if (!result.Contains(val)) result.Add(val);
+                    }
+                }
+            });
+            NotifyVerbose("Links from XElem {0}", result.Count);
+
+            return result;
+        }
+
+        public List<string> GetLinksFromHtml(string html) {
+            List<string> result = new List<string>();
+
+            string spHtml = RemoveSpecialCharacters(html);
+
+            string pattern = "(src|href)=['\"][^'\"]*['\"]";
+            Regex re = new Regex(pattern, RegexOptions.IgnoreCase);
+            MatchCollection matchCol = re.Matches(spHtml);
+            foreach (Match match in matchCol) {
+                string itm = match.ToString();
+                itm = itm.Replace("src=", string.Empty).Replace("href=", string.Empty).Replace("'", string.Empty).Replace("\"", string.Empty).Trim();
+                if (!result.Contains(itm)) result.Add(itm);
+            }
+
+            return result;
+        }
+
+        private List<string> GetLinks(string url) {
+            string html = GetHtml(url);
+
+            return GetLinksFromHtml(html);
+        }
+
+        public Dictionary<string, string> GetResources(string url, string html, UrlType urlType) {
+            var urls = GetLinksFromHtml(html);
+
+
+            string host = GetHost(url);
+            string path = NewGetPath(url);
+
+            Dictionary<string, string> dct = new Dictionary<string, string>();
+
+            foreach (string itm in urls) {
+                try {
+                    string fullPath = GetFullLink(itm, host, path, url);
+                    if (urlType == UrlType.FullPath) {
+                        fullPath = GetFullPath(fullPath);
+                    }else if (urlType == UrlType.FullUrl) {
+                        fullPath = NormalizeFullUrl(fullPath);
+                    }
+
+
+
+                    if (!dct.ContainsKey(itm)) dct.Add(itm, fullPath);
+                } catch {
+                }
+            }
+
+            return dct;
+        }
+
+
+        public Dictionary<string, string> GetResources(string url) {
+
+            string html = GetHtml(url);
+
+            return GetResources(url, html, UrlType.FullUrl);
+        }
+
+    }
+}

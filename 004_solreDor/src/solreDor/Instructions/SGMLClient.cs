@@ -1,0 +1,91 @@
+using System;
+using System.Xml;
+using System.IO;
+using System.Net;
+
+namespace solreDor.Instructions {
+    class SGMLClient {
+
+
+        XmlDocument GetCleanHtmlOld(string url) {
+
+            using (WebClient wc = new WebClient()) {
+                string html = wc.DownloadString(url);
+
+                //The html needs to be cleaned up
+                int idxx = html.IndexOf(@"</head>");
+                html = html.Substring(idxx);
+
+                html = html.Replace(@"</head>", string.Empty).Replace(@"</html>", string.Empty);
+
+                using (StringReader reader = new StringReader(html)) {
+
+                    XmlDocument clean = FromHtml(reader);
+
+
+                    return clean;
+                }
+            }
+        }
+
+
+        public XmlDocument GetBody(string html) {
+            //The html needs to be cleaned up
+            int idxx = html.IndexOf(@"</head>");
+            html = html.Substring(idxx);
+
+            html = html.Replace(@"</head>", string.Empty).Replace(@"</html>", string.Empty);
+
+            using (StringReader reader = new StringReader(html)) {
+                XmlDocument clean = FromHtml(reader);
+
+
+                return clean;
+
+            }
+        }
+
+
+
+
+        public XmlDocument GetXmlFromRawHtml(string html) {
+
+            using(StringReader reader= new StringReader(html)) {
+                try {
+                    XmlDocument clean = FromHtml(reader);
+
+                    return clean;
+                }catch(Exception) {
+
+                }
+            }
+
+            //The html needs to be cleaned up
+            int idxx = html.IndexOf(@"</head>");
+            html = html.Substring(idxx);
+
+            html = html.Replace(@"</head>", string.Empty).Replace(@"</html>", string.Empty);
+
+            using (StringReader reader = new StringReader(html)) {
+                return FromHtml(reader);
+            }
+        }
+
+        XmlDocument FromHtml(TextReader reader) {
+            // setup SgmlReader
+            I.SgmlReader sgmlReader = new I.SgmlReader();
+            sgmlReader.DocType = "HTML";
+            sgmlReader.WhitespaceHandling = WhitespaceHandling.All;
+            sgmlReader.CaseFolding = I.CaseFolding.ToLower;
+            sgmlReader.InputStream = reader;
+
+            // create document
+            XmlDocument doc = new XmlDocument();
+            doc.PreserveWhitespace = true;
+            doc.XmlResolver = null;
+            doc.Load(sgmlReader);
+            return doc;
+        }
+
+    }
+}

@@ -1,0 +1,10 @@
+using solreDor.Instructions.BO;
+
+namespace solreDor.Instructions.Download
+{
+	public class DocToAnalyze
+	{
+		public DownloadDocument Doc;
+		public string Content = string.Empty;
+	}
+}

@@ -1,0 +1,456 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Windows.Forms;
+using System.Xml.Linq;
+using System.Xml.XPath;
+using solreDor.Instructions.BO;
+using System.Linq;
+using solreDor.Instructions.Helpers;
+using solreDor.Instructions.DownloadSpider.BO;
+using solreDor.Instructions.DownloadSpider.Helpers;
+
+namespace solreDor.Instructions.Download
+{
+    /// <summary>Downloads an entire URL, stores it as a file. Optionally follows links</summary>
+    public class DownloadSiteInstruction : AbstractInstruction
+    {
+        public List<string> UrlsToCrawl = new List<string>();
+
+        public List<string> ExtensionsToIgnore = new List<string>();
+
+        public EnumProp<InternalLinksActions> InternalLinks = new EnumProp<InternalLinksActions>(InternalLinksActions.None);
+
+        public List<string> HostsToCrawl = new List<string>();
+
+        Helpers.ResourceHelper resourceHelper = new Helpers.ResourceHelper();
+        List<DownloadDocument> documents = new List<DownloadDocument>();
+
+        private string localDirectory = string.Empty;
+        public string LocalDirectory
+        {
+            get
+            {
+                if (string.IsNullOrEmpty(localDirectory))
+                {
+                    // The first read fixes the folder name to the current time text, and later
+                    // reads return that same value, so one run writes into one folder.
+                    localDirectory = DateTime.Now.ToString();
+                }
+
+                return localDirectory;
+            }
+            set
+            {
+                localDirectory = value;
+            }
+        }
+        public string DownloadDocumentPath = "";
+        
+        public override void Run()
+        {
+            DirectoryInfo folder = new DirectoryInfo(LocalDirectory);
+            if (!folder.Exists)
+            {
+                LogMessage(this, "Local folder {0} doesn't already exist, creating now.".FormatWith(LocalDirectory));
+                folder.Create();
+            }
+
+            if (!string.IsNullOrEmpty(DownloadDocumentPath) && File.Exists(DownloadDocumentPath))
+            {
+                // Loading the saved queue replaces the in-memory list before the start addresses
+                // are added, so a resumed crawl keeps its earlier states and AddInitialDocument
+                // skips seeds it already holds.
+                documents = Serializer.Deserialize(documents.GetType(), File.ReadAllText(DownloadDocumentPath)) as List<DownloadDocument>;
+            }
+
+            // Seeds are queued only after the resume file is loaded, so duplicates are detected
+            // against the restored list.
+            UrlsToCrawl.ForEach(AddInitialDocument);
+            DownloadDocument document = null;
+            while (IsNextUrl(this))
+            {
+                // The first Queued entry is always taken; when none remain the loop breaks even if
+                // IsNextUrl still returns true.
+                document = documents.FirstOrDefault(x => x.Action == DocumentAction.Queued);
+                try {
+                    if (document == null)
+                        break;
+
+                    LogMessage(this, "{0} downloads remaining. Downloading {1}".FormatWith(documents.Count(x => x.Action == DocumentAction.Queued), document.SourceUrl));
+                    // This overload may return a different object than it was given: on a redirect
+                    // to a URL already in the list, the original entry is removed and the existing
+                    // one is returned.
+                    document = ProcessDocument(document, LocalDirectory, documents);
+
+                    // Links are harvested only from pages saved in this pass as HTML with a Good
+                    // source state; errors and other content types never add to the queue.
+                    if (document.Action == DocumentAction.Downloaded
+                        && document.ContentType.ToLower().Contains("html")
+                        && document.SourceState == SourceStateEnum.Good)
+                    {
+                        //query the doc for the links or images we need to download
+                        Dictionary<string, string> urlsToDownload = resourceHelper.GetDictionaryTagsToDownload(document.SourceUrl, File.ReadAllText(document.LocalFilePath), UrlType.All);
+
+                        var urls = urlsToDownload.Values.Distinct().ToList();
+                        // The filter removes items from the list it is given and returns that same
+                        // list, so urls holds the filtered set after this call.
+                        var urlsToCrawl = NonCrossDomainUrlsToDownload(urls);
+
+                        if (InternalLinks.Value == InternalLinksActions.SameDomain)
+                            document.Links.AddRange(urls);
+                        else if (InternalLinks.Value == InternalLinksActions.SubDirectory)
+                            document.Links.AddRange(urlsToCrawl);
+
+                        // A link is queued only if no entry has exactly the same SourceUrl, so
+                        // each address is downloaded at most once per list.
+                        foreach (var link in urlsToCrawl)
+                        {
+                            var item = GetDocumentsBySourceUrl(link, documents).FirstOrDefault();
+                            if (item == null)
+                            {
+                                var newDocument = new DownloadDocument() { SourceUrl = link, Action = DocumentAction.Queued };
+                                documents.Add(newDocument);
+                            }
+                        }
+
+                        //periodically persist
+                        if (DateTime.Now.Second == 0)
+                            File.WriteAllText(DownloadDocumentPath, Serializer.Serialize(documents));
+                    }
+                }catch(Exception error)
+                {
+                    // A failure here is logged and the loop continues with the next Queued entry.
+                    LogMessage(this, "Error processing {0}".FormatWith(document.SourceUrl));
+                    LogException(this, error);
+
+                }
+            }
+
+            // The whole list, including finished and failed entries, is written at the end so a
+            // later run can resume from it.
+            var json = Serializer.Serialize(documents);
+            try
+            {
+                File.WriteAllText(DownloadDocumentPath, json);
+            }
+            catch (Exception ex)
+            {
+                LogException(this, ex);
+            }
+        }
+
+        private List<string> NonCrossDomainUrlsToDownload(List<string> urls)
+        {
+            // Iterating over a copy lets items be removed from urls inside the loop without
+            // breaking the enumeration.
+            List<string> extensions = urls.Distinct().ToList();
+
+            foreach (var extensionType in extensions)
+            {
+                string extensionName = string.Empty;
+                // These checks match the text anywhere in the URL, not only at the end, so
+                // "a.css?v=2" is dropped as well.
+                if (extensionType.Contains(".css"))
+                {
+                    urls.Remove(extensionType);
+                }
+                else if (extensionType.Contains(".js"))
+                {
+                    urls.Remove(extensionType);
+                }
+                else if (extensionType.Contains(".png"))
+                {
+                    urls.Remove(extensionType);
+                }
+                else
+                {
+                    try
+                    {
+                        extensionName = resourceHelper.GetResourceExtensionType(extensionType);
+                    }
+                    catch (Exception ex)
+                    {
+                        LogMessage(this, "{0} getting extension of {1}".FormatWith(ex.Message, extensionType));
+                        LogException(this, ex);
+                        // Rethrowing aborts filtering for the whole page; Run catches and logs it
+                        // for that page.
+                        throw;
+                    }
+                    if (ExtensionsToIgnore.Contains(extensionName))
+                        urls.Remove(extensionType);
+                    else if (HostsToCrawl.FirstOrDefault(host => extensionType.Contains(host)) == null)
+                        urls.Remove(extensionType);
+                }
+            }
+            return urls;
+        }
+
+        public void SetPreDownloadHandler(PrepareClientHandler handler)
+        {
+            resourceHelper.SetPreDownloadHandler(handler);
+        }
+
+        IEnumerable<DownloadDocument> GetDocumentsBySourceUrl(string SourceUrl, List<DownloadDocument> dDocuments)
+        {
+            return dDocuments.Where(x => x.SourceUrl == SourceUrl);
+             
+        }
+        
+
+	public DownloadDocument ProcessDocument(DownloadDocument document, string dir)
+	{
+	    // Only Queued entries are downloaded; any other entry is returned unchanged.
+	    if (document.Action != DocumentAction.Queued) return document;
+
+	    document.Error = string.Empty;
+
+	    try
+	    {
+		Uri responseUri = null;
+
+		byte[] docBytes;
+		string contentType;
+		string statusCode;
+
+		if (resourceHelper.TryDownloadResource(document.SourceUrl, out contentType, out docBytes, out statusCode, out responseUri))
+		{
+		    document.Action = DocumentAction.Downloaded;
+		    document.LocalFilePath = GetFilePath(document.SourceUrl, dir);
+
+		    try
+		    {
+		        File.WriteAllBytes(document.LocalFilePath, docBytes);
+		    }
+		    catch (Exception)
+		    {
+		        LogMessage(this, "Could not save file: {0} ByteLength {1} from {2}".FormatWith(document.LocalFilePath, docBytes.Length, document.SourceUrl));
+		        throw;
+		    }
+		}
+		else
+		    document.Action = DocumentAction.Error;
+
+		document.MetaData.Add(new Metadata
+		{
+		    Key = "DownloadSpider",
+		    Value = DateTime.Now.ToUniversalTime().ToLongDateString() + " " + DateTime.Now.ToUniversalTime().ToLongTimeString()
+		});
+
+		// Error receives the status code on success too, so a non-empty Error does not by itself
+		// mean failure.
+		document.Error = statusCode;
+		document.ContentType = contentType;
+	    }
+	    catch (Exception ex)
+	    {
+		LogException(this, ex);
+		document.Action = DocumentAction.Error;
+		// The serialized exception replaces whatever status was stored, and the entry is marked
+		// Error so it is not retried.
+		document.Error = Serializer.Serialize(ex);
+	    }
+
+            return document;
+	}
+
+	private DownloadDocument ProcessDocument(DownloadDocument document, string dir, List<DownloadDocument> downloadDocuments)
+	{
+	    if (document.Action != DocumentAction.Queued)
+		return document;
+
+	    document.Error = string.Empty;
+
+	    try
+	    {
+		Uri responseUri = null;
+
+		byte[] docBytes;
+		string contentType;
+		string statusCode;
+
+		if (resourceHelper.TryDownloadResource(document.SourceUrl, out contentType, out docBytes, out statusCode, out responseUri))
+		{
+		    var sourceUri = new Uri(document.SourceUrl);
+		    // When the server answered from a different URL, the two addresses are linked through
+		    // Redirects so the target is not fetched again under its own name.
+		    if (sourceUri != responseUri)
+		    {
+		        var responseUrl = responseUri.ToString();
+		        var localDoc = GetDocumentsBySourceUrl(responseUrl, downloadDocuments).FirstOrDefault();
+
+		        if (localDoc != null)
+		        {
+		            // The existing entry records the address that redirected to it, and the
+		            // redirecting entry leaves the list.
+		            localDoc.Redirects.Add(document.SourceUrl);
+		            downloadDocuments.Remove(document);
+		            document = localDoc;
+		        }
+		        else
+		        {
+		            document.Redirects.Add(responseUrl);
+		        }
+		    }
+
+		    document.Action = DocumentAction.Downloaded;
+
+		    // An entry already marked Good keeps its existing file; only entries not yet saved are
+		    // written, and Good is set only after the write succeeds.
+		    if (document.SourceState != SourceStateEnum.Good)
+		    {
+			document.LocalFilePath = GetFilePath(document.SourceUrl, dir);
+
+			try
+			{
+			    File.WriteAllBytes(document.LocalFilePath, docBytes);
+			    document.SourceState = SourceStateEnum.Good;
+			}
+			catch (Exception)
+			{
+			    LogMessage(this, "Could not save file: {0} ByteLength {1} from {2}".FormatWith(document.LocalFilePath, docBytes.Length, document.SourceUrl));
+			    throw;
+			}
+		    }
+		}
+		else
+		{
+		    document.Action = DocumentAction.Error;
+		    // Broken marks a failed download so its page is never parsed for links.
+		    document.SourceState = SourceStateEnum.Broken;
+		}
+
+		document.MetaData.Add(new Metadata
+		{
+		    Key = "DownloadSpider",
+		    Value = DateTime.Now.ToUniversalTime().ToLongDateString() + " " + DateTime.Now.ToUniversalTime().ToLongTimeString()
+		});
+
+		document.Error = statusCode;
+		document.ContentType = contentType;
+	    }
+	    catch (Exception ex)
+	    {
+		LogException(this, ex);
+		document.Action = DocumentAction.Error;
+		document.Error = Serializer.Serialize(ex);
+	    }
+	    return document;
+	}
+
+    private string GetFilePath(string sourceUrl, string local)
+    {
+        string localFilePath = resourceHelper.GetResourceFileName(sourceUrl);
+        // A URL with no file name, such as a site root, is saved as index.html.
+        if (string.IsNullOrEmpty(localFilePath))
+            {
+                localFilePath = "index.html";
+            }
+
+            string localDir = string.Empty;
+            try
+            {
+                localDir = Path.Combine(local, localFilePath); //Get full local path;
+            }
+            catch (Exception ex)
+            {
+                LogMessage(this, "Could not see what I can do to: Cache.Path.Combine(local:'{0}',localFilePath: '{1}')".FormatWith(local,localFilePath));
+                LogException(this, ex);
+                throw;
+            }
+
+            int counter = 1;
+            // Name clashes get a counter prefix: with index.html present the next file is
+            // 1index.html, then 2index.html.
+            while (File.Exists(localDir))
+            {
+                localDir = Path.Combine(local, (counter++).ToString() + localFilePath);
+            }
+            return localDir;
+    }
+
+	private Dictionary<string, string> NonCrossDomainUrlsToDownload(Dictionary<string, string> extensions)
+	{
+	//give the 'good stuff' a chance to remain in the dictionary
+	var urlsToDownload = new string[extensions.Keys.Count];
+	extensions.Keys.CopyTo(urlsToDownload, 0);
+
+	for (int i = 0; i < urlsToDownload.Length; i++)
+	{
+	    String key = urlsToDownload[i];
+	    string extensionName = string.Empty;
+	    if (key.Contains(".css"))
+	    {
+		extensions.Remove(key);
+	    }
+	    else if (key.Contains(".js"))
+	    {
+		extensions.Remove(key);
+	    }
+	    else if (key.Contains(".png"))
+	    {
+		extensions.Remove(key);
+	    }
+	    else
+	    {
+		try
+		{
+		    extensionName = resourceHelper.GetResourceExtensionType(key);
+		}
+		catch (Exception ex)
+		{
+		    LogMessage(this, "{0} getting extension of {1}".FormatWith(ex.Message, key));
+		    LogException(this, ex);
+		    throw;
+		}
+
+		if (ExtensionsToIgnore.Contains(extensionName))
+		{
+		    extensions.Remove(key);
+		}
+		else
+		{
+		    var host = resourceHelper.GetHost(key);
+		    // This overload compares the patterns against the extracted host only, not the whole
+		    // URL.
+		    if (HostsToCrawl.FirstOrDefault(pattern => host.Contains(pattern)) == null)
+		    {
+			extensions.Remove(key);
+		    }
+		}
+	    }
+	}
+	return extensions;
+	}
+
+	public override List<AbstractInstruction> GetSamples()
+	{
+	    var instruction = new DownloadSiteInstruction { LocalDirectory = DateTime.Now.ToString() };
+
+	    // The resume file path is built from this instance's LocalDirectory, not from the
+	    // sample's.
+	    instruction.DownloadDocumentPath = Path.Combine(LocalDirectory, "docsToDownload.json");
+
+	    instruction.Tags = new[] { "Downloader", };
+	    var item = instruction;
+	    item.ExtensionsToIgnore.AddRange("pdf,doc,docx,jpg".Split(','));
+	    item.HostsToCrawl.Add("https://www.sample-site.example");
+	    item.UrlsToCrawl.Add("https://www.sample-site.example");
+
+	    return (new[] { item }).ToList<AbstractInstruction>();
+	}
+
+    private void AddInitialDocument(string url)
+    {
+        // The address is normalised before the duplicate check, so two spellings that GetFullUrl
+        // maps to one URL are queued once.
+        var realUrl = resourceHelper.GetFullUrl(url);
+
+        //determine whether the item you're adding already exists
+        var item = documents.FirstOrDefault(x => x.SourceUrl == realUrl);
+        if (item == null)
+            documents.Add(new DownloadDocument{ SourceUrl = realUrl, Action = DocumentAction.Queued});
+    }
+}
+}

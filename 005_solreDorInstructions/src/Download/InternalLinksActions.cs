@@ -1,0 +1,35 @@
+    using System.Windows.Forms;
+
+    namespace solreDor.Instructions.Download
+    {
+    ///E/ <summary>
+    ///E/ Defines the behavior of the links to internal pages.
+    ///E/ </summary>
+    ///S/ <summary>
+    ///S/ 定义对内部页面的链接行为。
+    ///S/ </summary>
+    public enum InternalLinksActions
+    {
+        ///R/ <summary>
+        ///R/ Internal links will be listed.
+        ///R/ </summary>
+        ///S/ <summary>
+        ///S/ 内部链接将被列出。
+        ///S/ </summary>
+        ListAll,
+        ///L/ <summary>
+        ///L/ Internal links will be listed only for some files.
+        ///L/ </summary>
+        ///S/ <summary>
+        ///S/ 仅对部分文件列出内部链接。
+        ///S/ </summary>
+        ListFiltered, 
+        ///L/ <summary>
+        ///L/ Internal links will not be listed.
+        ///L/ </summary>
+        ///S/ <summary>
+        ///S/ 内部链接将不被列出。
+        ///S/ </summary>
+        DontList
+    }
+}

@@ -1,0 +1,171 @@
+using System;
+using System.ServiceProcess;
+using System.ServiceModel;
+using solreDor.Instructions;
+using System.Diagnostics;
+using solreDor.Instructions.DTO;
+using System.Timers;
+using System.Threading;
+using System.Runtime.Remoting;
+using System.ComponentModel;
+using solreDor.Instructions.Server.Properties;
+
+namespace solreDor.Instructions.Server
+{
+    public partial class InstructionService : ServiceBase
+    {
+        public static String ServiceTraceName="WindowsService";
+
+        private Object sync = new Object();
+
+        private RegisteredWaitHandle myHandle;
+
+        /// <summary>
+        /// Nothing in this class signals the event, so every registered wait ends by timeout and
+        /// acts as a one-shot timer.
+        /// </summary>
+        private AutoResetEvent ev = new AutoResetEvent(false);
+        /// <summary>
+        /// Set once by StopWorker and never cleared; after that no new timer is registered, so the
+        /// wait-and-run cycle ends.
+        /// </summary>
+        private Boolean cancel = false;
+        
+        private BooleanSwitch bsProfile;
+        private WaitOrTimerCallback callback;
+
+        LoggerClass loggerClass = new LoggerClass(ServiceTraceName);
+
+        public InstructionService()
+        {
+            InitializeComponent();
+            //Added a CanShutdown to Initialize Component
+            callback = new WaitOrTimerCallback(MyTimerEvent);
+            bsProfile = new BooleanSwitch(ServiceTraceName, "Define whether profile information is displayed");
+            loggerClass.NotifyEvent += delegate(LogEntry entry)
+            {
+                //.xml trace with flag: ServiceTraceName
+                Trace.WriteLineIf(bsProfile.Enabled, string.Format("{0}\t{1}",
+                    InstructionService.ServiceTraceName,
+                    BaseLogDestination.GetMessage(entry)));
+                loggerClass.CommitLog();
+            };
+
+        }
+
+        /// <summary>
+        /// Runs on a thread-pool thread when the wait times out.
+        /// </summary>
+        private void MyTimerEvent(object state, Boolean timedOut)
+        {
+            UnregisterHandle();
+            InitializeWorker();
+        }
+
+        protected override void OnStart(string[] args)
+        {
+            loggerClass.NotifyVerbose(" Start");
+            InitializeTimer();
+            loggerClass.NotifyVerbose(" Complete");
+        }
+
+        protected override void OnStop()
+        {
+            loggerClass.NotifyVerbose(" Start");
+            StopWorker();
+            loggerClass.NotifyVerbose(" Complete");
+        }
+
+        protected override void OnShutdown()
+        {
+            base.OnShutdown();
+            StopWorker();
+        }
+
+        private void InitializeWorker()
+        {
+            loggerClass.NotifyVerbose("InitializeWorker");
+
+            Settings settings = new Settings();
+
+            String requestQueue = settings.RequestQueue;
+
+            logWorker = new MSMQWorker(requestQueue, settings.ResponseQueue);
+            logWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(logWorker_RunWorkerCompleted);
+            logWorker.RunWorkerAsync();
+
+
+        }
+
+        private void StopWorker()
+        {
+            loggerClass.NotifyVerbose(" Start");
+            
+            // CancelAsync only requests cancellation; the worker ends later and its completion
+            // handler still runs.
+            if (logWorker != null && logWorker.IsBusy)
+            {
+                loggerClass.NotifyVerbose("Cancelling worker");
+                logWorker.CancelAsync();
+            }
+
+            cancel = true;
+            loggerClass.NotifyInformation("Cancelation pending");
+        }
+
+        private void logWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            loggerClass.NotifyVerbose("Worker Completed");
+            // Completion disposes the worker and re-arms the timer, which InitializeTimer skips
+            // once cancel is set.
+            CloseWorker();
+        }
+
+        private void CloseWorker()
+        {
+            if (logWorker != null)
+            {
+                // Detach before disposing so the old worker keeps no reference to this service.
+                logWorker.RunWorkerCompleted -= new RunWorkerCompletedEventHandler(logWorker_RunWorkerCompleted);
+                logWorker.Dispose();
+                logWorker = null;
+            }
+
+            InitializeTimer();
+        }
+
+        private void InitializeTimer()
+        {
+            UnregisterHandle();
+
+            if (!cancel)
+            {
+                // The timeout is in milliseconds, so 3600 gives 3.6 seconds, and the wait fires
+                // only once, so each cycle registers it anew.
+                myHandle = ThreadPool.RegisterWaitForSingleObject(ev, callback, null, 3600, true);
+                loggerClass.NotifyVerbose("Timer initialized");
+            }
+            else
+            {
+                loggerClass.NotifyVerbose("Cancel Pending - Timer will not be initialized");
+            }
+
+
+        }
+
+        private void UnregisterHandle()
+        {
+            // Called from both the timer thread and the service control thread.
+            lock (sync)
+            {
+                if (myHandle != null)
+                {
+                    myHandle.Unregister(null);
+                    loggerClass.NotifyVerbose("Unregister Handle");
+                }
+            }
+        }
+
+        private MSMQWorker logWorker;
+    }
+}

@@ -1,0 +1,105 @@
+using System;
+using System.ServiceProcess;
+using System.ServiceModel;
+using solreDor.Instructions;
+using System.Diagnostics;
+using solreDor.Instructions.DTO;
+using System.Timers;
+using System.ServiceModel.Description;
+using System.ServiceModel.Channels;
+
+namespace solreDor.Instructions.Server
+{
+    public partial class InstructionWCFService : ServiceBase
+    {
+        public static String ServiceTraceName="WCFService";
+
+        private BooleanSwitch bsProfile;
+
+        LoggerClass loggerClass = new LoggerClass(ServiceTraceName);
+
+        public InstructionWCFService()
+        {
+            InitializeComponent();
+            //Added a CanShutdown to Initialize Component
+            bsProfile = new BooleanSwitch(ServiceTraceName, "Define whether profile information is displayed");
+            // Each entry is traced only when the switch named by ServiceTraceName is enabled in
+            // configuration, then passed to NotifyEvent subscribers, then committed.
+            loggerClass.NotifyEvent += delegate(LogEntry entry) 
+                {
+                    //.xml trace with flag: ServiceTraceName
+                    Trace.WriteLineIf(bsProfile.Enabled,string.Format("{0}\t{1}", 
+                        InstructionWCFService.ServiceTraceName ,
+                        BaseLogDestination.GetMessage(entry)));
+
+                    this.NotifyGeneric(entry);
+
+                    loggerClass.CommitLog();
+
+                };
+        }
+
+        private void CloseWorker()
+        {
+            // When no host has been assigned, closing does nothing.
+            if (myHost != null)
+            {
+                // Close waits at most one minute for the host to finish closing and throws a
+                // timeout error if it cannot.
+                myHost.Close(TimeSpan.FromMinutes(1));
+            }
+        }
+
+        public event BubbleUpLogEvent NotifyEvent;
+
+        public virtual void NotifyGeneric(LogEntry entry)
+        {
+            if (this.NotifyEvent != null)
+                NotifyEvent(entry);
+        }
+
+
+        protected override void OnStart(string[] args)
+        {
+            loggerClass.NotifyVerbose(" Start");
+            InitWorker();
+            loggerClass.NotifyVerbose(" Complete");
+
+        }
+
+        protected override void OnStop()
+        {
+            loggerClass.NotifyVerbose(" Start");
+            CloseWorker();
+            loggerClass.NotifyVerbose(" Complete");
+        }
+
+        /// <summary>
+        /// The service control manager does not call OnStop at system shutdown, so the host is
+        /// closed here before the base handler runs.
+        /// </summary>
+        protected override void OnShutdown()
+        {
+            CloseWorker();
+            base.OnShutdown();
+        }
+
+        private void myHost_Faulted(object sender1, EventArgs e1)
+        {
+            loggerClass.NotifyError("Host Faulted");
+        }
+
+        private void myHost_Opened(object sender2, EventArgs e2)
+        {
+            loggerClass.NotifyVerbose("Host Opened");
+        }
+
+        private void myHost_UnknownMessageReceived(object sender3, System.ServiceModel.UnknownMessageReceivedEventArgs e3)
+        {
+            loggerClass.NotifyWarning("UnknownMessageReceived");
+        }
+
+        private ServiceHost myHost;
+        private WCFInstructionServer server;
+    }
+}

@@ -1,0 +1,97 @@
+using System;
+using System.Reflection;
+using System.Xml;
+using Microsoft.SharePoint;
+
+namespace solreDor.Instructions.SP.Helpers
+{
+    /// <summary>
+    /// Uses reflection on non-public SharePoint members, so it depends on the internal signatures
+    /// of the installed assembly.
+    /// </summary>
+    public class ContentTypesHelper
+    {
+        /// <summary>
+        /// Creates empty SPContentType through its non-public constructor
+        /// </summary>
+        /// <returns>Empry Site Content Type</returns>
+        public static SPContentType CreateEmptyContentType()
+        {
+            ////Yes, it's ugly, but works
+            ConstructorInfo spContentTypeConstructor;
+            SPContentType ctype;
+            // Content types built this way have no parent collection until the XML load and
+            // SetContentTypeScope fill them in.
+            spContentTypeConstructor = typeof(SPContentType).GetConstructor(
+                BindingFlags.NonPublic | BindingFlags.Instance, null,
+                                System.Type.EmptyTypes, null);
+
+            ctype = (SPContentType)spContentTypeConstructor.Invoke(new object[] { });
+
+            return ctype;
+        }
+
+        /// <summary>
+        /// Fills the content type from its XML definition, including ID, name and field links.
+        /// </summary>
+        public static void LoadContentTypeFromXml(SPContentType ctype, XmlTextReader xmlReader)
+        {
+            ////Ugly, ahh
+
+            MethodInfo MyMethod = ctype.GetType().GetMethod("LoadContentTypeFromXml",
+                                                                               BindingFlags.Public |
+                                                                               BindingFlags.NonPublic |
+                                                                               BindingFlags.Instance |
+                                                                               BindingFlags.InvokeMethod,
+                                                                               null,
+                                                                               new System.Type[] { typeof(XmlReader) },
+                                                                               null);
+
+            //// Invoke method and pass arguments
+            object result = MyMethod.Invoke(ctype, new object[] { xmlReader });
+        }
+
+
+        /// <summary>
+        /// Set content type scope. The web should before the content type was added.
+        /// </summary>
+        /// <param name="ctype">Content type to have their scope changed</param>
+        /// <param name="web">Web in which scope should be provisioned</param>
+        public static void SetContentTypeScope(SPContentType ctype, SPWeb web)
+        {
+            // The web should be the one the content type will be added to.
+            var serverRelativeUrl = web.ServerRelativeUrl;
+
+            // Set Scope (new content type)
+            var newScope = serverRelativeUrl.TrimEnd('/');
+
+            ////Ugly, ahh
+            MethodInfo methodInfo = ctype.GetType().GetMethod("SetScope",
+                                                              BindingFlags.Public |
+                                                              BindingFlags.NonPublic |
+                                                              BindingFlags.Instance |
+                                                              BindingFlags.InvokeMethod,
+                                                              null,
+                                                              new System.Type[] { typeof(string) },
+                                                              null);
+
+            // Removes a trailing slash from the scope, e.g. "/sites/a/" becomes "/sites/a"; for
+            // the root web "/" becomes "".
+            object result = methodInfo.Invoke(ctype, new object[] { newScope });
+            PropertyInfo parentWeb = ctype.Group.GetType().GetProperty("ParentWeb",
+                                                                    BindingFlags.NonPublic |
+                                                                    BindingFlags.Instance,
+                                                                    null, typeof(string), System.Type.EmptyTypes, null);
+            // Sets the ParentWeb property on the object returned by ctype.Group to the scope
+            // string.
+            parentWeb.SetValue(ctype.Group, newScope, null);
+
+            PropertyInfo parentWeb2 = ctype.GetType().GetProperty("ParentWeb",
+                                                                 BindingFlags.NonPublic |
+                                                                 BindingFlags.Instance,
+                                                                 null, typeof(SPWeb), System.Type.EmptyTypes, null);
+            // Ties the content type to the web so a later Add on web.ContentTypes accepts it.
+            parentWeb2.SetValue(ctype, web, null);
+        }
+    }
+}

@@ -1,0 +1,210 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Xml.Serialization;
+using solreDor.Instructions.BO;
+using solreDor.Instructions.DownloadSpider.Helpers;
+using solreDor.Instructions.SP.Migration;
+using fenmemex.SPServices.Instructions;
+
+
+namespace solreDor.Instructions.SP.Migration
+{
+	/// <summary>
+	///     Base class to handle envelopes
+	/// </summary>
+	public abstract class BaseEnvelopeInstruction : AbstractInstruction
+	{
+
+        /// <summary>
+		/// Number of parallel threads
+		/// </summary>
+		public int NumberOfThreads;
+
+
+		#region Members
+
+		/// <summary>
+		/// List of documents by web
+		/// Dictionary<webName, SuggestedDocuments>
+		/// SuggestedDocuments : key = Original Document Metadata, Value : List of associate suggestion
+		/// </summary>        
+        Dictionary<string, List<KeyValuePair<DownloadDocument, SPDestination>>> _items;
+        /// <summary>
+		/// Next instruction
+		/// </summary>
+		AbstractInstruction _nextInstruction;
+
+        public string SharePointUrl;
+		/// <summary>
+		/// List of selection terms
+		/// </summary>
+		public List<SelectionTerm> SelectionTerms;
+
+		/// <summary>
+		/// Suggested destinations path
+		/// </summary>
+		public string EnvelopesPathIn;
+
+		/// <summary>
+		/// Suggested destinations path out
+		/// </summary>
+		public string EnvelopesPathOut;
+
+		/// <summary>
+		/// List of suggested envelopes
+		/// </summary>
+        List<DocEnvelope> _envelopes = null;
+
+
+		MigrationMapHelper _helper;
+
+		InputHelper _helperInput;
+		#endregion
+
+		#region abstract methods
+
+		public abstract void ProcessWeb(AbstractInstruction caller, Microsoft.SharePoint.SPWeb web, List<KeyValuePair<DownloadDocument, SPDestination>> items);
+
+		#endregion
+
+		public virtual bool IsDocument(string fileName)
+		{
+			var fileRef = System.IO.Path.GetExtension(fileName).ToLower();
+			var formats = "gif,jpeg,png,x-png,jpg".Split(',');
+			return formats.FirstOrDefault(it=>it.Equals(fileRef)) ==null;
+		}
+
+		public virtual bool IsImage(string fileName)
+		{
+			var fileRef = System.IO.Path.GetExtension(fileName).ToLower();
+			var formats = "jpeg,gif,png,x-png,jpg".Split(',');
+			return formats.FirstOrDefault(it => it.Equals(fileRef)) == null;
+		}
+
+		void ProcessWeb(AbstractInstruction pInstruction, Microsoft.SharePoint.SPWeb pWeb)
+		{
+            
+		}
+
+        /// <summary>
+        /// Changes and returns dest itself. Keys already in dest keep their dest value, and only
+        /// doc entries with new keys are appended.
+        /// </summary>
+        public static List<Metadata> MergeMeta(List<Metadata> doc, List<Metadata> dest)
+		{
+			foreach (var docMeta in doc)
+			{
+				var destMeta = dest.FirstOrDefault(it => it.Key == docMeta.Key);
+				if (destMeta == null)
+				{
+					dest.Add(docMeta);
+				}
+			}
+			return dest;
+		}
+
+		void ProcessWeb(Microsoft.SharePoint.SPWeb web, WebActionEventArgs e)
+		{
+			// Throws when no documents were grouped under this web name, so the keys must match
+			// web.Name.
+			var docs = _items[web.Name];
+			ProcessWeb(this, web, docs);
+		}
+
+		[XmlIgnore()]
+		public List<DocEnvelope> Envelopes
+		{
+			get
+			{
+				// Loads from EnvelopesPathIn only on first access. Setting a value replaces the
+				// cache, including a later set back to null, which triggers a reload.
+				if (_envelopes == null)
+				{
+					_envelopes = ReadEnvelopes(this.EnvelopesPathIn);
+				}
+				return _envelopes;
+			}
+			set
+			{
+				_envelopes = value;
+			}
+		}
+
+
+
+		/// <summary>
+		/// Given  a list of documents to processs returns the assocated SPWebsite/SPList
+		/// </summary>
+		/// <param name="documents"></param>
+		/// <returns></returns>
+		public Dictionary<string, List<KeyValuePair<DownloadDocument, SPDestination>>> GetSelection(List<DocEnvelope> documents)
+		{
+			// Groups by normalized source name. Each destination becomes its own pair, so a
+			// document with three destinations appears three times under its key. A document with
+			// no destinations adds no pairs, though its key is still created.
+			var ret = _helperInput.Compute(documents, this.SelectionTerms);
+            
+			Trace("Suggestion Computed from input : {0}", Log.Serialize(ret));
+			// Compute the destination
+			var tmp = new Dictionary<string, List<KeyValuePair<DownloadDocument, SPDestination>>>();
+			var spSite = new Uri(this.SharePointUrl);
+			ret.ForEach(it =>
+				{
+					var keyWebName = NormalizeName(it.Source.SourceName);
+					List<KeyValuePair<DownloadDocument, SPDestination>> existing;
+					if (tmp.TryGetValue(keyWebName, out existing))
+					{
+						existing.AddRange(from dest in it.Destinations select new KeyValuePair<DownloadDocument, SPDestination>(it.Source, dest));
+						tmp[keyWebName] = existing;
+					}
+					else
+					{
+						tmp.Add(keyWebName, (from dest in it.Destinations select new KeyValuePair<DownloadDocument, SPDestination>(it.Source, dest)).ToList());
+					}
+
+				});
+			return tmp;
+		}
+
+
+        void WriteEnvelopes(List<DocEnvelope> envelopes)
+        {
+            // Without an output path the input file is overwritten.
+            var path = string.IsNullOrEmpty(this.EnvelopesPathOut) ? this.EnvelopesPathIn : this.EnvelopesPathOut;
+            var value = Log.Serialize(envelopes);
+            System.IO.File.WriteAllText(path, value);
+        }
+
+        List<DocEnvelope> ReadEnvelopes(string envelopes)
+        {
+            var ret = new List<DocEnvelope>();
+            // An empty path or a missing file gives an empty list. A file holding another type
+            // gives null, because of the "as" cast.
+            if (!string.IsNullOrEmpty(envelopes))
+            {
+                if (System.IO.File.Exists(envelopes))
+                {
+                    ret = Deserialize(ret.GetType(), System.IO.File.ReadAllText(envelopes)) as List<DocEnvelope>;
+                }
+            }
+            Trace("Registered {0}", Log.Serialize(ret));
+            return ret;
+        }
+
+        void WebHandler_OnBeforeProcess(object target, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            // Only a change to "Source" moves the next instruction on. Other property changes are
+            // ignored.
+            if (string.Equals(e.PropertyName, "Source"))
+            {
+                if (_nextInstruction != null)
+                {
+
+                    _nextInstruction.RunForNextWorkSite(this.I);
+                }
+            }
+        }
+	}
+}

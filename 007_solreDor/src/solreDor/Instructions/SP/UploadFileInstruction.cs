@@ -1,0 +1,99 @@
+namespace solreDor.Instructions.SP
+{
+	using App.Singletons;
+	using System;
+	using System.Collections.Generic;
+	using System.IO;
+	using System.Linq;
+	using Microsoft.SharePoint;
+	using solreDor.Instructions;
+
+	/// <summary>
+	/// Uploads one file to Url. An existing file is overwritten, and a missing one is created.
+	/// </summary>
+	public class UploadFileInstruction : SPInstruction
+	{
+		/// <summary>
+		/// Bytes is excluded from XML. When it is null, Run reads LocalFilePath, and the bytes are
+		/// then kept for later runs.
+		/// </summary>
+		[System.Xml.Serialization.XmlIgnore]
+		public byte[] Bytes;
+
+		public string LocalFilePath = string.Empty;
+		public string Url = string.Empty;
+
+		public UploadFileInstruction()
+		{
+		}
+
+		public override List<AbstractInstruction> GetSamples()
+		{
+			UploadFileInstruction uploadFileInstruction = new UploadFileInstruction
+			{
+				Tags = "test, dentro, extracontent".Split(new char[]
+				{
+					','
+				}).ToArray<string>(),
+				LocalFilePath = StringTable.Get(23459),
+				Url = StringTable.Get(23482),
+				InstanceId = StringTable.Get(23549)
+			};
+			UploadFileInstruction sample = uploadFileInstruction;
+			return new AbstractInstruction[]
+			{
+				sample
+			}.ToList<AbstractInstruction>();
+		}
+
+		public override void Run()
+		{
+			if (this.Bytes == null)
+			{
+				this.Bytes = File.ReadAllBytes(this.LocalFilePath);
+			}
+			this.UploadFile(this.Url, this.Bytes);
+		}
+
+		/// <summary>
+		/// The same url opens the site and locates the file, so it must be a full file URL.
+		/// </summary>
+		public void UploadFile(string url, byte[] content)
+		{
+			using (SPSite spSite = new SPSite(url))
+			{
+				using (SPWeb spWeb = spSite.OpenWeb())
+				{
+					SPFile spFile = spWeb.GetFile(url);
+					SPList spList = null;
+					if (spFile.Exists)
+					{
+						spList = spWeb.Lists[spFile.ParentFolder.ParentListId];
+						// A checkout is taken only when the list forces it, and it is matched by
+						// the check-in below.
+						if (spList.ForceCheckout)
+						{
+							spFile.CheckOut();
+						}
+						this.LogInfo(StringTable.Get(23572), new object[]
+						{
+							spFile.Name
+						});
+						spFile.SaveBinary(content, ConstantLookup.Get(3140) != 0);
+					}
+					else
+					{
+						// spList stays null on this path, so a newly added file is never checked
+						// in here.
+						spFile = spFile.ParentFolder.Files.Add(url, content);
+					}
+					spFile.Update();
+					if (spList != null && spList.ForceCheckout)
+					{
+						spFile.CheckIn(string.Empty);
+					}
+				}
+			}
+		}
+	}
+}

@@ -1,0 +1,105 @@
+namespace solreDor.Instructions.SQL {
+  using Microsoft.Practices.EnterpriseLibrary.Data;
+  using System;
+  using System.Collections.Generic;
+  using System.Data;
+  using System.Data.Common;
+  using System.Linq;
+  using System.Security.Cryptography;  
+  using App.Resources;
+  using solreDor.SQL.BO;
+ 
+  public abstract class DatabaseInstruction : AbstractInstruction {
+
+    public string Command = "SAMPLE COMMAND";
+    public List<CommandParameter> Parameters = new List<CommandParameter>();
+    public EnumProp<CommandType> CallType = new EnumProp<CommandType>(CommandType.StoredProcedure);
+    public EnumProp<Resulttype> ResultType = new EnumProp<Resulttype>(Resulttype.NonQuery);
+
+    internal DatabaseInstruction() {
+    }
+    #region Properties
+    protected string _ConnectionString = string.Empty;
+    protected string secret = "YA5wFxfjF+RbnuFydZWmdG==";
+    public string ConnectionString {
+      get {
+        return _ConnectionString;
+      }
+      set {
+        if (value.Contains(Constants.CryptoToken))
+          _ConnectionString = EncodedData.Decrypt(value, secret);
+        else
+          _ConnectionString = value;
+      }
+    }
+    #endregion
+
+    #region Methods
+    public virtual object RunCommand(Database db){
+      DbCommand command = null;
+      if (CallType == CommandType.StoredProcedure)
+	command = db.GetStoredProcCommand(Command);
+      else
+	command = db.GetSqlStringCommand(Command);
+      using (command) {
+	using(var con = db.CreateConnection()){
+	  con.Open();
+	  command.Connection = con;
+	  command = CommandParameter(command, Parameters);
+	  if (ResultType == Resulttype.DataSet) {
+	    DataSet ds = new DataSet();
+
+	    db.LoadDataSet(command, ds, Constants.TableNameForResultSet);
+	    return ds;
+	  }
+
+	  if (ResultType == Resulttype.NonQuery) {
+	    int records = db.ExecuteNonQuery(command);
+	    return records;
+	  }
+
+	  if (ResultType == Resulttype.Scalar) {
+	    object result = db.ExecuteScalar(command);
+	    return result;
+	  }
+
+	  return null;
+	}
+      }
+    }
+    #endregion
+
+    #region Encryption
+    internal string DecryptConnectionString() {
+      string encryptedConnectionString = EncodedData.Encrypt(ConnectionString, secret);
+      return encryptedConnectionString;
+    }
+
+    protected void InternalRun(Type dbType) {
+
+      DispatcherV9.InvokeBefore(this, dbType);
+
+      if (BackwardsCompatOverride(dbType))
+        return;
+
+
+      DbProviderFactory factory = null;
+      GenericDatabase db = new GenericDatabase(ConnectionString, factory);
+
+      object result = this.RunCommand(db);
+
+      DispatcherV9.InvokeAfter(this, result);
+
+
+    }
+    #endregion
+
+    private DbCommand CommandParameter(DbCommand command, List<CommandParameter> paras){
+      foreach (var p in paras){
+	DbParameter dbParameter = p.ToDbParameter(command);
+	command.Parameters.Add(dbParameter);
+      }
+      return command;
+    }
+  }
+}
