@@ -20,6 +20,20 @@ namespace solreDor.Instructions.Server
 
     #endregion
 
+    /// <summary>
+    /// Passes the engine's log entries to the worker that runs it.
+    /// </summary>
+    public event BubbleUpLogEvent RaiseNotifyEvent;
+
+    public InstructionEngine()
+    {
+      loggerClass.NotifyEvent += delegate(LogEntry entry)
+      {
+        if (RaiseNotifyEvent != null)
+          RaiseNotifyEvent(entry);
+      };
+    }
+
     #region public methods
 
     public string ProcessRequest(RequestBase request)

@@ -9,6 +9,7 @@ using System.Threading;
 using System.Runtime.Remoting;
 using System.ComponentModel;
 using solreDor.Instructions.Server.Properties;
+using System.Configuration.Install;
 
 namespace solreDor.Instructions.Server
 {
@@ -101,12 +102,12 @@ namespace solreDor.Instructions.Server
         {
             loggerClass.NotifyVerbose(" Start");
             
-            // CancelAsync only requests cancellation; the worker ends later and its completion
-            // handler still runs.
+            // StopWorker cancels the worker and wakes its wait; the worker ends later and its
+            // completion handler still runs.
             if (logWorker != null && logWorker.IsBusy)
             {
                 loggerClass.NotifyVerbose("Cancelling worker");
-                logWorker.CancelAsync();
+                logWorker.StopWorker();
             }
 
             cancel = true;
@@ -167,5 +168,31 @@ namespace solreDor.Instructions.Server
         }
 
         private MSMQWorker logWorker;
+    }
+
+    [RunInstaller(true)]
+    public class InstructionServiceInstaller : System.Configuration.Install.Installer
+    {
+      public InstructionServiceInstaller()
+      {
+        string serviceName = Properties.Settings.Default.ServiceName;
+        ServiceProcessInstaller ServiceProcessInstallerX = new ServiceProcessInstaller();
+        ServiceInstaller ServiceInstallerX = new ServiceInstaller();
+        // LocalService runs the service with limited local rights, so that account needs access to
+        // both queues.
+        ServiceProcessInstallerX.Account = ServiceAccount.LocalService;
+        ServiceInstallerX.StartType = ServiceStartMode.Automatic;
+        // Name and display name both come from settings, so the installed name matches the
+        // ServiceName setting at install time.
+        ServiceInstallerX.ServiceName = serviceName;
+        ServiceInstallerX.DisplayName = serviceName;
+        Installers.Add(ServiceProcessInstallerX);
+        Installers.Add(ServiceInstallerX);
+        ServiceProcessInstallerX.AfterInstall += new InstallEventHandler(ServiceProcessInstallerX_AfterInstall);
+      }
+
+      void ServiceProcessInstallerX_AfterInstall(object sender, InstallEventArgs e)
+      {
+      }
     }
 }

@@ -39,6 +39,32 @@ namespace solreDor.Instructions.Server
                 };
         }
 
+        /// <summary>
+        /// Hosts the instruction server at the ServerUrl setting over BasicHttpBinding; UseMSMQ
+        /// picks the queue backend instead of running instructions in this process.
+        /// </summary>
+        public void InitWorker()
+        {
+            Properties.Settings settings = Properties.Settings.Default;
+            server = settings.UseMSMQ
+                ? new WCFInstructionServer(settings.RequestQueue, settings.ResponseQueue)
+                : new WCFInstructionServer();
+            server.NotifyEvent += loggerClass.NotifyGeneric;
+            myHost = new ServiceHost(server, new Uri(settings.ServerUrl));
+            Binding binding = new BasicHttpBinding
+            {
+                MaxReceivedMessageSize = int.MaxValue,
+                MaxBufferSize = int.MaxValue,
+                ReaderQuotas = System.Xml.XmlDictionaryReaderQuotas.Max
+            };
+            myHost.AddServiceEndpoint(typeof(IInstructionServer), binding, string.Empty);
+            myHost.Description.Behaviors.Find<ServiceDebugBehavior>().IncludeExceptionDetailInFaults = true;
+            myHost.Faulted += myHost_Faulted;
+            myHost.Opened += myHost_Opened;
+            myHost.UnknownMessageReceived += myHost_UnknownMessageReceived;
+            myHost.Open();
+        }
+
         private void CloseWorker()
         {
             // When no host has been assigned, closing does nothing.

@@ -1,9 +1,7 @@
 namespace solreDor.Instructions {
     using System.Collections.Generic;
-    using solreDor.Instructions.DataSources;
     using System.ComponentModel;
     using System.Xml.Serialization;
-    using solreDor.Instructions.Executors;
     using System.Net.Mail;
     using System.IO;
     using solreDor.Instructions.DTO;

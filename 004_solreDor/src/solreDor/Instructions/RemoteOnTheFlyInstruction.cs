@@ -19,6 +19,7 @@ namespace solreDor.Instructions
         public bool CompileLocally;
 
         private InstructionServerClient _Client;
+        [System.Xml.Serialization.XmlIgnore]
         public virtual InstructionServerClient Client
         {
             get

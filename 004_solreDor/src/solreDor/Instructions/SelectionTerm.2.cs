@@ -22,7 +22,7 @@ namespace solreDor.Instructions
         string InstructionStatus(string id);
 
         [System.ServiceModel.OperationContract]
-        System.Collections.Generic.List<solreDor.Logs.LogEntry> GetLogs(string id);
+        System.Collections.Generic.List<solreDor.Instructions.DTO.LogEntry> GetLogs(string id);
 
         /// <summary>
         /// The DataTable must be serializable for the WCF binding in use.

@@ -1,0 +1,71 @@
+using System;
+using System.Xml.Serialization;
+
+namespace solreDor.Instructions.DTO
+{
+    /// <summary>
+    /// Passes a log entry up from a child to whoever listens (parent instruction, server, host).
+    /// </summary>
+    public delegate void BubbleUpLogEvent(LogEntry entry);
+
+    /// <summary>
+    /// Base of everything that logs: each Notify* call makes one LogEntry and raises NotifyEvent.
+    /// </summary>
+    public class LoggedClass
+    {
+        public string InstanceId { get; set; }
+
+        public event BubbleUpLogEvent NotifyEvent;
+
+        public virtual void NotifyGeneric(LogEntry entry)
+        {
+            var handler = NotifyEvent;
+            if (handler != null)
+                handler(entry);
+        }
+
+        public void NotifyVerbose(string format, params object[] args)
+        {
+            Notify(ULSTraceLevel.Verbose, format, args);
+        }
+
+        public void NotifyDebug(string format, params object[] args)
+        {
+            Notify(ULSTraceLevel.VerboseEx, format, args);
+        }
+
+        public void NotifyInformation(string format, params object[] args)
+        {
+            Notify(ULSTraceLevel.Medium, format, args);
+        }
+
+        public void NotifyWarning(string format, params object[] args)
+        {
+            Notify(ULSTraceLevel.Monitorable, format, args);
+        }
+
+        public void NotifyError(string format, params object[] args)
+        {
+            Notify(ULSTraceLevel.Unexpected, format, args);
+        }
+
+        public void NotifyException(Exception ex)
+        {
+            var entry = new LogEntry(LogSource, ex.ToString(), ULSTraceLevel.Unexpected);
+            entry.Categories.Add("Exception");
+            NotifyGeneric(entry);
+        }
+
+        protected virtual string LogSource
+        {
+            get { return string.IsNullOrEmpty(InstanceId) ? GetType().Name : InstanceId; }
+        }
+
+        private void Notify(ULSTraceLevel level, string format, object[] args)
+        {
+            // Without arguments the text is taken as it is, so braces in it need no escaping.
+            string message = args == null || args.Length == 0 ? format : string.Format(format, args);
+            NotifyGeneric(new LogEntry(LogSource, message, level));
+        }
+    }
+}

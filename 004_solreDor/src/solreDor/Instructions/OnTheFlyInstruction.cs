@@ -1,0 +1,76 @@
+namespace solreDor.Instructions
+{
+    using System;
+    using System.CodeDom.Compiler;
+    using System.Linq;
+    using System.Reflection;
+    using Microsoft.CSharp;
+    using solreDor.Instructions.DTO;
+
+    /// <summary>
+    /// Compiles Code, a C# file holding an AbstractInstruction subclass, and runs that instruction,
+    /// relaying its logs, Inspect calls and StopPending, and taking back its Response and ResultTable.
+    /// </summary>
+    public class OnTheFlyInstruction : AbstractInstruction
+    {
+        public string Code = string.Empty;
+
+        AbstractInstruction instr;
+
+        public OnTheFlyInstruction()
+        {
+            this.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == "StopPending" && instr != null && instr.StopPending != StopPending)
+                    instr.StopPending = StopPending;
+            };
+        }
+
+        /// <summary>
+        /// Compiles Code in memory against the assemblies loaded in this AppDomain; compiler errors
+        /// are logged and give false.
+        /// </summary>
+        public bool Compile(out Assembly assembly)
+        {
+            assembly = null;
+            var parameters = new CompilerParameters { GenerateInMemory = true, GenerateExecutable = false };
+            var references = AppDomain.CurrentDomain.GetAssemblies()
+                .Where(i => !i.IsDynamic && !string.IsNullOrEmpty(i.Location) && i.GetName().Name != "mscorlib")
+                .GroupBy(i => i.GetName().Name).Select(g => g.First().Location);
+            parameters.ReferencedAssemblies.AddRange(references.ToArray());
+            using (var provider = new CSharpCodeProvider())
+            {
+                var results = provider.CompileAssemblyFromSource(parameters, Code);
+                foreach (CompilerError error in results.Errors)
+                {
+                    if (error.IsWarning) NotifyVerbose("Line {0}: {1}", error.Line, error.ErrorText);
+                    else NotifyError("Line {0}: {1} {2}", error.Line, error.ErrorNumber, error.ErrorText);
+                }
+                if (results.Errors.HasErrors) return false;
+                assembly = results.CompiledAssembly;
+                return true;
+            }
+        }
+
+        public override void Run()
+        {
+            Assembly assembly;
+            if (!Compile(out assembly)) return;
+            var type = assembly.GetTypes().FirstOrDefault(t => !t.IsAbstract && typeof(AbstractInstruction).IsAssignableFrom(t));
+            if (type == null)
+            {
+                NotifyError("The code holds no instruction class.");
+                return;
+            }
+            instr = (AbstractInstruction)Activator.CreateInstance(type);
+            instr.ResultTable = this.ResultTable;
+            instr.Response = this.Response;
+            instr.NotifyEvent += new BubbleUpLogEvent(this.NotifyGeneric);
+            instr.OnInspect += (prop, e) => this.Inspect(prop, e);
+            instr.StopPending = this.StopPending;
+            instr.Execute();
+            this.ResultTable = instr.ResultTable;
+            this.Response = instr.Response;
+        }
+    }
+}
