@@ -22,7 +22,7 @@ namespace solreDor.Instructions
 
         public string Response = string.Empty;
 
-        public DataTable ResultTable = new DataTable();
+        public DataTable ResultTable = new DataTable("ResultTable");
 
         public List<LogEntry> Logs = new List<LogEntry>();
 
