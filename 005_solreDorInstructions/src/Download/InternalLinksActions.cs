@@ -30,6 +30,13 @@
         ///S/ <summary>
         ///S/ 内部链接将不被列出。
         ///S/ </summary>
-        DontList
+        DontList,
+        ///E/ <summary>
+        ///E/ The names DownloadSiteInstruction uses: None is DontList, SameDomain is ListAll,
+        ///E/ SubDirectory is ListFiltered.
+        ///E/ </summary>
+        None = DontList,
+        SameDomain = ListAll,
+        SubDirectory = ListFiltered
     }
 }

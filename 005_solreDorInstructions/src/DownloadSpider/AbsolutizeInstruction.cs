@@ -178,7 +178,7 @@ namespace solreDor.Instructions.DownloadSpider
 				Log($@"Direct content mode.");
 			}
 
-			Result = this.AbsolutizeHtml(Content, destination);
+			Response = this.AbsolutizeHtml(Content, destination);
 		}
 	}
 }

@@ -659,6 +659,14 @@ namespace solreDor.Instructions
             return string.Format("{0}: {1}", GetType().Name, InstanceId);
         }
 
+        /// <summary>
+        /// Whether a crawling instruction may go on to its next address: until a stop is asked.
+        /// </summary>
+        protected static bool IsNextUrl(AbstractInstruction instruction)
+        {
+            return !instruction.StopPending;
+        }
+
         #region INotifyPropertyChanged Members
 
         public event PropertyChangedEventHandler PropertyChanged;

@@ -10,6 +10,11 @@ namespace solreDor.Instructions.BO
         Pending,
         Done,
         Error,
-        Skip
+        Skip,
+        /// <summary>
+        /// The download spider's names: a document waits in its queue (Pending), then is fetched (Done).
+        /// </summary>
+        Queued = Pending,
+        Downloaded = Done
     }
 }

@@ -56,6 +56,37 @@ namespace solreDor.Instructions.DTO
             NotifyGeneric(entry);
         }
 
+        // Other names of the Notify* members (the download spider and the link fixer).
+        public void Log(string format, params object[] args)
+        {
+            NotifyInformation(format, args);
+        }
+
+        public void LogMessage(object sender, string message)
+        {
+            NotifyInformation(message);
+        }
+
+        public void LogInformation(string format, params object[] args)
+        {
+            NotifyInformation(format, args);
+        }
+
+        public void LogWarning(string format, params object[] args)
+        {
+            NotifyWarning(format, args);
+        }
+
+        public void LogException(Exception ex)
+        {
+            NotifyException(ex);
+        }
+
+        public void LogException(object sender, Exception ex)
+        {
+            NotifyException(ex);
+        }
+
         protected virtual string LogSource
         {
             get { return string.IsNullOrEmpty(InstanceId) ? GetType().Name : InstanceId; }

@@ -408,5 +408,49 @@ namespace solreDor.Instructions.Helpers {
             return GetResources(url, html, UrlType.FullUrl);
         }
 
+        // The names the download spider and the link fixer call these methods by.
+        public static ResourceHelper Get() {
+            return new ResourceHelper();
+        }
+
+        public List<string> GetUrlsOfContent(string html) {
+            return GetLinksFromHtml(html);
+        }
+
+        public Dictionary<string, string> GetUrlsOfContent(string url, string html, UrlType urlType) {
+            return GetResources(url, html, urlType);
+        }
+
+        public Dictionary<string, string> GetDictionaryTagsToDownload(string url, string html, UrlType urlType) {
+            return GetResources(url, html, urlType);
+        }
+
+        public Dictionary<string, string> GetResourceUrls(string url, string html, UrlType urlType) {
+            return GetResources(url, html, urlType);
+        }
+
+        /// <summary>
+        /// The extension without its dot ("pdf"), as the lists of extensions to ignore hold it.
+        /// </summary>
+        public string GetResourceExtensionType(string url) {
+            return GetExtension(url).TrimStart('.');
+        }
+
+        public string GetResourceFileName(string url) {
+            return GetFileName(url);
+        }
+
+        public string GetFullUrl(string url) {
+            return NormalizeFullUrl(url);
+        }
+
+        public void SetPreDownloadHandler(PrepareClientHandler handler) {
+            OnPreDownload += handler;
+        }
+
+        public bool AttemptDownload(string url, out string error, out byte[] content, out string mimeType, out Uri responseUri) {
+            return TryDownloadResource(url, out mimeType, out content, out error, out responseUri);
+        }
+
     }
 }

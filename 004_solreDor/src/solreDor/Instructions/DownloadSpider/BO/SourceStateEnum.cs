@@ -11,5 +11,10 @@ namespace solreDor.Instructions.DownloadSpider.BO
 		Error =3,
 		Redirected=4,
         Inline = 5,
+        /// <summary>
+        /// The download spider's names: the source was saved (Downloaded) or could not be fetched (Error).
+        /// </summary>
+        Good = Downloaded,
+        Broken = Error,
 	}
 }

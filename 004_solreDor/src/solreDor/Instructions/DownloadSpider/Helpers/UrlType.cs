@@ -7,5 +7,13 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
         /// </summary>
         FullUrl = 0,
         FullPath,
+        /// <summary>
+        /// All (or NonStrict) keeps each link as it resolves, with its query and fragment; Absolute
+        /// and Migration are other names of FullUrl and FullPath.
+        /// </summary>
+        All,
+        NonStrict = All,
+        Absolute = FullUrl,
+        Migration = FullPath,
     }
 }
