@@ -20,6 +20,26 @@ namespace solreDor.Instructions
         }
 
 		public T Value {get;set;}
+
+        /// <summary>
+        /// The wrapped value itself, for callers that hand it on (a DbType, a direction).
+        /// </summary>
+        [XmlIgnore]
+        public T RealValue
+        {
+            get { return Value; }
+        }
+
+        // An EnumProp stands wherever its value does: assigned from one, compared with one.
+        public static implicit operator EnumProp<T>(T val)
+        {
+            return new EnumProp<T>(val);
+        }
+
+        public static implicit operator T(EnumProp<T> prop)
+        {
+            return prop.Value;
+        }
         [XmlAttribute]
         public string ValidValues
         {

@@ -4,6 +4,8 @@ namespace solreDor.Instructions.SQL {
   using System.Collections.Generic;
   using System.Data;
   using System.Data.Common;
+  using System.Data.Odbc;
+  using System.Data.OleDb;
   using System.Linq;
   using System.Security.Cryptography;  
   using App.Resources;
@@ -83,14 +85,28 @@ namespace solreDor.Instructions.SQL {
         return;
 
 
-      DbProviderFactory factory = null;
-      GenericDatabase db = new GenericDatabase(ConnectionString, factory);
+      // No type is ODBC, GenericDatabase is OLE DB, any other Database type brings its provider.
+      Database db;
+      if (dbType == null)
+        db = new GenericDatabase(ConnectionString, OdbcFactory.Instance);
+      else if (dbType == typeof(GenericDatabase))
+        db = new GenericDatabase(ConnectionString, OleDbFactory.Instance);
+      else
+        db = (Database)Activator.CreateInstance(dbType, ConnectionString);
 
       object result = this.RunCommand(db);
 
       DispatcherV9.InvokeAfter(this, result);
 
 
+    }
+
+    /// <summary>
+    /// Lets a subclass run the instruction its own older way for that database type; true means
+    /// it has run and InternalRun stops. This version knows no older way.
+    /// </summary>
+    protected virtual bool BackwardsCompatOverride(Type dbType) {
+      return false;
     }
     #endregion
 

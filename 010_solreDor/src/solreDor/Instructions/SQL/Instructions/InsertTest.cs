@@ -27,14 +27,14 @@ namespace solreDor.Instructions.SQL.Instructions
         {
             InsertTest test = new InsertTest{
 
-                        Tags = "sample;instructio;test;com.instruction.Instructions.SQL.InsertTest",
+                        Tags = "sample;instructio;test;com.instruction.Instructions.SQL.InsertTest".Split(';'),
                         InstanceId          =   "objInstanceGUID",
             };
             // RequestId is read back as an output value, with o_requestid as its parameter value.
             test.Parameters.Add(new CommandParameter(){
                 ParameterName = "RequestId",
-                ParameterType = System.Data.DbType.String,
-                ParameterValue = "o_requestid",
+                DbType = System.Data.DbType.String,
+                Value = "o_requestid",
                 Direction  =  System.Data.ParameterDirection.Output
             });
             
@@ -52,7 +52,7 @@ namespace solreDor.Instructions.SQL.Instructions
         {
             var sqlCmd = "pr_RequestDetails";
 
-            using ( var cmd = objDB.GetSqlStringCommand(sqlCmd))
+            using ( var cmd = objDB.GetStoredProcCommand(sqlCmd))
             using ( var conn = objDB.CreateConnection())
             {
                 // ExecuteNonQuery needs an open connection, so opening comes before any parameter
