@@ -50,7 +50,7 @@ namespace solreDor.Instructions.Server
         custReq.Customer.CustomerID = guid.ToString("B").ToUpper();
         Debug.WriteLine(string.Format("{0} {1}: {2}", custReq.Customer.LastName, custReq.Customer.FirstName, custReq.Customer.CustomerID));
         byte[] bytes = Toolz.Utility.SerializeObject<Customer>(custReq.Customer);
-        return "";
+        return System.Text.Encoding.UTF8.GetString(bytes);
       }
       else
         throw new ApplicationException("Unknown Soap Action");

@@ -74,7 +74,9 @@ namespace solreDor.Instructions.Server
       else 
       {
         MessageQueue requestMsgQ = new MessageQueue(requestQueue);
-        (requestMsgQ.Formatter as XmlMessageFormatter).TargetTypeNames = new string[] { typeof(RequestBase).FullName };
+        // A request's root element names its own type; Mono tries the types in this order and
+        // can't go back to the start of the body after a miss, so the one request type comes first.
+        (requestMsgQ.Formatter as XmlMessageFormatter).TargetTypes = new Type[] { typeof(CreateCustomerRequest), typeof(RequestBase) };
         MessageQueue responseMsgQ = new MessageQueue(responseQueue);
         (responseMsgQ.Formatter as XmlMessageFormatter).TargetTypeNames = new string[] { typeof(string).FullName };
 
@@ -89,28 +91,29 @@ namespace solreDor.Instructions.Server
             break;
           }
 
-          // Receive and Send join this ambient transaction through Automatic, so the request is
-          // removed and the reply queued together, or neither if the scope is left without
-          // Complete.
-          using (TransactionScope scope = new TransactionScope(TransactionScopeOption.Required))
+          // Receive and Send join this queue transaction (Mono's queues have no Automatic
+          // transactions), so the request is removed and the reply queued together, or neither
+          // if the transaction is disposed without Commit.
+          using (MessageQueueTransaction scope = new MessageQueueTransaction())
           {
+            scope.Begin();
             loggerClass.NotifyVerbose("start receive request message queue");
 
-            Message requestMsg = requestMsgQ.Receive(MessageQueueTransactionType.Automatic);
+            Message requestMsg = requestMsgQ.Receive(scope);
             if (requestMsg != null)
             {
               InstructionEngine instructionEngine = new InstructionEngine();
               instructionEngine.RaiseNotifyEvent += new BubbleUpLogEvent(instructionEngine_RaiseNotifyEvent);
               loggerClass.Notify(string.Format("received new message at {0}", DateTime.Now), LogLevel.INFO, LogType.TECHNICAL);
               // A body that is not a RequestBase, or an exception from the engine, leaves the
-              // scope without Complete and rolls the request back onto its queue.
+              // transaction without Commit and rolls the request back onto its queue.
               string responseString = instructionEngine.ProcessRequest((RequestBase)requestMsg.Body);
               Message responseMessage = new Message(responseString, new XmlMessageFormatter(new string[] { typeof(string).FullName }));
-              responseMsgQ.Send(responseMessage, MessageQueueTransactionType.Automatic);
+              responseMsgQ.Send(responseMessage, scope);
             }
-            // Complete is reached even when no message was handled, so an empty pass still
+            // Commit is reached even when no message was handled, so an empty pass still
             // commits.
-            scope.Complete();
+            scope.Commit();
             loggerClass.NotifyVerbose("end receive request message queue");
           }
         }

@@ -1,5 +1,3 @@
-using System.Xml.Serialization;
-
 namespace solreDor.Instructions.Server
 {
     /// <summary>
@@ -13,7 +11,6 @@ namespace solreDor.Instructions.Server
     /// <summary>
     /// A request read from the request queue; SoapAction says what it asks for.
     /// </summary>
-    [XmlInclude(typeof(CreateCustomerRequest))]
     public class RequestBase
     {
         public string SoapAction;
@@ -35,19 +32,20 @@ namespace solreDor.Instructions.Server
 namespace Toolz
 {
     using System.IO;
+    using System.Text;
+    using System.Xml.Serialization;
 
     public static class Utility
     {
         /// <summary>
-        /// The object's XML form as UTF-8 bytes.
+        /// The object's XML form as UTF-8 bytes, without byte order mark.
         /// </summary>
         public static byte[] SerializeObject<T>(T obj)
         {
-            using (var stream = new MemoryStream())
-            {
-                new XmlSerializer(typeof(T)).Serialize(stream, obj);
-                return stream.ToArray();
-            }
+            var stream = new MemoryStream();
+            using (var writer = new StreamWriter(stream, new UTF8Encoding(false)))
+                new XmlSerializer(typeof(T)).Serialize(writer, obj);
+            return stream.ToArray();
         }
     }
 }

@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.ServiceModel;
 using System.Threading;
-using solreDor.Instructions;
+using System.Xml.Linq;
 using solreDor.Instructions.WCFProxy;
 using Xunit;
 
@@ -12,42 +14,59 @@ using Xunit;
 namespace solreDor.Tests
 {
     /// <summary>
-    /// Starts the server as its users do (solreDor.Instructions.Server.exe wcf, stdin kept open)
-    /// from the test folder, so the test assembly lies beside it as a plug-in.
+    /// Runs the server exe as its users do (under mono or mono-service, stdin kept open) and stops
+    /// it at the end as they would (Enter, then SIGTERM).
     /// </summary>
-    public sealed class ServerFixture : IDisposable
+    public class ServerProcess : IDisposable
     {
-        public const string Url = "http://localhost/solreDorServer1";
-        public static readonly string Folder = Path.GetDirectoryName(new Uri(typeof(ServerFixture).Assembly.CodeBase).LocalPath);
+        public const string Exe = "solreDor.Instructions.Server.exe";
+        public static readonly string Folder = Path.GetDirectoryName(new Uri(typeof(ServerProcess).Assembly.CodeBase).LocalPath);
         private readonly Process process;
         public readonly StringWriter Output = new StringWriter();
 
-        public ServerFixture()
+        public ServerProcess(string folder, string program, string arguments, string readyLine)
         {
-            bool mono = Type.GetType("Mono.Runtime") != null;
-            var exe = Path.Combine(Folder, "solreDor.Instructions.Server.exe");
-            var info = new ProcessStartInfo(mono ? "mono" : exe, mono ? "\"" + exe + "\" wcf" : "wcf")
+            var info = new ProcessStartInfo(program, arguments)
             {
-                WorkingDirectory = Folder, UseShellExecute = false,
+                WorkingDirectory = folder, UseShellExecute = false,
                 RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
             };
             process = Process.Start(info);
-            var opened = new ManualResetEvent(false);
-            process.OutputDataReceived += (s, e) =>
+            var ready = new ManualResetEvent(readyLine == null);
+            DataReceivedEventHandler read = (s, e) =>
             {
                 if (e.Data == null) return;
                 lock (Output) Output.WriteLine(e.Data);
-                if (e.Data.Contains("Host Opened")) opened.Set();
+                if (readyLine != null && e.Data.Contains(readyLine)) ready.Set();
             };
-            process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (Output) Output.WriteLine(e.Data); };
+            process.OutputDataReceived += read;
+            process.ErrorDataReceived += read;
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
-            Assert.True(opened.WaitOne(TimeSpan.FromSeconds(60)), "the server did not open its host: " + Output);
+            Assert.True(ready.WaitOne(TimeSpan.FromSeconds(60)), "the server did not start: " + Output);
         }
 
-        public static InstructionServerClient Client()
+        /// <summary>
+        /// A copy of the server and the assemblies beside it in a folder of its own, with the
+        /// given settings in its .config.
+        /// </summary>
+        public static string Deploy(Dictionary<string, string> settings)
         {
-            return new InstructionServerClient(new BasicHttpBinding { MaxReceivedMessageSize = int.MaxValue }, new EndpointAddress(Url));
+            var folder = Path.Combine(Path.GetTempPath(), "solreDor-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            foreach (var file in Directory.GetFiles(Folder).Where(f => f.EndsWith(".dll") || Path.GetFileName(f).StartsWith(Exe)))
+                File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+            var config = Path.Combine(folder, Exe + ".config");
+            var xml = XDocument.Load(config);
+            foreach (var setting in xml.Descendants("setting").Where(s => settings.ContainsKey((string)s.Attribute("name"))))
+                setting.Element("value").Value = settings[(string)setting.Attribute("name")];
+            xml.Save(config);
+            return folder;
+        }
+
+        public static InstructionServerClient Client(string url)
+        {
+            return new InstructionServerClient(new BasicHttpBinding { MaxReceivedMessageSize = int.MaxValue }, new EndpointAddress(url));
         }
 
         /// <summary>
@@ -64,7 +83,25 @@ namespace solreDor.Tests
         public void Dispose()
         {
             process.StandardInput.WriteLine();
+            if (process.WaitForExit(5000)) return;
+            Process.Start("kill", "-TERM " + process.Id).WaitForExit();
             if (!process.WaitForExit(10000)) process.Kill();
+        }
+    }
+
+    /// <summary>
+    /// The server started with `wcf` from the test folder, so the test assembly lies beside it as a
+    /// plug-in.
+    /// </summary>
+    public sealed class ServerFixture : ServerProcess
+    {
+        public const string Url = "http://localhost/solreDorServer1";
+
+        public ServerFixture() : base(Folder, "mono", Exe + " wcf", "Host Opened") { }
+
+        public static InstructionServerClient Client()
+        {
+            return Client(Url);
         }
     }
 

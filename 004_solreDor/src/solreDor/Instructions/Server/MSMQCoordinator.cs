@@ -42,14 +42,10 @@ namespace solreDor.Instructions.Server
                     msg = queue.ReceiveByCorrelationId(id, TimeSpan.FromSeconds(seconds));
                     return true;
                 }
-                catch (InvalidOperationException)
+                catch (Exception ex)
                 {
                     // No message with this correlation id arrived in time.
-                    return false;
-                }
-                catch (MessageQueueException ex)
-                {
-                    if (ex.MessageQueueErrorCode != MessageQueueErrorCode.IOTimeout) NotifyException(ex);
+                    if (!(ex is InvalidOperationException || ex is MessageQueueException)) throw;
                     return false;
                 }
             }
