@@ -1,0 +1,263 @@
+// Stands in for SharePoint (Microsoft.SharePoint): the enums the solreDor code names, compares,
+// parses from configuration text (SPListTemplateType, SPEventReceiverType,
+// SPEventReceiverSynchronization) or serializes.
+using System;
+
+namespace Microsoft.SharePoint
+{
+    public enum SPFileLevel : byte
+    {
+        Published = 1,
+        Draft = 2,
+        Checkout = 255
+    }
+
+    public enum SPCheckinType
+    {
+        MinorCheckIn = 0,
+        MajorCheckIn = 1,
+        OverwriteCheckIn = 2
+    }
+
+    public enum SPBaseType
+    {
+        UnspecifiedBaseType = -1,
+        GenericList = 0,
+        DocumentLibrary = 1,
+        Unused = 2,
+        DiscussionBoard = 3,
+        Survey = 4,
+        Issue = 5
+    }
+
+    public enum SPListTemplateType
+    {
+        InvalidType = -1,
+        NoListTemplate = 0,
+        GenericList = 100,
+        DocumentLibrary = 101,
+        Survey = 102,
+        Links = 103,
+        Announcements = 104,
+        Contacts = 105,
+        Events = 106,
+        Tasks = 107,
+        DiscussionBoard = 108,
+        PictureLibrary = 109,
+        DataSources = 110,
+        WebTemplateCatalog = 111,
+        UserInformation = 112,
+        WebPartCatalog = 113,
+        ListTemplateCatalog = 114,
+        XMLForm = 115,
+        MasterPageCatalog = 116,
+        NoCodeWorkflows = 117,
+        WorkflowProcess = 118,
+        WebPageLibrary = 119,
+        CustomGrid = 120,
+        SolutionCatalog = 121,
+        NoCodePublic = 122,
+        ThemeCatalog = 123,
+        DataConnectionLibrary = 130,
+        WorkflowHistory = 140,
+        GanttTasks = 150,
+        HelpLibrary = 151,
+        AccessRequest = 160,
+        TasksWithTimelineAndHierarchy = 171,
+        MaintenanceLogs = 175,
+        Meetings = 200,
+        Agenda = 201,
+        MeetingUser = 202,
+        Decision = 204,
+        MeetingObjective = 207,
+        TextBox = 210,
+        ThingsToBring = 211,
+        HomePageLibrary = 212,
+        Posts = 301,
+        Comments = 302,
+        Categories = 303,
+        Facility = 402,
+        Whereabouts = 403,
+        CallTrack = 404,
+        Circulation = 405,
+        Timecard = 420,
+        Holidays = 421,
+        IMEDic = 499,
+        ExternalList = 600,
+        MySiteDocumentLibrary = 700,
+        Pages = 850,
+        IssueTracking = 1100,
+        AdminTasks = 1200,
+        HealthRules = 1220,
+        HealthReports = 1221,
+        DeveloperSiteDraftApps = 1230
+    }
+
+    public enum SPFieldType
+    {
+        Invalid = 0,
+        Integer = 1,
+        Text = 2,
+        Note = 3,
+        DateTime = 4,
+        Counter = 5,
+        Choice = 6,
+        Lookup = 7,
+        Boolean = 8,
+        Number = 9,
+        Currency = 10,
+        URL = 11,
+        Computed = 12,
+        Threading = 13,
+        Guid = 14,
+        MultiChoice = 15,
+        GridChoice = 16,
+        Calculated = 17,
+        File = 18,
+        Attachments = 19,
+        User = 20,
+        Recurrence = 21,
+        CrossProjectLink = 22,
+        ModStat = 23,
+        Error = 24,
+        ContentTypeId = 25,
+        PageSeparator = 26,
+        ThreadIndex = 27,
+        WorkflowStatus = 28,
+        AllDayEvent = 29,
+        WorkflowEventType = 30,
+        MaxItems = 31
+    }
+
+    [Flags]
+    public enum SPBasePermissions : ulong
+    {
+        EmptyMask = 0x0,
+        ViewListItems = 0x1,
+        AddListItems = 0x2,
+        EditListItems = 0x4,
+        DeleteListItems = 0x8,
+        ApproveItems = 0x10,
+        OpenItems = 0x20,
+        ViewVersions = 0x40,
+        DeleteVersions = 0x80,
+        CancelCheckout = 0x100,
+        ManagePersonalViews = 0x200,
+        ManageLists = 0x800,
+        ViewFormPages = 0x1000,
+        Open = 0x10000,
+        ViewPages = 0x20000,
+        AddAndCustomizePages = 0x40000,
+        ApplyThemeAndBorder = 0x80000,
+        ApplyStyleSheets = 0x100000,
+        ViewUsageData = 0x200000,
+        CreateSSCSite = 0x400000,
+        ManageSubwebs = 0x800000,
+        CreateGroups = 0x1000000,
+        ManagePermissions = 0x2000000,
+        BrowseDirectories = 0x4000000,
+        BrowseUserInfo = 0x8000000,
+        AddDelPrivateWebParts = 0x10000000,
+        UpdatePersonalWebParts = 0x20000000,
+        ManageWeb = 0x40000000,
+        UseClientIntegration = 0x1000000000,
+        UseRemoteAPIs = 0x2000000000,
+        ManageAlerts = 0x4000000000,
+        CreateAlerts = 0x8000000000,
+        EditMyUserInfo = 0x10000000000,
+        EnumeratePermissions = 0x4000000000000000,
+        FullMask = 0x7FFFFFFFFFFFFFFF
+    }
+
+    public enum SPEventReceiverType
+    {
+        InvalidReceiver = -1,
+        ItemAdding = 1,
+        ItemUpdating = 2,
+        ItemDeleting = 3,
+        ItemCheckingIn = 4,
+        ItemCheckingOut = 5,
+        ItemUncheckingOut = 6,
+        ItemAttachmentAdding = 7,
+        ItemAttachmentDeleting = 8,
+        ItemFileMoving = 9,
+        ItemVersionDeleting = 11,
+        FieldAdding = 101,
+        FieldUpdating = 102,
+        FieldDeleting = 103,
+        ListAdding = 104,
+        ListDeleting = 105,
+        SiteDeleting = 201,
+        WebDeleting = 202,
+        WebMoving = 203,
+        WebAdding = 204,
+        GroupAdding = 301,
+        GroupUpdating = 302,
+        GroupDeleting = 303,
+        GroupUserAdding = 304,
+        GroupUserDeleting = 305,
+        RoleDefinitionAdding = 306,
+        RoleDefinitionUpdating = 307,
+        RoleDefinitionDeleting = 308,
+        RoleAssignmentAdding = 309,
+        RoleAssignmentDeleting = 310,
+        InheritanceBreaking = 311,
+        InheritanceResetting = 312,
+        WorkflowStarting = 501,
+        ItemAdded = 10001,
+        ItemUpdated = 10002,
+        ItemDeleted = 10003,
+        ItemCheckedIn = 10004,
+        ItemCheckedOut = 10005,
+        ItemUncheckedOut = 10006,
+        ItemAttachmentAdded = 10007,
+        ItemAttachmentDeleted = 10008,
+        ItemFileMoved = 10009,
+        ItemFileConverted = 10010,
+        ItemVersionDeleted = 10011,
+        FieldAdded = 10101,
+        FieldUpdated = 10102,
+        FieldDeleted = 10103,
+        ListAdded = 10104,
+        ListDeleted = 10105,
+        SiteDeleted = 10201,
+        WebDeleted = 10202,
+        WebMoved = 10203,
+        WebProvisioned = 10204,
+        GroupAdded = 10301,
+        GroupUpdated = 10302,
+        GroupDeleted = 10303,
+        GroupUserAdded = 10304,
+        GroupUserDeleted = 10305,
+        RoleDefinitionAdded = 10306,
+        RoleDefinitionUpdated = 10307,
+        RoleDefinitionDeleted = 10308,
+        RoleAssignmentAdded = 10309,
+        RoleAssignmentDeleted = 10310,
+        InheritanceBroken = 10311,
+        InheritanceReset = 10312,
+        WorkflowStarted = 10501,
+        WorkflowPostponed = 10502,
+        WorkflowCompleted = 10503,
+        EmailReceived = 20000,
+        ContextEvent = 32766
+    }
+
+    public enum SPEventReceiverSynchronization
+    {
+        Default = 0,
+        Synchronous = 1,
+        Asynchronous = 2
+    }
+
+    public enum SPEventHostType
+    {
+        Site = 0,
+        Web = 1,
+        List = 2,
+        Item = 3,
+        ContentType = 4,
+        Workflow = 5,
+        Feature = 6
+    }
+}
