@@ -20,6 +20,7 @@ namespace solreDor.Tests
     public class ServerProcess : IDisposable
     {
         public const string Exe = "solreDor.Instructions.Server.exe";
+        public const string FarmFile = "farm.xml";
         public static readonly string Folder = Path.GetDirectoryName(new Uri(typeof(ServerProcess).Assembly.CodeBase).LocalPath);
         private readonly Process process;
         public readonly StringWriter Output = new StringWriter();
@@ -31,6 +32,8 @@ namespace solreDor.Tests
                 WorkingDirectory = folder, UseShellExecute = false,
                 RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
             };
+            // The SharePoint stand-in's farm: a test writes this file before it runs a job.
+            info.EnvironmentVariables["SPFarmFile"] = Path.Combine(folder, FarmFile);
             process = Process.Start(info);
             var ready = new ManualResetEvent(readyLine == null);
             DataReceivedEventHandler read = (s, e) =>
