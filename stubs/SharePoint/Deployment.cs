@@ -109,13 +109,21 @@ namespace Microsoft.SharePoint.Deployment
 
         public event EventHandler<SPObjectImportedEventArgs> ObjectImported;
 
-        /// <summary>Imports the package into the web at WebUrl (else at SiteUrl); an object that fails is reported through Error.</summary>
+        /// <summary>Imports the package into the web at WebUrl (else at SiteUrl); a package that cannot be read, or an object that fails, is reported through Error.</summary>
         public void Run()
         {
             var web = new SPSite(settings.SiteUrl).Impl.Root;
             if (!string.IsNullOrEmpty(settings.WebUrl)) web = new SPSite(settings.WebUrl).OpenWeb();
             Started?.Invoke(this, new SPDeploymentEventArgs());
-            ImportWeb(web, ReadManifest());
+            XElement manifest;
+            try { manifest = ReadManifest(); }
+            catch (Exception ex) when (ex is IOException || ex is System.Xml.XmlException)
+            {
+                // A package that is missing or unreadable ends the import in the Error event.
+                Fail(ex);
+                return;
+            }
+            ImportWeb(web, manifest);
             FarmFile.Commit();
         }
 

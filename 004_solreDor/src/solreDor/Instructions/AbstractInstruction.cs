@@ -667,6 +667,32 @@ namespace solreDor.Instructions
             return !instruction.StopPending;
         }
 
+        // Other names of StopPending and ResultTable (the SharePoint instructions of 007).
+        [XmlIgnore]
+        public bool Cancelled
+        {
+            get { return StopPending; }
+        }
+
+        [XmlIgnore]
+        public bool StopProcess
+        {
+            get { return StopPending; }
+        }
+
+        public bool StopProcessing()
+        {
+            return StopPending;
+        }
+
+        /// <summary>
+        /// Hands the instruction's finished table on as its result table.
+        /// </summary>
+        public void Completed(AbstractInstruction instruction, DataTable table)
+        {
+            instruction.ResultTable = table;
+        }
+
         #region INotifyPropertyChanged Members
 
         public event PropertyChangedEventHandler PropertyChanged;

@@ -14,6 +14,28 @@ namespace solreDor.Instructions
     public class OnTheFlyInstruction : AbstractInstruction
     {
         public string Code = string.Empty;
+        // Set by the samples of the SharePoint instructions (007); nothing reads them.
+        public string LoggingMethod;
+        public string BlockOnFail;
+
+        /// <summary>
+        /// Another name of Code.
+        /// </summary>
+        [System.Xml.Serialization.XmlIgnore]
+        public string CodeExecuted
+        {
+            get { return Code; }
+            set { Code = value; }
+        }
+
+        /// <summary>
+        /// Sets Code to the given text.
+        /// </summary>
+        public OnTheFlyInstruction WithText(string code)
+        {
+            Code = code;
+            return this;
+        }
 
         AbstractInstruction instr;
 

@@ -87,6 +87,52 @@ namespace solreDor.Instructions.DTO
             NotifyException(ex);
         }
 
+        // Other names of the Notify* members (the SharePoint instructions of 007).
+        public void Log(LogEntry entry)
+        {
+            NotifyGeneric(entry);
+        }
+
+        public void LogMessage(string message)
+        {
+            NotifyInformation(message);
+        }
+
+        public void LogInfo(string format, params object[] args)
+        {
+            NotifyInformation(format, args);
+        }
+
+        public void LogVerbose(string message)
+        {
+            NotifyVerbose(message);
+        }
+
+        public void Info(string format, params object[] args)
+        {
+            NotifyInformation(format, args);
+        }
+
+        public void Warning(string format, params object[] args)
+        {
+            NotifyWarning(format, args);
+        }
+
+        public void Error(Exception ex)
+        {
+            NotifyException(ex);
+        }
+
+        public void Trace(string format, params object[] args)
+        {
+            NotifyVerbose(format, args);
+        }
+
+        public void Debug(string format, params object[] args)
+        {
+            NotifyDebug(format, args);
+        }
+
         protected virtual string LogSource
         {
             get { return string.IsNullOrEmpty(InstanceId) ? GetType().Name : InstanceId; }

@@ -39,7 +39,7 @@ namespace solreDor.Instructions.DTO
 
         public void CommitLog()
         {
-            Trace.Flush();
+            System.Diagnostics.Trace.Flush();
         }
     }
 

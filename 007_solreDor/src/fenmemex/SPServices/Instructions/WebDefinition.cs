@@ -13,6 +13,11 @@ namespace fenmemex.SPServices.Instructions
         /// <summary>
         /// Serialized by numeric value, so keep this member order unchanged.
         /// </summary>
-        RecursiveExcludeFirst
+        RecursiveExcludeFirst,
+        // The scopes WebFeaturesInstruction works with.
+        Web,
+        AllWebs,
+        All,
+        Site
     }
 }

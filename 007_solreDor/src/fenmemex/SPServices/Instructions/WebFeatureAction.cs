@@ -11,6 +11,9 @@ namespace fenmemex.SPServices.Instructions
         /// </summary>
         Remove,
         Add,
-        None
+        None,
+        // The actions WebFeaturesInstruction applies.
+        Activate,
+        Deactivate
     }
 }

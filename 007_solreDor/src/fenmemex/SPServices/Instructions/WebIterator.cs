@@ -41,6 +41,14 @@ namespace fenmemex.SPServices.Instructions
         public event WebActionHandler WebAction;
 
         /// <summary>
+        /// What a web action logs through: the instruction itself, so it shows in its log.
+        /// </summary>
+        private LoggedClass logger
+        {
+            get { return this; }
+        }
+
+        /// <summary>
         /// Handlers get each opened web; the web is not disposed here.
         /// </summary>
         public virtual void RunWebAction(SPWeb web, LoggedClass logger)

@@ -29,14 +29,14 @@ namespace fenmemex.SPServices.Instructions
 				};
 		}
 
-        public override AbstractInstruction GetSample()
+        public override List<AbstractInstruction> GetSamples()
         {
             var result = new solreDor.Instructions.OnTheFlyInstruction()
             { 
                 Tags = "SP|BATCH".Split('|').ToArray(),
                 BlockOnFail = "solreDor.Instructions.SP.WebMultiThreadInstruction2"
             };
-            return result;
+            return new List<AbstractInstruction> { result };
         }
 
         public event WebActionHandler WebAction;
@@ -44,7 +44,7 @@ namespace fenmemex.SPServices.Instructions
 		public virtual void RunWebAction (SPWeb web)
 		{
 			if(WebAction!=null)
-				WebAction(this, web);
+				WebAction(web, new WebActionEventArgs { Instruction = this, Logger = this });
 		}
 
 		public override void Run ()
@@ -87,6 +87,23 @@ namespace fenmemex.SPServices.Instructions
 								worker.WorkerSupportsCancellation = true;
 								worker.DoWork += (s, dwe) =>
 							{
+								// As WebIterator's workers: each web opens from a site of its own, and
+								// the done event is signalled even when a web action fails.
+								var workerArgs = (object[])dwe.Argument;
+								var webList = workerArgs[1] as List<string>;
+								try
+								{
+									if (webList != null)
+										webList.ForEach(url =>
+										{
+											using (var workerSite = new SPSite(SharePointUrl))
+												RunWebAction(workerSite.OpenWeb(url));
+										});
+								}
+								finally
+								{
+									((AutoResetEvent)workerArgs[0]).Set();
+								}
 							};
 							m_workers.Add(worker);
 							}

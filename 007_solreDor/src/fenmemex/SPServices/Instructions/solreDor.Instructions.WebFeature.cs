@@ -100,14 +100,15 @@ namespace fenmemex.SPServices.Instructions
                 var cfdef = site.FeatureDefinitions.FirstOrDefault(x => x.DisplayName == feature.FeatureName);
                 if (cfdef == null)
                 {
-                    this.Warning(string.Format("({0}) seems to be an invalid feature id.", feature.FeatureId.ToString()));
+                    this.Warning(string.Format("({0}) seems to be an invalid feature id.", feature.FeatureName));
+                    valid = false;
                 }
                 else
                 {
                     feature.FeatureId = cfdef.Id;
                 }
             }
-            // An unknown id skips only this web. The sub-web pass below still runs, and each
+            // An unknown id or name skips only this web. The sub-web pass below still runs, and each
             // sub-web reports its own warning. Site scope does nothing to the selected web or its
             // sub-webs.
             if (valid && scope != WebScope.Site)

@@ -20,7 +20,7 @@ namespace solreDor.Instructions.SP
     /// <summary>
     /// Identifies for each Site those AD Members which have direct access to a Site and might not adhere to the provided RBS structure
     /// </summary>
-    public class SPUserAccessInstruction : AbstractInstruction
+    public partial class SPUserAccessInstruction : AbstractInstruction
     {
         /// <summary>
         /// The selected action decides what Run fills into the report table; any value other than
@@ -153,7 +153,7 @@ namespace solreDor.Instructions.SP
                 Debug("Inspecting Item {0}", item.Title);
                 // Item.Url is relative to the web, so it is combined with the web URL to give an
                 // absolute address.
-                InspectSecurable(item, new Uri(new Uri(item.Web.Url), item.Url).ToString(), @"ListItem", item.UniqueId.ToString(), AccountName);
+                InspectSecurable(item, new Uri(new Uri(item.Web.Url + "/"), item.Url).ToString(), @"ListItem", item.UniqueId.ToString(), AccountName);
                 if (item.Folder != null)
                 {
                     SPFolder item1 = item.Folder;
@@ -210,7 +210,7 @@ namespace solreDor.Instructions.SP
                     Sharepoint.GetUsers(web).OfType<SPUser>().ToList()
                         .ForEach(user => Accounts.Add(user.LoginName));
                     AccountNames = Accounts.ToArray();
-                    dt = Sharepoint.BuildDataTable(this, "AccountName,DisplayName,Id,PermissionLevel,Site".Split(','));
+                    dt = Sharepoint.BuildDataTable(this, "Site,PermissionLevel,Type,Permissions,Id,AccountName".Split(','));
                     foreach (string AccountName in AccountNames)
                         this.InspectSecurable(controller, AccountName);
                     Sharepoint.Normalize(dt);
@@ -232,7 +232,7 @@ namespace solreDor.Instructions.SP
                 }
                 else if (Action.Value == UserAccessAction.CalculatePermissions)
                 {
-                    this.dt = Sharepoint.BuildDataTable(this, "AccountName,DisplayName,Id,PermissionLevel,Site".Split(','));
+                    this.dt = Sharepoint.BuildDataTable(this, "Site,PermissionLevel,Type,Permissions,Id,AccountName".Split(','));
 
                     foreach (string AccountName in AccountNames)
                         this.InspectSecurable(controller, AccountName);
@@ -241,7 +241,7 @@ namespace solreDor.Instructions.SP
                 {
                     // Each account gets an empty clone of this table with the same columns; the
                     // rows are merged back afterwards.
-                    dt = Sharepoint.BuildDataTable(this, "AccountName,EMail,EmployeeID".Split(','));
+                    dt = Sharepoint.BuildDataTable(this, "Group,Membership,AccountName".Split(','));
                     foreach (string AccountName in AccountNames)
                     {
                         var dataTable = this.InspectWeb(web, AccountName, dt.Clone());

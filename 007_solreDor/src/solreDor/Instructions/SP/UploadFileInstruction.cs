@@ -83,9 +83,10 @@ namespace solreDor.Instructions.SP
 					}
 					else
 					{
-						// spList stays null on this path, so a newly added file is never checked
-						// in here.
+						// A new file in a list that forces check-out comes checked out, so it is
+						// checked in below as well.
 						spFile = spFile.ParentFolder.Files.Add(url, content);
+						spList = spWeb.Lists[spFile.ParentFolder.ParentListId];
 					}
 					spFile.Update();
 					if (spList != null && spList.ForceCheckout)
