@@ -133,6 +133,69 @@ namespace solreDor.Instructions.DTO
             NotifyDebug(format, args);
         }
 
+        // Other names of the Notify* members (the migration, list, profile and taxonomy code of 003, 008 and 009).
+        public void Log(Exception ex)
+        {
+            NotifyException(ex);
+        }
+
+        public void LogMessage(object message)
+        {
+            NotifyInformation(Convert.ToString(message));
+        }
+
+        public void LogException(string format, params object[] args)
+        {
+            NotifyError(format, args);
+        }
+
+        public void LogError(Exception ex)
+        {
+            NotifyException(ex);
+        }
+
+        public void LogError(string message)
+        {
+            NotifyError(message);
+        }
+
+        public void LogStack(Exception ex)
+        {
+            NotifyException(ex);
+        }
+
+        public void LogDebug(string format, params object[] args)
+        {
+            NotifyDebug(format, args);
+        }
+
+        public void Warn(string message)
+        {
+            NotifyWarning(message);
+        }
+
+        public void WriteToLog(string format, params object[] args)
+        {
+            NotifyInformation(format, args);
+        }
+
+        public void OnError(Exception ex)
+        {
+            NotifyException(ex);
+        }
+
+        public void OnError(string message, Exception ex)
+        {
+            NotifyError(message);
+            NotifyException(ex);
+        }
+
+        /// <summary>Hands this object's log entries on to a parent's handler.</summary>
+        public void SetParent(BubbleUpLogEvent parent)
+        {
+            NotifyEvent += parent;
+        }
+
         protected virtual string LogSource
         {
             get { return string.IsNullOrEmpty(InstanceId) ? GetType().Name : InstanceId; }
