@@ -21,8 +21,8 @@ namespace Microsoft.SharePoint
 
         internal SPFeatureCollection(HashSet<Guid> active) { this.active = active; }
 
-        /// <summary>Activates an installed feature; throws when it is not installed or already active.</summary>
-        public SPFeature Add(Guid featureId)
+        /// <summary>Activates an installed feature; throws when it is not installed, or already active and not forced (a forced one is activated again).</summary>
+        public SPFeature Add(Guid featureId, bool force)
         {
             if (SPFarm.Local.FeatureDefs.All(d => d.Id != featureId))
             {
@@ -30,7 +30,7 @@ namespace Microsoft.SharePoint
             }
             lock (FarmFile.Sync)
             {
-                if (!active.Add(featureId)) throw new InvalidOperationException("Feature '" + featureId + "' is already activated at this scope.");
+                if (!active.Add(featureId) && !force) throw new InvalidOperationException("Feature '" + featureId + "' is already activated at this scope.");
             }
             FarmFile.Commit();
             return new SPFeature();

@@ -92,7 +92,7 @@ namespace solreDor.Tests
             var folder = Path.Combine(Path.GetTempPath(), "solreDor-download-" + Guid.NewGuid().ToString("N"));
             using (var site = new TestSite(new Dictionary<string, string>
             {
-                { "index.html", "<link href=\"style.css\" rel=\"stylesheet\"><a href=\"a.html\">A</a> <a href=\"old.html\">old</a> <a href=\"missing.html\">gone</a> <a href=\"doc.pdf\">pdf</a> <a href=\"http://127.0.0.2:PORT/far.html\">far</a>" },
+                { "index.html", "<link href=\"style.css\" rel=\"stylesheet\"><a href=\"a.html\">A</a> <a href=\"a.html#part2\">A2</a> <a href=\"old.html\">old</a> <a href=\"missing.html\">gone</a> <a href=\"doc.pdf\">pdf</a> <a href=\"http://127.0.0.2:PORT/far.html\">far</a>" },
                 { "a.html", "<a href=\"index.html\">home</a> <a href='b.html'>B</a>" },
                 { "b.html", "<a href=\"a.html\">A</a>" },
                 { "c.html", "<p>c</p>" },
@@ -113,7 +113,7 @@ namespace solreDor.Tests
                     var client = ServerFixture.Client();
                     ServerFixture.RunAndWait(client, InstructionCoordinator.Serialize(instruction));
 
-                    // Each page once: the redirect to the queued b.html downloads it, and the css,
+                    // Each page once (a.html#part2 is a.html): the redirect to the queued b.html downloads it, and the css,
                     // the pdf and the other host are never asked for.
                     Assert.Equal(new[] { "index.html", "a.html", "old.html", "b.html", "missing.html" }, site.TakeRequests());
                     Assert.Equal(new[] { "a.html", "b.html", "index.html" }, Directory.GetFiles(instruction.LocalDirectory).Select(Path.GetFileName).OrderBy(f => f));

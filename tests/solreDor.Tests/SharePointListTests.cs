@@ -132,6 +132,15 @@ namespace solreDor.Tests
             access.Action = SPUserAccessInstruction.UserAccessAction.SecuritySnapshot;
             Run(access, out id);
             Assert.Equal(new[] { "CONTOSO\\ann Ann 1", "CONTOSO\\bob Bob 2" }, client.GetResultTable(id).Rows.Cast<DataRow>().Select(r => r["AccountName"] + " " + r["DisplayName"] + " " + r["Id"]));
+
+            // The folders and files below a library's sub-folders are reached.
+            WriteFarm("/sites/sec", "<User LoginName=\"CONTOSO\\ann\" Name=\"Ann\" /><Web><List Title=\"Reports\" Template=\"DocumentLibrary\" Url=\"Reports\"><Folder Name=\"2026\"><Folder Name=\"Q1\">"
+                + "<RoleAssignment Member=\"CONTOSO\\ann\" Roles=\"Read\" /><File Name=\"q1-close.txt\"><RoleAssignment Member=\"CONTOSO\\ann\" Roles=\"Contribute\" /></File></Folder></Folder></List></Web>");
+            access.Action = SPUserAccessInstruction.UserAccessAction.CalculatePermissions;
+            access.AccountNames = new[] { "CONTOSO\\ann" };
+            Run(access, out id);
+            Assert.Equal(new[] { "http://localhost/sites/sec/Reports/2026/Q1 Read", "http://localhost/sites/sec/Reports/2026/Q1/q1-close.txt Contribute" },
+                client.GetResultTable(id).Rows.Cast<DataRow>().Select(r => r["Site"] + " " + r["PermissionLevel"]));
         }
 
         [Fact]

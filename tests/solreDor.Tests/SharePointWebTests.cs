@@ -149,24 +149,26 @@ namespace solreDor.Tests
         {
             DataTable table;
             string active = "<Feature Id='" + Feature2 + "' />";
-            WriteFarm(Sites.Replace("<Web Title='Root'>", "<Web Title='Root'>" + active).Replace("<Web Name='a'>", "<Web Name='a'>" + active).Replace("<Web Name='c' />", "<Web Name='c'>" + active + "</Web>"),
+            WriteFarm(Sites.Replace("<Web Title='Root'>", "<Web Title='Root'>" + active).Replace("<Web Name='a'>", "<Web Name='a'>" + active).Replace("<Web Name='c' />", "<Web Name='c'>" + active + "</Web>").Replace("two'>", "two'>" + active),
                 "<FeatureDefinition Id='" + Feature1 + "' DisplayName='Publishing' /><FeatureDefinition Id='" + Feature2 + "' DisplayName='Wiki' />");
             var instruction = new WebFeaturesInstruction
             {
                 Sites = { "http://localhost/sites/two" },
-                SiteFeatureActions = { new FeatureInstruction { FeatureId = new Guid(Feature1), Actions = { WebFeatureAction.Activate } } },
+                // A forced activation of an active feature activates it again and goes on.
+                SiteFeatureActions = { new FeatureInstruction { FeatureId = new Guid(Feature2), Force = true, Actions = { WebFeatureAction.Activate } },
+                    new FeatureInstruction { FeatureId = new Guid(Feature1), Actions = { WebFeatureAction.Activate } } },
                 WebUrls = { new WebSelection { Weburl = "http://localhost/", Scope = WebScope.All } },
                 WebFeatureActions =
                 {
                     // An unknown feature is skipped with a warning; the others are still applied.
                     new FeatureInstruction { FeatureName = "Missing", Actions = { WebFeatureAction.Activate } },
                     new FeatureInstruction { FeatureName = "Publishing", Actions = { WebFeatureAction.Activate } },
-                    new FeatureInstruction { FeatureId = new Guid(Feature2), Actions = { WebFeatureAction.Deactivate } }
+                    new FeatureInstruction { FeatureId = new Guid(Feature2), Force = true, Actions = { WebFeatureAction.Activate, WebFeatureAction.Deactivate } }
                 }
             };
             var logs = Run(instruction, out table);
             var site = XDocument.Load(FarmPath).Descendants("Site").Single(s => (string)s.Attribute("Url") == "/sites/two");
-            Assert.Equal(Feature1, (string)site.Element("Feature").Attribute("Id"));
+            Assert.Equal(new[] { Feature1, Feature2 }, site.Elements("Feature").Select(f => (string)f.Attribute("Id")).OrderBy(f => f));
             // All reaches the web and the webs right below it.
             Assert.All(new[] { "/", "/a", "/c" }, url => Assert.Equal(new[] { Feature1 }, Web(url).Elements("Feature").Select(f => (string)f.Attribute("Id"))));
             Assert.Empty(Web("/a/b").Elements("Feature"));

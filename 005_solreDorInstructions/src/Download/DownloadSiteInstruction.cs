@@ -93,7 +93,8 @@ namespace solreDor.Instructions.Download
                         //query the doc for the links or images we need to download
                         Dictionary<string, string> urlsToDownload = resourceHelper.GetDictionaryTagsToDownload(document.SourceUrl, File.ReadAllText(document.LocalFilePath), UrlType.All);
 
-                        var urls = urlsToDownload.Values.Distinct().ToList();
+                        // A fragment names a place in a page, not a page: links are queued without it.
+                        var urls = urlsToDownload.Values.Select(u => u.Split('#')[0]).Distinct().ToList();
                         // The filter removes items from the list it is given and returns that same
                         // list, so urls holds the filtered set after this call.
                         var urlsToCrawl = NonCrossDomainUrlsToDownload(urls);

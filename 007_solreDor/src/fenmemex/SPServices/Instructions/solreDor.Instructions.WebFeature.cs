@@ -65,7 +65,7 @@ namespace fenmemex.SPServices.Instructions
             {
                 if (action == WebFeatureAction.Activate)
                 {
-                    site.Features.Add(feature.FeatureId);
+                    site.Features.Add(feature.FeatureId, feature.Force);
                 }
                 else if (action == WebFeatureAction.Deactivate)
                 {
@@ -117,7 +117,7 @@ namespace fenmemex.SPServices.Instructions
                 {
                     if (action == WebFeatureAction.Activate)
                     {
-                        web.Features.Add(feature.FeatureId);
+                        web.Features.Add(feature.FeatureId, feature.Force);
                     }
                     else if (action == WebFeatureAction.Deactivate)
                     {

@@ -163,6 +163,9 @@ namespace solreDor.Instructions.SP
                         if (file.Item.HasUniqueRoleAssignments)
                             InspectSecurable(file.Item, AccountName);
                     }
+                    foreach (SPFolder subfolder in item1.SubFolders)
+                        if (subfolder.Item != null)
+                            InspectSecurable(subfolder.Item, AccountName);
                 }
             }
             else if (site is SPList)
