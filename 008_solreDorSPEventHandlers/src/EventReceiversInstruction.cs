@@ -40,8 +40,8 @@ namespace solreDor.SP.EventHandlers
                         // A record Class of the form "Type, Assembly" is split at the first comma,
                         // e.g. "A.B, Lib, Version=1" gives Class "A.B" and Assembly "Lib,
                         // Version=1"; the record itself is overwritten, so later URLs see the
-                        // already split values.
-                        if (objName.Contains(","))
+                        // already split values. A record without a Class (a delete by id or type) keeps it.
+                        if (objName != null && objName.Contains(","))
                         {
                             string[] strArray = objName.Split(new char[] { ',' });
                             record.Class = strArray[0].Trim();
@@ -50,7 +50,7 @@ namespace solreDor.SP.EventHandlers
                         // Enum.Parse throws on an unknown type name, which aborts the remaining
                         // records for this URL; Run logs it and moves to the next URL.
                         SPEventReceiverType type = (SPEventReceiverType) Enum.Parse(typeof(SPEventReceiverType), record.Type);
-                        if (record.Action == EventReceiverAction.Add)
+                        if (record.Action == EventAction.Add)
                         {
                             SPEventReceiverDefinition eventReceiver = list.EventReceivers.Add();
                             eventReceiver.Name = record.Name;
@@ -64,7 +64,7 @@ namespace solreDor.SP.EventHandlers
                             eventReceiver.Update();
                             this.Trace(string.Format("Event receiver added: {0}", record.Name));
                         }
-                        else if (record.Action == EventReceiverAction.Delete)
+                        else if (record.Action == EventAction.Delete)
                         {
                             // Lookup prefers the Id, then falls back to name, class, assembly and
                             // type matching.

@@ -173,6 +173,7 @@ namespace Microsoft.SharePoint
         private void Commit(bool stamp)
         {
             if (stamp) Stamp(ItemId == 0);
+            foreach (var field in List.FieldList.OfType<TaxonomyField>()) field.ResolveWssIds(this);
             if (ItemId == 0) List.AddItem(this);
             FarmFile.Commit();
         }

@@ -249,6 +249,9 @@ namespace Microsoft.SharePoint.Taxonomy
 
         public TermSet TermSet => set;
 
+        /// <summary>The term above this one; null for a term at the top of its set.</summary>
+        public Term Parent => parent;
+
         public TermStore TermStore => set.TermStore;
 
         public bool IsDeprecated => deprecated;
@@ -484,6 +487,19 @@ namespace Microsoft.SharePoint.Taxonomy
                 values.Add(value);
             }
             return AllowMultipleValues ? (object)values : values.FirstOrDefault();
+        }
+
+        /// <summary>Gives the terms of the item's value that have no id on the site yet ("-1;#label|termId") their id, as SharePoint does when the item is saved.</summary>
+        internal void ResolveWssIds(SPListItem item)
+        {
+            if (!item.Values.TryGetValue(InternalName, out object stored) || !(stored is string text)) return;
+            var parts = text.Split(new[] { ";#" }, StringSplitOptions.None);
+            for (int i = 0; i + 1 < parts.Length; i += 2)
+            {
+                int cut = parts[i + 1].LastIndexOf(TaxonomyGuidLabelDelimiter);
+                if (parts[i] == "-1" && cut >= 0) parts[i] = item.List.Web.SiteImpl.WssId(new Guid(parts[i + 1].Substring(cut + 1)), true).ToString();
+            }
+            item.Values[InternalName] = string.Join(";#", parts);
         }
 
         /// <summary>Adds the hidden note field that holds the values as text, when the collection lacks it.</summary>

@@ -3,10 +3,12 @@ namespace solreDor.Instructions.DTO
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using System.Xml.Serialization;
 
     using solreDor.Instructions.Taxonomy;
 
     [Serializable]
+    [XmlInclude(typeof(SPTermSet))]
     public class SPTerm
     {
         public bool IsAvailableForTagging;
@@ -18,6 +20,20 @@ namespace solreDor.Instructions.DTO
             this.IsAvailableForTagging = true;
             this.LegacyGroup = string.Empty;
             this.Terms = new List<SPTerm>();
+        }
+
+        /// <summary>
+        /// A copy of the term with the whole subtree below it (as GetSPTerm).
+        /// </summary>
+        public SPTerm(Microsoft.SharePoint.Taxonomy.Term term) : this()
+        {
+            SPTerm copy = GetSPTerm(term);
+            this.Id = copy.Id;
+            this.Name = copy.Name;
+            this.Label = copy.Label;
+            this.CustomSortOrder = copy.CustomSortOrder;
+            this.IsAvailableForTagging = copy.IsAvailableForTagging;
+            this.Terms = copy.Terms;
         }
 
         public string CustomSortOrder { get; set; }

@@ -8,6 +8,10 @@ namespace solreDor.Instructions.DTO
     [Serializable]
     public class SPTermSet : SPTerm
     {
+        /// <summary>
+        /// ImportTermGroupInstruction creates the term set when its group lacks it.
+        /// </summary>
+        public bool CreateTermSetIfNotExists;
 
     }
 }

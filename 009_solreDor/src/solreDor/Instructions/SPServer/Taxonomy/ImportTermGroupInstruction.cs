@@ -107,8 +107,30 @@ namespace solreDor.Instructions.SPServer.Taxonomy
 					currentTermSet = termGroup.CreateTermSet(termSet.Name);
 				}
 				inst.ClearExistingItems = false;
-				
+				if (currentTermSet != null)
+				{
+					// The set's terms, from TermsPath when it is given, else from the set itself.
+					inst.TermSetId = currentTermSet.Id;
+					inst.Terms = new List<SPTerm> { termSet };
+					inst.Run();
+				}
 			});
+		}
+
+		/// <summary>
+		/// Makes each group and its term sets in the term store, and imports their terms.
+		/// </summary>
+		public override void Run()
+		{
+			using (SPSite site = new SPSite(this.SiteUrl))
+			{
+				TermStoreHelper nativeHelper = new TermStoreHelper(site);
+				TermStore termStore = this.UseDefaultTermStore ? nativeHelper.GetFirstTermStore(site) : nativeHelper.GetTermStore(site, this.TermStoreId);
+				ImportTaxonomyInstruction inst = new ImportTaxonomyInstruction { InstanceId = this.InstanceId, SiteUrl = this.SiteUrl, TermStoreId = termStore.Id, TermsPath = this.TermsPath };
+				inst.SetParent(this.NotifyGeneric);
+				this.Groups.ForEach(group => ProcessGroup(group, nativeHelper, site, termStore, inst));
+				termStore.CommitAll();
+			}
 		}
 		#endregion
 		#endregion

@@ -88,7 +88,7 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
 				Terms = new SPTerm[] {
 					new SPTerm { 
 						Name = "Etat" , 
-						Labels = "Etat" 
+						Label = "Etat" 
 					} 
 				}.ToList() 
 			};
@@ -156,7 +156,7 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
 				//processs only one termStore at a Time
 				var currentTermStore = this.Terms.First(c => c.Name == termSet.Name || c.Terms.Any(t => t.Name == termSet.Name));
 
-				if (!string.Equals(currentTermStore.Labels, termSet.Name, StringComparison.CurrentCultureIgnoreCase))
+				if (!string.Equals(currentTermStore.Label, termSet.Name, StringComparison.CurrentCultureIgnoreCase))
 				{
 					currentTermStore = currentTermStore.GetAllTerms().First(c => c.Name == termSet.Name);
 				}
@@ -206,16 +206,16 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
 			TermCollection terms = null;
 			TermCollection terms1 = null;
 			string name;
-			if (string.IsNullOrWhiteSpace(item.Labels))
+			if (string.IsNullOrWhiteSpace(item.Label))
 			{
-				item.Labels = item.Name;
+				item.Label = item.Name;
 			}
 			else if (string.IsNullOrWhiteSpace(item.Name))
 			{
-				item.Name = item.Labels;
+				item.Name = item.Label;
 			}
 			Term term = null;
-			name = item.Labels ?? item.Name;
+			name = item.Label ?? item.Name;
 			if (parentTerm == null)
 			{
 				term = termSet.Terms.FirstOrDefault(c => c.Name == name);
@@ -259,12 +259,12 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
 				{
 					term = termSet.CreateTerm(item.Name, 1033);
 				}
-				if (item.Name != item.Labels)
+				if (item.Name != item.Label)
 				{
-					Label label = term.CreateLabel(item.Labels, 1033, false);
+					Label label = term.CreateLabel(item.Label, 1033, false);
 				}
 				term.IsAvailableForTagging = item.IsAvailableForTagging;
-				this.Info(string.Format("Le terme '{0}' a été créé avec succès ({1}) ", term.Name, item.Labels));
+				this.Info(string.Format("Le terme '{0}' a été créé avec succès ({1}) ", term.Name, item.Label));
 				termSet.TermStore.CommitAll();
 				nativeHelper.RefreshTaxonomyField(site, term);
 			}
@@ -279,23 +279,23 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
 		}
 		private static void FillInheritedPropeties(SPTerm term)
 		{
-			if (string.IsNullOrWhiteSpace(term.Labels))
+			if (string.IsNullOrWhiteSpace(term.Label))
 			{
-				term.Labels = term.Name;
+				term.Label = term.Name;
 			}
 			else if (string.IsNullOrWhiteSpace(term.Name))
 			{
-				term.Name = term.Labels;
+				term.Name = term.Label;
 			}
 			foreach (SPTerm t in term.GetAllTerms())
 			{
-				if (string.IsNullOrWhiteSpace(t.Labels))
+				if (string.IsNullOrWhiteSpace(t.Label))
 				{
-					t.Labels = t.Name;
+					t.Label = t.Name;
 				}
 				else if (string.IsNullOrWhiteSpace(t.Name))
 				{
-					t.Name = t.Labels;
+					t.Name = t.Label;
 				}
 			}
 		}

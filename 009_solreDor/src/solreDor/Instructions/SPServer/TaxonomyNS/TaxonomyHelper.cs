@@ -381,6 +381,14 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
         }
 
         /// <summary>
+        /// SetValues under the name TaxonomyInstruction calls it by.
+        /// </summary>
+        public SPListItem UpdateTaxonomyListItem(List<string> objVal, SPListItem li, SPSite site, TaxonomyField dest, TermStore termStore, TermSet termSet, bool AutoSave, bool createTermsIfNotFound)
+        {
+            return SetValues(objVal, li, site, dest, termStore, termSet, AutoSave, createTermsIfNotFound);
+        }
+
+        /// <summary>
         /// Sets a Taxonomy field in an SPListItem.
         /// </summary>
         /// <param name="rawValue"></param>
@@ -420,6 +428,22 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
                 termStore.CommitAll();
             }
             return exoff;
+        }
+
+        /// <summary>
+        /// The term of the term set labelled with that name, created (not yet committed) at the top
+        /// of the set when there is none.
+        /// </summary>
+        public Term SaveTermByName(Guid termSetId, TermStore termStore, string name)
+        {
+            TermSet termSet = GetTermSet(termStore, termSetId);
+            Term term = termSet.GetTerms(name, false).FirstOrDefault();
+            if (term == null)
+            {
+                term = termSet.CreateTerm(name, 1033);
+                LogInfo("Term created: '{0}'", term.Name);
+            }
+            return term;
         }
 
         #region upper functions

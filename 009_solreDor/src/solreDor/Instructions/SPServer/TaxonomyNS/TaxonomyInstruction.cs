@@ -77,14 +77,15 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
                 }
 
                 List<TransformationRecord> enabledRecords = Map.Where(IsEnabled).ToList();
-                // Only enabled records whose NewValue is null or empty are passed on to
-                // SaveTermByName; records with a non-empty NewValue create no term here.
-                List<TransformationRecord> newTermRecords = enabledRecords.Where(HasEmptyValue).ToList();
+                // Enabled records with a NewValue have their term saved by that name; those without
+                // one that are not obsolete have the term of their TermId deleted.
+                List<TransformationRecord> newTermRecords = enabledRecords.Where(record => !HasEmptyValue(record)).ToList();
 
                 newTermRecords.ForEach(delegate(TransformationRecord record)
                 {
                     taxonomyHelper.SaveTermByName(TermSetId, termStore, record.NewValue);
                 });
+                enabledRecords.Where(record => HasEmptyValue(record) && !record.IsObsolete).ToList().ForEach(record => DeleteTerm(termSet.GetTerm(record.TermId)));
 
                 // New terms must be committed before items are filled, or the lookups in SetValues
                 // would not find them.
@@ -319,7 +320,8 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
                     SPListItem item = listItem.ParentList.GetItemById(listItem.ID);
                     List<string> values = taxonomyHelper.ParseChoiceValues(item[from.Id]);
 
-                    SPListItem updatedItem = taxonomyHelper.UpdateTaxonomyListItem(values, item, site, dest, termStore, termSet, false, true);
+                    // Saved, creating the terms not found.
+                    SPListItem updatedItem = taxonomyHelper.UpdateTaxonomyListItem(values, item, site, dest, termStore, termSet, true, true);
                 }
                 catch (Exception ex)
                 {

@@ -87,6 +87,22 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
             return termStores;
         }
 
+        /// <summary>
+        /// The term stores of the farm (GetAllTermStoresInFarm).
+        /// </summary>
+        public List<TermStore> GetTermStores()
+        {
+            return GetAllTermStoresInFarm();
+        }
+
+        /// <summary>
+        /// Runs the action on each term store of the farm.
+        /// </summary>
+        public void ExecuteForAllTS(Action<TermStore> action)
+        {
+            GetAllTermStoresInFarm().ForEach(action);
+        }
+
         public Term GetOfficeTerm(string title, TermSet termSet, TermStore termStore)
         {
             // Matches only on the first label and uses a case-sensitive, ordinal comparison, so
