@@ -55,6 +55,9 @@ namespace Microsoft.SharePoint
             set => SetAttr("StaticName", value);
         }
 
+        /// <summary>Whether only SharePoint sets the field's values (ReadOnly="TRUE" in its schema).</summary>
+        public bool ReadOnlyField => FarmFile.Bool(Schema, "ReadOnly");
+
         public string Group
         {
             get => Attr("Group");
@@ -181,6 +184,8 @@ namespace Microsoft.SharePoint
                 var p = f.Split(':');
                 var schema = new XElement("Field", new XAttribute("ID", SPBuiltInFieldId.IdOf(p[0]).ToString("B")), new XAttribute("Name", p[0]),
                     new XAttribute("StaticName", p[0]), new XAttribute("DisplayName", p[2]), new XAttribute("Type", p[1]), new XAttribute("Group", "_Hidden"));
+                // Who made or changed an item and when are set by SharePoint only.
+                if (p[1] == "DateTime" || p[1] == "User") schema.SetAttributeValue("ReadOnly", "TRUE");
                 var field = FromSchema(schema, root, null);
                 field.BuiltIn = true;
                 root.FieldList.Add(field);

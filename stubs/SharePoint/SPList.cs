@@ -392,7 +392,7 @@ namespace Microsoft.SharePoint
     {
         private readonly SPList list;
         private readonly Guid id;
-        private readonly string title;
+        private string title;
         private readonly string baseViewId;
         internal readonly bool IsDefault;
         internal readonly List<string> Fields = new List<string> { "Title" };
@@ -410,7 +410,11 @@ namespace Microsoft.SharePoint
 
         public Guid ID => id;
 
-        public string Title => title;
+        public string Title
+        {
+            get => title;
+            set => title = value;
+        }
 
         public string Type => ViewType;
 

@@ -72,7 +72,7 @@ namespace Installer.Spider
         }
         public XElement GetXElem(SPListItem li)
         {
-            string rawHtml = pageHelper.GetContent(li);
+            string rawHtml = pageHelper.GetPageContent(li);
             XElement xElem = GetXElem(rawHtml);
 
             return xElem;
@@ -163,7 +163,7 @@ namespace Installer.Spider
 
                 // The page is checked out before the web part changes and checked in only after
                 // the content update below.
-                pageHelper.CheckOutPage(li);
+                pageHelper.CheckOut(li);
                 pageHelper.AddWebPartToWPZone(li, "WPMetadata", typeof(SummaryLinkWebPart));
                 string zone = "Header";
                 pageHelper.UpdateWebPart(li, zone, weWant);
@@ -191,7 +191,7 @@ namespace Installer.Spider
             {
                 string content = GetContent(xElem);
                 pageHelper.UpdatePageContent(li, content);
-                pageHelper.CheckInPage(li.File);
+                pageHelper.CommitChanges(li.File);
             }
         }
 

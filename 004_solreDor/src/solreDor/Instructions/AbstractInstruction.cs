@@ -565,7 +565,7 @@ namespace solreDor.Instructions
 
         /// <summary>
         /// Logs one entry listing each public property and public instance field rendered as XML.
-        /// XmlCDataSection members, Response, ResultTable and fields marked DontCopy are left out.
+        /// XmlCDataSection members, Response, ResultTable, Result and fields marked DontCopy are left out.
         /// A NotSupportedException silently skips that member; any other error is logged and the
         /// member is skipped.
         /// </summary>
@@ -580,7 +580,7 @@ namespace solreDor.Instructions
                                             try
                                             {
                                                 if (i.PropertyType != typeof(XmlCDataSection)
-                                                    && i.Name != "Response" && i.Name != "ResultTable")
+                                                    && i.Name != "Response" && i.Name != "ResultTable" && i.Name != "Result")
                                                 {
                                                     entry.Props.Add(i.Name, i.Fenmemex_GetValueAsXml(this));
                                                 }
@@ -685,12 +685,81 @@ namespace solreDor.Instructions
             return StopPending;
         }
 
+        public bool WorkerShouldStop()
+        {
+            return StopPending;
+        }
+
+        // Other names of StopPending, ResultTable and the log (the taxonomy instructions of 009).
+        public bool IsInterruptedByUser()
+        {
+            return StopPending;
+        }
+
+        public void Report(DataTable table)
+        {
+            ResultTable = table;
+        }
+
+        /// <summary>
+        /// Logs the text and adds it as a line to the response.
+        /// </summary>
+        public void AppendLog(string text)
+        {
+            NotifyInformation(text);
+            Response += text + Environment.NewLine;
+        }
+
+        public void HandleException(Exception ex)
+        {
+            NotifyException(ex);
+        }
+
         /// <summary>
         /// Hands the instruction's finished table on as its result table.
         /// </summary>
         public void Completed(AbstractInstruction instruction, DataTable table)
         {
             instruction.ResultTable = table;
+        }
+
+        /// <summary>
+        /// The instruction's result (the SPServer instructions of 003): a table is its ResultTable,
+        /// any other value its Response, as text.
+        /// </summary>
+        [XmlIgnore]
+        public object Result
+        {
+            get { return (object)ResultTable ?? Response; }
+            set
+            {
+                if (value is DataTable) ResultTable = (DataTable)value;
+                else Response = Convert.ToString(value);
+            }
+        }
+
+        // Instructions this one made for a later run (an export's update), written out by AddFile.
+        private readonly List<AbstractInstruction> subInstructions = new List<AbstractInstruction>();
+
+        /// <summary>
+        /// A copy of this instruction's settings, made through its XML.
+        /// </summary>
+        public virtual object Clone()
+        {
+            return InstructionCoordinator.Desearilize(GetType(), InstructionCoordinator.Serialize(this));
+        }
+
+        public void AddSubInstruction(AbstractInstruction instruction)
+        {
+            subInstructions.Add(instruction);
+        }
+
+        /// <summary>
+        /// Writes the last sub-instruction of that type to the file, as an instruction file to run.
+        /// </summary>
+        public void AddFile(string name, Type type)
+        {
+            File.WriteAllText(name, InstructionCoordinator.Serialize(subInstructions.Last(i => i.GetType() == type)));
         }
 
         #region INotifyPropertyChanged Members

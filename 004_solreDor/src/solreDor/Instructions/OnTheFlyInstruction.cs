@@ -17,6 +17,12 @@ namespace solreDor.Instructions
         // Set by the samples of the SharePoint instructions (007); nothing reads them.
         public string LoggingMethod;
         public string BlockOnFail;
+        // Set by the samples of the SharePoint server instructions (003); nothing reads it.
+        public string Command;
+        /// <summary>
+        /// An instruction's XML, which RemoteInstruction sends as it is (the samples of 003 set it too).
+        /// </summary>
+        public string Instruction = string.Empty;
 
         /// <summary>
         /// Another name of Code.
@@ -35,6 +41,14 @@ namespace solreDor.Instructions
         {
             Code = code;
             return this;
+        }
+
+        /// <summary>
+        /// Sets Code to the given C# source.
+        /// </summary>
+        public void SetSourceCode(string code)
+        {
+            Code = code;
         }
 
         AbstractInstruction instr;

@@ -15,8 +15,6 @@ namespace solreDor.Instructions
     public class RemoteInstruction : RemoteOnTheFlyInstruction
     {
 
-        public string Instruction = string.Empty;
-
         public override List<AbstractInstruction> GetSamples()
         {
             return new List<AbstractInstruction>();

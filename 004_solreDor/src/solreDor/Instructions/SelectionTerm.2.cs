@@ -34,5 +34,8 @@ namespace solreDor.Instructions
         string GetResponse(string id);
     }
 
-    public enum SelectionPredicate { StartsWith, Contains, EndsWith, PathEquals, Equals, DoesNotContain }
+    /// <summary>
+    /// The is* members are the predicates the migration's selection (InputHelper.GetSelection) applies.
+    /// </summary>
+    public enum SelectionPredicate { StartsWith, Contains, EndsWith, PathEquals, Equals, DoesNotContain, isEqual, isNotEqual, isNull, isNotNull, isMatch, isSet }
 }

@@ -13,6 +13,15 @@ namespace solreDor.Instructions
         public EnumProp<SelectionPredicate> Predicate = new EnumProp<SelectionPredicate>( SelectionPredicate.Contains);
         public string Text = "";
         public Prop Property = new Prop();
+        /// <summary>
+        /// The migration's name of Text: the value the term compares with.
+        /// </summary>
+        [XmlIgnore]
+        public string Argument
+        {
+            get { return Text; }
+            set { Text = value; }
+        }
         public SelectionTerm(){ }
         public SelectionTerm(string[] validVals)  { Property = new Prop(String.Empty, validVals); }
         /// <summary>

@@ -18,6 +18,7 @@ namespace Installer.ListMetadata.BO
         Update = 3,
         DeleteItems = 4,
         DeleteList = 5,
-        RecycleItem = 6
+        RecycleItems = 6,
+        Discovery = 7
     }
 }

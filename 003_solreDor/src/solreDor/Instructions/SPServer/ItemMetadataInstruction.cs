@@ -16,7 +16,6 @@ using solreDor.Instructions.Helpers;
 using solreDor.Instructions.SP.Migration;
 using solreDor.Instructions.SP.Helpers;
 using solreDor.Instructions.SPServer.Helpers;
-using solreDor.Instructions.SPServer.BO;
 using solreDor.Instructions.SPServer.Utilities;
 using ContentType = Microsoft.SharePoint.SPContentType;
 
@@ -112,6 +111,34 @@ namespace solreDor.Instructions.SPServer
         }
 
         #region Generic Helpers
+
+        /// <summary>
+        /// Writes each value to the item's field of that key (found as GetField finds it; a key
+        /// without a field is logged), or empties those fields with Clear, saves the item by the
+        /// update method and, with commit, checks the file in when it is checked out.
+        /// </summary>
+        private void SetDocumentMetadata(SPListItem item, SPFile file, SPDocumentLibrary library, List<Metadata> metadata, SPWeb web, UpdateMethodEnum updateMethod, bool commit)
+        {
+            foreach (var meta in metadata)
+            {
+                var field = GetField(meta.Key, library);
+                if (field == null)
+                {
+                    this.OutputLogFormat("No field {0} in {1}.", meta.Key, library.Title);
+                    continue;
+                }
+                item[field.InternalName] = updateMethod == UpdateMethodEnum.Clear ? null : meta.Value;
+            }
+            switch (updateMethod)
+            {
+                case UpdateMethodEnum.Update: item.Update(); break;
+                case UpdateMethodEnum.UpdateOverwriteVersion: item.UpdateOverwriteVersion(); break;
+                case UpdateMethodEnum.None: break;
+                default: item.SystemUpdate(false); break;
+            }
+            if (commit && file.CheckOutType != SPFile.SPCheckOutType.None) file.CheckIn(string.Empty);
+            this.OutputInfoFormat("Metadata of {0} set.", file.ServerRelativeUrl);
+        }
 
         /// <summary>
         /// Tries in turn the display name or title, a GUID, the internal name, and the converted

@@ -306,6 +306,9 @@ namespace solreDor.Instructions.SPServer
                 // written file re-applies this export.
                 ListMetadataInstruction clone = (ListMetadataInstruction)this.Clone();
                 clone.Action = ListMetadataAction.Update;
+                // Each row goes back to the items of its own Title (the default placeholder), not to
+                // every item the export selected.
+                clone.SelectionQuery = "<Where><Eq><FieldRef Name=\"Title\" /><Value Type=\"Text\">{Title}</Value></Eq></Where>";
                 base.AddSubInstruction(clone);
                 string fileName = AbstractInstructionHelper.GetFileName(base.GetType(), clone.GetType());
                 base.AddFile(fileName, clone.GetType());

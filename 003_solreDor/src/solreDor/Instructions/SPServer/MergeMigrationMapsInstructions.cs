@@ -29,9 +29,8 @@ namespace solreDor.Instructions.SPServer
         public List<SelectionTerm> SelectionTerms;
         #endregion Properties
 
-        private MigrationMapHelper mmh;
-        private MigrationHelper mh;
-        private InputHelper ih;
+        private MigrationMapHelper mmh = new MigrationMapHelper();
+        private InputHelper ih = new InputHelper();
         private FixLinksHelper flh;
 
         public override List<AbstractInstruction> GetSamples()
@@ -53,9 +52,11 @@ namespace solreDor.Instructions.SPServer
         public override void Run()
         {
             //Initialize
-            List<DocEnvelope> original = mmh.ReadEnvelopes(MainDocumentPath);
-            var docs = mmh.ReadEnvelopes(NewDocumentPath);
-            var selected = ih.FilterEnvelopes(docs, SelectionTerms);
+            mmh.SetParent(NotifyGeneric);
+            ih.SetParent(NotifyGeneric);
+            List<DocEnvelope> original = mmh.LoadDocument(MainDocumentPath);
+            var docs = mmh.LoadDocument(NewDocumentPath);
+            var selected = ih.GetSelection(docs, SelectionTerms);
 
             selected.ForEach(env => {
                 //Check if item already exists in original
@@ -74,7 +75,7 @@ namespace solreDor.Instructions.SPServer
             });
 
             //Save new map
-            mmh.WriteEnvelopes(original, MainDocumentPath);
+            mmh.SaveDocument(original, MainDocumentPath);
         }
     }
 }

@@ -28,11 +28,11 @@ namespace solreDor.Instructions.SPServer
 
         private string GetFolderPath(SPListItem item)
         {
-            // Takes the text after the last '/' of the encoded absolute URL, the encoded file
-            // name, e.g. ".../Draft/a%20b.docx" gives "a%20b.docx".
+            // Takes the text after the last '/' of the encoded absolute URL, decoded: the file
+            // name, e.g. ".../Draft/a%20b.docx" gives "a b.docx".
             string spString = item[SPBuiltInFieldId.EncodedAbsUrl].ToSPString();
             int index = spString.LastIndexOf('/');
-            string fwValue = spString.Substring(index + 1);
+            string fwValue = Uri.UnescapeDataString(spString.Substring(index + 1));
             return fwValue;
         }
 

@@ -86,7 +86,7 @@ namespace solreDor.Instructions.SPServer
                     var source = new PageTransformationArguments()
                     {
                         Web = web,
-                        Envelopes = this.DocEnvelopes,
+                        Envelopes = this.Envelopes,
                         PageHelper = ph,
                         ParentList = parentList,
                         MapEntry = item,

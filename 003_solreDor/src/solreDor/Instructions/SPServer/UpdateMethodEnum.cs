@@ -13,6 +13,10 @@ namespace solreDor.Instructions.SPServer
         SystemUpdate,
         UpdateOverwriteVersion,
         Update,
-        None
+        None,
+        /// <summary>
+        /// The fields named by the metadata are emptied (saved as SystemUpdate does).
+        /// </summary>
+        Clear
     }
 }

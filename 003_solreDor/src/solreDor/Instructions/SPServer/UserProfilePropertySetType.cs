@@ -9,6 +9,11 @@ namespace solreDor.Instructions.SPServer
         Append,
         Clear,
         DoNothing,
-        SetIfEmpty
+        SetIfEmpty,
+        add,
+        replace,
+        update,
+        remove,
+        clear
     }
 }

@@ -14,6 +14,8 @@ namespace solreDor.Instructions.SPServer
         private string url;
 
         public List<UserProfileRecord> Records = new List<UserProfileRecord>();
+        // Set by the sample; nothing reads it.
+        public string Description = string.Empty;
 
         public UserProfileUpdate()
         {}
@@ -91,7 +93,7 @@ namespace solreDor.Instructions.SPServer
                     // Values list that reaches here empty throws in those cases. Update() sends
                     // lists of one or zero values here, or longer lists for replace, remove and
                     // clear, of which only the first value is used.
-                    switch (propertyvalue.UpdateType)
+                    switch (propertyvalue.UpdateType.Value)
                     {
                         case UserProfilePropertySetType.add:
                            
@@ -175,7 +177,7 @@ namespace solreDor.Instructions.SPServer
                     this.WriteToLog("values = {0}", propertyvalue.Values.Count==0 ? "" : propertyvalue.Values.First());
                     var value = profile[property.Name];  
                     
-                    switch (propertyvalue.UpdateType)
+                    switch (propertyvalue.UpdateType.Value)
                     {
                         
                         // For a single-valued field add overwrites the current value, so it
@@ -241,9 +243,9 @@ namespace solreDor.Instructions.SPServer
             }//// end of string type properties
 
 
-            // Date strings have every "T" removed before trimming and storing, so an ISO form such
-            // as "2020-01-02T10:00" becomes "2020-01-0210:00". Multivalued dates are stored as
-            // these strings; single-valued ones go through DateUtils.ParseDate.
+            // Date strings have every "T" turned into a space before trimming and storing, so an ISO
+            // form such as "2020-01-02T10:00" becomes "2020-01-02 10:00". Multivalued dates are
+            // stored as these strings; single-valued ones go through DateUtils.ParseDate.
             if (property.CoreProperty.Type == "date")//// if the property is a date
             {
 
@@ -254,13 +256,13 @@ namespace solreDor.Instructions.SPServer
                     this.WriteToLog("values = {0}", propertyvalue.Values.Count == 0 ? "" : propertyvalue.Values.Aggregate((x, y) => x + ";" + y));
                     //// if multivalue
                     var value = profile[property.Name]; ;
-                    switch (propertyvalue.UpdateType)
+                    switch (propertyvalue.UpdateType.Value)
                     {
                         case UserProfilePropertySetType.add:
                             if (value != null)//// if value not empty
                             {
 
-                                var a = propertyvalue.Values.First().Replace("T", "");
+                                var a = propertyvalue.Values.First().Replace("T", " ");
                                 if (a.Count() > property.CoreProperty.MaxCharacters) a = a.Left(property.CoreProperty.MaxCharacters);////preserve the maximum len
                                 value.Add(a);////add
                             }
@@ -268,19 +270,19 @@ namespace solreDor.Instructions.SPServer
                         case UserProfilePropertySetType.replace:
                             value.Clear(); //// remove everything
                             if (propertyvalue.Values.Count() == 0) break;////if no values break
-                            var myval = propertyvalue.Values.First().Replace("T", "");////not if no value, wnat to keep, but otherwise open for enh
+                            var myval = propertyvalue.Values.First().Replace("T", " ");////not if no value, wnat to keep, but otherwise open for enh
                             if (myval.Count() > property.CoreProperty.MaxCharacters) myval = myval.Left(property.CoreProperty.MaxCharacters);
                             value.Add(myval);
                             break;
                         case UserProfilePropertySetType.update:
                             var aval = value.ValueCollection();
                             // The existing values are compared with the raw input, which still
-                            // contains any "T", while the added value has it removed.
+                            // contains any "T", while the added value has it as a space.
                             var newval = aval.Where(x => x != propertyvalue.Values.FirstOrDefault()).ToList(); //// eliminate existing value=
                             value.Clear(); //// remove everything
                             if (propertyvalue.Values.Count() > 0)//// that those values are not empty
                             {
-                                var aa = propertyvalue.Values.First().Replace("T", "");////there is only one
+                                var aa = propertyvalue.Values.First().Replace("T", " ");////there is only one
                                 if (aa.Count() > property.CoreProperty.MaxCharacters) aa = aa.Left(property.CoreProperty.MaxCharacters);//// preserve the maz char length
                                 newval.Add(aa);//// add the new value 
                             
@@ -298,10 +300,10 @@ namespace solreDor.Instructions.SPServer
                             {
                                 if (propertyvalue.Values.Count() > 0)//// the those values are not empty
                                 {
-                                   if (value.ValueCollection().Contains(propertyvalue.Values.First().Replace("T", "")))
+                                   if (value.ValueCollection().Contains(propertyvalue.Values.First().Replace("T", " ")))
                                    {  
                                        
-                                       value.Remove(propertyvalue.Values.First().Replace("T", ""));
+                                       value.Remove(propertyvalue.Values.First().Replace("T", " "));
                                    }
                                 }
                             }
@@ -325,13 +327,13 @@ namespace solreDor.Instructions.SPServer
                     this.WriteToLog("date non multivalued");
                     this.WriteToLog("values = {0}", propertyvalue.Values.Count == 0 ? "" : propertyvalue.Values.First());
                     var value = profile[property.Name];
-                    switch (propertyvalue.UpdateType)
+                    switch (propertyvalue.UpdateType.Value)
                     {
                         case UserProfilePropertySetType.add:
 
                             if (value != null)//// is not empty
                             {
-                                var a = propertyvalue.Values.First().Replace("T", "");
+                                var a = propertyvalue.Values.First().Replace("T", " ");
                                 if (a.Count() > property.CoreProperty.MaxCharacters) a = a.Left(property.CoreProperty.MaxCharacters);//// keep the maximum len of the property
                                 value.Value = DateUtils.ParseDate(a);
                             }
@@ -342,7 +344,7 @@ namespace solreDor.Instructions.SPServer
                             value.Value = string.Empty;//// remove value
                             if (propertyvalue.Values.Count() > 0)//// if there are value
                             {
-                                var a = propertyvalue.Values.First().Replace("T", "");
+                                var a = propertyvalue.Values.First().Replace("T", " ");
                                 if (a.Count() > property.CoreProperty.MaxCharacters) a = a.Left(property.CoreProperty.MaxCharacters);//// keep the maximum len of thr property
                                 value.Value = DateUtils.ParseDate(a); ////update
                                 
@@ -354,7 +356,7 @@ namespace solreDor.Instructions.SPServer
                             value.Value = string.Empty; 
                             if (propertyvalue.Values.Count() > 0)
                             {
-                                var a = propertyvalue.Values.First().Replace("T", "");
+                                var a = propertyvalue.Values.First().Replace("T", " ");
                                 if (a.Count() > property.CoreProperty.MaxCharacters) a = a.Left(property.CoreProperty.MaxCharacters);/// preserve the maximum len of the property
                                 value.Value = DateUtils.ParseDate(a);
                             }
@@ -398,7 +400,7 @@ namespace solreDor.Instructions.SPServer
                     this.WriteToLog("values = {0}", propertyvalue.Values.Count == 0 ? "" : propertyvalue.Values.Aggregate((x, y) => x + ";" + y));
                     //// if multivalue
                     var value = profile[property.Name]; ;
-                    switch (propertyvalue.UpdateType)
+                    switch (propertyvalue.UpdateType.Value)
                     {
                         case UserProfilePropertySetType.add:
                             if (value != null)//// if not empty
@@ -436,7 +438,7 @@ namespace solreDor.Instructions.SPServer
                             {
                                 var aa = propertyvalue.Values.First();////there is only one
                                 if (aa.Count() > property.CoreProperty.MaxCharacters) aa = aa.Left(property.CoreProperty.MaxCharacters);//// preserve the maz char length
-                                newval.Add(aa.TryToIntAuto());//// add the new value 
+                                newval.Add(aa.TryToIntAuto().ToString());//// add the new value 
                             }
 
                             foreach (var s in newval) //// and recreate all values
@@ -481,7 +483,7 @@ namespace solreDor.Instructions.SPServer
                     this.WriteToLog("integer non multi value ");
                     this.WriteToLog("values = {0}", propertyvalue.Values.Count == 0 ? "" : propertyvalue.Values.First());
                     var value = profile[property.Name];
-                    switch (propertyvalue.UpdateType)
+                    switch (propertyvalue.UpdateType.Value)
                     {
                         case UserProfilePropertySetType.add:
 
@@ -559,7 +561,7 @@ namespace solreDor.Instructions.SPServer
                     this.WriteToLog("!!!! Not Multi-Value");
                    
                     var value = profile[property.Name];
-                    switch (propertyvalue.UpdateType)
+                    switch (propertyvalue.UpdateType.Value)
                     {
                         case UserProfilePropertySetType.add:
 
@@ -760,6 +762,7 @@ namespace solreDor.Instructions.SPServer
                             }
 
                         });
+                        profile.Commit(); //// keep the record's changes
 
                     });
 

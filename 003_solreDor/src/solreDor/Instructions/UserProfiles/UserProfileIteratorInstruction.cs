@@ -1,6 +1,7 @@
 using Microsoft.Office.Server.UserProfiles;
 using Microsoft.SharePoint;
 using System;
+using System.Collections.Generic;
 using System.Web;
 
 namespace solreDor.Instructions.UserProfiles
@@ -19,7 +20,7 @@ namespace solreDor.Instructions.UserProfiles
 
     }
 
-    public override AbstractInstruction GetSample()
+    public override List<AbstractInstruction> GetSamples()
     {
       OnTheFlyInstruction instance = new OnTheFlyInstruction()
       {
@@ -27,8 +28,13 @@ namespace solreDor.Instructions.UserProfiles
         Tags = new string[] { "sp" },
         Instruction = "<UserProfileIteratorInstruction url=\"https://url\" />"
       };
+      // The sample of the SPServer twin: an on-the-fly instruction with empty source code.
+      var one = new OnTheFlyInstruction { InstanceId = "Id-Optional-22", Tags = new[] { "Sample" } };
+      one.SetSourceCode(@"
 
-      return instance;
+");
+
+      return new List<AbstractInstruction> { instance, one };
     }
 
     public delegate void UserProfileAction(UserProfile profile, UserProfileManager manager);

@@ -15,6 +15,13 @@ namespace solreDor.Instructions.BO
         /// The download spider's names: a document waits in its queue (Pending), then is fetched (Done).
         /// </summary>
         Queued = Pending,
-        Downloaded = Done
+        Downloaded = Done,
+        /// <summary>
+        /// The migration's names: a document uploaded (Done), one that could not be read (Error), and
+        /// one left as it was (Skip).
+        /// </summary>
+        Updated = Done,
+        Unreadable = Error,
+        NotModified = Skip
     }
 }

@@ -123,6 +123,11 @@ namespace solreDor.Instructions.DTO
             NotifyException(ex);
         }
 
+        public void Error(string format, params object[] args)
+        {
+            NotifyError(format, args);
+        }
+
         public void Trace(string format, params object[] args)
         {
             NotifyVerbose(format, args);
@@ -188,6 +193,36 @@ namespace solreDor.Instructions.DTO
         {
             NotifyError(message);
             NotifyException(ex);
+        }
+
+        // Other names of the Notify* members (the migration's envelope instructions of 003).
+        public void OutputLogFormat(string format, params object[] args)
+        {
+            NotifyInformation(format, args);
+        }
+
+        public void OutputInfoFormat(string format, params object[] args)
+        {
+            NotifyInformation(format, args);
+        }
+
+        public void OutputException(Exception ex)
+        {
+            NotifyException(ex);
+        }
+
+        public void ArbitraryStuff(object sender, Exception ex)
+        {
+            NotifyException(ex);
+        }
+
+        /// <summary>
+        /// An object read back from its text: XML (an envelope file) when the text starts with '&lt;',
+        /// else JSON (the download spider's documents file).
+        /// </summary>
+        public object Deserialize(Type type, string text)
+        {
+            return text.TrimStart().StartsWith("<") ? solreDor.Instructions.Helpers.Serializer.FromXmlString(type, text) : solreDor.Instructions.Helpers.Serializer.Deserialize(type, text);
         }
 
         /// <summary>Hands this object's log entries on to a parent's handler.</summary>

@@ -444,6 +444,14 @@ namespace solreDor.Instructions.Helpers {
             return NormalizeFullUrl(url);
         }
 
+        /// <summary>
+        /// The resource an address names, as the migration matches it in other addresses: its file
+        /// name in lower case.
+        /// </summary>
+        public string GetResource(string url) {
+            return GetFileName(url).ToLower();
+        }
+
         public void SetPreDownloadHandler(PrepareClientHandler handler) {
             OnPreDownload += handler;
         }

@@ -17,5 +17,23 @@ namespace solreDor.Instructions.Helpers
         {
             return JsonConvert.DeserializeObject(json, type);
         }
+
+        /// <summary>
+        /// Objects as XML text and back (XmlSerializer), as the migration keeps its envelope files.
+        /// </summary>
+        public static string ToXmlString(object obj)
+        {
+            using (var writer = new System.IO.StringWriter())
+            {
+                new System.Xml.Serialization.XmlSerializer(obj.GetType()).Serialize(writer, obj);
+                return writer.ToString();
+            }
+        }
+
+        public static object FromXmlString(Type type, string xml)
+        {
+            using (var reader = new System.IO.StringReader(xml))
+                return new System.Xml.Serialization.XmlSerializer(type).Deserialize(reader);
+        }
     }
 }

@@ -8,5 +8,12 @@ namespace solreDor.Instructions.BO
         Done,
         Pending,
         Error,
+        /// <summary>
+        /// The migration's names: waiting to be migrated (Pending), migrated (Done), failed (Error).
+        /// </summary>
+        ToMigrate = Pending,
+        Migrated = Done,
+        MigrationFailed = Error,
+        exception = Error,
     }
 }

@@ -8,5 +8,9 @@ namespace solreDor.Instructions.BO
         Primary,
         Shortcut,
         Copy,
+        /// <summary>
+        /// The destination a migration strategy proposes for a document: its primary one.
+        /// </summary>
+        ProposedDestinationFile = Primary,
     }
 }

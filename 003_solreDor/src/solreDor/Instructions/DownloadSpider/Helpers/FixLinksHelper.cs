@@ -5,8 +5,8 @@ using Installer.Spider;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Publishing;
 using System.Xml.Linq;
-using solreDor.Instructions.SPServer.Taxonomy;
 using solreDor.Instructions.BO;
+using solreDor.Instructions.DownloadSpider.BO;
 
 namespace solreDor.Instructions.DownloadSpider.Helpers
 {
@@ -47,8 +47,8 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
             foreach (PublishingPage page in pageCollection)
             {
                 if (this.StopPending == true) break;
-                string pageContent = _PageHelper.GetHTMLFieldString(page);
-                XElement xElement = _QuickLinksHelper.GetQuickLinks(pageContent);
+                string pageContent = _PageHelper.GetPageContent(page);
+                XElement xElement = _QuickLinksHelper.GetXElem(pageContent);
                 // Only elements marked with a quicklink attribute are considered. The images found
                 // here are reported but never changed.
                 var links = xElement.Descendants((XName)"a").Where<XElement>((Func<XElement, bool>)(link => (link.Attribute((XName)"href") != null && link.Attribute((XName)"quicklink") != null)));
@@ -85,13 +85,13 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
             Dictionary<string, string> dictionary = new Dictionary<string, string>();
             foreach (DocEnvelope doc in documents.Where(new Func<DocEnvelope, bool>(FixLinksHelper.ShouldPageBeRedirected)).ToList())
             {
-                // The map goes from the new address to the old source address. If two documents
-                // share a destination, the later one wins.
-                dictionary[doc.Destinations.First<Destination>().DestinationUrl] = doc.Source.FullUrl;
+                // The map goes from the old source address to the new address. If two documents
+                // share a source, the later one wins.
+                dictionary[doc.Source.FullUrl] = doc.Destinations.First<Destination>().DestinationUrl;
             }
             PublishingWeb publishingWeb = web.PublishingWeb();
             PublishingPageCollection publishingPages = publishingWeb.GetPublishingPages();
-            SPList list = web.Site.GetList(string.Concat("/",PublishingPageHelper.STR_PagesLibrary));
+            SPList list = web.GetList(string.Concat(web.ServerRelativeUrl.TrimEnd('/'), "/", PublishingPageHelper.STR_PagesLibrary));
             SPView view = list.DefaultView;
             
             foreach (PublishingPage page in publishingPages)
@@ -105,7 +105,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                 try
                 {
                     // A failure on one page is logged and the loop moves on to the next page.
-                    _QuickLinksHelper.UpdateQuickLinks(listItem);
+                    _QuickLinksHelper.ProcessQuickLinks(listItem);
                 }
                 catch (Exception ex)
                 {
@@ -117,22 +117,22 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
         public void TNCFixLink(PublishingPage page, List<solreDor.Instructions.BO.DownloadDocument> docs)
         {
 
-            string contentHtml = _PageHelper.GetHTMLFieldString(page);
+            string contentHtml = _PageHelper.GetPageContent(page);
 
             SPListItem pageItem = page.ListItem;
             this.Log("Fixing Links on page  ", (object)pageItem.File.ServerRelativeUrl);
             
-            XElement xNode = _QuickLinksHelper.GetQuickLinks(pageItem);
+            XElement xNode = _QuickLinksHelper.GetXElem(pageItem);
             // Only img elements are handed to _FixLink on this path.
             List<XElement> links = xNode.Descendants((XName)"img").ToList<XElement>();
             this.Log("Links count: ", (object)links.Count);
                             
             links.ForEach(_FixLink);
             
-            contentHtml = _QuickLinksHelper.GetHtml(xNode);
+            contentHtml = _QuickLinksHelper.GetContent(xNode);
 
             // The page is saved even when no link changed.
-            _PageHelper.SetLockedHtmlField(page, contentHtml);
+            _PageHelper.SetPageContent(page, contentHtml);
             _PageHelper.SafeUpdate(page);
         }
 
@@ -180,7 +180,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
             this.Log("Fixing Links on page ", (object)page.ListItem.File.ServerRelativeUrl);
 
             // Get the HTML of the page
-            string contentHtml = _PageHelper2.GetHTMLFieldString(page);
+            string contentHtml = _PageHelper2.GetPageContent(page);
             string FullUrl = string.Empty;
             try
             {
@@ -203,9 +203,9 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                 return;
             }
             // Fix all links on the page
-            contentHtml = this._LinkFixer.RepairSpGeneratedRelativeLinks(FullUrl, contentHtml, docs);
+            contentHtml = this._LinkFixer.UpgradeUrls(FullUrl, contentHtml, docs);
             // Set item's original content html
-            this._PageHelper2.SetLockedHtmlField(page, contentHtml);
+            this._PageHelper2.SetPageContent(page, contentHtml);
             // set the keywords
             page.SetMetaKeywordsNoRepair();
             // Update with user keywords
@@ -219,15 +219,15 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
             this.Log("Fixing Links on page ", (object)page.ServerRelativeUrl);
 
             // Get the HTML of the page
-            string contentHtml = _PageHelper2.GetHTMLFieldString(item);
+            string contentHtml = _PageHelper2.GetPageContent(item);
             this.Log("Url lengh: ", (object)contentHtml.Length);
             
             // An empty base address is passed, so only links that can be resolved without a page
             // location are repaired.
             string url = string.Empty;
-            contentHtml = this._LinkFixer.RepairSpGeneratedRelativeLinks(url, contentHtml, docs);
+            contentHtml = this._LinkFixer.UpgradeUrls(url, contentHtml, docs);
             // Set item's original content html
-            this._PageHelper2.SetHTMLFieldNoRepair(item, contentHtml);
+            this._PageHelper2.SetPageContent(item, contentHtml);
         }
 
         public void FixLinks(SPFile file, List<solreDor.Instructions.BO.DocEnvelope> documents)
@@ -236,7 +236,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
             Dictionary<string, string> dictionary = new Dictionary<string, string>();
             foreach (DocEnvelope doc in documents.Where(new Func<DocEnvelope, bool>(FixLinksHelper.ShouldFileBeRedirected)).ToList())
             {
-                dictionary[doc.Destinations.First<Destination>().DestinationUrl] = doc.Source.FullUrl;
+                dictionary[doc.Source.FullUrl] = doc.Destinations.First<Destination>().DestinationUrl;
             }
             this.FixLinks(dictionary, file);
         }
@@ -244,14 +244,14 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
         internal void FixPageLinks(PublishingPage page, string oldUrl, string newUrl)
         {
             this.Log("Fixing links on page ", (object)page.ListItem.File.ServerRelativeUrl);
-            string contentHtml = _PageHelper2.GetHTMLFieldString(page);
+            string contentHtml = _PageHelper2.GetPageContent(page);
             // The match is ordinal and case-sensitive. Every occurrence is replaced, and the page
             // is saved only when at least one was found.
             if (contentHtml.Contains(oldUrl))
             {
                 this.Log("Replacing link ", (object)oldUrl);
                 contentHtml = contentHtml.Replace(oldUrl, newUrl);
-                this._PageHelper2.SetLockedHtmlField(page, contentHtml);
+                this._PageHelper2.SetPageContent(page, contentHtml);
                 // Keywords are set before SafeUpdate so that they are saved in the same update as
                 // the new HTML.
                 page.SetMetaKeywordsNoRepair();
@@ -265,10 +265,10 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
         /// </summary>
         private static bool ShouldPageBeRedirected(DocEnvelope doc)
         {
-            return doc.Source.SourceState == SourceState.Downloaded
+            return doc.Source.SourceState == SourceStateEnum.Downloaded
                 && doc.Destinations.Count() > 0
                 && !doc.Destinations.ElementAt(0).DestinationUrl.IsNoText()
-                && doc.Destinations.ElementAt(0).MigrationState == MigrationState.Migrated;
+                && doc.Destinations.ElementAt(0).MigrationState == DestinationStateEnum.Migrated;
         }
 
         private void _FixLink(XElement element)
@@ -304,10 +304,10 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
         /// </summary>
         private static bool ShouldFileBeRedirected(DocEnvelope doc)
         {
-            return doc.Source.SourceState == SourceState.Downloaded
+            return doc.Source.SourceState == SourceStateEnum.Downloaded
                 && doc.Destinations.Count() > 0
                 && !doc.Destinations.ElementAt(0).DestinationUrl.IsNoText()
-                && doc.Destinations.ElementAt(0).MigrationState == MigrationState.Migrated;
+                && doc.Destinations.ElementAt(0).MigrationState == DestinationStateEnum.Migrated;
         }
     }
 }

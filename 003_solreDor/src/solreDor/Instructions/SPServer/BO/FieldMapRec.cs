@@ -1,6 +1,7 @@
 namespace solreDor.Instructions.SPServer.BO
 {
     using System;
+    using System.Xml.Serialization;
 
     /// <summary>
     /// Marked serializable so instances can be stored or passed through binary serialization; the
@@ -28,6 +29,16 @@ namespace solreDor.Instructions.SPServer.BO
                 this._DestField;
             set => 
                 this._DestField = value;
+        }
+
+        /// <summary>
+        /// Another name of DestField.
+        /// </summary>
+        [XmlIgnore]
+        public string TargetField
+        {
+            get => this.DestField;
+            set => this.DestField = value;
         }
 
         public string SourceField

@@ -401,7 +401,7 @@ namespace solreDor.Instructions.SPServer.Helpers
             {
                 this.Log(ex);
                 
-                Trace.WriteLine(ex.Message);
+                System.Diagnostics.Trace.WriteLine(ex.Message);
             }
         }
 
@@ -620,6 +620,76 @@ namespace solreDor.Instructions.SPServer.Helpers
             {
                 personalizationScope.DeleteWebPart(webPart);
             }
+        }
+
+        /// <summary>
+        /// The helper's own step on a migrated page: it is checked out, then checked in, published
+        /// and approved again.
+        /// </summary>
+        public void Run(PublishingPage page)
+        {
+            CheckOut(page);
+
+            PublishPageAndApprove(page);
+        }
+
+        /// <summary>
+        /// Checks the page in, publishes its draft where the library keeps minor versions, and
+        /// approves it where the library has content approval.
+        /// </summary>
+        private void PublishPageAndApprove(PublishingPage page)
+        {
+            SPFile file = page.ListItem.File;
+
+            if (file.CheckOutType != SPFile.SPCheckOutType.None) file.CheckIn(this.COMMIT_CHANGES_PAGE_DEFINITE_SAVE_COMMENT);
+
+            if (file.Level == SPFileLevel.Draft && page.ListItem.ParentList.EnableMinorVersions) file.Publish(this.COMMIT_CHANGES_PAGE_DEFINITE_SAVE_COMMENT);
+
+            if (page.ListItem.ParentList.EnableModeration) file.Approve(this.COMMIT_CHANGES_PAGE_APPROVAL_COMMENT_END);
+        }
+
+        /// <summary>
+        /// Saves and publishes the page; a failure is logged.
+        /// </summary>
+        public void SafeUpdate(PublishingPage page)
+        {
+            try
+            {
+                page.Update();
+
+                PublishPageAndApprove(page);
+            }
+            catch (Exception ex)
+            {
+                this.Log(ex);
+            }
+        }
+
+        /// <summary>
+        /// Sets the page content of the item and saves it.
+        /// </summary>
+        public void UpdatePageContent(SPListItem li, string content)
+        {
+            SetPageContent(li, content);
+
+            li.Update();
+        }
+
+        /// <summary>
+        /// Makes room for a web part of that type and id: the page's shared one is removed.
+        /// </summary>
+        public void AddWebPartToWPZone(SPListItem page, string id, Type type)
+        {
+            SPLimitedWebPartManager webPartManager = page.File.GetLimitedWebPartManager(PersonalizationScope.Shared);
+
+            WebPart webPart = webPartManager.WebParts.OfType<WebPart>().FirstOrDefault(x => x.ID == id && x.GetType() == type);
+
+            if (webPart != null) webPartManager.DeleteWebPart(webPart);
+        }
+
+        public void UpdateWebPart(SPListItem page, string zoneId, WebPart webPart)
+        {
+            AddWebPart(page, zoneId, webPart);
         }
     }
 }

@@ -16,5 +16,15 @@ namespace solreDor.Instructions.DownloadSpider.BO
         /// </summary>
         Good = Downloaded,
         Broken = Error,
+        /// <summary>
+        /// The migration's names: a source not looked at yet (Empty), found downloaded in the local
+        /// store (Downloaded), unreadable (Error), and the states only the migration gives.
+        /// </summary>
+        NotCalculated = Empty,
+        FoundInCenterLib = Downloaded,
+        FoundUnreadable = Error,
+        NotFoundInCenterLib = 6,
+        FoundLocallyAfterCenterLib = 7,
+        NonExistent = 8,
 	}
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Microsoft.SharePoint;
-using solreDor.DTO;
+using Installer.Spider;
 using solreDor.Instructions.BO;
 using solreDor.Instructions.DTO;
 using solreDor.Instructions.Helpers;
@@ -30,8 +30,8 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
             
             availSites = new List<string>();
 
-            downloadPage.Notify += this.NotifyGeneric;
-            resourceHelper.Notify += this.NotifyGeneric;
+            downloadPage.NotifyEvent += this.NotifyGeneric;
+            resourceHelper.NotifyEvent += this.NotifyGeneric;
 
         }
         /// <summary>
@@ -72,9 +72,9 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
         /// Note, the MigrationState has no affect here, later it is used to determine if we
         /// are ready to SharePointMigrate the document.
         /// </summary>
-        public SerializableDictionary<string, List<KeyValuePair<DownloadDocument, SPDestination>>> CalculateSiteMappings(List<DocEnvelope> docs, bool LocalMigrationOnly, string LocalDirectory)
+        public SDictionary<string, List<KeyValuePair<DownloadDocument, SPDestination>>> CalculateSiteMappings(List<DocEnvelope> docs, bool LocalMigrationOnly, string LocalDirectory)
         {
-            var retValue = new SerializableDictionary<string, List<KeyValuePair<DownloadDocument, SPDestination>>>();
+            var retValue = new SDictionary<string, List<KeyValuePair<DownloadDocument, SPDestination>>>();
 
             foreach (DocEnvelope key in docs)
             {
@@ -340,12 +340,12 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
             //do all internet nice things here if center lib absent
             if (LocalOnly == false && doc.SourceState == SourceStateEnum.NotFoundInCenterLib)
             {
-                DownloadDocument tempDoc = downloadPage.DownloadSiteEntryAndOrResource(new DownloadDocument { SourceUrl = doc.SourceUrl }, LocalDirectory);
+                DownloadDocument tempDoc = downloadPage.ProcessDocument(new DownloadDocument { SourceUrl = doc.SourceUrl }, LocalDirectory);
                 
 
 
                 // NotModified is treated as unreadable here.
-                if (tempDoc.Action == GetDocumentContentActionEnum.NotModified)
+                if (tempDoc.Action == DocumentAction.NotModified)
                     doc.SourceState = SourceStateEnum.FoundUnreadable;
 
                 doc.Error = tempDoc.Error;
@@ -353,7 +353,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                 doc.LocalFilePath = tempDoc.LocalFilePath;
                 doc.CopyChildrenFromRespProps(tempDoc.GetInsertables());
 
-                if (tempDoc.Action == GetDocumentContentActionEnum.Unreadable)
+                if (tempDoc.Action == DocumentAction.Unreadable)
                 {
                     doc.SourceState = SourceStateEnum.FoundUnreadable;
                 }
@@ -373,9 +373,9 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                             Log("newUrl to search against ", newUrl);
 
 
-                            tempDoc = downloadPage.DownloadSiteEntryAndOrResource(new DownloadDocument { SourceUrl = newUrl }, LocalDirectory);
+                            tempDoc = downloadPage.ProcessDocument(new DownloadDocument { SourceUrl = newUrl }, LocalDirectory);
 
-                            if (tempDoc.Action == GetDocumentContentActionEnum.NotModified)
+                            if (tempDoc.Action == DocumentAction.NotModified)
                                 doc.SourceState = SourceStateEnum.FoundUnreadable;
 
                             doc.Error = tempDoc.Error;
@@ -383,7 +383,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                             doc.LocalFilePath = tempDoc.LocalFilePath;
                             doc.CopyChildrenFromRespProps(tempDoc.GetInsertables());
 
-                            if (tempDoc.Action == GetDocumentContentActionEnum.Unreadable)
+                            if (tempDoc.Action == DocumentAction.Unreadable)
                             {
                                 doc.SourceState = SourceStateEnum.FoundUnreadable;
                                 break;

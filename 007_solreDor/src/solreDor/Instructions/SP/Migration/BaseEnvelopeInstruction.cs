@@ -5,8 +5,10 @@ using System.Linq;
 using System.Xml.Serialization;
 using solreDor.Instructions.BO;
 using solreDor.Instructions.DownloadSpider.Helpers;
+using solreDor.Instructions.Helpers;
 using solreDor.Instructions.SP.Migration;
 using fenmemex.SPServices.Instructions;
+using Microsoft.SharePoint;
 
 
 namespace solreDor.Instructions.SP.Migration
@@ -20,7 +22,7 @@ namespace solreDor.Instructions.SP.Migration
         /// <summary>
 		/// Number of parallel threads
 		/// </summary>
-		public int NumberOfThreads;
+		public int NumberOfThreads = 1;
 
 
 		#region Members
@@ -40,7 +42,7 @@ namespace solreDor.Instructions.SP.Migration
 		/// <summary>
 		/// List of selection terms
 		/// </summary>
-		public List<SelectionTerm> SelectionTerms;
+		public List<SelectionTerm> SelectionTerms = new List<SelectionTerm>();
 
 		/// <summary>
 		/// Suggested destinations path
@@ -71,16 +73,16 @@ namespace solreDor.Instructions.SP.Migration
 
 		public virtual bool IsDocument(string fileName)
 		{
-			var fileRef = System.IO.Path.GetExtension(fileName).ToLower();
+			var fileRef = System.IO.Path.GetExtension(fileName).ToLower().TrimStart('.');
 			var formats = "gif,jpeg,png,x-png,jpg".Split(',');
 			return formats.FirstOrDefault(it=>it.Equals(fileRef)) ==null;
 		}
 
 		public virtual bool IsImage(string fileName)
 		{
-			var fileRef = System.IO.Path.GetExtension(fileName).ToLower();
+			var fileRef = System.IO.Path.GetExtension(fileName).ToLower().TrimStart('.');
 			var formats = "jpeg,gif,png,x-png,jpg".Split(',');
-			return formats.FirstOrDefault(it => it.Equals(fileRef)) == null;
+			return formats.FirstOrDefault(it => it.Equals(fileRef)) != null;
 		}
 
 		void ProcessWeb(AbstractInstruction pInstruction, Microsoft.SharePoint.SPWeb pWeb)
@@ -111,6 +113,52 @@ namespace solreDor.Instructions.SP.Migration
 			// web.Name.
 			var docs = _items[web.Name];
 			ProcessWeb(this, web, docs);
+		}
+
+		/// <summary>
+		/// Reads the envelopes, selects them by the selection terms, hands each web's documents to
+		/// ProcessWeb and writes the envelopes back.
+		/// </summary>
+		public override void Run()
+		{
+			_helperInput = new InputHelper() { SharePointUrl = this.SharePointUrl };
+			_helperInput.SetParent(NotifyGeneric);
+			_items = GetSelection(Envelopes);
+			if (_items.Count > 0)
+			{
+				var iterator = new WebIterator() { SharePointUrl = this.SharePointUrl, NumberOfThreads = this.NumberOfThreads, TargetWebs = _items.Keys.ToList() };
+				iterator.SetParent(NotifyGeneric);
+				iterator.WebAction += ProcessWeb;
+				iterator.Run();
+			}
+			WriteEnvelopes(Envelopes);
+		}
+
+		List<string> _webNames;
+
+		/// <summary>
+		/// The web a source document goes to: of the site's webs (their URLs below the site, "" for
+		/// the root web), the longest that begins the source's path.
+		/// </summary>
+		protected string NormalizeName(string sourceName)
+		{
+			if (_webNames == null)
+			{
+				using (var site = new SPSite(this.SharePointUrl))
+					_webNames = site.AllWebs.Names.ToList();
+			}
+			Uri uri;
+			var path = (Uri.TryCreate(sourceName, UriKind.Absolute, out uri) ? uri.AbsolutePath : sourceName).Trim('/') + "/";
+			return _webNames.Where(it => it.Length == 0 || path.StartsWith(it.Trim('/') + "/", StringComparison.OrdinalIgnoreCase))
+				.OrderByDescending(it => it.Length).FirstOrDefault() ?? string.Empty;
+		}
+
+		/// <summary>
+		/// Pages are transformed, images are not.
+		/// </summary>
+		public virtual bool MustBeSkipped(string sourceUrl)
+		{
+			return IsImage(sourceUrl);
 		}
 
 		[XmlIgnore()]
@@ -144,9 +192,9 @@ namespace solreDor.Instructions.SP.Migration
 			// Groups by normalized source name. Each destination becomes its own pair, so a
 			// document with three destinations appears three times under its key. A document with
 			// no destinations adds no pairs, though its key is still created.
-			var ret = _helperInput.Compute(documents, this.SelectionTerms);
+			var ret = _helperInput.GetSelection(documents, this.SelectionTerms);
             
-			Trace("Suggestion Computed from input : {0}", Log.Serialize(ret));
+			Trace("Suggestion Computed from input : {0}", Serializer.ToXmlString(ret));
 			// Compute the destination
 			var tmp = new Dictionary<string, List<KeyValuePair<DownloadDocument, SPDestination>>>();
 			var spSite = new Uri(this.SharePointUrl);
@@ -173,7 +221,7 @@ namespace solreDor.Instructions.SP.Migration
         {
             // Without an output path the input file is overwritten.
             var path = string.IsNullOrEmpty(this.EnvelopesPathOut) ? this.EnvelopesPathIn : this.EnvelopesPathOut;
-            var value = Log.Serialize(envelopes);
+            var value = Serializer.ToXmlString(envelopes);
             System.IO.File.WriteAllText(path, value);
         }
 
@@ -189,7 +237,7 @@ namespace solreDor.Instructions.SP.Migration
                     ret = Deserialize(ret.GetType(), System.IO.File.ReadAllText(envelopes)) as List<DocEnvelope>;
                 }
             }
-            Trace("Registered {0}", Log.Serialize(ret));
+            Trace("Registered {0}", Serializer.ToXmlString(ret));
             return ret;
         }
 
@@ -202,7 +250,7 @@ namespace solreDor.Instructions.SP.Migration
                 if (_nextInstruction != null)
                 {
 
-                    _nextInstruction.RunForNextWorkSite(this.I);
+                    _nextInstruction.Run();
                 }
             }
         }

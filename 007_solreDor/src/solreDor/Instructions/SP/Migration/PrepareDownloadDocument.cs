@@ -5,6 +5,7 @@ using System.Xml.Serialization;
 using solreDor.Instructions.BO;
 using solreDor.Instructions.DownloadSpider.Helpers;
 using solreDor.Instructions.DTO;
+using solreDor.Instructions.Helpers;
 using Microsoft.SharePoint;
 
 
@@ -157,11 +158,11 @@ namespace solreDor.Instructions.SP.Migration
 
             if (_preprocessDocuments != null)
             {
-                Trace("Suggestions before load documents : {0}", Log.Serialize(documents));
+                Trace("Suggestions before load documents : {0}", Serializer.ToXmlString(documents));
                 // The handler may return a different list. With several subscribers, only the last
                 // one's return value is kept.
                 documents = _preprocessDocuments(documents);
-                Trace("Suggestions after load documents : {0}", Log.Serialize(documents));
+                Trace("Suggestions after load documents : {0}", Serializer.ToXmlString(documents));
             }
             // Get the list of destinations
             var envelopes = ComputeSuggestions(documents);
@@ -180,11 +181,11 @@ namespace solreDor.Instructions.SP.Migration
                     {
                         var webs = spSite.AllWebs.Names;
                         _webNames = new List<string>();
-                        // Each name gets a leading "/" so it can be prefix-matched against a
-                        // normalized path.
+                        // Each name gets the site's path in front, as NormalizeName puts it in front
+                        // of a source's path, so the two can be prefix-matched.
                         webs.ToList().ForEach(it
                                                   => _webNames.Add(
-                                                      string.Concat("/", solreDor.Instructions.SP.Model.ModelHelper.GetSubWebUrl(it))));
+                                                      string.Concat(spSite.ServerRelativeUrl.TrimEnd('/'), "/", solreDor.Instructions.SP.Model.ModelHelper.GetSubWebUrl(it))));
                     }
                 }
                 return _webNames;
@@ -237,8 +238,8 @@ namespace solreDor.Instructions.SP.Migration
         {
             // Without an output path the input file is overwritten.
             var path = string.IsNullOrEmpty(this.DownloadDocumentPathOut) ? this.DownloadDocumentPathIn : this.DownloadDocumentPathOut;
-            var result = Log.Serialize(envelopes);
-            Trace("Bf Write envelopes : {0}", path, Log.Serialize(result));
+            var result = Serializer.ToXmlString(envelopes);
+            Trace("Bf Write envelopes {0} : {1}", path, result);
             try
             {
                 // A failing pre-call hook is only reported, and the file is still written.
@@ -262,7 +263,7 @@ namespace solreDor.Instructions.SP.Migration
                     ret = Deserialize(ret.GetType(), System.IO.File.ReadAllText(envelopes)) as List<DocEnvelope>;
                 }
             }
-            Trace("Registered {0}", Log.Serialize(ret));
+            Trace("Registered {0}", Serializer.ToXmlString(ret));
             return ret;
         }
         /// <summary>
@@ -280,7 +281,7 @@ namespace solreDor.Instructions.SP.Migration
                     documents = Deserialize(documents.GetType(), System.IO.File.ReadAllText(this.DownloadDocumentPathIn)) as List<DownloadDocument>;
                 }
             }
-            Trace("Read Downloaded documents >> {0}", Log.Serialize(documents));
+            Trace("Read Downloaded documents >> {0}", Serializer.ToXmlString(documents));
             return documents;
         }
 
@@ -288,7 +289,7 @@ namespace solreDor.Instructions.SP.Migration
         {
             var suggestions = GetMap(docs);
             // Log
-            Trace("Computed Suggestions >> {0}", Log.Serialize(suggestions));
+            Trace("Computed Suggestions >> {0}", Serializer.ToXmlString(suggestions));
             return suggestions;
         }
 

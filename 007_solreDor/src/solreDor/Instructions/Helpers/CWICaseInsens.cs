@@ -1,0 +1,15 @@
+using System;
+
+namespace solreDor.Instructions.Helpers
+{
+    public static class CWICaseInsens
+    {
+        /// <summary>
+        /// Whether the value's text (a Prop's value) equals the text, ignoring case.
+        /// </summary>
+        public static bool CompareIgnoreCase(object value, string text)
+        {
+            return string.Equals(Convert.ToString(value), text, StringComparison.OrdinalIgnoreCase);
+        }
+    }
+}
