@@ -122,7 +122,7 @@ namespace solreDor.Tests
         }
 
         private const string Profiles = "<UserProfiles><Property Name=\"Department\" /><Property Name=\"Office\" /><Property Name=\"Skills\" IsMultivalued=\"true\" />"
-            + "<Property Name=\"Level\" Type=\"int\" /><Property Name=\"HireDate\" Type=\"date\" />"
+            + "<Property Name=\"Level\" Type=\"int\" /><Property Name=\"HireDate\" Type=\"date\" /><Property Name=\"Title\" Type=\"nvarchar\" Length=\"5\" />"
             + "<Profile AccountName=\"CONTOSO\\ann\"><Value Name=\"Department\">Finance</Value><Value Name=\"Office\">B12</Value><Value Name=\"Skills\">Java</Value></Profile>"
             + "<Profile AccountName=\"CONTOSO\\bob\" /><Profile AccountName=\"CONTOSO\\al\" /></UserProfiles>";
 
@@ -141,12 +141,13 @@ namespace solreDor.Tests
             record.Properties.Add(Property("Level", UserProfilePropertySetType.replace, "3"));
             record.Properties.Add(Property("HireDate", UserProfilePropertySetType.replace, "2020-01-02T10:00"));
             record.Properties.Add(Property("Office", UserProfilePropertySetType.clear));
+            record.Properties.Add(Property("Title", UserProfilePropertySetType.Overwrite, "Engineer"));
             var update = new UserProfileUpdate { Url = "http://localhost/sites/up" };
             update.Records.Add(record);
             Run(update);
 
             var ann = XDocument.Load(Farm).Descendants("Profile").First();
-            Assert.Equal(new[] { "Department=Sales", "Skills=Java", "Skills=C#", "Skills=SQL", "Level=3", "HireDate=2020-01-02T10:00:00" },
+            Assert.Equal(new[] { "Department=Sales", "Skills=Java", "Skills=C#", "Skills=SQL", "Level=3", "HireDate=2020-01-02T10:00:00", "Title=Engin" },
                 ann.Elements("Value").Select(v => (string)v.Attribute("Name") + "=" + v.Value));
         }
 

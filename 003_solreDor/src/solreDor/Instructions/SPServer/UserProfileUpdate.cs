@@ -5,6 +5,7 @@ using Microsoft.SharePoint.Administration;
 using System.Xml.Serialization;
 using solreDor.Instructions.BO;
 using Microsoft.Office.Server.UserProfiles;
+using solreDor.Instructions.DTO;
 
 namespace solreDor.Instructions.SPServer
 {
@@ -64,7 +65,8 @@ namespace solreDor.Instructions.SPServer
         /// Applies one PropertyValue to one profile, branching on the core property's type
         /// ("string", "date", "int", "bool") and then on whether it is multivalued. A property name
         /// not found on the profile's subtype is silently skipped. Each branch returns on its own,
-        /// so only a type outside these four reaches the final log line.
+        /// so only a type outside these four reaches PropertyUpdate (the other core types) and the
+        /// final log line.
         /// </summary>
         private void UpdateProperty(UserProfile profile, PropertyValue propertyvalue)
         {
@@ -646,12 +648,144 @@ namespace solreDor.Instructions.SPServer
                 return;
             }//// end of boolean
 
+            // The other core types ("nvarchar", "ntext", "Taxonomy"), with the Overwrite, Append,
+            // Clear and SetIfEmpty operations.
+            PropertyUpdate(profile, propertyvalue);
+
             this.WriteToLog("END -UPDATE_PROPERTY {0}", propertyvalue.Name); // in the end
 
 
             
            
 
+        }
+
+        void PropertyUpdate(UserProfile oProfile, PropertyValue prop)
+        {
+            LogManager.Info(this, "Attempt update profile {0}, up type {1}", prop.Name, ((UserProfilePropertySetType)prop.UpdateType).ToString());
+            // The profile property is matched by exact, case-sensitive name; an unknown name
+            // leaves this null and the next line throws, which Update logs before it moves on to
+            // the next record.
+            var prfProperty = (oProfile.Properties.ToList<ProfileSubtypeProperty>()).FirstOrDefault(x => x.Name == prop.Name);
+            // Properties whose core type is bigint are skipped and never written.
+            if (prfProperty.CoreProperty.Type == "bigint")
+                return;
+            if (prfProperty.CoreProperty.Type == "nvarchar")
+            {
+                LogManager.Info(this, "Update with values {0}", prop.Values.Count == 0 ? "" : prop.Values.Aggregate((i, s) => i + "|" + s));
+                Object value = oProfile[prfProperty.Name].Value;
+                if (prop.UpdateType == UserProfilePropertySetType.SetIfEmpty)
+                {
+                    if (value == null)
+                    {
+                        string value2 = prop.Values.First();
+                        // Only the first supplied value is stored, cut to the core property's
+                        // length; with an empty Values list First() throws.
+                        if (value2.Length > prfProperty.CoreProperty.Length)
+                            value2 = value2.Substring(0, prfProperty.CoreProperty.Length);
+                        oProfile[prfProperty.Name].Value = value2;
+                    }
+                }
+                else if (prop.UpdateType == UserProfilePropertySetType.Overwrite)
+                {
+                    // The field is blanked first so an empty Values list still ends as an empty
+                    // string rather than keeping the old value.
+                    oProfile[prfProperty.Name].Value = string.Empty;
+                    if (prop.Values.Count > 0)
+                    {
+                        string value2 = prop.Values.First();
+                        if (value2.Length > prfProperty.CoreProperty.Length)
+                            value2 = value2.Substring(0, prfProperty.CoreProperty.Length);
+                        oProfile[prfProperty.Name].Value = value2;
+                    }
+                }
+                else if (prop.UpdateType == UserProfilePropertySetType.Clear)
+                {
+                    oProfile[prfProperty.Name].Value = string.Empty;
+                }
+                else if (prop.UpdateType == UserProfilePropertySetType.Append)
+                {
+                    if (oProfile[prfProperty.Name].Value == null)
+                        oProfile[prfProperty.Name].Value = string.Empty;
+                    // The new value is joined straight onto the old one with no separator, and the
+                    // total is cut to the core length, so the added text is the part that gets
+                    // lost. For example, with length 10, "abcdefgh" plus "xyz" gives "abcdefghxy".
+                    string value2 = oProfile[prfProperty.Name].Value + prop.Values.First();
+                    if (value2.Length > prfProperty.CoreProperty.Length)
+                        value2 = value2.Substring(0, prfProperty.CoreProperty.Length);
+                    oProfile[prfProperty.Name].Value = value2;
+                }
+            }
+            else if (prfProperty.CoreProperty.Type == "ntext")
+            {
+                LogManager.Info(this, "Update with values {0}", prop.Values.Count == 0 ? "" : prop.Values.Aggregate((i, s) => i + "|" + s));
+                Object value = oProfile[prfProperty.Name].Value;
+                if (prop.UpdateType == UserProfilePropertySetType.SetIfEmpty)
+                {
+                    if (value == null)
+                    {
+                        string value2 = prop.Values.First();
+                        // Line breaks are removed before truncation, so the length limit counts
+                        // only the characters that remain.
+                        value2 = value2.Replace("\r\n", string.Empty);
+                        if (value2.Length > prfProperty.CoreProperty.Length)
+                            value2 = value2.Substring(0, prfProperty.CoreProperty.Length);
+                        oProfile[prfProperty.Name].Value = value2;
+                    }
+                }
+                else if (prop.UpdateType == UserProfilePropertySetType.Overwrite)
+                {
+                    oProfile[prfProperty.Name].Value = string.Empty;
+                    if (prop.Values.Count > 0)
+                    {
+                        string value2 = prop.Values.First();
+                        value2 = value2.Replace("\r\n", string.Empty);
+                        if (value2.Length > prfProperty.CoreProperty.Length)
+                            value2 = value2.Substring(0, prfProperty.CoreProperty.Length);
+                        oProfile[prfProperty.Name].Value = value2;
+                    }
+                }
+                else if (prop.UpdateType == UserProfilePropertySetType.Clear)
+                {
+                    oProfile[prfProperty.Name].Value = string.Empty;
+                }
+                else if (prop.UpdateType == UserProfilePropertySetType.Append)
+                {
+                    if (oProfile[prfProperty.Name].Value == null)
+                        oProfile[prfProperty.Name].Value = string.Empty;
+                    string value2 = oProfile[prfProperty.Name].Value + prop.Values.First();
+                    // CRLF is stripped from the joined text, so any line breaks already in the
+                    // stored value are removed as well.
+                    value2 = value2.Replace("\r\n", string.Empty);
+                    if (value2.Length > prfProperty.CoreProperty.Length)
+                        value2 = value2.Substring(0, prfProperty.CoreProperty.Length);
+                    oProfile[prfProperty.Name].Value = value2;
+                }
+            }
+            else
+            {
+                // Datetime properties, and any other type not handled above, are left unchanged.
+                if (prfProperty.CoreProperty.Type == "datetime")
+                    return;
+                if (prfProperty.CoreProperty.Type == "Taxonomy")
+                {
+                    // A Taxonomy property with no term set is skipped in every mode.
+                    if (prfProperty.CoreProperty.TermSet != null)
+                    {
+                        ProfileValueCollectionBase values = oProfile[prfProperty.Name];
+                        // Overwrite both clears and adds, Clear only clears, Append only adds, and
+                        // SetIfEmpty does nothing for taxonomy properties.
+                        if ((prop.UpdateType == UserProfilePropertySetType.Overwrite) || (prop.UpdateType == UserProfilePropertySetType.Clear))
+                        {
+                            values.Clear();
+                        }
+                        if ((prop.UpdateType == UserProfilePropertySetType.Overwrite) || (prop.UpdateType == UserProfilePropertySetType.Append))
+                        {
+                            prop.Values.ForEach(x => values.Add(x));
+                        }
+                    }
+                }
+            }
         }
 
         /// <summary>

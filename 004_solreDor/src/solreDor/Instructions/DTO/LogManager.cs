@@ -31,5 +31,15 @@ namespace solreDor.Instructions.DTO
         {
             sender.NotifyException(ex);
         }
+
+        public static void Info(LoggedClass sender, string format, params object[] args)
+        {
+            sender.NotifyInformation(format, args);
+        }
+
+        public static void Error(LoggedClass sender, Exception ex)
+        {
+            sender.NotifyException(ex);
+        }
     }
 }
