@@ -145,6 +145,8 @@ namespace Microsoft.SharePoint.WebPartPages
             {
                 webPart.ID = "g_" + Guid.NewGuid().ToString().Replace('-', '_');
             }
+            var listView = webPart as XsltListViewWebPart;
+            if (listView != null && string.IsNullOrEmpty(listView.ViewGuid)) listView.ViewGuid = HiddenView(listView);
             var record = new WebPartRecord { Id = webPart.ID, Zone = zoneId, Index = zoneIndex, User = user, Definition = Export(webPart) };
             Place(webPart, record);
             parts.Add(new KeyValuePair<AspWebPart, WebPartRecord>(webPart, record));
@@ -275,6 +277,17 @@ namespace Microsoft.SharePoint.WebPartPages
                     new XElement(v3 + "importErrorMessage", "Cannot import this Web Part.")),
                 new XElement(v3 + "data", new XElement(v3 + "properties", values.Select(v =>
                     new XElement(v3 + "property", new XAttribute("name", v.Key), new XAttribute("type", "string"), v.Value)))))).ToString();
+        }
+
+        /// <summary>A list view part added without a view gets a view of its own (untitled) in its list, of the base view its definition names.</summary>
+        private string HiddenView(XsltListViewWebPart part)
+        {
+            var list = Web.ListList.FirstOrDefault(l => l.ID == part.ListId);
+            if (list == null) return part.ViewGuid;
+            var definition = string.IsNullOrEmpty(part.XmlDefinition) ? null : XElement.Parse(part.XmlDefinition);
+            var view = new SPView(list, Guid.NewGuid(), null, definition == null ? "1" : (string)definition.Attribute("BaseViewID") ?? "1", false);
+            lock (FarmFile.Sync) list.ViewList.Add(view);
+            return view.ID.ToString("B").ToUpperInvariant();
         }
 
         private SPView ViewOf(string listName, string viewGuid)

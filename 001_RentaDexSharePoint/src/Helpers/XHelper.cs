@@ -95,7 +95,7 @@ namespace RentaDex.SharePoint.Helpers
             return clone;
         }
 
-        public static string LocalizeString(string s, string defaultResourceFile, uint language)
+        public static string LocalizeString(this string s, string defaultResourceFile, uint language)
         {
             // Each token is resolved separately. Text outside the tokens is kept as is.
             s = ResourceRE.Replace(s, m =>
@@ -157,7 +157,7 @@ namespace RentaDex.SharePoint.Helpers
             }).Where(n => n != null));
         }
 
-        public static string GetAttributeValueOrNull(XElement el, XName attributeName)
+        public static string GetAttributeValueOrNull(this XElement el, XName attributeName)
         {
             XAttribute a = el.Attribute(attributeName);
             if (a != null)

@@ -488,9 +488,7 @@ namespace RentaDex.SharePoint.WPEditor.Helpers
                             var web = file.ParentFolder.ParentWeb;
                             var spList = web.GetList(web.ServerRelativeUrl.TrimEnd(new[] { '/' }) + "/" + list);
                             part2.ListName = spList.ID.ToString("B").ToUpper();
-                            // The base view 0 schema is applied, not the BaseViewID parsed above,
-                            // which serves only as a gate for this branch.
-                            part2.XmlDefinition = spList.GetUncustomizedViewByBaseViewId(0).HtmlSchemaXml;
+                            part2.XmlDefinition = spList.GetUncustomizedViewByBaseViewId(baseViewIdValue).HtmlSchemaXml;
                             // The old view id is cleared so it cannot point at a view belonging to
                             // another list.
                             if (!string.IsNullOrEmpty(part2.ViewGuid)) part2.ViewGuid = string.Empty;
@@ -504,10 +502,11 @@ namespace RentaDex.SharePoint.WPEditor.Helpers
                 var zoneIndexValue = wpElement.GetAttributeValueOrNull("WebPartOrder");
                 int zoneIndex = 0;
 
-                // A part is added only when its zone and a numeric order are both present.
+                // A part is added only when its zone and a numeric order are both present. The
+                // order is 1-based (export writes ZoneIndex + 1), the zone index 0-based.
                 if (part != null && zoneId != null && int.TryParse(zoneIndexValue, out zoneIndex))
                 {
-                    manager.AddWebPart(part, zoneId, zoneIndex);
+                    manager.AddWebPart(part, zoneId, zoneIndex - 1);
                 }
             }
         }

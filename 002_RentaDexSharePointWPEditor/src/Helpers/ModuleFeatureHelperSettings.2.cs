@@ -6,14 +6,9 @@ namespace RentaDex.SharePoint.WPEditor.Helpers
     /// Options for one export run; read by ModuleFeatureHelper for both the file and folder
     /// exports.
     /// </summary>
-    public class ModuleFeatureHelperSettings
+    public partial class ModuleFeatureHelperSettings
     {
-        public Guid FeatureID { get; set; }
-        public string FeatureTitle { get; set; }
-        public bool ExportWebPartIDs { get; set; }
-        public string ExportFolder { get; set; }
-        public bool ElementsFileOnly { get; set; }
-
+        // The settings themselves are declared in ModuleFeatureHelperSettings.cs.
         public ModuleFeatureHelperSettings()
         { 
         }

@@ -3,7 +3,7 @@ namespace RentaDex.SharePoint.WPEditor.Helpers
     /// <summary>
     /// Options for exporting web parts as a feature package.
     /// </summary>
-    public class ModuleFeatureHelperSettings
+    public partial class ModuleFeatureHelperSettings
     {
         ///<summary>
         /// True if only the Elements file is required

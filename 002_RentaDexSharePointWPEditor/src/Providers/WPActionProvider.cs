@@ -442,7 +442,7 @@ namespace RentaDex.SharePoint.WPEditor.Providers
 
             if (CheckFileRequiresCheckOut(wpWrapper.File))
             {
-                return ActionResult.Default;
+                return ActionResult.None;
             }
             
             WPHelper helper = new WPHelper(wpWrapper);
