@@ -12,7 +12,8 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
         /// <summary>
         /// Term export is in SPTerm XML format
         /// </summary>
-        SPTerm
+        SPTerm,
+        XML = SPTerm
     }
 
 }
