@@ -30,6 +30,9 @@ namespace Microsoft.SharePoint.WebPartPages
 
         /// <summary>Whether the part is exported as a v3 .webpart (else as a v2 .dwp).</summary>
         internal virtual bool V3 => false;
+
+        /// <summary>Mono's WebPart throws here (a property grid on a part fails); as in .NET, NotSet unless set.</summary>
+        public override System.Web.UI.WebControls.ContentDirection Direction { get; set; }
     }
 
     public class ListViewWebPart : WebPart

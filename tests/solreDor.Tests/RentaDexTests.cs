@@ -78,7 +78,7 @@ namespace solreDor.Tests
             // parts (one a list view), an empty page and a document; the web part gallery; a
             // library that forces check-out.
             System.IO.File.WriteAllText(fixture.Farm, "<Farm><WebApplication Name=\"SharePoint - 80\" Url=\"http://localhost/\"><Site Url=\"/sites/demo\"><Web Title=\"Demo\">"
-                + "<List Title=\"Pages\" Template=\"DocumentLibrary\" Url=\"Pages\" Id=\"" + Pages + "\" EnableMinorVersions=\"true\" EnableModeration=\"true\">"
+                + "<List Title=\"Pages\" Template=\"DocumentLibrary\" Url=\"Site Pages\" Id=\"" + Pages + "\" EnableMinorVersions=\"true\" EnableModeration=\"true\">"
                 + "<File Name=\"home.aspx\"><Content>&lt;html/&gt;</Content><WebPart ID=\"g_links\" Zone=\"Left\" Index=\"0\">" + Links + "</WebPart>"
                 + "<WebPart ID=\"g_tasks\" Zone=\"Main\" Index=\"0\">" + TaskView + "</WebPart></File>"
                 + "<File Name=\"other.aspx\"><Content>&lt;html/&gt;</Content></File><File Name=\"report.docx\"><Content>report</Content></File></List>"
@@ -113,7 +113,7 @@ namespace solreDor.Tests
             return node;
         }
 
-        private HierarchyNode Page(string page, params string[] below) => Node(new[] { "/sites/demo", "/ (STS#0)", "Pages", page }.Concat(below).ToArray());
+        private HierarchyNode Page(string page, params string[] below) => Node(new[] { "/sites/demo", "/ (STS#0)", "Site Pages", page }.Concat(below).ToArray());
 
         /// <summary>Runs one of the node's visible actions on a new wrapper, as a click on the node's menu does.</summary>
         private ActionResult Run(HierarchyNode node, string action, Action<ObjectWrapper> edit = null)
@@ -172,8 +172,8 @@ namespace solreDor.Tests
             using (var wrapper = root.GetObjectWrapper()) Assert.Equal("SharePoint - 80 (http://localhost)", root.Provider.GetNodeData(root, wrapper).Title);
             walk(root, "");
             const string web = "Site:/sites/demo > Web:/ (STS#0) > ";
-            foreach (var line in new[] { web + "Web:news (STS#0)", web + "Folder:Pages > File:report.docx", web + "Folder:Pages > File:home.aspx > WebPart:(Left: 0) Links",
-                web + "Folder:Pages > File:home.aspx > WebPart:(Main: 0) Tasks > View:View (All Tasks)" })
+            foreach (var line in new[] { web + "Web:news (STS#0)", web + "Folder:Site Pages > File:report.docx", web + "Folder:Site Pages > File:home.aspx > WebPart:(Left: 0) Links",
+                web + "Folder:Site Pages > File:home.aspx > WebPart:(Main: 0) Tasks > View:View (All Tasks)" })
             {
                 Assert.Contains(line, lines);
             }
@@ -265,7 +265,7 @@ namespace solreDor.Tests
             Assert.Equal(new[] { featureId.ToString(), "Home page" }, new[] { "Id", "Title" }.Select(a => (string)feature.Attribute(a)));
             var elements = Path.Combine(folder, "elements.xml");
             var file = XDocument.Load(elements).Descendants().Single(e => e.Name.LocalName == "File");
-            Assert.Equal("Pages", (string)file.Parent.Attribute("Url"));
+            Assert.Equal("Site Pages", (string)file.Parent.Attribute("Url"));
             Assert.Equal(new[] { "home.aspx", "GhostableInLibrary" }, new[] { "Url", "Type" }.Select(a => (string)file.Attribute(a)));
             var view = file.Elements().Single(e => e.Name.LocalName == "View");
             Assert.Equal(new[] { "Main", "1", "Lists/Tasks", "1" }, new[] { "WebPartZoneID", "WebPartOrder", "List", "BaseViewID" }.Select(a => (string)view.Attribute(a)));

@@ -13,7 +13,7 @@ namespace RentaDex.SharePoint.WPEditor.Providers
             : base(url)
         {
             // Only the server-relative path is passed to the web, dropping scheme, host and query.
-            string absolutePath = new Uri(url).AbsolutePath;
+            string absolutePath = Uri.UnescapeDataString(new Uri(url).AbsolutePath);
 
             if (isFolder)
             {
