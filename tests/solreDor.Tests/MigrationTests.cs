@@ -110,6 +110,7 @@ namespace solreDor.Tests
         [Fact]
         public void MergeMigrationMapsUpdatesKnownDocumentsAndAppendsNewOnes()
         {
+            WriteFarm("", "");
             string main;
             var envelopes = Envelopes(out main);
             var added = new DocEnvelope { Source = new DownloadDocument { SourceUrl = source + "news/c.html" } };
@@ -130,10 +131,14 @@ namespace solreDor.Tests
         [Fact]
         public void ItemMetadataSetsTheMetadataOfTheMigratedFiles()
         {
-            WriteFarm("", "<List Title=\"Docs\" Template=\"DocumentLibrary\" Url=\"Docs\"><Field Name=\"Department\" DisplayName=\"Department\" Type=\"Text\" />"
-                + "<File Name=\"a.txt\"><Content>a</Content></File></List>");
+            const string docs = "<List Title=\"Docs\" Template=\"DocumentLibrary\" Url=\"Docs\"><Field Name=\"Department\" DisplayName=\"Department\" Type=\"Text\" />";
+            WriteFarm("", docs + "<File Name=\"a.txt\"><Content>a</Content></File></List>"
+                + "<Web Name=\"sport\">" + docs + "<File Name=\"c.txt\"><Content>c</Content></File></List></Web>");
             string path;
             var envelopes = Envelopes(out path);
+            // A document of a web below another web (news/sport).
+            envelopes["news/sport/c.html"] = new DocEnvelope { Source = new DownloadDocument { SourceUrl = source + "news/sport/c.html" },
+                Destinations = { new SPDestination { DestinationUrl = "/sites/mig/news/sport/Docs/c.txt", MetaData = { new Metadata { Key = "Department", Value = "Sport" } } } } };
             envelopes["news/a.html"].Source.MetaData.Add(new Metadata { Key = "Title", Value = "Page A" });
             envelopes["news/a.html"].Destinations[0].DestinationUrl = "/sites/mig/news/Docs/a.txt";
             envelopes["news/a.html"].Destinations[0].MetaData.Add(new Metadata { Key = "Department", Value = "Sales" });
@@ -145,6 +150,7 @@ namespace solreDor.Tests
             var file = Files("news", "Docs")["a.txt"];
             Assert.Equal("Sales", Value(file, "Department"));
             Assert.Equal("Page A", Value(file, "Title"));
+            Assert.Equal("Sport", Value(Files("sport", "Docs")["c.txt"], "Department"));
             Directory.Delete(folder, true);
         }
 

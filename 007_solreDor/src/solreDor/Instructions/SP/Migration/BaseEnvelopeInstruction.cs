@@ -109,9 +109,8 @@ namespace solreDor.Instructions.SP.Migration
 
 		void ProcessWeb(Microsoft.SharePoint.SPWeb web, WebActionEventArgs e)
 		{
-			// Throws when no documents were grouped under this web name, so the keys must match
-			// web.Name.
-			var docs = _items[web.Name];
+			// The documents were grouped under the web's URL below the site, as AllWebs.Names gives it.
+			var docs = _items[web.ServerRelativeUrl.Substring(web.Site.ServerRelativeUrl.TrimEnd('/').Length).Trim('/')];
 			ProcessWeb(this, web, docs);
 		}
 
