@@ -16,6 +16,8 @@ namespace Microsoft.SharePoint
         internal readonly SPList List;
         internal int ItemId;
         private Guid uniqueId = Guid.NewGuid();
+        /// <summary>Whether the code set Modified since the last save: the save keeps that value, as SharePoint does.</summary>
+        private bool modifiedSet;
         internal readonly SPFolder FolderOf;
         internal readonly SPFile FileOf;
         internal SPFolder Container;
@@ -62,6 +64,7 @@ namespace Microsoft.SharePoint
             {
                 var field = FieldOf(fieldName);
                 Values[field == null ? fieldName : field.InternalName] = Store(value);
+                modifiedSet |= string.Equals(fieldName, "Modified", StringComparison.OrdinalIgnoreCase);
             }
         }
 
@@ -172,7 +175,10 @@ namespace Microsoft.SharePoint
 
         private void Commit(bool stamp)
         {
+            Values.TryGetValue("Modified", out object modified);
             if (stamp) Stamp(ItemId == 0);
+            if (modifiedSet) Values["Modified"] = modified;
+            modifiedSet = false;
             foreach (var field in List.FieldList.OfType<TaxonomyField>()) field.ResolveWssIds(this);
             if (ItemId == 0) List.AddItem(this);
             FarmFile.Commit();

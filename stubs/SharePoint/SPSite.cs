@@ -108,14 +108,18 @@ namespace Microsoft.SharePoint
 
         internal SPUser EnsureUser(string login, bool commit)
         {
-            var user = impl.Users.FirstOrDefault(u => Urls.Same(u.LoginName, login));
-            if (user == null)
+            // One at a time: workers of one run on several webs of the site add the same user.
+            lock (impl.Users)
             {
-                user = new SPUser(impl.NextPrincipalId++, login, login.Split('\\').Last(), false);
-                impl.Users.Add(user);
-                if (commit) FarmFile.Commit();
+                var user = impl.Users.FirstOrDefault(u => Urls.Same(u.LoginName, login));
+                if (user == null)
+                {
+                    user = new SPUser(impl.NextPrincipalId++, login, login.Split('\\').Last(), false);
+                    impl.Users.Add(user);
+                    if (commit) FarmFile.Commit();
+                }
+                return user;
             }
-            return user;
         }
 
         internal SPGroup FindGroup(string name) => impl.GroupList.FirstOrDefault(g => Urls.Same(g.Name, name));

@@ -159,7 +159,7 @@ namespace solreDor.Tests
         {
             const string pages = "<List Title=\"Pages\" Template=\"DocumentLibrary\" Url=\"Pages\">";
             WriteFarm(pages + "</List>", pages + "<File Name=\"b.aspx\"><Value Name=\"SourceUrl\">SOURCEnews/b.html</Value>"
-                + "<Value Name=\"PublishingPageContent\">&lt;a href=\"../index.html\"&gt;home&lt;/a&gt; &lt;a href=\"a.html\"&gt;A&lt;/a&gt;</Value></File></List>");
+                + "<Value Name=\"PublishingPageContent\">&lt;div&gt;&lt;a href=\"../index.html\"&gt;home&lt;/a&gt;&lt;/div&gt; &lt;a href=\"a.html\"&gt;A&lt;/a&gt;</Value></File></List>");
             string path;
             var envelopes = Envelopes(out path);
             File.WriteAllText(Farm, File.ReadAllText(Farm).Replace("SOURCE", source));
@@ -168,9 +168,10 @@ namespace solreDor.Tests
             envelopes["index.html"].Destinations[0].MigrationState = envelopes["news/a.html"].Destinations[0].MigrationState = DestinationStateEnum.Migrated;
             Write(path, envelopes.Values);
 
-            Run(new FixLinksInstruction { SharePointUrl = SiteUrl, EnvelopesPathIn = path });
+            var logs = Run(new FixLinksInstruction { SharePointUrl = SiteUrl, EnvelopesPathIn = path });
+            Assert.Contains(logs, l => l.Message == "Fixing Links on page /sites/mig/news/Pages/b.aspx");
             var page = Files("news", "Pages")["b.aspx"];
-            Assert.Equal("<a href=\"/sites/mig/Pages/default.aspx\">home</a> <a href=\"/sites/mig/news/Pages/a.aspx\">A</a>", Value(page, "PublishingPageContent"));
+            Assert.Equal("<div><a href=\"/sites/mig/Pages/default.aspx\">home</a></div> <a href=\"/sites/mig/news/Pages/a.aspx\">A</a>", Value(page, "PublishingPageContent"));
             Assert.Equal("2.0", (string)page.Attribute("Version"));
             Directory.Delete(folder, true);
         }

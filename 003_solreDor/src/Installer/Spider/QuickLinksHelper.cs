@@ -131,19 +131,18 @@ namespace Installer.Spider
             bool update = false;
             XElement xElem = GetXElem(li);
 
-            // FirstAttribute is dereferenced unguarded, so a top-level div with no attributes
-            // throws here.
+            // A top-level div with no attributes is passed over.
             XElement innerDiv = xElem.Elements("div").FirstOrDefault
                                 (
                                     div =>
-                                    div.FirstAttribute.Value.Contains("MSO_ContentDiv")
+                                    div.FirstAttribute != null && div.FirstAttribute.Value.Contains("MSO_ContentDiv")
                                 );
             if (innerDiv == null)
             {
                 innerDiv = xElem.Elements("div").FirstOrDefault
                                 (
                                     div =>
-                                    div.FirstAttribute.Value.Contains("T_O_C")
+                                    div.FirstAttribute != null && div.FirstAttribute.Value.Contains("T_O_C")
                                 );
             }
             if (innerDiv != null)

@@ -25,7 +25,7 @@ namespace solreDor.Instructions.SPServer
         {
             // The map is reloaded from file on every web visited.
             this.UrlMap = this.UrlMapPath.LoadUrlMap();
-            SPList list = web.Lists["Master Page Settings"];
+            SPList list = web.Lists[PublishingPageHelper.STR_PagesLibrary];
             // The message labels do not match these values: they are check-out, moderation and
             // minor-version flags.
             object[] args = new object[] { list.ForceCheckout, list.EnableModeration, list.EnableMinorVersions };
@@ -56,7 +56,7 @@ namespace solreDor.Instructions.SPServer
             {
                 foreach (SPListItem listItem in list.Items)
                 {
-                    if (base.IsCancelling)
+                    if (base.StopPending)
                     {
                         break;
                     }
@@ -71,12 +71,12 @@ namespace solreDor.Instructions.SPServer
                     else
                     {
                         object[] objArray3 = new object[] { listItem.Url };
-                        this.LogDebug("Processing {0}!{1}", objArray3);
-                        SPListItem li = file.Item;
+                        this.LogDebug("Processing {0}!", objArray3);
                         // Modified is captured before link rewriting so the original date can be
                         // written back.
-                        object version = li["Modified"];
-                        this._flh.UpdateLinks(this.UrlMap, file);
+                        object version = file.Item["Modified"];
+                        this._flh.FixLinks(this.UrlMap, file);
+                        SPListItem li = file.Item;
                         // Reassigning the field marks it changed so the save includes it.
                         li["Page Content"] = li["Page Content"];
                         li["Modified"] = version;

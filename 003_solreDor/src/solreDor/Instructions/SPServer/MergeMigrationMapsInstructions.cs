@@ -30,6 +30,7 @@ namespace solreDor.Instructions.SPServer
         #endregion Properties
 
         private MigrationMapHelper mmh = new MigrationMapHelper();
+        private MigrationHelper mh;
         private InputHelper ih = new InputHelper();
         private FixLinksHelper flh;
 

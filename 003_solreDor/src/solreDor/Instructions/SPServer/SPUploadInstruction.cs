@@ -12,7 +12,9 @@ namespace solreDor.Instructions.SPServer
     using System.Threading;
     using System.Xml.Linq;
     using Microsoft.SharePoint;
-    using solreDor.Instructions.BO.Constants;
+    using solreDor.Instructions.DownloadSpider.BO;
+    using solreDor.Instructions.DTO.Extensions;
+    using solreDor.Instructions.Helpers;
     using solreDor.Instructions.SPServer.Extensions;
 
     public class SPUploadInstruction : AbstractInstruction
@@ -54,7 +56,7 @@ namespace solreDor.Instructions.SPServer
             var result = string.Empty;
             try
             {
-                if (page.SourceState == DocumentType.Web)
+                if (page.SourceState == SourceStateEnum.Online)
                 {
                     result = page.Content;
                     this.Log("HTML FROM WEB {0}", page.Content);
@@ -62,7 +64,7 @@ namespace solreDor.Instructions.SPServer
                 else
                 {
                     // RAW = FROM FILE...
-                    result = page.LocalFilePath.ReadFileAsString();
+                    result = System.IO.File.ReadAllText(page.LocalFilePath);
                 }
 
                 // Null and whitespace-only input both become empty, so the steps below never see
@@ -70,7 +72,7 @@ namespace solreDor.Instructions.SPServer
                 if (result == null)
                     result = string.Empty;
 
-                if (result.IsNullOrWhitespace())
+                if (result.IsNoText())
                     result = string.Empty;
 
                 var bodyContent = default(XElement);
@@ -78,7 +80,7 @@ namespace solreDor.Instructions.SPServer
                 try
                 {
                     // There should be a single BODY
-                    bodyContent = result.GetXElementsFromHtml()
+                    bodyContent = result.FenmeMex_GetXElem()
                             .Descendants("body")
                             .FirstOrDefault();
                 }
@@ -87,14 +89,14 @@ namespace solreDor.Instructions.SPServer
                 // IF WE FOUND A BODY, SEND IT BACK
                 if (bodyContent != null)
                 {
-                    result = bodyContent.GetHtmlContent();
+                    result = bodyContent.GetContent();
                 }
                 else
                 {
                     // Otherwise Cleanup if it is a fragment...
                     var safeHtmlFragmentContent = mh.ExtractSegment(result, "body");
                     // If no body segment is found either, the whole content is kept as it stands.
-                    if (!safeHtmlFragmentContent.IsNullOrWhitespace())
+                    if (!safeHtmlFragmentContent.IsNoText())
                     {
                         result = safeHtmlFragmentContent;
                     }
@@ -107,17 +109,16 @@ namespace solreDor.Instructions.SPServer
                 }
 
                 var lf = new LinkFixer();
-                // Links are fixed against the page's source URL before compression, because the
-                // compressed text can no longer be searched.
-                result = lf.FixContent(page.SourceUrl, result);
+                // Links are fixed against the page's source URL before the white space is
+                // compressed.
+                result = lf.AbsoluteUrls(page.SourceUrl, result);
                 result = result.GZipCompress();
             }
             catch (Exception ex)
             {
                 this.LogException(ex);
-                // On failure the caller gets the exception text, uncompressed, instead of
-                // compressed HTML.
-                result = ex.ToDetailedString();
+                // On failure the caller gets the exception text instead of the HTML.
+                result = ex.ToString();
             }
 
             return result;
@@ -160,8 +161,8 @@ namespace solreDor.Instructions.SPServer
                         {
                             // Matches documents whose Filename or File Name property equals
                             // "home".
-                            Predicate = SelectionPredicate.AndEqual,
-                            Property = "Filename,File_x0020_Name".SplitLabels(),
+                            Predicate = SelectionPredicate.isEqual,
+                            Property = new Prop("Filename,File_x0020_Name".Split(',')),
                             Text = "home"
                         }
                     }
@@ -178,17 +179,51 @@ namespace solreDor.Instructions.SPServer
             // FLAT LIST
             SiteDocuments = GetXmlDocuments(DownloadDocumentPathIn);
 
+            // One worker a web, NumberOfThreads of them at a time; each migrates the envelopes
+            // that go to its web.
+            var jobs = GetJobsByWebUrls(SiteDocuments).ToList();
+            var count = Math.Max(NumberOfThreads, 1);
+            for (int i = 0; i < jobs.Count && !StopPending; i += count)
+            {
+                var events = new List<AutoResetEvent>();
+                foreach (var job in jobs.Skip(i).Take(count))
+                {
+                    var sm = new SiteMigrator { SharePointUrl = job.Key, LocalOnly = LocalMigrationOnly };
+                    sm.SetParent(NotifyGeneric);
+                    sm.OnNotifyCompleted += MigratePort;
+                    Migrators.Add(sm);
+                    var worker = new BackgroundWorker { WorkerSupportsCancellation = true };
+                    Threads.Add(worker);
+                    events.Add(new AutoResetEvent(false));
+                    CreateConsumerThread(worker, new object[] { events.Last(), sm,
+                        SiteDocuments.Where(e => job.Value.Any(kv => e.Destinations.Contains(kv.Value))).ToList() });
+                }
+                events.ForEach(e => e.WaitOne());
+            }
+
+            // Then the links of the pages of each web to the migrated documents.
+            FLHelper.SetParent(NotifyGeneric);
+            foreach (var job in jobs)
+            {
+                using (var site = new SPSite(job.Key))
+                using (var web = site.OpenWeb())
+                {
+                    if (web.IsPublishingWeb())
+                        FLHelper.FixLinks(web, SiteDocuments);
+                }
+            }
+
             ProcessInput(SiteDocuments);
         }
 
         private void ProcessInput(List<DocEnvelope> SiteDocuments)
         {
             // With no output path the file read in is overwritten with the current state.
-            var DownloadDocumentPathOut = this.DownloadDocumentPathOut.IsNullOrWhitespace()
+            var DownloadDocumentPathOut = this.DownloadDocumentPathOut.IsNoText()
                                             ? this.DownloadDocumentPathIn
                                             : this.DownloadDocumentPathOut;
-            var safeString = SiteDocuments.SerializeIntoString();
-            DownloadDocumentPathOut.CreateFile(safeString);
+            var safeString = Serializer.ToXmlString(SiteDocuments);
+            FileHelper.CreateTextFile(DownloadDocumentPathOut, safeString);
         }
 
 
@@ -201,12 +236,11 @@ namespace solreDor.Instructions.SPServer
 
             // An empty path or a path that is not a file gives an empty list, so the run writes an
             // empty list to the output.
-            if (!DownloadDocumentPathIn.IsNullOrWhitespace())
+            if (!DownloadDocumentPathIn.IsNoText())
             {
-                if (DownloadDocumentPathIn.IsValidFile())
+                if (System.IO.File.Exists(DownloadDocumentPathIn))
                 {
-                    items = DownloadDocumentPathIn.ReadFileAsString()
-                                .DeserializeXml<List<DocEnvelope>>();
+                    items = MMHelper.LoadDocument(DownloadDocumentPathIn);
                 }
                 else
                 {
@@ -241,9 +275,10 @@ namespace solreDor.Instructions.SPServer
                         .ToList()
                         .ForEach(current =>
                         {
-                            // Building the Uri throws on a relative or malformed target URL, which
+                            // Without a target URL, the web the strategy proposed (EffectiveSPSite)
+                            // below SharePointUrl. Building the Uri throws on a malformed URL, which
                             // stops the whole grouping.
-                            var url = current.TargetUrl;
+                            var url = current.TargetUrl ?? new Uri(new Uri(SharePointUrl), current.EffectiveSPSite).ToString();
                             // Targets are grouped by web URL; a document with several destinations
                             // lands in several groups, once for each destination.
                             var web = new Uri(url).GetWebApplicableUrl();
@@ -251,7 +286,7 @@ namespace solreDor.Instructions.SPServer
                             {
                                 results.Add(web, new List<KeyValuePair<DownloadDocument, SPDestination>>());
                             }
-                            results[web].Add(new KeyValuePair<DownloadDocument, SPDestination>(item, current));
+                            results[web].Add(new KeyValuePair<DownloadDocument, SPDestination>(item.Source, current));
                         });
                 }
             });
@@ -288,8 +323,8 @@ namespace solreDor.Instructions.SPServer
             }
             catch (Exception exx)
             {
-                // The error text is built but not logged, so a failing batch ends quietly.
-                var mess = exx.ToDetailedString();
+                var mess = exx.ToString();
+                this.LogError(mess);
             }
             finally
             {
@@ -305,7 +340,7 @@ namespace solreDor.Instructions.SPServer
         void MigratePort(SiteMigrator sm, KeyValuePair<DownloadDocument, SPDestination> work)
         {
             // Reload newer version based on source document envelope
-            var envelope = SiteDocuments.FirstOrDefault(doc => doc.Destinations.FirstOrDefault(dest => dest == work.Value) != null);
+            var envelope = SiteDocuments.FirstOrDefault(doc => doc.Destinations.FirstOrDefault(d => d == work.Value) != null);
             // Both lookups compare by reference, so the destination is found only while the shared
             // SiteDocuments list still holds the same SPDestination object.
             var dest = envelope.Destinations.FirstOrDefault(destination => destination == work.Value);
@@ -316,7 +351,7 @@ namespace solreDor.Instructions.SPServer
             if (now.Second == 0 && !idle)
             {
                 TimeSpan d = DateTime.Now - lastTime;
-                if (d.Seconds > 10)
+                if (d.TotalSeconds > 10)
                 {
                     try
                     {
@@ -376,12 +411,12 @@ namespace solreDor.Instructions.SPServer
         }
 
         #region ThreadPool stuff
-        private void CreateConsumerThread(BackgroundWorker worker)
+        private void CreateConsumerThread(BackgroundWorker worker, object argument)
         {
             // Set up the event handlers.
             worker.DoWork += new DoWorkEventHandler(bw_DoWork);
             worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(w_RunWorkerCompleted);
-            worker.RunWorkerAsync();
+            worker.RunWorkerAsync(argument);
         }
         #endregion ThreadPool stuff
     }

@@ -445,6 +445,13 @@ namespace solreDor.Instructions.Helpers {
         }
 
         /// <summary>
+        /// The HTML without its font tags (their text kept).
+        /// </summary>
+        public string ClearFontTags(string html) {
+            return Regex.Replace(html, @"</?font\b[^>]*>", string.Empty, RegexOptions.IgnoreCase);
+        }
+
+        /// <summary>
         /// The resource an address names, as the migration matches it in other addresses: its file
         /// name in lower case.
         /// </summary>

@@ -81,7 +81,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
 
         public void FixLinks(SPWeb web, List<DocEnvelope> documents)
         {
-            this.Log("Fixing Links on pages in site ", (object)web.EnsureUerUrl());
+            this.Log("Fixing Links on pages in site {0}", (object)web.EnsureUerUrl());
             Dictionary<string, string> dictionary = new Dictionary<string, string>();
             foreach (DocEnvelope doc in documents.Where(new Func<DocEnvelope, bool>(FixLinksHelper.ShouldPageBeRedirected)).ToList())
             {
@@ -120,12 +120,12 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
             string contentHtml = _PageHelper.GetPageContent(page);
 
             SPListItem pageItem = page.ListItem;
-            this.Log("Fixing Links on page  ", (object)pageItem.File.ServerRelativeUrl);
+            this.Log("Fixing Links on page  {0}", (object)pageItem.File.ServerRelativeUrl);
             
             XElement xNode = _QuickLinksHelper.GetXElem(pageItem);
             // Only img elements are handed to _FixLink on this path.
             List<XElement> links = xNode.Descendants((XName)"img").ToList<XElement>();
-            this.Log("Links count: ", (object)links.Count);
+            this.Log("Links count: {0}", (object)links.Count);
                             
             links.ForEach(_FixLink);
             
@@ -177,7 +177,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
         public void FixLinks(Dictionary<string, string> docs, PublishingPage page)
         {
 
-            this.Log("Fixing Links on page ", (object)page.ListItem.File.ServerRelativeUrl);
+            this.Log("Fixing Links on page {0}", (object)page.ListItem.File.ServerRelativeUrl);
 
             // Get the HTML of the page
             string contentHtml = _PageHelper2.GetPageContent(page);
@@ -216,11 +216,11 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
         {
 
             SPListItem item = page.Item;
-            this.Log("Fixing Links on page ", (object)page.ServerRelativeUrl);
+            this.Log("Fixing Links on page {0}", (object)page.ServerRelativeUrl);
 
             // Get the HTML of the page
             string contentHtml = _PageHelper2.GetPageContent(item);
-            this.Log("Url lengh: ", (object)contentHtml.Length);
+            this.Log("Url lengh: {0}", (object)contentHtml.Length);
             
             // An empty base address is passed, so only links that can be resolved without a page
             // location are repaired.
@@ -232,7 +232,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
 
         public void FixLinks(SPFile file, List<solreDor.Instructions.BO.DocEnvelope> documents)
         {
-            this.Log("Fixing Links on pages in site ", (object)file.Url);
+            this.Log("Fixing Links on pages in site {0}", (object)file.Url);
             Dictionary<string, string> dictionary = new Dictionary<string, string>();
             foreach (DocEnvelope doc in documents.Where(new Func<DocEnvelope, bool>(FixLinksHelper.ShouldFileBeRedirected)).ToList())
             {
@@ -243,13 +243,13 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
 
         internal void FixPageLinks(PublishingPage page, string oldUrl, string newUrl)
         {
-            this.Log("Fixing links on page ", (object)page.ListItem.File.ServerRelativeUrl);
+            this.Log("Fixing links on page {0}", (object)page.ListItem.File.ServerRelativeUrl);
             string contentHtml = _PageHelper2.GetPageContent(page);
             // The match is ordinal and case-sensitive. Every occurrence is replaced, and the page
             // is saved only when at least one was found.
             if (contentHtml.Contains(oldUrl))
             {
-                this.Log("Replacing link ", (object)oldUrl);
+                this.Log("Replacing link {0}", (object)oldUrl);
                 contentHtml = contentHtml.Replace(oldUrl, newUrl);
                 this._PageHelper2.SetPageContent(page, contentHtml);
                 // Keywords are set before SafeUpdate so that they are saved in the same update as
@@ -263,7 +263,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
         /// A document is redirected only if it was downloaded and its first destination has a
         /// non-empty address and is marked Migrated. Any later destinations are ignored.
         /// </summary>
-        private static bool ShouldPageBeRedirected(DocEnvelope doc)
+        internal static bool ShouldPageBeRedirected(DocEnvelope doc)
         {
             return doc.Source.SourceState == SourceStateEnum.Downloaded
                 && doc.Destinations.Count() > 0
@@ -285,11 +285,11 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                 return;
             if (url.EndsWith("/") || !url.Contains("/Pages/"))
                 return;
-            // Leading and trailing slashes are trimmed before "/Pages/" is removed, and again
+            // Leading and trailing slashes are trimmed before "/Pages/" becomes "/", and again
             // after, so the result never starts or ends with a slash.
             url = url.Trim(new char[] { '/' });
-            url = url.Replace("/Pages/", "").Trim(new char[] { '/' });
-            this.Log("Link changed: ", (object)attribute.Value, (object)url);
+            url = url.Replace("/Pages/", "/").Trim(new char[] { '/' });
+            this.Log("Link changed: {0} -> {1}", (object)attribute.Value, (object)url);
             attribute.Value = url;
         }
 
@@ -308,6 +308,21 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                 && doc.Destinations.Count() > 0
                 && !doc.Destinations.ElementAt(0).DestinationUrl.IsNoText()
                 && doc.Destinations.ElementAt(0).MigrationState == DestinationStateEnum.Migrated;
+        }
+    }
+
+    public static class UrlMapExtensions
+    {
+        /// <summary>
+        /// The URL map in the file at the path: an envelope file (the migration map), each migrated
+        /// document's source address to its new address, as FixLinks(web, documents) builds it.
+        /// </summary>
+        public static Dictionary<string, string> LoadUrlMap(this string path)
+        {
+            Dictionary<string, string> dictionary = new Dictionary<string, string>();
+            foreach (DocEnvelope doc in new MigrationMapHelper().LoadDocument(path).Where(FixLinksHelper.ShouldPageBeRedirected))
+                dictionary[doc.Source.FullUrl] = doc.Destinations.First<Destination>().DestinationUrl;
+            return dictionary;
         }
     }
 }

@@ -11,7 +11,7 @@ using solreDor.Instructions.DTO;
 using solreDor.Instructions.Helpers;
 using solreDor.Instructions.SP;
 using solreDor.Instructions.SPServer;
-using solreDor.Instructions.SPServer.Extention;
+using solreDor.Instructions.SPServer.Extensions;
 using solreDor.Instructions.SPServer.Helpers;
 using solreDor.Instructions.SPServer.Properties;
 using solreDor.Instructions.SPServer.TaxonomyNS;
@@ -43,13 +43,13 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
 
             // All helpers report through this class's notification handler so their messages reach
             // the same log.
-            lf.Notify += NotifyGeneric;
-            ih.Notify += NotifyGeneric;
-            th.Notify += NotifyGeneric;
-            qlh.Notify += NotifyGeneric;
-            rh.Notify += NotifyGeneric;
-            ph.Notify += NotifyGeneric;
-            cf.Notify += NotifyGeneric;
+            lf.NotifyEvent += NotifyGeneric;
+            ih.NotifyEvent += NotifyGeneric;
+            th.NotifyEvent += NotifyGeneric;
+            qlh.NotifyEvent += NotifyGeneric;
+            rh.NotifyEvent += NotifyGeneric;
+            ph.NotifyEvent += NotifyGeneric;
+            cf.NotifyEvent += NotifyGeneric;
         }
 
         #region File Upload
@@ -59,19 +59,19 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
         /// </summary>
         public SPListItem UploadDoc(DownloadDocument source, SPDestination dest, SPFolder root)
         {
-            var meta = source.MetaData.OverrideList(dest.MetaData);
+            var meta = source.MetaData.Override(dest.MetaData);
             NotifyDebug(Resources.DownloadGenericFilterExtention, source.SourceUrl);
 
             //-> ##################
             //-> # set filename
             //-> ################
-            var filename = rh.GetFilename(source.SourceUrl);
-            Metadata name = meta.FirstOrDefault(x => x.Key.eq("Name"));
+            var filename = rh.GetFileName(source.SourceUrl);
+            Metadata name = meta.FirstOrDefault(x => x.Key.CaseInsensitiveEquals("Name"));
             // A "Name" metadata entry, after destination metadata has overridden the source
             // metadata, replaces the file name taken from the source url.
-            filename = name == null ? rh.GetFilename(source.SourceUrl) : name.Value;
+            filename = name == null ? rh.GetFileName(source.SourceUrl) : name.Value;
 
-            var SDF = root.SubFolderPathRelativeToParent();
+            var SDF = root.Url;
             SPListItem fileitem = null;
 
             try
@@ -81,21 +81,21 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                 //-> ##################
                 //-> # get target library
                 //-> ##################
-                var web = root.OpenWebTo();
+                var web = root.ParentWeb;
                 // The target url is the folder path without a trailing slash plus the file name,
                 // used to check whether the file already exists.
-                var url = "{0}/{1}".F(root.SubFolderPathRelativeToParent().TrimEnd('/'), filename);
+                var url = "{0}/{1}".FormatWith(root.Url.TrimEnd('/'), filename);
 
-                var doc = web.GetFileTo(url);
+                var doc = web.GetFile(url);
 
                 //-> ##################
                 //-> # upload or replace file
                 //-> ##################
                 if (!doc.Exists)
                 {
-                    var file = source.LocalFilePath.ReadFileTo();
+                    var file = File.ReadAllBytes(source.LocalFilePath);
                     doc = root.Files.Add(filename, file, true);
-                    doc.UpdateTo();
+                    doc.Update();
                 }
 
                 source.Action = DocumentAction.Updated;
@@ -103,7 +103,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                 NotifyDebug(Resources.MigrationHelperEndingUploadDocument, source.SourceUrl,
                                                                            doc.Url);
 
-                fileitem = doc.ItemTo();
+                fileitem = doc.Item;
             }
             catch (Exception ex)
             {
@@ -115,7 +115,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                 // callers must handle a null item.
                 source.Action = DocumentAction.Error;
                 source.Error = ex.ToString();
-                ex.TryLogTo(this);
+                LogError(ex);
             }
 
             return fileitem;
@@ -127,17 +127,17 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
 
         public SPList EnsureFields(SPList list)
         {
-            var fh = ListHelper.gi();
+            var fh = new SP.ListHelper();
             try
             {
                 // The handler is attached only for this call and always removed in the finally
                 // block, so repeated calls do not stack notifications on the shared helper.
-                fh.Notify += NotifyGeneric;
-                fh.EnsureFieldsTo(list, Resources.CreteWebPageDocumentType_field_Contet_id);
+                fh.NotifyEvent += NotifyGeneric;
+                fh.EnsureField(list, Resources.CreteWebPageDocumentType_field_Contet_id);
             }
             finally
             {
-                fh.Notify -= NotifyGeneric;
+                fh.NotifyEvent -= NotifyGeneric;
             }
 
             return list;
@@ -164,6 +164,9 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                 // # load list
                 // #############     
                 list = web.Lists[id];
+                // The list keeps the title it is looked up by; its URL keeps the sanitized name.
+                list.Title = title;
+                list.Update();
             }
 
             return list;
@@ -180,34 +183,34 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
         public SPFile UploadPage(DownloadDocument page, SPDestination dest,
                                    SPSite site, SPWeb web, PublishingWeb pubWeb)
         {
-            var meta = page.MetaData.OverrideList(dest.MetaData);
+            var meta = page.MetaData.Override(dest.MetaData);
             NotifyDebug(Resources.DownloadGenericFilterExtention, page.SourceUrl);
 
             //-> ################
             //-> # set filename
             //-> ################
-            var filename = rh.GetFilename(page.SourceUrl);
-            Metadata name = meta.FirstOrDefault(x => x.Key.eq("Name"));
+            var filename = rh.GetFileName(page.SourceUrl);
+            Metadata name = meta.FirstOrDefault(x => x.Key.CaseInsensitiveEquals("Name"));
             filename = name == null ? filename : name.Value;
 
             var webPageName = filename.makeSPFriendly();
             PageLayout layoutPage = null;
 
             //Check if layout is set in destination
-            var layout = meta.FirstOrDefault(x => x.Key.eq("_ui.formet"));
+            var layout = meta.FirstOrDefault(x => x.Key.CaseInsensitiveEquals("_ui.formet"));
             // A layout given in metadata is looked up by name; without one the web's default page
             // layout is used.
             if (layout != null)
             {
-                layoutPage = ph.FindPageLayout(pubWeb, layout.Value);
+                layoutPage = ph.GetPageLayout(pubWeb, layout.Value);
             }
             else
             {
                 //if no PageLayout is specified in "Destintion" Load default page layout
-                layoutPage = pubWeb.GetDefaultPageLayout();
+                layoutPage = pubWeb.DefaultPageLayout;
             }
             string pageContent = string.Empty;
-            var pageContentField = meta.FirstOrDefault(x => x.Key.eq("PublishingPageContent"));
+            var pageContentField = meta.FirstOrDefault(x => x.Key.CaseInsensitiveEquals("PublishingPageContent"));
             // Content given in metadata is used as is; only otherwise is the downloaded page
             // converted with absolute links.
             if (pageContentField != null)
@@ -219,7 +222,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                 pageContent = SetAbsoluteLinks(page);
             }
 
-            var valTabFieldValueTo = meta.FirstOrDefault(x => x.Key.eq("ValueTabFieldValues"));
+            var valTabFieldValueTo = meta.FirstOrDefault(x => x.Key.CaseInsensitiveEquals("ValueTabFieldValues"));
             var tabFieldValues = new List<String>();
             if (valTabFieldValueTo != null)
             {
@@ -241,12 +244,12 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
 
         public static string CalcPageName(string fileName)
         {
-            var rh = ResourceHelper.gi();
+            var rh = ResourceHelper.Get();
 
             // #######################
             // # calc new filename
             // #######################
-            var pageName = rh.GetFilename(fileName);
+            var pageName = rh.GetFileName(fileName);
             var ext = Path.GetExtension(pageName);
             var fromNot = Path.GetFileNameWithoutExtension(pageName);
 
@@ -264,8 +267,8 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
 
         internal string ExtractSegment(string html, string type)
         {
-            var openTag = "<{0}".F(type);
-            var closeTag = "</{0}>".F(type);
+            var openTag = "<{0}".FormatWith(type);
+            var closeTag = "</{0}>".FormatWith(type);
             var result = "";
 
             var start = html.IndexOf(openTag, StringComparison.OrdinalIgnoreCase);
@@ -305,28 +308,27 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
         /// </summary>
         public string SetAbsoluteLinks(string html)
         {
-            var lh = Installer.Spider.QuickLinksHelper.gi();
+            var lh = qlh;
             // Links are rewritten on the parsed document and written back through the same helper,
             // so the returned markup is the serialised form, not the input string.
-            var doc = lh.LoadDoc(html);
+            var doc = lh.GetXElem(html);
 
             var linkElements = doc.Descendants("a").ToList();
 
             linkElements.ForEach(x =>
             {
-                var attr = x.Attributes().FirstOrDefault(p => p.Name.ToString().eq("href"));
+                var attr = x.Attributes().FirstOrDefault(p => p.Name.ToString().CaseInsensitiveEquals("href"));
                 if (attr != null)
                 {
                     var val = attr.Value;
-                    // Only hrefs containing "htm" are touched; trailing slashes are trimmed before
-                    // and after removing "htm#", so a value such as "page.htm#/" ends up as
-                    // "page." with the anchor text following.
+                    // Only hrefs containing "htm" are touched; trailing slashes are trimmed and the
+                    // anchor after "htm#" is dropped, so "page.htm#sec" becomes "page.htm".
                     if (val.Contains("htm"))
                     {
                         if (val.EndsWith("htm") || val.Contains("htm#"))
                         {
                             val = val.TrimEnd('/');
-                            val = val.Replace("htm#", "");
+                            val = val.Contains("htm#") ? val.Substring(0, val.IndexOf("htm#") + 3) : val;
                             val = val.TrimEnd('/');
                             attr.SetValue(val);
                         }
@@ -334,7 +336,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                 }
             });
 
-            return lh.SaveDoc(doc);
+            return lh.GetContent(doc);
         }
 
         #endregion

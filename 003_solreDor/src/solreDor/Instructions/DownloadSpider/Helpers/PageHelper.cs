@@ -8,7 +8,7 @@ using System.Linq;
 using System.Security;
 using System.Web.UI.WebControls.WebParts;
 using solreDor.Instructions.Helpers;
-using solreDor.Logs;
+using solreDor.Instructions.DTO;
 using WebPart = System.Web.UI.WebControls.WebParts.WebPart;
 using PersonalizationScope = System.Web.UI.WebControls.WebParts.PersonalizationScope;
 
@@ -98,10 +98,10 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
             SPFile file = null;
             PublishingPage page;
 
-            // Pages are matched by their OldPageURL value, so a rerun for the same source updates
+            // Pages are matched by their OldPageUrl value, so a rerun for the same source updates
             // that page instead of adding a new one. The value is XML-escaped because it goes into
             // CAML.
-            query.Query = string.Format("<Where><Eq><FieldRef Name='OldPageURL' /><Value Type='Url'>{0}</Value></Eq></Where>", SecurityElement.Escape(oldUrl));
+            query.Query = string.Format("<Where><Eq><FieldRef Name='OldPageUrl' /><Value Type='Url'>{0}</Value></Eq></Where>", SecurityElement.Escape(oldUrl));
             SPListItemCollection coll = publishingWeb.PagesList.GetItems(query);
             if (coll.Count > 0)
             {
@@ -115,10 +115,9 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                 pageNameNew = pageNameNew.Replace("*", "");
                 pageNameNew = pageNameNew.Replace("?", "");
                 pageNameNew = pageNameNew.Replace("#", "");
-                // This loops over the characters of the literal text, brackets and dash included,
-                // removing "%" followed by each of them. The '.' branch never fires because '.' is
-                // not in that text.
-                char[] array = "[A-Za-z0-9]".ToList().ToArray();
+                // Removes "%" followed by any letter or digit. The '.' branch never fires because
+                // '.' is not among them.
+                char[] array = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789".ToArray();
                 foreach (char ch in array)
                 {
                     pageNameNew = pageNameNew.Replace((ch == '.') ? @"\" : string.Concat('%', ch), string.Empty);
@@ -179,6 +178,28 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
             file.Item["OldPageUrl"] = new SPFieldUrlValue { Url = oldUrl, Description = title };
             file.Item.SystemUpdate();
             return file;
+        }
+
+        /// <summary>
+        /// The page of that name in the web's pages library, made with the layout and the HTML (or,
+        /// for the same source address, updated), its source address kept in OldPageUrl and
+        /// SourceUrl; checked in and approved where the library wants it.
+        /// </summary>
+        public SPFile UploadWebPageTo(PublishingWeb pubWeb, string name, PageLayout layout, string html, string sourceUrl, List<string> tabValues)
+        {
+            SPFile file = CreatePublishingPage(pubWeb, name, layout, html, name, sourceUrl, true);
+            file.Item["SourceUrl"] = sourceUrl;
+            file.Item.SystemUpdate();
+            CommitChanges(file);
+            return file;
+        }
+
+        /// <summary>
+        /// The URL without the characters SharePoint does not allow in a page's URL.
+        /// </summary>
+        internal string RemoveInvalidCharactersFromPageUrl(string url)
+        {
+            return System.Text.RegularExpressions.Regex.Replace(url ?? string.Empty, "[~\"#%&*:<>?\\\\{|}]", string.Empty);
         }
 
         public SPFile CreateRedirectpage(SPWeb web, string redirectUrl)
@@ -342,7 +363,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
             }
 
             string pageNameNew = pageName;
-            char[] array = "[A-Za-z0-9]".ToList().ToArray();
+            char[] array = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789".ToArray();
             foreach (char ch in array)
             {
                 pageNameNew = pageNameNew.Replace((ch == '.') ? @"\" : string.Concat('%', ch), string.Empty);

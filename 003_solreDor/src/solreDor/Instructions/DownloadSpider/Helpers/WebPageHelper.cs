@@ -12,5 +12,13 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
         {
             return html.GetXmlDocument();
         }
+
+        /// <summary>
+        /// The exception as a short text: its type and message, without the stack trace.
+        /// </summary>
+        public static string CleanStackTrace(System.Exception ex)
+        {
+            return ex.GetType().Name + ": " + ex.Message;
+        }
     }
 }

@@ -5,7 +5,7 @@ namespace solreDor.Instructions.SPServer.Extensions
     using System;
     using System.Xml;
     using System.Xml.Linq;
-    using solreDor.Instructions.DownloadSpider.Destinations;
+    using WebPageHelper = solreDor.Instructions.DownloadSpider.Helpers.WebPageHelper;
     using solreDor.Instructions.SPServer;
     using solreDor.Instructions.SPServer.Helpers;
 
@@ -27,7 +27,7 @@ namespace solreDor.Instructions.SPServer.Extensions
             {
                 rawHtml = "<!DOCTYPE html PUBLIC \"-//W3C//DTD XHTML 1.0 Transitional//EN\"\r\nxmlns=\"http://www.w3.org/1999/xhtml\">" + rawHtml;
             }
-            XmlDocument rawHtmlDoc = rawHtml.GetRawHtmlDoc();
+            XmlDocument rawHtmlDoc = WebPageHelper.LoadHtmlDoc(rawHtml);
             return XElement.Load(new XmlNodeReader(rawHtmlDoc));
         }
 
@@ -37,7 +37,7 @@ namespace solreDor.Instructions.SPServer.Extensions
         public static XElement GetXElem(this SPListItem li)
         {
             PageHelper cacheHelper = new PageHelper();
-            string rawHtml = cacheHelper.GetPageBodyHtml(li);
+            string rawHtml = cacheHelper.GetPageContent(li);
             return rawHtml.GetXElem();
         }
     }

@@ -161,9 +161,9 @@ namespace solreDor.Instructions.SPServer.Helpers
                 string cleanedName = pageName.Replace(FileExtension.PAGE, "").Replace(".aspx", "")
                     .Replace(" ", "");
 
-                // Each character of the name, taken from last to first, is replaced by the first
-                // character of the current cleaned name, passing through ObjectHelper.ForEach.
-                ObjectHelper.ForEach(pageName.Reverse().ToList(), a => cleanedName = cleanedName.Replace(a, cleanedName.First()));
+                // Each character that a file name cannot hold becomes a hyphen, passing through
+                // ObjectHelper.ForEach.
+                ObjectHelper.ForEach(Path.GetInvalidFileNameChars().ToList(), a => cleanedName = cleanedName.Replace(a, '-'));
 
                 if (!cleanedName.Contains(FileExtension.ASPX))
 
@@ -498,7 +498,7 @@ namespace solreDor.Instructions.SPServer.Helpers
             // angle brackets become hyphens, so "A/B|C" turns into "AB-C".
             foreach (KeyValuePair<string, string> k in invalidchars) pageName = pageName.Replace(k.Key, k.Value);
 
-            ObjectHelper.ForEach(pageName.Reverse().ToList(), a => pageName = pageName.Replace(a, pageName.First()));
+            ObjectHelper.ForEach(Path.GetInvalidFileNameChars().ToList(), a => pageName = pageName.Replace(a, '-'));
 
             string baseName = pageName;
 

@@ -26,7 +26,7 @@ namespace solreDor.Instructions.SPServer.Helpers
         /// </summary>
         public bool StopPending = false;
         public bool LocalOnly = false;
-        ListHelper listHelper = new ListHelper();
+        SP.ListHelper listHelper = new SP.ListHelper();
         PageHelper pageHelper = new PageHelper();
         MigrationMapHelper migrationMapHelper = new MigrationMapHelper();
         MigrationHelper migrationHelper = new MigrationHelper();
@@ -38,13 +38,13 @@ namespace solreDor.Instructions.SPServer.Helpers
         public SiteMigrator()
         {
             Sites = new Dictionary<string, List<KeyValuePair<DownloadDocument, SPDestination>>>();
-            pageHelper.Notify +=  NotifyGeneric;
-            migrationHelper.Notify += NotifyGeneric;
-            inputHelper.Notify += NotifyGeneric;
-            fixLinksHelper.Notify += NotifyGeneric;
-            migrationMapHelper.Notify += NotifyGeneric;
-            resourceHelper.Notify += NotifyGeneric;
-            listHelper.Notify += NotifyGeneric;
+            pageHelper.NotifyEvent += NotifyGeneric;
+            migrationHelper.NotifyEvent += NotifyGeneric;
+            inputHelper.NotifyEvent += NotifyGeneric;
+            fixLinksHelper.NotifyEvent += NotifyGeneric;
+            migrationMapHelper.NotifyEvent += NotifyGeneric;
+            resourceHelper.NotifyEvent += NotifyGeneric;
+            listHelper.NotifyEvent += NotifyGeneric;
         }
 
 
@@ -97,12 +97,12 @@ namespace solreDor.Instructions.SPServer.Helpers
             }
 
             int i = 0;
-            LogMessage("ProcessSite {0}: {1} chunks", url, chunks.Count());
+            Log("ProcessSite {0}: {1} chunks", url, chunks.Count());
             foreach(List<KeyValuePair<DownloadDocument, SPDestination>> chunk in chunks)
             {
                 int index = i;
                 ++i;
-                LogMessage("ProcessSite chunk #  {0}", index);
+                Log("ProcessSite chunk #  {0}", index);
                 // A failure in one batch is logged and the next batch still runs.
                 try
                 {
@@ -123,7 +123,7 @@ namespace solreDor.Instructions.SPServer.Helpers
                     LogError(ex);
 	            }
             }
-            LogMessage("done with ProcessSite {0}", url);
+            Log("done with ProcessSite {0}", url);
         }
 
         private List<KeyValuePair<DownloadDocument, SPDestination>> ProcessChunk(string url, List<KeyValuePair<DownloadDocument, SPDestination>> destinations,

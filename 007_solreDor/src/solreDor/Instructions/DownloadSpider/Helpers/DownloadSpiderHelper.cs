@@ -121,7 +121,8 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                 {
                     string destUrl = this.GetSharePointUrl(key, ddd);
 
-                    if (! ExtendLongHelper.StartsWith(destUrl, "LocalMigrationOnlyLocation" , StringComparison.CurrentCultureIgnoreCase)) 
+                    // An address already below SharePointUrl (as GetSharePointUrl makes it) is kept.
+                    if (! ExtendLongHelper.StartsWith(destUrl, "LocalMigrationOnlyLocation" , StringComparison.CurrentCultureIgnoreCase) && ! ExtendLongHelper.StartsWith(destUrl, SharePointUrl, StringComparison.OrdinalIgnoreCase)) 
                         destUrl = string.Format("{0}/{1}", SharePointUrl.TrimEnd('/'), destUrl.TrimStart('/'));
 
                     ddd.EffectiveSPSite = destUrl;
