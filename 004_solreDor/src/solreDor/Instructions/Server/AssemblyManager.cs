@@ -7,7 +7,7 @@ using solreDor.Instructions.DTO;
 
 namespace solreDor.Instructions.Server
 {
-    class AssemblyManager : LoggedClass
+    public class AssemblyManager : LoggedClass
     {
         List<string> assemblies = new List<string>();
         public AssemblyManager()

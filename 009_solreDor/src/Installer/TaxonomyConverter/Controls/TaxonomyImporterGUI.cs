@@ -11,6 +11,7 @@ namespace Installer.TaxonomyConverter.Controls
     using solreDor.Instructions.SPServer.TaxonomyNS;
     using solreDor.Instructions.UI;
 
+    [GUIAttrib(typeof(ImportTaxonomyInstruction))]
     public partial class TaxonomyImporterGUI : UserControl, IInstructionGUI
     {
         #region Properties
@@ -30,22 +31,24 @@ namespace Installer.TaxonomyConverter.Controls
 
         public void InstructionPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            throw new NotSupportedException();
         }
 
         public void SetInstruction(AbstractInstruction instr)
         {
-            throw new NotSupportedException();
         }
 
         public void SetInstructionControl(object ctrl)
         {
-            throw new NotSupportedException();
+            var xmlControl = ctrl as XmlInstructionControl;
+            if (xmlControl != null)
+            {
+                this.SetInstructionControl(xmlControl);
+            }
         }
 
         public Type TypeOfInstruction()
         {
-            throw new NotSupportedException();
+            return typeof(ImportTaxonomyInstruction);
         }
 
         #endregion Public methods
@@ -53,10 +56,10 @@ namespace Installer.TaxonomyConverter.Controls
         private void LoadTermGroups(Microsoft.SharePoint.Taxonomy.TermStore store)
         {
             // Each store's groups are walked in turn and every term set of every group is
-            // appended, so the list holds term sets, not groups, from all stores.
+            // appended (with its group and store), so the list holds term sets, not groups, from all stores.
             store.Groups.ToList().ForEach((group)=>
                 {
-                    this.YTermGroups.Items.AddRange(group.TermSets.ToList().ToArray());
+                    this.YTermGroups.Items.AddRange(group.TermSets.Select(set => new SPTermSetItem { Group = group, Name = set.Name, TermSet = set, TermStore = store }).ToArray());
                 });
         }
 
@@ -83,7 +86,7 @@ namespace Installer.TaxonomyConverter.Controls
         private void btnSaveInstruction_Click(object sender, EventArgs e)
         {
             var instruction = this.GetInstruction();
-            var instructionContent = instruction.GetXml();
+            var instructionContent = instruction.Serialize();
             // Throws if SetInstructionControl was never given a control, because
             // InstructionControl stays null.
             this.InstructionControl.SetInstructionContent(instructionContent);
@@ -106,14 +109,16 @@ namespace Installer.TaxonomyConverter.Controls
             var instr = new ImportTaxonomyInstruction();
             instr.SiteUrl = this.tbSiteUrl.Text.Trim();
 
-            // Only an SPTermSetItem selection sets the ids; with no selection, or another item
-            // type, the instruction carries only the site address.
+            instr.TermsPath = this.csvFilePath;
+
+            // Only an SPTermSetItem selection sets the ids; with no selection the instruction
+            // carries only the site address and the file.
             var group = this.YTermGroups.SelectedItem as SPTermSetItem;
 
             if (group != null)
             {
-                instr.TermSetId = group.TermSet;
-                instr.TermStoreId = group.TermStore;
+                instr.TermSetId = group.TermSet.Id;
+                instr.TermStoreId = group.TermStore.Id;
             }
 
             return instr;

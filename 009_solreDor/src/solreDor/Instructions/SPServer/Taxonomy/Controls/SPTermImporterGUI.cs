@@ -48,10 +48,7 @@ namespace solreDor.Instructions.SPServer.Taxonomy.Controls
                 {
                     // ensure the correct grouping is applied, per term store.
                     var tStoreText = item.TermStore.Id.ToString();
-                    // Groups are looked up by Header, but new groups get the store name as Header,
-                    // not the id text, so this lookup only matches when a store's name equals its
-                    // id string; otherwise each item gets a fresh group.
-                    var lvg = lstSites.Groups.OfType<ListViewGroup>().FirstOrDefault(l => l.Header == tStoreText);
+                    var lvg = lstSites.Groups.OfType<ListViewGroup>().FirstOrDefault(l => l.Name == tStoreText);
 
                     if (lvg == null)
                     {
@@ -148,11 +145,9 @@ namespace solreDor.Instructions.SPServer.Taxonomy.Controls
                     if (info == typeof(TermSetToCsvInstruction))
                     {
                         var instr = new TermSetToCsvInstruction();
-                        if (lstSites.Items.Count > 0)
+                        if (lstSites.SelectedItems.Count > 0)
                         {
-                            // The first row in the list is used, not the selected row, so changing
-                            // the selection does not change the ids written here.
-                            var lvItem = lstSites.Items[0];
+                            var lvItem = lstSites.SelectedItems[0];
                             // A row whose Tag is not an SPTermSetItem makes item null and the next
                             // line throws; the catch below then reports it and returns null.
                             SPTermSetItem item = lvItem.Tag as SPTermSetItem;
@@ -167,15 +162,15 @@ namespace solreDor.Instructions.SPServer.Taxonomy.Controls
                     // Only reached when the instruction type is not TermSetToCsvInstruction; since
                     // TypeOfInstruction always returns ImportTaxonomyInstruction, this path is the
                     // one taken.
-                    var accinstruction = (ImportTaxonomyInstruction)TypeSupport.CreateInstruction(typeof(ImportTaxonomyInstruction), this._drv.XmlResult);
+                    var accinstruction = (ImportTaxonomyInstruction)InstructionCoordinator.Desearilize(typeof(ImportTaxonomyInstruction), this._drv.XmlResult);
                     
                        
-                    // With no rows loaded yet the instruction keeps whatever ids came from the
+                    // With no row selected the instruction keeps whatever ids came from the
                     // driver's XML.
-                    if (lstSites.Items.Count > 0)
+                    if (lstSites.SelectedItems.Count > 0)
                     {
-                        // set to first item
-                        var lvItem = lstSites.Items[0];
+                        // set to the selected item
+                        var lvItem = lstSites.SelectedItems[0];
                         SPTermSetItem item = lvItem.Tag as SPTermSetItem;
                         accinstruction.TermSetId = item.TermSet.Id;
                         accinstruction.TermStoreId = item.TermStore.Id;
@@ -222,9 +217,9 @@ namespace solreDor.Instructions.SPServer.Taxonomy.Controls
             if (OnInstructionUpdated != null)
             {
                 // GetInstruction returns null when no driver is set or building failed, and
-                // SerializeToStr on null throws here.
+                // Serialize on null throws here.
                 AbstractInstruction instruction = this.GetInstruction();
-                string strxml = instruction.SerializeToStr();
+                string strxml = instruction.Serialize();
                 OnInstructionUpdated(this, strxml);
             }
         }
@@ -238,7 +233,7 @@ namespace solreDor.Instructions.SPServer.Taxonomy.Controls
             if (OnInstructionUpdated != null)
             {
                 var instr = GetInstruction();
-                string strxml = instr.SerializeToStr();
+                string strxml = instr.Serialize();
                 OnInstructionUpdated(this, strxml);
             }
         }
