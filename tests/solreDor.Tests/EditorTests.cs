@@ -71,20 +71,36 @@ namespace solreDor.Tests
             Assert.Empty(sets["11111111-0000-0000-0000-000000000002"]);
         }
 
-        [Fact]
-        public void TermImporterPutsTheSelectedRowsTermSetIntoTheXml()
+        /// <summary>The term importer's list once its rows are loaded.</summary>
+        private ListView Rows()
         {
-            var driver = Show("SPTermImporterGUI", new ImportTaxonomyInstruction { SiteUrl = Site, TermsPath = file });
             var list = Controls(form).OfType<ListView>().Single();
             for (int i = 0; i < 200 && list.Items.Count < 3; i++)
             {
                 Application.DoEvents();
                 Thread.Sleep(50);
             }
+            return list;
+        }
+
+        [Fact]
+        public void TermImporterPutsTheSelectedRowsTermSetIntoTheXml()
+        {
+            var driver = Show("SPTermImporterGUI", new ImportTaxonomyInstruction { SiteUrl = Site, TermsPath = file });
+            var list = Rows();
             // One group a store; the rows in the farm's order.
             Assert.Equal(new[] { "Managed Metadata Service", "Second Store" }, list.Groups.Cast<ListViewGroup>().Select(g => g.Header));
             list.Items[2].Selected = true;
             RunsInTheSecondStore(driver, file);
+        }
+
+        [Fact]
+        public void TermImporterGivenAnExportPutsTheSelectedRowIntoTheExportXml()
+        {
+            var driver = Show("SPTermImporterGUI", new TermSetToCsvInstruction());
+            Rows().Items[2].Selected = true;
+            var instruction = InstructionCoordinator.FromString<TermSetToCsvInstruction>(driver.XmlResult);
+            Assert.Equal(new object[] { Store2, Pays2, "Geo" }, new object[] { instruction.TermStoreId, instruction.TermSetId, instruction.GroupName });
         }
 
         [Fact]

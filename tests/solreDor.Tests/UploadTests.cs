@@ -66,7 +66,7 @@ namespace solreDor.Tests
 
             var root = XDocument.Load(Farm).Descendants("Web").First();
             var news = root.Elements("Web").Single();
-            Assert.Equal("<p>Hello</p><a href=\"/sites/mig/news/Pages/a.aspx\">A</a><a href=\"/sites/mig/Documents/doc.pdf\">doc</a>", Content(root, "Pages", "index.aspx"));
+            Assert.Equal("<p>Hello</p> <a href=\"/sites/mig/news/Pages/a.aspx\">A</a> <a href=\"/sites/mig/Documents/doc.pdf\">doc</a>", Content(root, "Pages", "index.aspx"));
             Assert.Equal("<a href=\"/sites/mig/Pages/index.aspx\">home</a>", Content(news, "Pages", "a.aspx"));
             Assert.Equal("%PDF", Content(root, "Documents", "doc.pdf"));
             var envelopes = (List<DocEnvelope>)Serializer.FromXmlString(typeof(List<DocEnvelope>), File.ReadAllText(map));

@@ -66,7 +66,7 @@ namespace Installer.Spider
                 rawHtml = string.Format("<div id='junk'>{0}</div>", rawHtml);
             }
             XmlDocument doc = WebPageHelper.LoadHtmlDoc(rawHtml);
-            XElement xElem = XElement.Parse(doc.OuterXml);
+            XElement xElem = XElement.Parse(doc.OuterXml, LoadOptions.PreserveWhitespace);
 
             return xElem;
         }

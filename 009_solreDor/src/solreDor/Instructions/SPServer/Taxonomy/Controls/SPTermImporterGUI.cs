@@ -159,9 +159,7 @@ namespace solreDor.Instructions.SPServer.Taxonomy.Controls
                         return instr;
                     }
                     
-                    // Only reached when the instruction type is not TermSetToCsvInstruction; since
-                    // TypeOfInstruction always returns ImportTaxonomyInstruction, this path is the
-                    // one taken.
+                    // Only reached when the instruction type is not TermSetToCsvInstruction.
                     var accinstruction = (ImportTaxonomyInstruction)InstructionCoordinator.Desearilize(typeof(ImportTaxonomyInstruction), this._drv.XmlResult);
                     
                        
@@ -195,8 +193,9 @@ namespace solreDor.Instructions.SPServer.Taxonomy.Controls
 
         public void SetInstruction(AbstractInstruction instr)
         {
-
+            _instructionType = instr.GetType();
         }
+        private Type _instructionType = typeof(ImportTaxonomyInstruction);
         private InstructionControlDriver _drv;
         public void SetInstructionControl(object ctrl)
         {
@@ -207,10 +206,10 @@ namespace solreDor.Instructions.SPServer.Taxonomy.Controls
             }
         }
 
-        // Always reports the import type, whatever instruction types the attribute lists.
+        // The type of the instruction the control was given (one of those the attribute lists).
         public Type TypeOfInstruction()
         {
-            return typeof(ImportTaxonomyInstruction);
+            return _instructionType;
         }
         private void btnSelectAll_Click(object sender, EventArgs e)
         {
