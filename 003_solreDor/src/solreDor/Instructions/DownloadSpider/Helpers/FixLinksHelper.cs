@@ -82,13 +82,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
         public void FixLinks(SPWeb web, List<DocEnvelope> documents)
         {
             this.Log("Fixing Links on pages in site {0}", (object)web.EnsureUerUrl());
-            Dictionary<string, string> dictionary = new Dictionary<string, string>();
-            foreach (DocEnvelope doc in documents.Where(new Func<DocEnvelope, bool>(FixLinksHelper.ShouldPageBeRedirected)).ToList())
-            {
-                // The map goes from the old source address to the new address. If two documents
-                // share a source, the later one wins.
-                dictionary[doc.Source.FullUrl] = doc.Destinations.First<Destination>().DestinationUrl;
-            }
+            Dictionary<string, string> dictionary = UrlMap(documents);
             PublishingWeb publishingWeb = web.PublishingWeb();
             PublishingPageCollection publishingPages = publishingWeb.GetPublishingPages();
             SPList list = web.GetList(string.Concat(web.ServerRelativeUrl.TrimEnd('/'), "/", PublishingPageHelper.STR_PagesLibrary));
@@ -260,10 +254,24 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
         }
 
         /// <summary>
+        /// The map of the documents to redirect, from the old source address to the new address.
+        /// </summary>
+        internal static Dictionary<string, string> UrlMap(IEnumerable<DocEnvelope> documents)
+        {
+            Dictionary<string, string> dictionary = new Dictionary<string, string>();
+            foreach (DocEnvelope doc in documents.Where(new Func<DocEnvelope, bool>(FixLinksHelper.ShouldPageBeRedirected)).ToList())
+            {
+                // If two documents share a source, the later one wins.
+                dictionary[doc.Source.FullUrl] = doc.Destinations.First<Destination>().DestinationUrl;
+            }
+            return dictionary;
+        }
+
+        /// <summary>
         /// A document is redirected only if it was downloaded and its first destination has a
         /// non-empty address and is marked Migrated. Any later destinations are ignored.
         /// </summary>
-        internal static bool ShouldPageBeRedirected(DocEnvelope doc)
+        private static bool ShouldPageBeRedirected(DocEnvelope doc)
         {
             return doc.Source.SourceState == SourceStateEnum.Downloaded
                 && doc.Destinations.Count() > 0
@@ -319,10 +327,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
         /// </summary>
         public static Dictionary<string, string> LoadUrlMap(this string path)
         {
-            Dictionary<string, string> dictionary = new Dictionary<string, string>();
-            foreach (DocEnvelope doc in new MigrationMapHelper().LoadDocument(path).Where(FixLinksHelper.ShouldPageBeRedirected))
-                dictionary[doc.Source.FullUrl] = doc.Destinations.First<Destination>().DestinationUrl;
-            return dictionary;
+            return FixLinksHelper.UrlMap(new MigrationMapHelper().LoadDocument(path));
         }
     }
 }
