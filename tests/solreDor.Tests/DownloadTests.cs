@@ -178,10 +178,15 @@ namespace solreDor.Tests
             {
                 { "http://old.example/a.html", "/sites/new/Pages/a.aspx" },
                 { "http://old.example/b.html", "/sites/new/Pages/b.aspx" },
+                { "http://old.example/index.html", "/sites/new/Pages/index.aspx" },
             };
-            string html = "<a href=\"http://old.example/a.html\">A</a> <a href='b.html'>B</a> <a href=\"c.html\">C</a>";
-            Assert.Equal("<a href=\"/sites/new/Pages/a.aspx\">A</a> <a href='/sites/new/Pages/b.aspx'>B</a> <a href=\"c.html\">C</a>",
+            // A link within the page stays; one with a fragment keeps it.
+            string html = "<a href=\"#top\">T</a> <a href=\"http://old.example/a.html#top\">A</a> <a href='b.html'>B</a> <a href=\"c.html\">C</a>";
+            Assert.Equal("<a href=\"#top\">T</a> <a href=\"/sites/new/Pages/a.aspx#top\">A</a> <a href='/sites/new/Pages/b.aspx'>B</a> <a href=\"c.html\">C</a>",
                 new LinkFixer().UpgradeUrls("http://old.example/index.html", html, docs));
+            // By the end of the address, a relative link keeping its fragment.
+            Assert.Equal("<a href=\"/sites/new/news/Pages/b.aspx#top2\">B</a>",
+                new LinkFixer().UpgradeUrlsBySuffix("http://old.example/index.html", "<a href=\"/news/b.html#top2\">B</a>", new Dictionary<string, string> { { "news/b.html", "/sites/new/news/Pages/b.aspx" } }));
         }
 
         [Fact]

@@ -92,6 +92,13 @@ namespace solreDor.Tests
             Assert.Equal(new[] { "Managed Metadata Service", "Second Store" }, list.Groups.Cast<ListViewGroup>().Select(g => g.Header));
             list.Items[2].Selected = true;
             RunsInTheSecondStore(driver, file);
+            // With XML that does not read, a click reports the error and changes nothing.
+            string error = null;
+            driver.OnError += e => error = e.Message;
+            driver.XmlControl.SetInstructionContent("<ImportTaxonomyInstruction");
+            list.Items[1].Selected = true;
+            Assert.NotNull(error);
+            Assert.Equal("<ImportTaxonomyInstruction", driver.XmlResult);
         }
 
         [Fact]

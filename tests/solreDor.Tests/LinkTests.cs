@@ -35,7 +35,7 @@ namespace solreDor.Tests
                 + "<List Title=\"Pages\" Template=\"DocumentLibrary\" Url=\"Pages\" ForceCheckout=\"true\" EnableModeration=\"true\" EnableMinorVersions=\"true\">"
                 + "<Field Name=\"PublishingPageContent\" DisplayName=\"Page Content\" Type=\"Note\" />"
                 + "<File Name=\"a.aspx\"><Value Name=\"Modified\">2020-01-02T10:00:00</Value><Value Name=\"PublishingPageContent\">"
-                + "&lt;a href=\"http://old.example/news/b.html\"&gt;B&lt;/a&gt; &lt;img src='http://old.example/logo.png' /&gt; &lt;a href=\"http://old.example/c.html\"&gt;C&lt;/a&gt;</Value></File>"
+                + "&lt;a href=\"http://old.example/news/b.html#part2\"&gt;B&lt;/a&gt; &lt;img src='http://old.example/logo.png' /&gt; &lt;a href=\"http://old.example/c.html\"&gt;C&lt;/a&gt;</Value></File>"
                 + "</List></Web></Site></WebApplication></Farm>");
             var map = Path.Combine(Path.GetTempPath(), "solreDor-urlmap-" + System.Guid.NewGuid().ToString("N") + ".xml");
             File.WriteAllText(map, Serializer.ToXmlString(new[]
@@ -54,7 +54,7 @@ namespace solreDor.Tests
             var list = XDocument.Load(Farm).Descendants("List").Single();
             Assert.Equal(new[] { "true", "true", "true" }, new[] { "ForceCheckout", "EnableModeration", "EnableMinorVersions" }.Select(a => (string)list.Attribute(a)));
             var values = list.Element("File").Elements("Value").ToDictionary(v => (string)v.Attribute("Name"), v => v.Value);
-            Assert.Equal("<a href=\"/sites/links/news/Pages/b.aspx\">B</a> <img src='/sites/links/Images/logo.png' /> <a href=\"http://old.example/c.html\">C</a>", values["PublishingPageContent"]);
+            Assert.Equal("<a href=\"/sites/links/news/Pages/b.aspx#part2\">B</a> <img src='/sites/links/Images/logo.png' /> <a href=\"http://old.example/c.html\">C</a>", values["PublishingPageContent"]);
             Assert.Equal("2020-01-02T10:00:00", values["Modified"]);
             File.Delete(map);
         }

@@ -117,7 +117,8 @@ namespace solreDor.Tests
             var changed = new DocEnvelope { Source = envelopes["index.html"].Source, MigrationLevel = 2, AttachedFiles = { "x.pdf" } };
             var path = Path.Combine(folder, "new.xml");
             Write(path, new[] { changed, added });
-            Run(new MergeMigrationMapsInstructions { MainDocumentPath = main, NewDocumentPath = path });
+            var logs = Run(new MergeMigrationMapsInstructions { MainDocumentPath = main, NewDocumentPath = path });
+            Assert.Contains(logs, l => l.Message == "Documents serialized to 2");
 
             var merged = Read(main);
             Assert.Equal(new[] { "index.html", "news/a.html", "news/b.html", "news/c.html" }, merged.Select(e => e.SourceUrl.Substring(source.Length)));

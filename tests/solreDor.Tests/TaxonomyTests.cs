@@ -112,11 +112,13 @@ namespace solreDor.Tests
             WriteFarm("<Field Name=\"Department\" DisplayName=\"Department\" Type=\"Choice\" />"
                 + "<Item ID=\"1\"><Value Name=\"Department\">Sales</Value></Item><Item ID=\"2\"><Value Name=\"Department\">Marketing</Value></Item>",
                 "<Group Name=\"Corporate\"><TermSet Name=\"Departments\" Id=\"" + Departments + "\"><Term Name=\"Sales\" /></TermSet></Group>");
-            Run(new TaxonomyInstruction
+            // Run's reading of the logs takes them: they are read here.
+            var client = ServerFixture.Client();
+            var logs = client.GetLogs(ServerFixture.RunAndWait(client, InstructionCoordinator.Serialize(new TaxonomyInstruction
             {
                 ListUrls = new List<string> { Site + "/Lists/Tasks" }, FieldId = "Department", CreateField = true, TaxonomyFieldName = "DepartmentTerm",
                 TermStoreId = Store, TermSetId = Departments, Map = new List<TransformationRecord> { new TransformationRecord { Enabled = true, NewValue = "Finance" } }
-            });
+            })));
 
             var farm = XDocument.Load(Farm);
             var terms = farm.Descendants("Term").ToDictionary(t => (string)t.Attribute("Name"), t => (string)t.Attribute("Id"));
@@ -125,6 +127,9 @@ namespace solreDor.Tests
             Assert.Equal(new[] { "TaxonomyFieldType", Store.ToString(), Departments.ToString() }, new[] { "Type", "SspId", "TermSetId" }.Select(a => (string)field.Attribute(a)));
             var values = farm.Descendants("Item").Select(i => i.Elements("Value").Single(v => (string)v.Attribute("Name") == (string)field.Attribute("Name")).Value);
             Assert.Equal(new[] { "1;#Sales|" + terms["Sales"], "2;#Marketing|" + terms["Marketing"] }, values);
+            Assert.DoesNotContain(logs, l => l.Categories.Contains("Exception"));
+            Assert.Contains(logs, l => l.Message == "Term created: 'Finance'");
+            Assert.Contains(logs, l => l.Message.StartsWith("SetValue('-1;#Sales|"));
         }
 
         [Fact]

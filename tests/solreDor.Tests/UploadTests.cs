@@ -48,7 +48,7 @@ namespace solreDor.Tests
             var map = Path.Combine(folder, "envelopes.xml");
             using (var site = new TestSite(new Dictionary<string, string>
             {
-                { "index.html", "<html><head><title>Home</title></head><body><p>Hello</p> <a href=\"news/a.html\">A</a> <a href=\"doc.pdf\">doc</a></body></html>" },
+                { "index.html", "<html><head><title>Home</title></head><body><p>Hello</p> <a href=\"news/a.html#top\">A</a> <a href=\"doc.pdf\">doc</a></body></html>" },
                 { "news/a.html", "<html><body><a href=\"../index.html\">home</a></body></html>" },
                 { "doc.pdf", "%PDF" },
             }))
@@ -66,7 +66,7 @@ namespace solreDor.Tests
 
             var root = XDocument.Load(Farm).Descendants("Web").First();
             var news = root.Elements("Web").Single();
-            Assert.Equal("<p>Hello</p> <a href=\"/sites/mig/news/Pages/a.aspx\">A</a> <a href=\"/sites/mig/Documents/doc.pdf\">doc</a>", Content(root, "Pages", "index.aspx"));
+            Assert.Equal("<p>Hello</p> <a href=\"/sites/mig/news/Pages/a.aspx#top\">A</a> <a href=\"/sites/mig/Documents/doc.pdf\">doc</a>", Content(root, "Pages", "index.aspx"));
             Assert.Equal("<a href=\"/sites/mig/Pages/index.aspx\">home</a>", Content(news, "Pages", "a.aspx"));
             Assert.Equal("%PDF", Content(root, "Documents", "doc.pdf"));
             var envelopes = (List<DocEnvelope>)Serializer.FromXmlString(typeof(List<DocEnvelope>), File.ReadAllText(map));

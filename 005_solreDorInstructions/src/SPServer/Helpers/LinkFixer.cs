@@ -28,18 +28,22 @@ namespace solreDor.Instructions.SPServer.Helpers
 			foreach (var doc in doclist)
 			{
 				string urlok = null;
+				// The keys are documents without their fragment: the link is matched without it
+				// and the new address keeps it. A link within the page ("#top") stays as it is.
+				var hash = doc.Key.StartsWith("#") ? -1 : doc.Value.IndexOf('#');
+				var link = hash < 0 ? doc.Value : doc.Value.Substring(0, hash);
 
 				// Without a comparison function, keys are matched to links ignoring case with
 				// invariant culture.
 				if (comparisonFunc != null)
-					urlok = docs.Keys.FirstOrDefault(k => comparisonFunc(k, doc.Value));
+					urlok = docs.Keys.FirstOrDefault(k => comparisonFunc(k, link));
 				else
-					urlok = docs.Keys.FirstOrDefault(k => String.Equals(doc.Value, k, StringComparison.InvariantCultureIgnoreCase));
+					urlok = docs.Keys.FirstOrDefault(k => String.Equals(link, k, StringComparison.InvariantCultureIgnoreCase));
 				if (urlok != null)
 				{
 					this.Log($@"Found it! [{urlok}]");
 					bool found = false;
-					var docPath = docs[urlok];
+					var docPath = docs[urlok] + (hash < 0 ? "" : doc.Value.Substring(hash));
 					try
 					{
 						var uri = new Uri(doc.Value);
@@ -185,7 +189,7 @@ namespace solreDor.Instructions.SPServer.Helpers
 
 					try
 					{
-						Uri u = new Uri(kvp.Key);
+						Uri u = new Uri(new Uri(oldUrl), kvp.Key);
 						// A fragment on the original link is carried over; for "a.htm#s2" mapped
 						// to "/docs/a.aspx" the result is "/docs/a.aspx#s2".
 						if (kvp.Key.Contains("#"))

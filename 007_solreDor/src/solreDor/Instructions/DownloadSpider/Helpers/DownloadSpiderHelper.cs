@@ -520,7 +520,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
             }
 
             
-            Log("Documents serialized to ", retValue.Count);
+            Log("Documents serialized to {0}", retValue.Count);
 
             return retValue;
         }

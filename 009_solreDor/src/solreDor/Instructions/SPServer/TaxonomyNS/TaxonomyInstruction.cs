@@ -295,6 +295,7 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
         /// </summary>
         public override void Run()
         {
+            taxonomyHelper.SetParent(NotifyGeneric);
             try
             {
                 ProcessListUrls();

@@ -215,9 +215,10 @@ namespace solreDor.Instructions.SPServer.Taxonomy.Controls
         {
             if (OnInstructionUpdated != null)
             {
-                // GetInstruction returns null when no driver is set or building failed, and
-                // Serialize on null throws here.
+                // GetInstruction returns null when no driver is set or building failed (the
+                // error already reported); there is then nothing to update.
                 AbstractInstruction instruction = this.GetInstruction();
+                if (instruction == null) return;
                 string strxml = instruction.Serialize();
                 OnInstructionUpdated(this, strxml);
             }
@@ -232,6 +233,7 @@ namespace solreDor.Instructions.SPServer.Taxonomy.Controls
             if (OnInstructionUpdated != null)
             {
                 var instr = GetInstruction();
+                if (instr == null) return;
                 string strxml = instr.Serialize();
                 OnInstructionUpdated(this, strxml);
             }
