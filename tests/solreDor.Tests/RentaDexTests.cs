@@ -34,9 +34,9 @@ namespace solreDor.Tests
         {
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
             {
-                display = Enumerable.Range(90, 100).First(i => !File.Exists("/tmp/.X" + i + "-lock"));
-                xvfb = Process.Start(new ProcessStartInfo("Xvfb", ":" + display + " -nolisten tcp") { UseShellExecute = false });
-                for (int i = 0; i < 100 && !File.Exists("/tmp/.X11-unix/X" + display); i++) System.Threading.Thread.Sleep(100);
+                // Xvfb picks a free display and writes its number once it takes connections.
+                xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -nolisten tcp") { UseShellExecute = false, RedirectStandardOutput = true });
+                display = int.Parse(xvfb.StandardOutput.ReadLine());
                 Environment.SetEnvironmentVariable("DISPLAY", ":" + display);
             }
             Environment.SetEnvironmentVariable("SPFarmFile", Farm);
