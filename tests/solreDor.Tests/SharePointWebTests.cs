@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
@@ -7,20 +8,26 @@ using fenmemex.SPServices.Instructions;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Deployment;
 using solreDor.Instructions;
+using solreDor.Instructions.BO;
 using solreDor.Instructions.DTO;
+using solreDor.Instructions.Helpers;
 using solreDor.Instructions.SP.Instructions;
+using solreDor.Instructions.SP.Migration;
+using solreDor.Instructions.SPServer;
 using Xunit;
 
 namespace solreDor.Tests
 {
     /// <summary>
     /// What a per-web action of the tests does: logs the web, adds it to the result table and marks
-    /// it in the farm.
+    /// it in the farm; it fails on a web titled Broken.
     /// </summary>
     internal static class Visit
     {
         public static void Record(AbstractInstruction instruction, SPWeb web, LoggedClass logger)
         {
+            if (web.Title == "Broken")
+                throw new InvalidOperationException("Broken web " + web.ServerRelativeUrl);
             logger.Info("Visited {0}", web.ServerRelativeUrl);
             lock (instruction)
             {
@@ -73,6 +80,9 @@ namespace solreDor.Tests
             "<Site Url='/'><Web Title='Root'><Web Name='a'><Web Name='b' /></Web><Web Name='c' /></Web></Site>" +
             "<Site Url='/sites/two'><Web Title='Two' /></Site>";
 
+        /// <summary>The same farm with its web c titled Broken.</summary>
+        private static readonly string Broken = Sites.Replace("<Web Name='c' />", "<Web Name='c' Title='Broken' />");
+
         private static void WriteFarm(string sites, string farm = "")
         {
             File.WriteAllText(FarmPath, "<Farm>" + farm + "<WebApplication Name='SharePoint - 80' Url='http://localhost/'>" + sites + "</WebApplication></Farm>");
@@ -119,6 +129,11 @@ namespace solreDor.Tests
             Assert.Equal("/a/b", table.Rows.Cast<DataRow>().Single()["Url"]);
             Assert.Null(VisitedBy("/a"));
             Assert.Equal("VisitingWebIterator", VisitedBy("/a/b"));
+
+            // A web action that fails on a worker is logged.
+            WriteFarm(Broken);
+            logs = Run(new VisitingWebIterator { SharePointUrl = "http://localhost/", NumberOfThreads = 2 }, out table);
+            Assert.Contains(logs, m => m.Contains("Broken web /c"));
         }
 
         [Fact]
@@ -130,6 +145,10 @@ namespace solreDor.Tests
             Assert.Equal(4, table.Rows.Count);
             Assert.Contains("Visited /a/b", logs);
             Assert.Equal("VisitingWebMultiThreadInstruction", VisitedBy("/c"));
+
+            WriteFarm(Broken);
+            logs = Run(new VisitingWebMultiThreadInstruction { SharePointUrl = "http://localhost/", NumberOfThreads = 3 }, out table);
+            Assert.Contains(logs, m => m.Contains("Broken web /c"));
         }
 
         [Fact]
@@ -197,6 +216,41 @@ namespace solreDor.Tests
             logs = Run(new ImportInstruction { SiteUrl = "http://localhost/", FileLocation = package }, out table);
             Assert.Contains(logs, m => m.StartsWith("Deployment error: ") && m.Contains("Manifest.xml"));
             Assert.DoesNotContain(logs, m => m.StartsWith("Import for object"));
+        }
+
+        [Fact]
+        public void SPSimpleMigrationStrategyPutsADocumentInTheWebWhosePathHoldsIt()
+        {
+            DataTable table;
+            WriteFarm("<Site Url='/sites/mig'><Web Title='Mig'><Web Name='news' /></Web></Site>");
+            var queue = Path.Combine(Path.GetTempPath(), "solreDor-strategy-" + Guid.NewGuid().ToString("N") + ".xml");
+            File.WriteAllText(queue, Serializer.ToXmlString(new List<DownloadDocument> { new DownloadDocument { SourceUrl = "http://old/newsletter/a.html" }, new DownloadDocument { SourceUrl = "http://old/news/b.html" } }));
+            Run(new SPSimpleMigrationStrategy { SPSiteUrl = "http://localhost/sites/mig", DownloadDocumentPathIn = queue }, out table);
+            var envelopes = (List<DocEnvelope>)Serializer.FromXmlString(typeof(List<DocEnvelope>), File.ReadAllText(queue));
+            // newsletter is not below the web news.
+            Assert.Equal(new[] { "/sites/mig/", "/sites/mig/news" }, envelopes.Select(e => e.Destinations.Single().EffectiveSPSite));
+            File.Delete(queue);
+        }
+
+        [Fact]
+        public void SPUploadTakesTheFirstParentAddressThatAnswersForADocumentNamedOne()
+        {
+            DataTable table;
+            WriteFarm("<Site Url='/sites/mig'><Web Title='Mig' /></Site>");
+            var folder = Path.Combine(Path.GetTempPath(), "solreDor-search-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            var map = Path.Combine(folder, "envelopes.xml");
+            using (var site = new TestSite(new Dictionary<string, string> { { "a/1", "one" }, { "a", "<p>a</p>" } }))
+            {
+                File.WriteAllText(map, Serializer.ToXmlString(new List<DocEnvelope> { new DocEnvelope { Source = new DownloadDocument { SourceUrl = site.Url("a/1") },
+                    Destinations = { new SPDestination { EffectiveSPSite = "/sites/mig/" } } } }));
+                Run(new SPUploadInstruction { SharePointUrl = "http://localhost/sites/mig", DownloadDocumentPathIn = map, LocalDirectory = folder }, out table);
+                // Its parent address answers and the site's root does not: the search ends at the parent.
+                var source = ((List<DocEnvelope>)Serializer.FromXmlString(typeof(List<DocEnvelope>), File.ReadAllText(map))).Single().Source;
+                Assert.Equal(site.Url("a"), source.SourceUrl);
+                Assert.True(File.Exists(source.LocalFilePath));
+            }
+            Directory.Delete(folder, true);
         }
     }
 }

@@ -153,6 +153,11 @@ namespace fenmemex.SPServices.Instructions
                                         RunWebAction(Site.OpenWeb(WebUrl), this.logger);
                                 });
                         }
+                        catch (Exception ex)
+                        {
+                            // Nothing reads the worker's own result, so a failure is logged here.
+                            LogException(ex);
+                        }
                         finally
                         {
                             // The signal is sent in finally, so a failing web action cannot leave

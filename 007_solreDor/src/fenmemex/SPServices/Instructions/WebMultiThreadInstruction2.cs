@@ -100,6 +100,11 @@ namespace fenmemex.SPServices.Instructions
 												RunWebAction(workerSite.OpenWeb(url));
 										});
 								}
+								catch (Exception ex)
+								{
+									// Nothing reads the worker's own result, so a failure is logged here.
+									LogException(ex);
+								}
 								finally
 								{
 									((AutoResetEvent)workerArgs[0]).Set();

@@ -318,7 +318,7 @@ namespace solreDor.Instructions.SP
 			foreach (Installer.Instructions.WebInstruction webInstruction in webInst.Webs)
 			{
 				// A name that contains the separator character is cut to start at a marker
-				// character and then trimmed before the lookup.
+				// character and then trimmed before the lookup and the creation.
 				string text = webInstruction.Name;
 				if (text.Contains((char)ConstantLookup.Get(3072)))
 				{
@@ -359,14 +359,14 @@ namespace solreDor.Instructions.SP
 				{
 					// Creates the web from the site definition. The LCID and the last flag come
 					// from constants.
-					spWeb2 = spWeb.Webs.Add(webInstruction.Name, webInstruction.DisplayName, webInstruction.Description, (uint)ConstantLookup.Get(3096), webInstruction.SiteDefinition, webInstruction.BreakInheritance, ConstantLookup.Get(3100) != 0);
+					spWeb2 = spWeb.Webs.Add(text, webInstruction.DisplayName, webInstruction.Description, (uint)ConstantLookup.Get(3096), webInstruction.SiteDefinition, webInstruction.BreakInheritance, ConstantLookup.Get(3100) != 0);
 					this.ActHtmlFoldering(spWeb2, webInstruction);
 				}
 				else
 				{
 					// With no site definition, only the name is used, and ProcessWeb then sets the
 					// title and description.
-					spWeb2 = spWeb.Webs.Add(webInstruction.Name);
+					spWeb2 = spWeb.Webs.Add(text);
 					this.ProcessWeb(spWeb2, webInstruction);
 				}
 			}

@@ -299,10 +299,13 @@ namespace solreDor.Instructions.SP
                             {
                                 string login = Member.LoginName;
                                 // The part before the backslash is the domain, used as the role
-                                // provider name; Roles.Providers returns null for an unknown name.
+                                // provider name; Roles.Providers returns null for an unknown name,
+                                // and that member is passed over.
                                 string[] groups = login.Split(new char[] { '\\' });
                                 string domain = groups[0];
                                 System.Web.Security.RoleProvider roleProvider = Roles.Providers[domain];
+                                if (roleProvider == null)
+                                    continue;
                                 // Roles are looked up by the account name without its domain
                                 // prefix.
                                 string[] strArrays = roleProvider.GetRolesForUser(user.LoginName.Split(new char[] { '\\' }).Last());

@@ -8,6 +8,7 @@ namespace solreDor.Instructions.SPServer
     {
         static ResolveEventHandler staticNameResolveHandler;
         static ResolveEventHandler internalNameResolveHandler;
+        static AppDomain instructionsDomain;
         
         public static bool ListUsesContentType(SPList list, SPContentType contentType)
         {
@@ -61,8 +62,8 @@ namespace solreDor.Instructions.SPServer
                     staticNameResolveHandler = (sender, args) =>
                         {
                             // An assembly already loaded in this domain is returned when its full
-                            // name matches. Otherwise a new domain is created and asked to load
-                            // it, and any failure there yields null.
+                            // name matches. Otherwise one domain, made at the first such request
+                            // and kept, is asked to load it, and any failure there yields null.
                             var currentdomain = sender as AppDomain;
                             var assemblies = currentdomain.GetAssemblies();
                             foreach (Assembly t in assemblies)
@@ -71,7 +72,7 @@ namespace solreDor.Instructions.SPServer
 
                             try
                             {
-                                AppDomain microsoftSharepointInstructionsDomain = AppDomain.CreateDomain("Microsoft.SharePoint.Instructions");
+                                AppDomain microsoftSharepointInstructionsDomain = instructionsDomain ?? (instructionsDomain = AppDomain.CreateDomain("Microsoft.SharePoint.Instructions"));
                                 Assembly assembly = microsoftSharepointInstructionsDomain.Load(args.Name);
                                 return assembly;
                             }
@@ -108,7 +109,7 @@ namespace solreDor.Instructions.SPServer
 
                         try
                         {
-                            AppDomain microsoftSharepointInstructionsDomain = AppDomain.CreateDomain("Microsoft.SharePoint.Instructions");
+                            AppDomain microsoftSharepointInstructionsDomain = instructionsDomain ?? (instructionsDomain = AppDomain.CreateDomain("Microsoft.SharePoint.Instructions"));
                             Assembly assembly = microsoftSharepointInstructionsDomain.Load(args.Name);
                             return assembly;
                         }

@@ -91,12 +91,11 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                     var sourceKey = resourceHelper.GetResource(key.Source.SourceUrl);
                
                     
-                    // Looks for another envelope in the same list whose lowercased SourceUrl
-                    // contains the resource key, and borrows its first destination's library path.
-                    // A match can be this envelope itself, which has no destinations yet, so
-                    // reading Destinations[0] throws when sourceKey matches its own URL. The
-                    // lowercasing is on the URL only; sourceKey is used as returned.
-                    DocEnvelope matchDest = docs.FirstOrDefault(x => x.Source.SourceUrl.ToLower().Contains(sourceKey));
+                    // Looks for another envelope in the same list, one with a destination, whose
+                    // lowercased SourceUrl contains the resource key, and borrows its first
+                    // destination's library path. The lowercasing is on the URL only; sourceKey is
+                    // used as returned.
+                    DocEnvelope matchDest = docs.FirstOrDefault(x => x.Destinations.Count > 0 && x.Source.SourceUrl.ToLower().Contains(sourceKey));
 
                     string lmURL = SharePointUrl;
                     
@@ -376,19 +375,16 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
 
                             tempDoc = downloadPage.ProcessDocument(new DownloadDocument { SourceUrl = newUrl }, LocalDirectory);
 
-                            if (tempDoc.Action == DocumentAction.NotModified)
-                                doc.SourceState = SourceStateEnum.FoundUnreadable;
+                            // A candidate that cannot be read is passed over; the first one read
+                            // is taken and ends the search.
+                            if (tempDoc.Action == DocumentAction.NotModified || tempDoc.Action == DocumentAction.Unreadable)
+                                continue;
 
                             doc.Error = tempDoc.Error;
                             doc.SourceUrl = tempDoc.SourceUrl;
                             doc.LocalFilePath = tempDoc.LocalFilePath;
                             doc.CopyChildrenFromRespProps(tempDoc.GetInsertables());
-
-                            if (tempDoc.Action == DocumentAction.Unreadable)
-                            {
-                                doc.SourceState = SourceStateEnum.FoundUnreadable;
-                                break;
-                            }
+                            break;
                         }
                         catch (Exception ex)
                         {

@@ -136,9 +136,8 @@ namespace solreDor.Instructions.SP.Helpers
         {
             XmlElement xmlTemplateElem;
 
-            // Expects one child element per content type under the first node; if the document
-            // starts with a declaration, FirstChild is that declaration and nothing is processed.
-            foreach (var node in (xmlDoc.FirstChild.ChildNodes).Cast<XmlNode>())
+            // Expects one child element per content type under the root element.
+            foreach (var node in (xmlDoc.DocumentElement.ChildNodes).Cast<XmlNode>())
             {
                 if (node == null || (node.NodeType != XmlNodeType.Element || node.Name.Equals("#comment")))
                 {

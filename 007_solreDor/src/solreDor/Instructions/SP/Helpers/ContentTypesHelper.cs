@@ -78,13 +78,13 @@ namespace solreDor.Instructions.SP.Helpers
             // Removes a trailing slash from the scope, e.g. "/sites/a/" becomes "/sites/a"; for
             // the root web "/" becomes "".
             object result = methodInfo.Invoke(ctype, new object[] { newScope });
-            PropertyInfo parentWeb = ctype.Group.GetType().GetProperty("ParentWeb",
+            PropertyInfo parentWeb = ctype.Group?.GetType().GetProperty("ParentWeb",
                                                                     BindingFlags.NonPublic |
                                                                     BindingFlags.Instance,
                                                                     null, typeof(string), System.Type.EmptyTypes, null);
             // Sets the ParentWeb property on the object returned by ctype.Group to the scope
-            // string.
-            parentWeb.SetValue(ctype.Group, newScope, null);
+            // string, where that object has one (a group name, a string, has none).
+            parentWeb?.SetValue(ctype.Group, newScope, null);
 
             PropertyInfo parentWeb2 = ctype.GetType().GetProperty("ParentWeb",
                                                                  BindingFlags.NonPublic |

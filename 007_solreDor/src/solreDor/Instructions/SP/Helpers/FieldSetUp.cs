@@ -23,7 +23,7 @@ namespace solreDor.Instructions.SP.Helpers
         {
             XmlElement xmlFieldElem;
 
-            foreach (var node in (xmlDoc.FirstChild.ChildNodes).Cast<XmlNode>())
+            foreach (var node in (xmlDoc.DocumentElement.ChildNodes).Cast<XmlNode>())
             {
                 if (node == null || (node.NodeType != XmlNodeType.Element || node.Name.Equals("#comment")))
                 {

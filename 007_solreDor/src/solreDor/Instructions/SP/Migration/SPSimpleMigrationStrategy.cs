@@ -59,7 +59,7 @@ namespace solreDor.Instructions.SP.Migration
             {
                 var refSpSite = NormalizeName(e.Source.SourceUrl).ToLower();
                 var myUrls = (from url in urls
-                              where refSpSite.StartsWith(url, StringComparison.OrdinalIgnoreCase)
+                              where (refSpSite + "/").StartsWith(url.TrimEnd('/') + "/", StringComparison.OrdinalIgnoreCase)
                               select url).ToList();
                 // Descending order puts a longer nested path before its parent, for example "/a/b"
                 // before "/a", so the most specific web wins.
