@@ -5,8 +5,13 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
+using Installer.Spider;
 using solreDor.Instructions;
 using solreDor.Instructions.DTO;
+using solreDor.Instructions.DTO.Extensions;
+using solreDor.Instructions.Helpers;
+using solreDor.Instructions.Server;
 using Xunit;
 
 namespace solreDor.Tests
@@ -113,7 +118,43 @@ namespace solreDor.Tests
             var sorted = helper.Sort("asc", numbers, numbers.Columns["v"]);
             Assert.Equal(new[] { 1, 2, 3 }, sorted.Rows.Cast<DataRow>().Select(r => (int)r["v"]));
             Assert.Equal(3, (int)numbers.Rows[0]["v"]);
+            var prices = new DataTable("p");
+            prices.Columns.Add("v", typeof(double));
+            new[] { 2.5, 0.5 }.ToList().ForEach(d => prices.Rows.Add(d));
+            Assert.Equal(new[] { 0.5, 2.5 }, helper.Sort("asc", prices, prices.Columns["v"]).Rows.Cast<DataRow>().Select(r => (double)r["v"]));
             Assert.Equal("{\"a\":[1,2]}", helper.ToJson(new Dictionary<string, int[]> { { "a", new[] { 1, 2 } } }));
+        }
+
+        [Fact]
+        public void SavedDictionaryLoadsBackAndAFailedSaveWritesNothing()
+        {
+            var file = Path.GetTempFileName();
+            new SDictionary<string, string> { { "b", "2" }, { "a", "1" } }.SaveToFile(file);
+            var loaded = SDictionary<string, string>.LoadFromFile(file);
+            Assert.Equal(new[] { "a", "b" }, loaded.Keys);
+            Assert.Equal("2", loaded["b"]);
+
+            File.Delete(file);
+            var unsaveable = new SDictionary<string, Dictionary<string, string>> { { "a", new Dictionary<string, string>() } };
+            Assert.ThrowsAny<Exception>(() => unsaveable.SaveToFile(file));
+            Assert.False(File.Exists(file));
+        }
+
+        [Fact]
+        public void LinksAndBodyAreReadFromHtmlInAnyCase()
+        {
+            Assert.Equal(new[] { "/a.htm", "b.png", "c.aspx?src=d" },
+                new ResourceHelper().GetLinksFromHtml("<A HREF=\"/a.htm\"><IMG Src='b.png'></A><a href=\"c.aspx?src=d\">c</a>"));
+            Assert.Equal("x", "<HTML><HEAD><TITLE>t</TITLE></HEAD><BODY><p>x</p></BODY></HTML>".FenmeMex_GetBodyElem().Value);
+            Assert.Equal("y", "<html><body><p>y</p></body></html>".FenmeMex_GetBodyElem().Value);
+        }
+
+        [Fact]
+        public void RunnerSetsTheWaitersEventWhenTheInstructionFails()
+        {
+            var done = new AutoResetEvent(false);
+            new MyRunner().RunWorkerAsync(new object[] { new EchoInstruction { Fail = true }, done });
+            Assert.True(done.WaitOne(TimeSpan.FromSeconds(30)));
         }
 
         [Fact]

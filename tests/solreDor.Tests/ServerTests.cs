@@ -56,6 +56,10 @@ namespace solreDor.Tests
             sample.Execute();
             Assert.Equal("Hello World!", sample.Response);
             Assert.Equal("MyTable", sample.ResultTable.TableName);
+            // A second run of the same instruction uses its client again.
+            sample.Response = null;
+            sample.Execute();
+            Assert.Equal("Hello World!", sample.Response);
 
             // A compile error ends the run before any server is called.
             var broken = new RemoteOnTheFlyInstruction { RemoteServerUrl = "http://localhost:1/none", CompileLocally = true, Code = "class {" };
@@ -78,6 +82,7 @@ namespace solreDor.Tests
             Assert.Contains(client.GetLogs(id), l => l.Message == "Stopped");
             Assert.Equal("Already Completed", client.Cancel(id));
             Assert.Equal("Id not found", client.InstructionStatus("no such id"));
+            Assert.Equal("Id not found", client.Cancel("no such id"));
         }
 
         [Fact]

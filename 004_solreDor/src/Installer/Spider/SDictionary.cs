@@ -19,8 +19,8 @@ namespace Installer.Spider
         public XmlSchema GetSchema() { return null; }
 
         /// <summary>
-        /// Reads with ReadXmlDoc, which expects each key and value as escaped XML text, not as
-        /// nested elements the way WriteXml writes them.
+        /// Reads with ReadXmlDoc, which takes each key and value as the nested element WriteXml
+        /// writes.
         /// </summary>
         public static SDictionary<TKey, TValue> LoadFromFile(string path)
         {
@@ -53,12 +53,11 @@ namespace Installer.Spider
             foreach (XmlNode itemNode in itemsNodes)
             {
                 XmlNode keyNode = itemNode.SelectSingleNode("key");
-                // InnerText must itself be a full serialized document of TKey; an item with no key
-                // element throws.
-                TKey key = (TKey)keySerializer.Deserialize(new StringReader(keyNode.InnerText));
+                // InnerXml is the serialized TKey element; an item with no key element throws.
+                TKey key = (TKey)keySerializer.Deserialize(new StringReader(keyNode.InnerXml));
 
                 XmlNode valueNode = itemNode.SelectSingleNode("value");
-                TValue value = (TValue)valueSerializer.Deserialize(new StringReader(valueNode.InnerText));
+                TValue value = (TValue)valueSerializer.Deserialize(new StringReader(valueNode.InnerXml));
 
                 // Add throws on a duplicate key, leaving the entries read so far in place.
                 this.Add(key, value);
@@ -131,8 +130,7 @@ namespace Installer.Spider
         }
 
         /// <summary>
-        /// On any failure the returned string is the exception message, not XML, so SaveToFile
-        /// would write that message to disk.
+        /// A failure to serialize is thrown, so SaveToFile writes nothing.
         /// </summary>
         public string SaveToString()
         {
@@ -148,9 +146,9 @@ namespace Installer.Spider
                 textWriter = new XmlTextWriter(sw);
                 output = sw.ToString();
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                output = ex.Message;
+                throw;
             }
             finally
             {

@@ -879,7 +879,7 @@ namespace solreDor.Instructions
 
         /// <summary>
         /// Sorts ascending into a copy with the same schema, leaving the input table as it was.
-        /// Only string, int and DateTime columns are handled.
+        /// Columns of other types than string, int and DateTime are sorted by their values' own order.
         /// </summary>
         public System.Data.DataTable Sort(string dir, System.Data.DataTable table, DataColumn sortRow)
         {
@@ -897,6 +897,10 @@ namespace solreDor.Instructions
             else if (sortRow.DataType == typeof(DateTime))
             {
                 query = from order in table.AsEnumerable() orderby order.Field<DateTime>(sortRow.ColumnName) select order;
+            }
+            else
+            {
+                query = from order in table.AsEnumerable() orderby order[sortRow] select order;
             }
 
             query.ToList().ForEach(i => newTable.ImportRow(i));

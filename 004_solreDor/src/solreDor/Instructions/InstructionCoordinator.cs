@@ -15,6 +15,19 @@ namespace solreDor.Instructions
         [XmlIgnore]
         [DontCopy]
         public static Dictionary<Type, List<Type>> AvailableGUIs = new Dictionary<Type, List<Type>>();
+        // A serializer built with extra types is not cached by the framework, and each one loads an
+        // assembly of its own: one is kept for each type and set of extra types.
+        private static readonly List<KeyValuePair<Type[], XmlSerializer>> Serializers = new List<KeyValuePair<Type[], XmlSerializer>>();
+        private static XmlSerializer GetSerializer(Type type, Type[] knownTypes)
+        {
+            var key = new[] { type }.Concat(knownTypes).ToArray();
+            lock (Serializers)
+            {
+                var found = Serializers.FirstOrDefault(i => i.Key.SequenceEqual(key)).Value;
+                if (found == null) Serializers.Add(new KeyValuePair<Type[], XmlSerializer>(key, found = new XmlSerializer(type, knownTypes)));
+                return found;
+            }
+        }
         public static Type GetTypeFromRawInstruction(string xml)
         {
             XmlDocument doc = new XmlDocument();
@@ -60,7 +73,7 @@ namespace solreDor.Instructions
             if (types != null && types.Length > 0)
                 knowntypes.AddRange(types);
             var knownTypes = knowntypes.Distinct().ToArray();
-            var serializer = new XmlSerializer(obj.GetType(), knownTypes);
+            var serializer = GetSerializer(obj.GetType(), knownTypes);
             var value = string.Empty;
             using (var stream = new MemoryStream())
             {
@@ -80,7 +93,7 @@ namespace solreDor.Instructions
        
         public virtual string Serialize()
         {
-            var serializer = new XmlSerializer(this.GetType(), DTO.SerializationExtensions.CleanKnownTypes().ToArray());
+            var serializer = GetSerializer(this.GetType(), DTO.SerializationExtensions.CleanKnownTypes().ToArray());
             var value = string.Empty;
             using (var stream = new MemoryStream())
             {
@@ -124,9 +137,9 @@ namespace solreDor.Instructions
 
         public static object Desearilize(Type type, string rawValue)
         {            
-            // A new serializer is built on every call with the current known types, so assemblies
-            // loaded later are picked up.
-            var serializer = new XmlSerializer(type, DTO.SerializationExtensions.CleanKnownTypes().ToArray());
+            // The serializer is taken for the current known types, so assemblies loaded later are
+            // picked up.
+            var serializer = GetSerializer(type, DTO.SerializationExtensions.CleanKnownTypes().ToArray());
             var reader = XmlReader.Create(new StringReader(rawValue));
             return serializer.Deserialize(reader);           
         }

@@ -25,8 +25,8 @@ namespace solreDor.Instructions
             get
             {
                 // Built on first access so a client assigned through the setter is used instead of
-                // one made from RemoteServerUrl.
-                if (this._Client == null) this._Client = this.GetClient();
+                // one made from RemoteServerUrl; a closed or faulted one is made again.
+                if (this._Client == null || this._Client.State == CommunicationState.Closed || this._Client.State == CommunicationState.Faulted) this._Client = this.GetClient();
                 return this._Client;
             }
             set { this._Client = value; }
@@ -110,6 +110,7 @@ public class Sample1 : AbstractInstruction
             }
             catch (Exception ex)
             {
+                if (this._Client != null) this._Client.Abort();
                 this.NotifyException(ex);
             }
         }
@@ -186,6 +187,7 @@ public class Sample1 : AbstractInstruction
             // Get response and data-table if any
             this.Response = cli.GetResponse(id);
             this.ResultTable = cli.GetResultTable(id);
+            cli.Close();
         }
     }
 }

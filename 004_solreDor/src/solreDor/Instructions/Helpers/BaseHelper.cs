@@ -358,8 +358,8 @@ namespace solreDor.Instructions.Helpers {
             Regex re = new Regex(pattern, RegexOptions.IgnoreCase);
             MatchCollection matchCol = re.Matches(spHtml);
             foreach (Match match in matchCol) {
-                string itm = match.ToString();
-                itm = itm.Replace("src=", string.Empty).Replace("href=", string.Empty).Replace("'", string.Empty).Replace("\"", string.Empty).Trim();
+                string itm = match.ToString().Substring(match.Groups[1].Length + 1);
+                itm = itm.Replace("'", string.Empty).Replace("\"", string.Empty).Trim();
                 if (!result.Contains(itm)) result.Add(itm);
             }
 

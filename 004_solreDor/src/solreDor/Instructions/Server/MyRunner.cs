@@ -36,13 +36,16 @@ namespace solreDor.Instructions.Server {
                 mre = objArr[1] as AutoResetEvent;
             }
 
-            instr.PrintConfiguration();
+            try {
+                instr.PrintConfiguration();
 
-            instr.Execute();
-            base.ReportProgress(98, new[] { "Response", instr.Response });
-            base.ReportProgress(99, new object[] { "ResulTable", instr.ResultTable });
-            if (mre != null) {
-                mre.Set();
+                instr.Execute();
+                base.ReportProgress(98, new[] { "Response", instr.Response });
+                base.ReportProgress(99, new object[] { "ResulTable", instr.ResultTable });
+            } finally {
+                if (mre != null) {
+                    mre.Set();
+                }
             }
         }
     }

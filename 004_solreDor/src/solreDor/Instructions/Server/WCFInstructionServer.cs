@@ -115,8 +115,8 @@ namespace solreDor.Instructions.Server {
 
 
             public string Cancel(string id) {
-                ExecutionInfo info = map.FirstOrDefault(i => i.Id == id);
-                if (info == null) return SubmittedStatus;
+                ExecutionInfo info = GetInfo(id);
+                if (info == null) return "Id not found";
                 if (info.Status == CompletedStatus) return "Already Completed";
                 info.Instruction.StopPending = true;
                 info.Status = CancelledStatus;
@@ -146,7 +146,7 @@ namespace solreDor.Instructions.Server {
             }
 
             private void SubmitInfo(ExecutionInfo info) {
-                map.Add(info);
+                lock (myLock) map.Add(info);
                 if (GetServerStatus() == ServerAvailable) {
                     RunInfo(info);
                 }
@@ -185,7 +185,8 @@ namespace solreDor.Instructions.Server {
             }
 
             private void TryNext() {
-                var cur = map.FirstOrDefault(i => i.Status == SubmittedStatus);
+                ExecutionInfo cur;
+                lock (myLock) cur = map.FirstOrDefault(i => i.Status == SubmittedStatus);
                 if (cur != null) {
                     RunInfo(cur);
                 }
@@ -200,7 +201,8 @@ namespace solreDor.Instructions.Server {
             }
 
             private ExecutionInfo GetInfo(string id) {
-                ExecutionInfo info = map.FirstOrDefault(i => i.Id == id);
+                ExecutionInfo info;
+                lock (myLock) info = map.FirstOrDefault(i => i.Id == id);
                 return info;
             }
 
