@@ -28,8 +28,11 @@ namespace solreDor.Tests
         private readonly string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
         private readonly Form form = new Form();
 
+        private readonly RentaDexFixture fixture;
+
         public EditorTests(RentaDexFixture fixture)
         {
+            this.fixture = fixture;
             // Two stores, the first with two sets; the set "Pays" in both.
             string farm = "<Farm><WebApplication Name=\"SharePoint - 80\" Url=\"http://localhost/\"><Site Url=\"/\"><Web Title=\"Root\" /></Site></WebApplication>"
                 + "<TermStore Name=\"Managed Metadata Service\" Id=\"8d4a5bde-7a8b-4f42-9d2c-0a6f3c1e2b10\"><Group Name=\"Corporate\">"
@@ -99,6 +102,22 @@ namespace solreDor.Tests
             list.Items[1].Selected = true;
             Assert.NotNull(error);
             Assert.Equal("<ImportTaxonomyInstruction", driver.XmlResult);
+        }
+
+        [Fact]
+        public void TermImporterReportsATaxonomyThatDoesNotLoad()
+        {
+            // No root site collection, through which the term stores are reached.
+            File.WriteAllText(fixture.Farm, "<Farm><WebApplication Name=\"SharePoint - 80\" Url=\"http://localhost/\"><Site Url=\"/sites/demo\"><Web Title=\"Demo\" /></Site></WebApplication></Farm>");
+            string error = null;
+            var driver = Show("SPTermImporterGUI", new ImportTaxonomyInstruction { SiteUrl = Site, TermsPath = file });
+            driver.OnError += e => error = e.Message;
+            for (int i = 0; i < 200 && error == null; i++)
+            {
+                Application.DoEvents();
+                Thread.Sleep(50);
+            }
+            Assert.StartsWith("FileNotFoundException", error);
         }
 
         [Fact]

@@ -88,6 +88,13 @@ namespace solreDor.Tests
 
             Assert.Equal(new[] { "Pays/France", "France/Paris", "Pays/Italie", "Italie/Rome" }, Terms("Pays"));
             Assert.Equal(new[] { "France", "Paris", "Italie", "Rome" }, ServerFixture.Client().GetResultTable(id).Rows.Cast<DataRow>().Select(r => (string)r["Label"]));
+
+            // The file's top term may be the set itself, found by its name whatever its label.
+            var countries = Term("Pays", Term("Espagne"));
+            countries.Label = "Countries";
+            File.WriteAllText(file, InstructionCoordinator.Serialize(new List<SPTerm> { countries }));
+            Run(new ImportTaxonomyInstruction { SiteUrl = Site, TermStoreId = Store, TermSetId = Departments, TermsPath = file });
+            Assert.Equal(new[] { "Pays/France", "France/Paris", "Pays/Italie", "Italie/Rome", "Pays/Espagne" }, Terms("Pays"));
         }
 
         [Fact]
@@ -114,22 +121,33 @@ namespace solreDor.Tests
                 "<Group Name=\"Corporate\"><TermSet Name=\"Departments\" Id=\"" + Departments + "\"><Term Name=\"Sales\" /></TermSet></Group>");
             // Run's reading of the logs takes them: they are read here.
             var client = ServerFixture.Client();
-            var logs = client.GetLogs(ServerFixture.RunAndWait(client, InstructionCoordinator.Serialize(new TaxonomyInstruction
+            var instruction = new TaxonomyInstruction
             {
-                ListUrls = new List<string> { Site + "/Lists/Tasks" }, FieldId = "Department", CreateField = true, TaxonomyFieldName = "DepartmentTerm",
+                ListUrls = new List<string> { Site + "/Lists/Tasks" }, FieldId = "Department", CreateField = true, TaxonomyFieldName = "DepartmentTerm", AllowMultipleValues = true,
                 TermStoreId = Store, TermSetId = Departments, Map = new List<TransformationRecord> { new TransformationRecord { Enabled = true, NewValue = "Finance" } }
-            })));
+            };
+            var logs = client.GetLogs(ServerFixture.RunAndWait(client, InstructionCoordinator.Serialize(instruction)));
 
             var farm = XDocument.Load(Farm);
             var terms = farm.Descendants("Term").ToDictionary(t => (string)t.Attribute("Name"), t => (string)t.Attribute("Id"));
             Assert.Equal(new[] { "Sales", "Finance", "Marketing" }, terms.Keys);
             var field = farm.Descendants("Field").Single(f => (string)f.Attribute("DisplayName") == "DepartmentTerm");
-            Assert.Equal(new[] { "TaxonomyFieldType", Store.ToString(), Departments.ToString() }, new[] { "Type", "SspId", "TermSetId" }.Select(a => (string)field.Attribute(a)));
+            Assert.Equal(new[] { "TaxonomyFieldTypeMulti", Store.ToString(), Departments.ToString() }, new[] { "Type", "SspId", "TermSetId" }.Select(a => (string)field.Attribute(a)));
             var values = farm.Descendants("Item").Select(i => i.Elements("Value").Single(v => (string)v.Attribute("Name") == (string)field.Attribute("Name")).Value);
             Assert.Equal(new[] { "1;#Sales|" + terms["Sales"], "2;#Marketing|" + terms["Marketing"] }, values);
             Assert.DoesNotContain(logs, l => l.Categories.Contains("Exception"));
             Assert.Contains(logs, l => l.Message == "Term created: 'Finance'");
             Assert.Contains(logs, l => l.Message.StartsWith("SetValue('-1;#Sales|"));
+
+            // Run again on the field after the first item's choice changed: the field keeps the
+            // term it held and takes the new one.
+            farm.Descendants("Item").First().Elements("Value").Single(v => (string)v.Attribute("Name") == "Department").Value = "Finance";
+            farm.Save(Farm);
+            instruction.CreateField = false;
+            instruction.Map.Clear();
+            Run(instruction);
+            Assert.Equal("1;#Sales|" + terms["Sales"] + ";#3;#Finance|" + terms["Finance"], XDocument.Load(Farm).Descendants("Item").First().Elements("Value")
+                .Single(v => (string)v.Attribute("Name") == (string)field.Attribute("Name")).Value);
         }
 
         [Fact]
@@ -148,6 +166,13 @@ namespace solreDor.Tests
             var pays = InstructionCoordinator.FromFile<List<SPTerm>>(Path.Combine(xml, "Pays.xml")).Single();
             Assert.Equal(new[] { "Pays", "France", "Paris", "Louvre" }, new[] { pays }.Concat(pays.GetAllTerms()).Select(t => t.Name));
             Assert.Equal("Baltique", InstructionCoordinator.FromFile<List<SPTerm>>(Path.Combine(xml, "Mers.xml")).Single().Terms.Single().Name);
+
+            // Without a results directory the files go to the server's current folder.
+            Run(new TermSetToCsvInstruction { TermStoreId = Store, GroupName = "Geo", ExportType = TermSetExportType.Csv });
+            var here = Path.Combine(ServerProcess.Folder, "Mers.txt");
+            Assert.Equal(new[] { "SET|SETDESC|TERM|TERMDESC|PARENT", "Mers||Baltique||" }, File.ReadAllLines(here));
+            File.Delete(here);
+            File.Delete(Path.Combine(ServerProcess.Folder, "Pays.txt"));
         }
     }
 }

@@ -156,7 +156,7 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
 				//processs only one termStore at a Time
 				var currentTermStore = this.Terms.First(c => c.Name == termSet.Name || c.Terms.Any(t => t.Name == termSet.Name));
 
-				if (!string.Equals(currentTermStore.Label, termSet.Name, StringComparison.CurrentCultureIgnoreCase))
+				if (!string.Equals(currentTermStore.Name, termSet.Name, StringComparison.CurrentCultureIgnoreCase))
 				{
 					currentTermStore = currentTermStore.GetAllTerms().First(c => c.Name == termSet.Name);
 				}

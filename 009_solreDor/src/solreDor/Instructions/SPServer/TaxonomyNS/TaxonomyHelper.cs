@@ -319,6 +319,12 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
                 li = li.ParentList.GetItemById(li.ID);
                 dest.SetFieldValue(li, valTaxo);
             }
+            else if (dest.AllowMultipleValues)
+            {
+                // A multi-valued field takes the value collection, which holds the values the item
+                // had and the new ones after them.
+                dest.SetFieldValue(li, valTax);
+            }
             else
             {
                 // The lookup text and the hidden text field are written separately; both must

@@ -31,10 +31,15 @@ namespace solreDor.Instructions.SPServer.Taxonomy.Controls
 
         }
 
-        // Runs on the UI thread after DoWork; a null result (nothing loaded) leaves the list
-        // untouched.
+        // Runs on the UI thread after DoWork; a failed load is reported (its result, which would
+        // throw, is not read) and a null result (nothing loaded) leaves the list untouched.
         void InitListView(object sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                if (this._drv != null) InstructionError.GetInstructionError(this._drv, e.Error);
+                return;
+            }
             if (e.Result == null)
                 return;
 
