@@ -44,10 +44,11 @@ namespace RentaDex.SharePoint.Providers
 
         public HierarchyNodeData GetNodeData(HierarchyNode node, ObjectWrapper wrapper)
         {
-            // A null wrapper makes this method open its own site, and nothing here disposes that
-            // wrapper.
+            // A null wrapper makes this method open its own site, disposed with that wrapper once
+            // the node data is read.
             if (wrapper == null)
-                wrapper = this.GetObjectWrapperFromNode(node);
+                using (wrapper = this.GetObjectWrapperFromNode(node))
+                    return GetNodeDataFromSite((SPSite)wrapper.PrimaryObject);
             return GetNodeDataFromSite((SPSite)wrapper.PrimaryObject);
         }
 

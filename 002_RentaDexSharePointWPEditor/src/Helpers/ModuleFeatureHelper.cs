@@ -394,6 +394,9 @@ namespace RentaDex.SharePoint.WPEditor.Helpers
                 }
             }
 
+            // The manager and the web it opened are released once its parts are read.
+            manager.Web.Dispose();
+            manager.Dispose();
             return els;
         }
 
@@ -509,6 +512,10 @@ namespace RentaDex.SharePoint.WPEditor.Helpers
                     manager.AddWebPart(part, zoneId, zoneIndex - 1);
                 }
             }
+
+            // The manager and the web it opened are released once the parts are added.
+            manager.Web.Dispose();
+            manager.Dispose();
         }
 
         private WebPart ImportWebPart(SPLimitedWebPartManager manager, string wpContent)
