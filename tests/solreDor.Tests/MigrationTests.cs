@@ -178,6 +178,26 @@ namespace solreDor.Tests
         }
 
         [Fact]
+        public void FixLinksTurnsThePagesQuickLinkBlocksIntoSummaryLinks()
+        {
+            // The first div of the content div holds the quick links (a repeated title among them);
+            // the second page's content div holds none.
+            WriteFarm("<List Title=\"Pages\" Template=\"DocumentLibrary\" Url=\"Pages\"><File Name=\"q.aspx\"><Value Name=\"PublishingPageContent\">&lt;div&gt;&lt;div id=\"MSO_ContentDiv\"&gt;&lt;div&gt;"
+                + "&lt;properties class=\"style\"&gt;&lt;home&gt;Home&lt;/home&gt;&lt;news&gt;News&lt;/news&gt;&lt;latest&gt;News&lt;/latest&gt;&lt;/properties&gt;&lt;/div&gt;&lt;/div&gt;&lt;/div&gt;</Value></File>"
+                + "<File Name=\"p.aspx\"><Value Name=\"PublishingPageContent\">&lt;div&gt;&lt;div id=\"MSO_ContentDiv\"&gt;&lt;p&gt;plain&lt;/p&gt;&lt;/div&gt;&lt;/div&gt;</Value></File></List>", "");
+            Directory.CreateDirectory(folder);
+            var path = Path.Combine(folder, "envelopes.xml");
+            Write(path, new[] { new DocEnvelope { Source = new DownloadDocument { SourceUrl = "SelectionDocUrlBase/q.html" }, Destinations = { new SPDestination() } } });
+
+            Run(new FixLinksInstruction { SharePointUrl = SiteUrl, EnvelopesPathIn = path });
+            var files = Files("", "Pages");
+            var links = XElement.Parse(files["q.aspx"].Element("WebPart").Value.Substring(files["q.aspx"].Element("WebPart").Value.IndexOf("<SummaryLinks>"))).Elements();
+            Assert.Equal(new[] { "Home home", "News latest" }, links.Select(l => (string)l.Attribute("Title") + " " + (string)l.Attribute("LinkUrl")));
+            Assert.Null(files["p.aspx"].Element("WebPart"));
+            Directory.Delete(folder, true);
+        }
+
+        [Fact]
         public void PageTransformationPublishesThePagesOfTheEnvelopes()
         {
             // The migration's page stubs in the site pages list stand by ID for its pages.

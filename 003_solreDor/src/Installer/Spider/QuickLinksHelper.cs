@@ -26,14 +26,14 @@ namespace Installer.Spider
         PageHelper pageHelper = new PageHelper();
 
         /// <summary>
-        /// Maps each "properties" child's text to its element name, so the text becomes the link
-        /// title and the name becomes the URL. A repeated text value makes Add throw. Throws if no
-        /// "properties" child has a class attribute equal to "style".
+        /// Maps the text of each child of the "properties" element whose class is "style" to the
+        /// child's element name, so the text becomes the link title and the name becomes the URL.
+        /// A repeated text keeps its last name. Throws if no "properties" child has a class
+        /// attribute equal to "style".
         /// </summary>
         private Dictionary<string, string> FlipXElement(XElement x)
         {
             Dictionary<string, string> dic = new Dictionary<string, string>();
-            List<XElement> children = x.Elements("properties").ToList();
             XElement properties = x.Elements("properties").First(e =>
             {
                 IEnumerable<XAttribute> attributes = e.Attributes("class");
@@ -47,9 +47,10 @@ namespace Installer.Spider
                 }
                 return false;
             });
+            List<XElement> children = properties.Elements().ToList();
             children.ForEach(child =>
             {
-                dic.Add(child.Value, child.Name.LocalName);
+                dic[child.Value] = child.Name.LocalName;
             });
 
             return dic;
@@ -151,9 +152,10 @@ namespace Installer.Spider
             }
             if (innerDiv != null)
             {
-                // The first inner div holds the link metadata. If it is absent, FlipXElement
-                // receives null.
+                // The first inner div holds the link metadata; without one there is nothing to
+                // convert.
                 XElement metadata = innerDiv.Elements("div").FirstOrDefault();
+                if (metadata == null) return;
 
                 Dictionary<string, string> configuration = FlipXElement(metadata);
 
