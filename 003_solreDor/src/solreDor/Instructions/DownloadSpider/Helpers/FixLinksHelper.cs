@@ -50,7 +50,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                 string pageContent = _PageHelper.GetPageContent(page);
                 XElement xElement = _QuickLinksHelper.GetXElem(pageContent);
                 // Only elements marked with a quicklink attribute are considered. The images found
-                // here are reported but never changed.
+                // here are reported but never changed; the page is saved when it has such links.
                 var links = xElement.Descendants((XName)"a").Where<XElement>((Func<XElement, bool>)(link => (link.Attribute((XName)"href") != null && link.Attribute((XName)"quicklink") != null)));
                 var images = xElement.Descendants((XName)"img").Where<XElement>((Func<XElement, bool>)(link => (link.Attribute((XName)"src") != null && link.Attribute((XName)"quicklink") != null)));
                 string dbg = "";
@@ -72,6 +72,11 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                 }
 
                 (links.ToList<XElement>()).ForEach(new Action<XElement>(this._FixLink));
+                if (links.Any())
+                {
+                    _PageHelper.SetPageContent(page, _QuickLinksHelper.GetContent(xElement));
+                    _PageHelper.SafeUpdate(page);
+                }
                 if (dbg.HasText())
                 {
                     this.Log("Bad Urls on {0} to the Archive Site: {1}", (object)page.ListItem.File.ServerRelativeUrl, (object)dbg);
@@ -281,8 +286,8 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
 
         private void _FixLink(XElement element)
         {
-            // The attribute name is matched to "src" ignoring case. Elements without a src
-            // attribute are left unchanged.
+            // The attribute name is matched to "src" or "href" ignoring case. Elements without
+            // such an attribute are left unchanged.
             XAttribute attribute = element.Attributes().FirstOrDefault(_IsSourceAttribute);
             if (attribute == null)
                 return;
@@ -294,16 +299,16 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
             if (url.EndsWith("/") || !url.Contains("/Pages/"))
                 return;
             // Leading and trailing slashes are trimmed before "/Pages/" becomes "/", and again
-            // after, so the result never starts or ends with a slash.
+            // after; the result is rooted at the server again.
             url = url.Trim(new char[] { '/' });
-            url = url.Replace("/Pages/", "/").Trim(new char[] { '/' });
+            url = "/" + url.Replace("/Pages/", "/").Trim(new char[] { '/' });
             this.Log("Link changed: {0} -> {1}", (object)attribute.Value, (object)url);
             attribute.Value = url;
         }
 
         private static bool _IsSourceAttribute(XAttribute attribute)
         {
-            return attribute.Name.ToString().Equals("src", StringComparison.OrdinalIgnoreCase);
+            return attribute.Name.ToString().Equals("src", StringComparison.OrdinalIgnoreCase) || attribute.Name.ToString().Equals("href", StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
