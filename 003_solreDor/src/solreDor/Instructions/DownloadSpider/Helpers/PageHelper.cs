@@ -57,9 +57,8 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
             }
             else
             {
-                // An empty name is looked up, so the layout is found only if a layout with an
-                // empty name exists; otherwise null is passed on.
-                PageLayout pageLayout = GetPageLayout(pubWeb, "");
+                // The web's default page layout is used.
+                PageLayout pageLayout = pubWeb.DefaultPageLayout;
                 page = CreatePublishingPage(pubWeb, pageName, pageLayout);
                 CommitPageChanges(page);
             }
@@ -115,13 +114,8 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                 pageNameNew = pageNameNew.Replace("*", "");
                 pageNameNew = pageNameNew.Replace("?", "");
                 pageNameNew = pageNameNew.Replace("#", "");
-                // Removes "%" followed by any letter or digit. The '.' branch never fires because
-                // '.' is not among them.
-                char[] array = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789".ToArray();
-                foreach (char ch in array)
-                {
-                    pageNameNew = pageNameNew.Replace((ch == '.') ? @"\" : string.Concat('%', ch), string.Empty);
-                }
+                // Removes each percent-encoded sequence ("%" and two hexadecimal digits).
+                pageNameNew = System.Text.RegularExpressions.Regex.Replace(pageNameNew, "%[0-9A-Fa-f]{2}", string.Empty);
 
                 string pageName2 = publishingWeb.Web.ServerRelativeUrl.TrimEnd('/') + "/Pages/" + pageNameNew + ".aspx";
                 file = publishingWeb.Web.GetFile(pageName2);
@@ -205,13 +199,12 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
         public SPFile CreateRedirectpage(SPWeb web, string redirectUrl)
         {
             PublishingWeb publishingWeb = PublishingWeb.GetPublishingWeb(web);
-            SPContentTypeId spWelcomeId = new SPContentTypeId("0c190196-5536-49a2-83d1-ac3e4c6e6f61");
+            SPContentTypeId spWelcomeId = new SPContentTypeId("0x010100C568DB52D9D0A14D9B2FDCC96666E9F2007948130EC3DB064584E219954237AF3900FD0E870BA06948879DBD5F9813CD8799");
             PageLayout[] availablePageLayouts = publishingWeb.GetAvailablePageLayouts(spWelcomeId);
             // The first layout for this content type is used, and an empty result throws here.
             PageLayout pageLayout = availablePageLayouts[0];
-            // The fixed name "redirect.aspx" means a second call on the same web collides with the
-            // existing page.
-            PublishingPage page = publishingWeb.GetPublishingPages().Add("redirect.aspx", pageLayout);
+            // The page is "redirect.aspx", or with a number added when that name is taken.
+            PublishingPage page = CreatePublishingPage(publishingWeb, "redirect", pageLayout);
 
             SPFieldUrlValue url = new SPFieldUrlValue();
             url.Url = redirectUrl;
@@ -362,12 +355,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                 pageName = pageName.Replace(replacement.Key, replacement.Value);
             }
 
-            string pageNameNew = pageName;
-            char[] array = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789".ToArray();
-            foreach (char ch in array)
-            {
-                pageNameNew = pageNameNew.Replace((ch == '.') ? @"\" : string.Concat('%', ch), string.Empty);
-            }
+            string pageNameNew = System.Text.RegularExpressions.Regex.Replace(pageName, "%[0-9A-Fa-f]{2}", string.Empty);
 
             int trials = 10;
             Int32 index = 0;
