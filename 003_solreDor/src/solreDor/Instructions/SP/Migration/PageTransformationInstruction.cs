@@ -74,12 +74,12 @@ namespace solreDor.Instructions.SP.Migration
                         // With several matches, only the first item is used.
                         SPListItem _item = (SPListItem)_items[0];
 
-                        // The asset item's ID is used to look up the publishing page, so both
-                        // lists must share the same item IDs.
-                        SPListItem _pageItem = _pw.GetPublishingPage(_item.ID).ListItem;
-
                         try
                         {
+                            // The asset item's ID is used to look up the publishing page, so both
+                            // lists must share the same item IDs; a missing page is logged below.
+                            SPListItem _pageItem = _pw.GetPublishingPage(_item.ID).ListItem;
+
                             this.LogInformation("Start retrieving master content for page {0}", kvp.Key.SourceUrl);
 
                             PageTransformationArguments _args = new PageTransformationArguments
