@@ -26,13 +26,13 @@ namespace Installer.TaxonomyConverter
             {
                 string currValue = multis[x];
                 // Values starting with "0;#" or "-1;#" are lookup-style pairs, so every part
-                // between '#' separators becomes its own entry, the id part included.
+                // between '#' separators after the id part becomes its own entry.
                 if (currValue.StartsWith("0;#") || currValue.StartsWith("-1;#"))
                 {
                     // RemoveEmptyEntries drops the empty piece that ";#" leaves, so "-1;#Red"
-                    // yields "-1;" and "Red".
+                    // yields "-1;" and "Red", and only "Red" is kept.
                     var items = currValue.Split(new string[] { "#" }, StringSplitOptions.RemoveEmptyEntries);
-                    items.ToList().ForEach(q => list.Add(q.FixSpecialCharToProper()));
+                    items.Skip(1).ToList().ForEach(q => list.Add(q.FixSpecialCharToProper()));
                 }
                 else
                 {
@@ -108,12 +108,13 @@ namespace Installer.TaxonomyConverter
             {
                 LogMessage("dest: {0} has no current value", dest.Correct());
             }
-            // On lists that force checkout the file must be checked out before saving; a failed
-            // checkout is only logged and the update is still tried.
+            // On lists that force checkout the file must be checked out before saving, unless
+            // there is nothing to save; a failed checkout is only logged and the update is still
+            // tried.
             bool isCheckedOut = li.ParentList.ForceCheckout;
             if (isCheckedOut)
             {
-                if (li.File.CheckOutStatus == SPFile.SPCheckOutStatus.None)
+                if (li.File.CheckOutStatus == SPFile.SPCheckOutStatus.None && (objVal == null || objVal.Count > 0))
                 {
                     try
                     {
@@ -137,17 +138,15 @@ namespace Installer.TaxonomyConverter
             {
                 objValstr = string.Join(", ", objVal);
                 List<string> aggregatedValue = objVal;
-                // Returns before any save, so a forced checkout done above stays open.
+                // Returns before any save; no checkout was done above for it.
                 if (aggregatedValue.Count == 0) { return li; }
                 foreach (string value in objVal)
                 {
                     string curr = value;
                     if (string.IsNullOrEmpty(curr.FixSpecialCharToProper())) { continue; }
 
-                    // Matching is against the value as given, but creation uses the
-                    // FixSpecialCharToProper form, so a value needing that fix is not found again
-                    // on a later run and is created again.
-                    Term termByID = termSet.GetAllTerms().FirstOrDefault(i => i.Name == curr);
+                    // Matching and creation both use the FixSpecialCharToProper form.
+                    Term termByID = termSet.GetAllTerms().FirstOrDefault(i => i.Name == curr.FixSpecialCharToProper());
 
                     if (termByID == null)
                     {
@@ -213,7 +212,7 @@ namespace Installer.TaxonomyConverter
                 // Single-value fields are written as raw strings to both the field and its hidden
                 // text field instead of through SetFieldValue.
                 li[dest.Id] = finalOutput;
-                li[dest.TextField] = finalOutputParsed.TrimStart(';');
+                li[dest.TextField] = finalOutputParsed.TrimStart(";#".ToCharArray());
             }
             if (AutoSave)
             {
@@ -377,8 +376,9 @@ namespace Installer.TaxonomyConverter
                 this.LogMessage(objVal + " already exists");
                 return;
             }
-            // The new term is not committed here; CommitAll in a later step writes it.
+            // The new term is committed before its settings are copied and the item refers to it.
             Term toAdd = parentSet.CreateTerm(objVal, 1033);
+            store.CommitAll();
             this.Trace(string.Format("Creating: {0}", toAdd.Name));
             this.CopySettingsFromParent(site, toAdd);
         }
