@@ -27,8 +27,8 @@ namespace solreDor.Instructions.Server
         /// </summary>
         private AutoResetEvent ev = new AutoResetEvent(false);
         /// <summary>
-        /// Set once by StopWorker and never cleared; after that no new timer is registered, so the
-        /// wait-and-run cycle ends.
+        /// Set by StopWorker and cleared by OnStart; while it is set no new timer is registered and
+        /// no worker is started, so the wait-and-run cycle ends.
         /// </summary>
         private Boolean cancel = false;
         
@@ -60,12 +60,14 @@ namespace solreDor.Instructions.Server
         private void MyTimerEvent(object state, Boolean timedOut)
         {
             UnregisterHandle();
-            InitializeWorker();
+            if (!cancel)
+                InitializeWorker();
         }
 
         protected override void OnStart(string[] args)
         {
             loggerClass.NotifyVerbose(" Start");
+            cancel = false;
             InitializeTimer();
             loggerClass.NotifyVerbose(" Complete");
         }
@@ -102,8 +104,8 @@ namespace solreDor.Instructions.Server
         {
             loggerClass.NotifyVerbose(" Start");
             
-            // StopWorker cancels the worker and wakes its wait; the worker ends later and its
-            // completion handler still runs.
+            // StopWorker cancels the worker and wakes its wait, and the pending timer is dropped;
+            // the worker ends later and its completion handler still runs.
             if (logWorker != null && logWorker.IsBusy)
             {
                 loggerClass.NotifyVerbose("Cancelling worker");
@@ -111,6 +113,7 @@ namespace solreDor.Instructions.Server
             }
 
             cancel = true;
+            UnregisterHandle();
             loggerClass.NotifyInformation("Cancelation pending");
         }
 

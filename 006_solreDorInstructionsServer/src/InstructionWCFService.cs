@@ -71,8 +71,11 @@ namespace solreDor.Instructions.Server
             if (myHost != null)
             {
                 // Close waits at most one minute for the host to finish closing and throws a
-                // timeout error if it cannot.
-                myHost.Close(TimeSpan.FromMinutes(1));
+                // timeout error if it cannot; a faulted host can't be closed and is aborted.
+                if (myHost.State == CommunicationState.Faulted)
+                    myHost.Abort();
+                else
+                    myHost.Close(TimeSpan.FromMinutes(1));
             }
         }
 

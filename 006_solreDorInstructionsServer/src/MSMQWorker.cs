@@ -81,7 +81,7 @@ namespace solreDor.Instructions.Server
         (responseMsgQ.Formatter as XmlMessageFormatter).TargetTypeNames = new string[] { typeof(string).FullName };
 
         // The loop body runs only when the 10 second wait times out, so a Set from StopWorker ends
-        // the loop at once; each pass then blocks in Receive until a message arrives.
+        // the loop at once; each pass then waits in Receive at most a second for a message.
         while (!wait.WaitOne(10000))
         {
           if (worker.CancellationPending)
@@ -99,7 +99,15 @@ namespace solreDor.Instructions.Server
             scope.Begin();
             loggerClass.NotifyVerbose("start receive request message queue");
 
-            Message requestMsg = requestMsgQ.Receive(scope);
+            Message requestMsg = null;
+            try
+            {
+              requestMsg = requestMsgQ.Receive(TimeSpan.FromSeconds(1), scope);
+            }
+            catch (MessageQueueException ex) when (ex.MessageQueueErrorCode == MessageQueueErrorCode.IOTimeout || ex.MessageQueueErrorCode == MessageQueueErrorCode.Generic)
+            {
+              // No request within the second (Mono reports the timeout as Generic): the pass is empty.
+            }
             if (requestMsg != null)
             {
               InstructionEngine instructionEngine = new InstructionEngine();

@@ -51,6 +51,16 @@ namespace solreDor.Tests
         }
 
         [Fact]
+        public void TheQueueServiceStoppedWhileItsQueueIsEmptyEndsItsWorker()
+        {
+            var folder = ServerProcess.Deploy(Settings());
+            using (new ServerProcess(folder, "mono-service", "--no-daemon -n:InstructionService " + ServerProcess.Exe, null))
+                System.Threading.Thread.Sleep(TimeSpan.FromSeconds(16)); // the worker's first look at the queue comes after 13.6 s
+            // Stopped (SIGTERM), the service's trace tells that its worker ended.
+            Assert.Contains("Worker Completed", System.IO.File.ReadAllText(System.IO.Path.Combine(folder, "solreDor.Instructions.Server.trace.xml")));
+        }
+
+        [Fact]
         public void WithUseMSMQTheServerQueuesTheInstructionAndReadsItsLogsBack()
         {
             var settings = Settings("UseMSMQ", "True", "ServerUrl", "http://localhost:8734/solreDorServer1");
