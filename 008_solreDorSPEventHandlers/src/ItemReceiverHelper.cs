@@ -60,7 +60,7 @@ namespace solreDor.SP.EventHandlers
 
         /// <summary>
         /// Returns null when nothing matches. Without a usable id and with an empty name, the first
-        /// receiver of the given type is returned whatever its class.
+        /// receiver of the given type is returned, of the class and assembly when they are given.
         /// </summary>
         public static SPEventReceiverDefinition FindEventReceiver(Guid id, SPEventReceiverDefinitionCollection list, string name, string classN, string assembly, SPEventReceiverType type)
         {
@@ -80,7 +80,7 @@ namespace solreDor.SP.EventHandlers
                 else
                 {
                     item = (from d in list.OfType<SPEventReceiverDefinition>()
-                            where d.Type == type
+                            where (d.Type == type) && (string.IsNullOrEmpty(classN) || (d.Class == classN)) && (string.IsNullOrEmpty(assembly) || (d.Assembly == assembly))
                             select d).FirstOrDefault<SPEventReceiverDefinition>();
                 }
             }

@@ -62,16 +62,22 @@ namespace solreDor.Tests
             const string cls = "solreDor.SP.EventHandlers.SPReceiverSample", asm = "solreDor.SP.EventHandlers";
             WriteFarm("<EventReceiver Id=\"" + byId + "\" Name=\"A\" Type=\"ItemAdded\" Assembly=\"X\" Class=\"X.A\" />"
                 + "<EventReceiver Name=\"B\" Type=\"ItemUpdated\" Assembly=\"" + asm + "\" Class=\"" + cls + "\" />"
-                + "<EventReceiver Name=\"C\" Type=\"ItemDeleting\" Assembly=\"X\" Class=\"X.C\" />", "");
+                + "<EventReceiver Name=\"C\" Type=\"ItemDeleting\" Assembly=\"X\" Class=\"X.C\" />"
+                + "<EventReceiver Name=\"D\" Type=\"ItemUpdating\" Assembly=\"Y\" Class=\"Y.D\" />"
+                + "<EventReceiver Name=\"E\" Type=\"ItemUpdating\" Assembly=\"" + asm + "\" Class=\"" + cls + "\" />", "");
             var instruction = new EventReceiversInstruction();
             instruction.ObjectUrls.Add(Site + "/Lists/Tasks");
             instruction.Receivers.Add(new SPEventReceiverDefinitionRecord { Name = "Sample", Type = "ItemAdding", Class = cls + ", " + asm, SequenceNumber = 20000 });
             instruction.Receivers.Add(new SPEventReceiverDefinitionRecord { Action = EventAction.Delete, Id = byId, Type = "ItemAdded" });
             instruction.Receivers.Add(new SPEventReceiverDefinitionRecord { Action = EventAction.Delete, Name = "B", Type = "ItemUpdated", Class = cls, Assembly = asm });
             instruction.Receivers.Add(new SPEventReceiverDefinitionRecord { Action = EventAction.Delete, Type = "ItemDeleting" });
+            // Without a name, by type, class and assembly: the other component's receiver of that type stays.
+            instruction.Receivers.Add(new SPEventReceiverDefinitionRecord { Action = EventAction.Delete, Type = "ItemUpdating", Class = cls + ", " + asm });
             Run(instruction);
 
-            var receiver = XDocument.Load(Farm).Descendants("EventReceiver").Single();
+            var receivers = XDocument.Load(Farm).Descendants("EventReceiver").ToList();
+            Assert.Equal(new[] { "D", "Sample" }, receivers.Select(r => (string)r.Attribute("Name")).OrderBy(n => n));
+            var receiver = receivers.Single(r => (string)r.Attribute("Name") == "Sample");
             Assert.Equal(new[] { "Sample", "ItemAdding", "20000", asm, cls }, new[] { "Name", "Type", "SequenceNumber", "Assembly", "Class" }.Select(a => (string)receiver.Attribute(a)));
         }
 
