@@ -52,7 +52,7 @@ namespace solreDor.Instructions.SQL.Instructions
         {
             var sqlCmd = "pr_RequestDetails";
 
-            using ( var cmd = objDB.GetSqlStringCommand(sqlCmd))
+            using ( var cmd = objDB.GetStoredProcCommand(sqlCmd))
             using ( var conn = objDB.CreateConnection())
             {
                 // ExecuteNonQuery needs an open connection, so opening comes before any parameter
