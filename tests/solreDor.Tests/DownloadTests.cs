@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Xml.Linq;
 using solreDor.Instructions;
 using solreDor.Instructions.BO;
 using solreDor.Instructions.Download;
@@ -165,6 +166,36 @@ namespace solreDor.Tests
                 id = ServerFixture.RunAndWait(client, InstructionCoordinator.Serialize(instruction));
                 Assert.Empty(site.TakeRequests());
                 Assert.Equal("<p><a href='" + site.Url("docs/c.html") + "'>C</a></p>", client.GetResponse(id));
+
+                // Without a map, given content is still taken.
+                instruction.MigrationMap = null;
+                instruction.Content = "<p>plain</p>";
+                Assert.Equal("<p>plain</p>", client.GetResponse(ServerFixture.RunAndWait(client, InstructionCoordinator.Serialize(instruction))));
+
+                // With no content, a page that can't be downloaded gives an empty response.
+                var xml = XDocument.Parse(InstructionCoordinator.Serialize(new AbsolutizeInstruction { MigrationMap = site.Url("gone.html"), UrlDelimiters = new[] { '"' } }));
+                xml.Root.Element("Content").Remove();
+                id = ServerFixture.RunAndWait(client, xml.ToString());
+                Assert.DoesNotContain(client.GetLogs(id), l => l.Categories.Contains("Exception"));
+                Assert.Equal("", client.GetResponse(id));
+            }
+        }
+
+        [Fact]
+        public void DownloadSiteWithoutALocalDirectoryWritesIntoOneFolderNamedByTheTime()
+        {
+            var queue = Path.Combine(Path.GetTempPath(), "solreDor-queue-" + Guid.NewGuid().ToString("N") + ".json");
+            using (var site = new TestSite(new Dictionary<string, string> { { "index.html", "<p>i</p>" } }))
+            {
+                var instruction = new DownloadSiteInstruction { DownloadDocumentPath = queue, UrlsToCrawl = { site.Url("index.html") }, HostsToCrawl = { "127.0.0.1:" + site.Port } };
+                var xml = XDocument.Parse(InstructionCoordinator.Serialize(instruction));
+                xml.Root.Element("LocalDirectory").Remove();
+                ServerFixture.RunAndWait(ServerFixture.Client(), xml.ToString());
+                var folder = Path.GetDirectoryName(Queue(instruction).Single().LocalFilePath);
+                Directory.Delete(Path.Combine(ServerProcess.Folder, folder.Split('/')[0]), true);
+                File.Delete(queue);
+                // A folder of the server's folder, named without the characters that a folder name can't hold.
+                Assert.Equal(-1, folder.IndexOfAny(new[] { '/', '\\', ':' }));
             }
         }
     }

@@ -34,9 +34,10 @@ namespace solreDor.Instructions.Download
             {
                 if (string.IsNullOrEmpty(localDirectory))
                 {
-                    // The first read fixes the folder name to the current time text, and later
-                    // reads return that same value, so one run writes into one folder.
-                    localDirectory = DateTime.Now.ToString();
+                    // The first read fixes the folder name to the current time (digits only, a
+                    // folder name on any system), and later reads return that same value, so one
+                    // run writes into one folder.
+                    localDirectory = DateTime.Now.ToString("yyyyMMddHHmmss");
                 }
 
                 return localDirectory;

@@ -152,9 +152,8 @@ namespace solreDor.Instructions.DownloadSpider
 
 		public override void Run()
 		{
-			// With no MigrationMap the fallback is not an absolute URI, so building docPath
-			// throws.
-			var destination = this.MigrationMap ?? @"test45";
+			// With no MigrationMap the links are made absolute against the fallback address.
+			var destination = this.MigrationMap ?? @"http://test45/";
 
 			var docPath = new Uri(new Uri(destination), "pages/site-page4.html").ToString();
 
@@ -178,7 +177,7 @@ namespace solreDor.Instructions.DownloadSpider
 				Log($@"Direct content mode.");
 			}
 
-			Response = this.AbsolutizeHtml(Content, destination);
+			Response = this.AbsolutizeHtml(Content ?? string.Empty, destination);
 		}
 	}
 }
