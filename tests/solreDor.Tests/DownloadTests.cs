@@ -93,7 +93,7 @@ namespace solreDor.Tests
             var folder = Path.Combine(Path.GetTempPath(), "solreDor-download-" + Guid.NewGuid().ToString("N"));
             using (var site = new TestSite(new Dictionary<string, string>
             {
-                { "index.html", "<link href=\"style.css\" rel=\"stylesheet\"><a href=\"a.html\">A</a> <a href=\"a.html#part2\">A2</a> <a href=\"old.html\">old</a> <a href=\"missing.html\">gone</a> <a href=\"doc.pdf\">pdf</a> <a href=\"http://127.0.0.2:PORT/far.html\">far</a>" },
+                { "index.html", "<link href=\"style.css\" rel=\"stylesheet\"><a href=\"a.html\">A</a> <a href=\"a.html#part2\">A2</a> <a href=\"old.html\">old</a> <a href=\"missing.html\">gone</a> <a href=\"doc.pdf\">pdf</a> <a href=\"http://127.0.0.2:PORT/127.0.0.1:PORT/far.html\">far</a>" },
                 { "a.html", "<a href=\"index.html\">home</a> <a href='b.html'>B</a>" },
                 { "b.html", "<a href=\"a.html\">A</a>" },
                 { "c.html", "<p>c</p>" },
@@ -115,7 +115,7 @@ namespace solreDor.Tests
                     ServerFixture.RunAndWait(client, InstructionCoordinator.Serialize(instruction));
 
                     // Each page once (a.html#part2 is a.html): the redirect to the queued b.html downloads it, and the css,
-                    // the pdf and the other host are never asked for.
+                    // the pdf and the other host (with this one in its path) are never asked for.
                     Assert.Equal(new[] { "index.html", "a.html", "old.html", "b.html", "missing.html" }, site.TakeRequests());
                     Assert.Equal(new[] { "a.html", "b.html", "index.html" }, Directory.GetFiles(instruction.LocalDirectory).Select(Path.GetFileName).OrderBy(f => f));
                     var docs = Queue(instruction).ToDictionary(d => d.SourceUrl.Substring(site.Url("").Length));

@@ -182,7 +182,7 @@ namespace solreDor.Instructions.Download
                     }
                     if (ExtensionsToIgnore.Contains(extensionName))
                         urls.Remove(extensionType);
-                    else if (HostsToCrawl.FirstOrDefault(host => extensionType.Contains(host)) == null)
+                    else if (HostsToCrawl.FirstOrDefault(host => resourceHelper.GetHost(extensionType).Contains(host)) == null)
                         urls.Remove(extensionType);
                 }
             }
