@@ -237,6 +237,8 @@ namespace RentaDex.SharePoint.WPEditor.Providers
             SPLimitedWebPartManager manager = ((SPFile)wrapper.PrimaryObject).GetLimitedWebPartManager(PersonalizationScope.Shared);
             foreach (WebPart wp in manager.WebParts)
                 ExportWebPart(UIContext.Current.MainForm, manager, wp, false, dlg.SelectedPath);
+            manager.Web.Dispose();
+            manager.Dispose();
 
             return ActionResult.Default;
         }
@@ -693,6 +695,8 @@ namespace RentaDex.SharePoint.WPEditor.Providers
                         index = importedWebPart.ZoneIndex + 1;
                     }
                 }
+                manager.Web.Dispose();
+                manager.Dispose();
             }
 
             private int GetZoneIndex(SPLimitedWebPartManager mngr, string zoneID, int? zoneIndex) 
