@@ -63,12 +63,13 @@ namespace solreDor.Tests
             export.ListUrls.Add("http://localhost/sites/meta/Lists/Tasks");
             var file = Run(export).Select(l => l.Message).Single(m => m.StartsWith("Export Item Attributes to ")).Substring(26);
 
-            // The file holds the Update of the exported rows: one row edited, as a user would, then run.
+            // The file holds the Update of the exported rows: one row edited and one without its Status, as a user would, then run.
             var update = InstructionCoordinator.FromFile<ListMetadataInstruction>(file);
             Assert.Equal(ListMetadataAction.Update, update.Action.Value);
             var items = XDocument.Parse(update.Items);
             Assert.Equal(new[] { "Alpha", "Beta", "Gamma" }, items.Root.Elements("schema").Select(r => (string)r.Attribute("Title")));
             items.Root.Elements("schema").Single(r => (string)r.Attribute("Title") == "Beta").SetAttributeValue("Status", "Done");
+            items.Root.Elements("schema").Single(r => (string)r.Attribute("Title") == "Alpha").SetAttributeValue("Status", null);
             update.Items = items.ToString();
             Run(update);
             Assert.Equal(new[] { "Open", "Done", "Closed" }, List("Tasks").Elements("Item").Select(i => Value(i, "Status")));
@@ -122,7 +123,7 @@ namespace solreDor.Tests
         }
 
         private const string Profiles = "<UserProfiles><Property Name=\"Department\" /><Property Name=\"Office\" /><Property Name=\"Skills\" IsMultivalued=\"true\" />"
-            + "<Property Name=\"Level\" Type=\"int\" /><Property Name=\"HireDate\" Type=\"date\" /><Property Name=\"Title\" Type=\"nvarchar\" Length=\"5\" />"
+            + "<Property Name=\"Level\" Type=\"integer\" /><Property Name=\"Active\" Type=\"boolean\" /><Property Name=\"HireDate\" Type=\"date\" /><Property Name=\"Title\" Type=\"nvarchar\" Length=\"5\" />"
             + "<Profile AccountName=\"CONTOSO\\ann\"><Value Name=\"Department\">Finance</Value><Value Name=\"Office\">B12</Value><Value Name=\"Skills\">Java</Value></Profile>"
             + "<Profile AccountName=\"CONTOSO\\bob\" /><Profile AccountName=\"CONTOSO\\al\" /></UserProfiles>";
 
@@ -132,13 +133,15 @@ namespace solreDor.Tests
         }
 
         [Fact]
-        public void UserProfileUpdateSetsTextNumberDateAndMultipleValuesClearsOneAndCommits()
+        public void UserProfileUpdateSetsTextNumberBooleanDateAndMultipleValuesClearsOneAndCommits()
         {
             WriteFarm("/sites/up", "<Web />", Profiles);
             var record = new UserProfileRecord { UserName = "i:0#.w|contoso\\ann" };
             record.Properties.Add(Property("Department", UserProfilePropertySetType.replace, "Sales"));
+            record.Properties.Add(Property("Skills", UserProfilePropertySetType.add));
             record.Properties.Add(Property("Skills", UserProfilePropertySetType.add, "C#", "SQL"));
             record.Properties.Add(Property("Level", UserProfilePropertySetType.replace, "3"));
+            record.Properties.Add(Property("Active", UserProfilePropertySetType.replace, "true"));
             record.Properties.Add(Property("HireDate", UserProfilePropertySetType.replace, "2020-01-02T10:00"));
             record.Properties.Add(Property("Office", UserProfilePropertySetType.clear));
             record.Properties.Add(Property("Title", UserProfilePropertySetType.Overwrite, "Engineer"));
@@ -147,7 +150,7 @@ namespace solreDor.Tests
             Run(update);
 
             var ann = XDocument.Load(Farm).Descendants("Profile").First();
-            Assert.Equal(new[] { "Department=Sales", "Skills=Java", "Skills=C#", "Skills=SQL", "Level=3", "HireDate=2020-01-02T10:00:00", "Title=Engin" },
+            Assert.Equal(new[] { "Department=Sales", "Skills=Java", "Skills=C#", "Skills=SQL", "Level=3", "Active=True", "HireDate=2020-01-02T10:00:00", "Title=Engin" },
                 ann.Elements("Value").Select(v => (string)v.Attribute("Name") + "=" + v.Value));
         }
 

@@ -43,7 +43,7 @@ namespace solreDor.Instructions.SPServer
                 Tags = "Metadata,Scale,Users,Content Availability,Content Quality,Title,SortTitle".Split(new char[] { ',' })
             };
             ListMetadataInstruction item = instruction;
-            item.ListUrls.Add("/s/Assets");
+            item.ListUrls.Add("http://SP/s/Assets");
             return new List<AbstractInstruction> { item }.ToList<AbstractInstruction>();
         }
 
@@ -108,6 +108,9 @@ namespace solreDor.Instructions.SPServer
                 XAttribute attribute = (from q in fields.Attributes()
                                         where q.Name.LocalName.Equals(mapRec.SourceField)
                                         select q).FirstOrDefault<XAttribute>();
+                // A row without the attribute (a field left empty at export) leaves the field as
+                // it is.
+                if (attribute == null) return;
                 if (field is SPFieldUser)
                 {
                     SPFieldUserValueCollection values = new SPFieldUserValueCollection();

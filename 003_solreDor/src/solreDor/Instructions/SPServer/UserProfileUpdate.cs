@@ -63,7 +63,7 @@ namespace solreDor.Instructions.SPServer
 
         /// <summary>
         /// Applies one PropertyValue to one profile, branching on the core property's type
-        /// ("string", "date", "int", "bool") and then on whether it is multivalued. A property name
+        /// ("string", "date", "integer", "boolean") and then on whether it is multivalued. A property name
         /// not found on the profile's subtype is silently skipped. Each branch returns on its own,
         /// so only a type outside these four reaches PropertyUpdate (the other core types) and the
         /// final log line.
@@ -79,7 +79,7 @@ namespace solreDor.Instructions.SPServer
                 return; //// otherwise exit
             }
 
-            // Only the string check lowercases the type name; "date", "int" and "bool" are
+            // Only the string check lowercases the type name; "date", "integer" and "boolean" are
             // compared exactly as written.
             if (property.CoreProperty.Type.ToLower() == "string")//// if the property is a string
                
@@ -91,15 +91,13 @@ namespace solreDor.Instructions.SPServer
                     this.WriteToLog("values = {0}", propertyvalue.Values.Count == 0 ? "" : propertyvalue.Values.Aggregate((x, y) => x + ";" + y));
                     //// if multivalue
                     var value = profile[property.Name]; ; 
-                    // Cases read Values.First() without checking the count where noted, so a
-                    // Values list that reaches here empty throws in those cases. Update() sends
-                    // lists of one or zero values here, or longer lists for replace, remove and
-                    // clear, of which only the first value is used.
+                    // Update() sends lists of one or zero values here, or longer lists for replace,
+                    // remove and clear, of which only the first value is used.
                     switch (propertyvalue.UpdateType.Value)
                     {
                         case UserProfilePropertySetType.add:
                            
-                            if (value != null) ////is not empty
+                            if (value != null && propertyvalue.Values.Count() > 0) ////is not empty
                             {
                                 var a = propertyvalue.Values.First();//// should have only one value
                               
@@ -186,7 +184,7 @@ namespace solreDor.Instructions.SPServer
                         // behaves like replace when a value is given.
                         case UserProfilePropertySetType.add:
 
-                            if (value != null)//// is not empty
+                            if (value != null && propertyvalue.Values.Count() > 0)//// is not empty
                             {
                                 var a=propertyvalue.Values.First();
                                 if (a.Count () >property.CoreProperty.MaxCharacters) a = a.Left(property.CoreProperty.MaxCharacters);//// keep the maximum len of the property
@@ -261,7 +259,7 @@ namespace solreDor.Instructions.SPServer
                     switch (propertyvalue.UpdateType.Value)
                     {
                         case UserProfilePropertySetType.add:
-                            if (value != null)//// if value not empty
+                            if (value != null && propertyvalue.Values.Count() > 0)//// if value not empty
                             {
 
                                 var a = propertyvalue.Values.First().Replace("T", " ");
@@ -333,7 +331,7 @@ namespace solreDor.Instructions.SPServer
                     {
                         case UserProfilePropertySetType.add:
 
-                            if (value != null)//// is not empty
+                            if (value != null && propertyvalue.Values.Count() > 0)//// is not empty
                             {
                                 var a = propertyvalue.Values.First().Replace("T", " ");
                                 if (a.Count() > property.CoreProperty.MaxCharacters) a = a.Left(property.CoreProperty.MaxCharacters);//// keep the maximum len of the property
@@ -393,7 +391,7 @@ namespace solreDor.Instructions.SPServer
 
             // Integer inputs go through TryToIntAuto, whose own comment says an unparseable value
             // yields an empty int.
-            if (property.CoreProperty.Type == "int")//// if the property as an integer
+            if (property.CoreProperty.Type == "integer")//// if the property as an integer
             {
 
                 if (property.CoreProperty.IsMultivalued)
@@ -549,7 +547,7 @@ namespace solreDor.Instructions.SPServer
 
             // Boolean fields accept only input that IsBool approves. Invalid input is logged and
             // breaks out of the switch, so nothing new is written.
-            if (property.CoreProperty.Type == "bool")
+            if (property.CoreProperty.Type == "boolean")
             {
                 ////no need for special things
                 if (property.CoreProperty.IsMultivalued)
