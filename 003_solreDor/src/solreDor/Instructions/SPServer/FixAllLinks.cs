@@ -85,8 +85,16 @@ namespace solreDor.Instructions.SPServer
                         li.UpdateOverwriteVersion();
                     }
                 }
-                // Restore runs only when the loop finishes; an exception skips it, leaving the
-                // settings off.
+            }
+            catch (Exception exception1)
+            {
+                // Errors are logged, not rethrown, so iteration over other webs continues.
+                this.LogError(exception1);
+            }
+            finally
+            {
+                // Restore runs whether the loop finishes or fails, so the settings are not left
+                // off.
                 if (flag)
                 {
                     list.ForceCheckout = true;
@@ -103,11 +111,6 @@ namespace solreDor.Instructions.SPServer
                 {
                     list.Update();
                 }
-            }
-            catch (Exception exception1)
-            {
-                // Errors are logged, not rethrown, so iteration over other webs continues.
-                this.LogError(exception1);
             }
         }
     }

@@ -66,10 +66,11 @@ namespace solreDor.Instructions.SPServer
                     OutputException(ex);
                     continue;
                 }
-                // A missing file is only reported; the Item check below is what actually skips it.
+                // A missing file is reported and skipped: reading its Item would throw.
                 if (!spFile.ExistsOnServer())
                 {
                     caller.OutputInfoFormat("File {0} does not exists at {1}.", item.Value.DestinationUrl, web.Url);
+                    continue;
                 }
                 if (spFile.Item == null) continue;
 

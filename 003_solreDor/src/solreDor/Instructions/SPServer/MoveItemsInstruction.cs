@@ -21,7 +21,7 @@ namespace solreDor.Instructions.SPServer
             instruction.InstanceId = "movetask";
             MoveItemsInstruction item = instruction;
             item.Tags = "Metadata,Scale,Users,Content Availability,Content Quality,Title,SortTitle".Split(new char[] { ',' });
-            item.DestListUrl = "/s/Assets";
+            item.DestListUrl = "http://SP/s/Assets";
             item.SourceListUrl = "/Asset Radiance Reports/Draft";
             return new List<AbstractInstruction> { item }.ToList<AbstractInstruction>();
         }

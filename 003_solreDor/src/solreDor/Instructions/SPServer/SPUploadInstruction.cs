@@ -196,7 +196,7 @@ namespace solreDor.Instructions.SPServer
                     Threads.Add(worker);
                     events.Add(new AutoResetEvent(false));
                     CreateConsumerThread(worker, new object[] { events.Last(), sm,
-                        SiteDocuments.Where(e => job.Value.Any(kv => e.Destinations.Contains(kv.Value))).ToList() });
+                        SiteDocuments.Where(e => e.Destinations != null && job.Value.Any(kv => e.Destinations.Contains(kv.Value))).ToList() });
                 }
                 events.ForEach(e => e.WaitOne());
             }
@@ -340,10 +340,10 @@ namespace solreDor.Instructions.SPServer
         void MigratePort(SiteMigrator sm, KeyValuePair<DownloadDocument, SPDestination> work)
         {
             // Reload newer version based on source document envelope
-            var envelope = SiteDocuments.FirstOrDefault(doc => doc.Destinations.FirstOrDefault(d => d == work.Value) != null);
+            var envelope = SiteDocuments.FirstOrDefault(doc => doc.Destinations != null && doc.Destinations.FirstOrDefault(d => d == work.Value) != null);
             // Both lookups compare by reference, so the destination is found only while the shared
             // SiteDocuments list still holds the same SPDestination object.
-            var dest = envelope.Destinations.FirstOrDefault(destination => destination == work.Value);
+            var dest = envelope?.Destinations.FirstOrDefault(destination => destination == work.Value);
 
             DateTime now = DateTime.Now;
             // A save is attempted only at second zero of a minute, when no other save is running

@@ -87,12 +87,10 @@ namespace solreDor.Instructions.SPServer.Helpers
 
             publishingPage = SPPublishingWebHelper.GetPageByName(web, title);
 
-            if (publishingPage != null) UpdatePageContent(publishingPage, url, content, rollupImageURL);
+            if (publishingPage != null) UpdatePageContent(publishingPage, url, title, content);
             else
             {
-                // The layout key is empty, so this is null unless a layout with an empty name
-                // exists.
-                PageLayout pageLayout = GetPageLayout(web, "");
+                PageLayout pageLayout = web.DefaultPageLayout;
                 
                 publishingPage = CreatePublishingPage(web, title, pageLayout);
 
@@ -171,11 +169,11 @@ namespace solreDor.Instructions.SPServer.Helpers
 
                 SPWeb web = publishingWeb.Web;
 
-                string referringPageUrl = web.ServerRelativeUrl;
+                string referringPageUrl = publishingWeb.PagesList.RootFolder.ServerRelativeUrl;
 
-                // ".aspx" is appended here even though cleanedName already ends in
-                // FileExtension.ASPX, so the lookup path carries the extension after that suffix.
-                pageFile = web.GetFile(string.Format("{0}/{1}.aspx", referringPageUrl.TrimEnd('/'), cleanedName));
+                // cleanedName already ends in FileExtension.ASPX; the page would be added to the
+                // Pages library, so that is where an existing one is looked for.
+                pageFile = web.GetFile(string.Format("{0}/{1}", referringPageUrl.TrimEnd('/'), cleanedName));
 
                 if (pageFile.Exists)
                 {
@@ -271,7 +269,7 @@ namespace solreDor.Instructions.SPServer.Helpers
         {
             PublishingWeb publishingWeb = PublishingWeb.GetPublishingWeb(web);
 
-            SPContentTypeId contentTypeId = new SPContentTypeId("RedirectPage");
+            SPContentTypeId contentTypeId = new SPContentTypeId("0x010100C568DB52D9D0A14D9B2FDCC96666E9F2007948130EC3DB064584E219954237AF3900FD0E870BA06948879DBD5F9813CD8799");
 
             PageLayout[] pageLayouts = publishingWeb.GetAvailablePageLayouts(contentTypeId);
 
@@ -279,14 +277,14 @@ namespace solreDor.Instructions.SPServer.Helpers
             // offers none.
             PageLayout skipPageLayout = pageLayouts[0];
 
-            PublishingPage pubPage = publishingWeb.GetPublishingPages().Add("RedirectPage", skipPageLayout);
+            PublishingPage pubPage = publishingWeb.GetPublishingPages().Add("RedirectPage" + FileExtension.ASPX, skipPageLayout);
 
             SPFieldUrlValue url = new SPFieldUrlValue();
 
             url.Url = redirectUrl;
             url.Description = redirectUrl;
 
-            pubPage.ListItem["SkipLink"] = url;
+            pubPage.ListItem["RedirectURL"] = url;
 
             SPFile @file = pubPage.ListItem.File;
 
@@ -531,11 +529,11 @@ namespace solreDor.Instructions.SPServer.Helpers
                 break;
             }
 
-            // The new page is checked in right after it is added, so callers receive it not
-            // checked out and must check it out again before editing.
-            pubpage.CheckIn(this.CREATE_PUBLISHING_PAGE_ENTER);
-
+            // The new page is saved, then checked in, so callers receive it not checked out and
+            // must check it out again before editing.
             pubpage.Update();
+
+            pubpage.CheckIn(this.CREATE_PUBLISHING_PAGE_ENTER);
 
             return pubpage;
         }
@@ -575,13 +573,16 @@ namespace solreDor.Instructions.SPServer.Helpers
 
         public void AddWebPart(SPListItem page, string zoneId, WebPart webPart)
         {
-            // This uses User scope, so the part is saved as personal to the current user, unlike
-            // the Shared scope used for import and removal.
-            SPLimitedWebPartManager personalizationScope = page.File.GetLimitedWebPartManager(PersonalizationScope.User);
+            // Shared scope, as for import and removal, so every user sees the part.
+            SPLimitedWebPartManager personalizationScope = page.File.GetLimitedWebPartManager(PersonalizationScope.Shared);
 
             personalizationScope.AddWebPart(webPart, zoneId, 0);
 
             personalizationScope.SaveChanges(webPart);
+
+            personalizationScope.Web.Dispose();
+
+            personalizationScope.Dispose();
         }
 
         public void RemoveWebPartByTitleNType(SPListItem page, string title, Type type)

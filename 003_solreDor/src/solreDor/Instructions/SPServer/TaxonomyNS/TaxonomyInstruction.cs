@@ -152,10 +152,9 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
                             bool createdOnWeb = false;
                             bool createdOnRootWeb = false;
 
-                            // Scope is matched by substring, so any value containing "web" lands
-                            // here, "sitecollection" included, and the root-web branch below is
-                            // reached only when "web" is absent.
-                            if ((this.FieldScope ?? string.Empty).ToLower().Contains("web"))
+                            // Scope is matched by substring: "list" creates the field on the list,
+                            // "sitecollection" on the root web, and any other value on the web.
+                            if ((this.FieldScope ?? string.Empty).ToLower().Contains("list"))
                             {
                                 taxoField = list.Fields.CreateNewField("TaxonomyFieldType", this.TaxonomyFieldName) as TaxonomyField;
                             }
