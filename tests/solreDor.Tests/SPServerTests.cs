@@ -144,6 +144,7 @@ namespace solreDor.Tests
             record.Properties.Add(Property("Active", UserProfilePropertySetType.replace, "true"));
             record.Properties.Add(Property("HireDate", UserProfilePropertySetType.replace, "2020-01-02T10:00"));
             record.Properties.Add(Property("Office", UserProfilePropertySetType.clear));
+            record.Properties.Add(Property("Title", UserProfilePropertySetType.Append));
             record.Properties.Add(Property("Title", UserProfilePropertySetType.Overwrite, "Engineer"));
             var update = new UserProfileUpdate { Url = "http://localhost/sites/up" };
             update.Records.Add(record);

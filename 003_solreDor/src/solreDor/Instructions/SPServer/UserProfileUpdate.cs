@@ -674,11 +674,11 @@ namespace solreDor.Instructions.SPServer
                 Object value = oProfile[prfProperty.Name].Value;
                 if (prop.UpdateType == UserProfilePropertySetType.SetIfEmpty)
                 {
-                    if (value == null)
+                    if (value == null && prop.Values.Count > 0)
                     {
                         string value2 = prop.Values.First();
                         // Only the first supplied value is stored, cut to the core property's
-                        // length; with an empty Values list First() throws.
+                        // length.
                         if (value2.Length > prfProperty.CoreProperty.Length)
                             value2 = value2.Substring(0, prfProperty.CoreProperty.Length);
                         oProfile[prfProperty.Name].Value = value2;
@@ -708,7 +708,7 @@ namespace solreDor.Instructions.SPServer
                     // The new value is joined straight onto the old one with no separator, and the
                     // total is cut to the core length, so the added text is the part that gets
                     // lost. For example, with length 10, "abcdefgh" plus "xyz" gives "abcdefghxy".
-                    string value2 = oProfile[prfProperty.Name].Value + prop.Values.First();
+                    string value2 = oProfile[prfProperty.Name].Value + prop.Values.FirstOrDefault();
                     if (value2.Length > prfProperty.CoreProperty.Length)
                         value2 = value2.Substring(0, prfProperty.CoreProperty.Length);
                     oProfile[prfProperty.Name].Value = value2;
@@ -720,7 +720,7 @@ namespace solreDor.Instructions.SPServer
                 Object value = oProfile[prfProperty.Name].Value;
                 if (prop.UpdateType == UserProfilePropertySetType.SetIfEmpty)
                 {
-                    if (value == null)
+                    if (value == null && prop.Values.Count > 0)
                     {
                         string value2 = prop.Values.First();
                         // Line breaks are removed before truncation, so the length limit counts
@@ -751,7 +751,7 @@ namespace solreDor.Instructions.SPServer
                 {
                     if (oProfile[prfProperty.Name].Value == null)
                         oProfile[prfProperty.Name].Value = string.Empty;
-                    string value2 = oProfile[prfProperty.Name].Value + prop.Values.First();
+                    string value2 = oProfile[prfProperty.Name].Value + prop.Values.FirstOrDefault();
                     // CRLF is stripped from the joined text, so any line breaks already in the
                     // stored value are removed as well.
                     value2 = value2.Replace("\r\n", string.Empty);
