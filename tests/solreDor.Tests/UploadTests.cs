@@ -51,13 +51,14 @@ namespace solreDor.Tests
                 { "index.html", "<html><head><title>Home</title></head><body><p>Hello</p> <a href=\"news/a.html#top\">A</a> <a href=\"doc.pdf\">doc</a></body></html>" },
                 { "news/a.html", "<html><body><a href=\"../index.html\">home</a></body></html>" },
                 { "doc.pdf", "%PDF" },
+                { "quick.html", "<html><body><div><p>Links</p><div class=\"MSO_ContentDiv\"><div><properties class=\"style\">Home</properties></div></div></div></body></html>" },
             }))
             {
                 Run(new DownloadSiteInstruction
                 {
                     LocalDirectory = Path.Combine(folder, "site"), DownloadDocumentPath = queue,
                     InternalLinks = new EnumProp<InternalLinksActions>(InternalLinksActions.SameDomain),
-                    UrlsToCrawl = { site.Url("index.html") }, HostsToCrawl = { "127.0.0.1:" + site.Port },
+                    UrlsToCrawl = { site.Url("index.html"), site.Url("quick.html") }, HostsToCrawl = { "127.0.0.1:" + site.Port },
                 });
             }
             Run(new SPSimpleMigrationStrategy { SPSiteUrl = "http://localhost/sites/mig", DownloadDocumentPathIn = queue, DownloadDocumentPathOut = map });
@@ -69,8 +70,12 @@ namespace solreDor.Tests
             Assert.Equal("<p>Hello</p> <a href=\"/sites/mig/news/Pages/a.aspx#top\">A</a> <a href=\"/sites/mig/Documents/doc.pdf\">doc</a>", Content(root, "Pages", "index.aspx"));
             Assert.Equal("<a href=\"/sites/mig/Pages/index.aspx\">home</a>", Content(news, "Pages", "a.aspx"));
             Assert.Equal("%PDF", Content(root, "Documents", "doc.pdf"));
+            // The quick links of a page become a web part that every user sees, not one user's own.
+            var part = root.Elements("List").Single(l => (string)l.Attribute("Url") == "Pages").Elements("File").Single(f => (string)f.Attribute("Name") == "quick.aspx").Element("WebPart");
+            Assert.Equal("Header", (string)part.Attribute("Zone"));
+            Assert.Null(part.Attribute("User"));
             var envelopes = (List<DocEnvelope>)Serializer.FromXmlString(typeof(List<DocEnvelope>), File.ReadAllText(map));
-            Assert.Equal(new[] { "/sites/mig/Documents/doc.pdf", "/sites/mig/Pages/index.aspx", "/sites/mig/news/Pages/a.aspx" }.OrderBy(u => u),
+            Assert.Equal(new[] { "/sites/mig/Documents/doc.pdf", "/sites/mig/Pages/index.aspx", "/sites/mig/Pages/quick.aspx", "/sites/mig/news/Pages/a.aspx" }.OrderBy(u => u),
                 envelopes.Select(e => e.Destinations.Single()).Where(d => d.MigrationState == DestinationStateEnum.Migrated).Select(d => d.DestinationUrl).OrderBy(u => u));
             Directory.Delete(folder, true);
         }

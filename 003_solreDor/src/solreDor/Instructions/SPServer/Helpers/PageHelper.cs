@@ -580,8 +580,6 @@ namespace solreDor.Instructions.SPServer.Helpers
 
             personalizationScope.SaveChanges(webPart);
 
-            personalizationScope.Web.Dispose();
-
             personalizationScope.Dispose();
         }
 
