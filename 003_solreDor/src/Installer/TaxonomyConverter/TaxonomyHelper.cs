@@ -185,9 +185,9 @@ namespace Installer.TaxonomyConverter
                         int termToMapStr = -1;
                         if (termIDToMap.Length > 0)
                             termToMapStr = termIDToMap[0];
-                        // finalOutputParsed always uses -1 as the lookup id; finalOutput uses the
-                        // real WSS id, e.g. ";#12;#Red|{guid}".
-                        finalOutputParsed += string.Format(";#-1;#{0}{1}{{{2}}}", termByID.Labels[0].Value, BaseCommands.InternalSeparator, termByID.Id.ToString());
+                        // finalOutputParsed, the hidden text, holds the term text alone, e.g.
+                        // "Red|{guid}"; finalOutput uses the real WSS id, e.g. ";#12;#Red|{guid}".
+                        finalOutputParsed += string.Format(";#{0}{1}{{{2}}}", termByID.Labels[0].Value, BaseCommands.InternalSeparator, termByID.Id.ToString());
                         finalOutput += string.Format(";#{0};#{1}{2}{{{3}}}", termToMapStr, termByID.Labels[0].Value, BaseCommands.InternalSeparator, termByID.Id.ToString());
                         // A single-value field takes only the first term that resolves.
                         if (!dest.AllowMultipleValues) break;
