@@ -146,10 +146,6 @@ namespace Installer.Spider
                 textWriter = new XmlTextWriter(sw);
                 output = sw.ToString();
             }
-            catch (Exception)
-            {
-                throw;
-            }
             finally
             {
                 if (sw != null)
