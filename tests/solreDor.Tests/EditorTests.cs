@@ -14,7 +14,7 @@ using Xunit;
 namespace solreDor.Tests
 {
     /// <summary>
-    /// 009's taxonomy controls as the editor hosts them (found through GUIAttrib, made by the
+    /// solreDor.Instructions.Taxonomy's taxonomy controls as the editor hosts them (found through GUIAttrib, made by the
     /// driver with the XML control) on a farm of two term stores, and the XML they produce sent to
     /// the server. They use the RentaDex tests' display: a process keeps one X connection.
     /// </summary>

@@ -19,7 +19,7 @@ using AspWebPart = System.Web.UI.WebControls.WebParts.WebPart;
 namespace solreDor.Tests
 {
     /// <summary>
-    /// The host of the RentaDex plug-ins (001, 002) as the example explorer joins them, in this
+    /// The host of the RentaDex plug-ins (RentaDex.SharePoint, RentaDex.SharePoint.WPEditor) as the example explorer joins them, in this
     /// process, against the SharePoint stand-in's farm file. The plug-ins' own dialogs need a
     /// display: without one an X server (Xvfb) is started.
     /// </summary>

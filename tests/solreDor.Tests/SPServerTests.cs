@@ -14,7 +14,7 @@ using Xunit;
 namespace solreDor.Tests
 {
     /// <summary>
-    /// The SharePoint server instructions of 003 (lists, moves, search, user profiles) sent to the
+    /// The SharePoint server instructions of solreDor.Instructions.SPServer (lists, moves, search, user profiles) sent to the
     /// server, against the stand-in's farm in the server's farm file.
     /// </summary>
     [Collection("server")]

@@ -13,7 +13,7 @@ using Xunit;
 namespace solreDor.Tests
 {
     /// <summary>
-    /// The SharePoint list, user and file instructions of 007 sent to the server, against the
+    /// The SharePoint list, user and file instructions of solreDor.Instructions.SP sent to the server, against the
     /// stand-in's farm in the server's farm file.
     /// </summary>
     [Collection("server")]

@@ -14,7 +14,7 @@ using Xunit;
 namespace solreDor.Tests
 {
     /// <summary>
-    /// The event receivers instruction of 008 and the taxonomy instructions of 009 sent to the
+    /// The event receivers instruction of solreDor.SP.EventHandlers and the taxonomy instructions of solreDor.Instructions.Taxonomy sent to the
     /// server, against the stand-in's farm in the server's farm file.
     /// </summary>
     [Collection("server")]
