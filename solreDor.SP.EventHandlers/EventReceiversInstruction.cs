@@ -36,16 +36,16 @@ namespace solreDor.SP.EventHandlers
                     SPList list = web.Lists[folder.ParentListId];
                     foreach (SPEventReceiverDefinitionRecord record in this.Receivers)
                     {
-                        string objName = record.Class;
+                        string className = record.Class;
                         // A record Class of the form "Type, Assembly" is split at the first comma,
                         // e.g. "A.B, Lib, Version=1" gives Class "A.B" and Assembly "Lib,
                         // Version=1"; the record itself is overwritten, so later URLs see the
                         // already split values. A record without a Class (a delete by id or type) keeps it.
-                        if (objName != null && objName.Contains(","))
+                        if (className != null && className.Contains(","))
                         {
-                            string[] strArray = objName.Split(new char[] { ',' });
-                            record.Class = strArray[0].Trim();
-                            record.Assembly = objName.Substring(record.Class.Length).TrimStart(new char[] { ',' }).Trim();
+                            string[] parts = className.Split(new char[] { ',' });
+                            record.Class = parts[0].Trim();
+                            record.Assembly = className.Substring(record.Class.Length).TrimStart(new char[] { ',' }).Trim();
                         }
                         // Enum.Parse throws on an unknown type name, which aborts the remaining
                         // records for this URL; Run logs it and moves to the next URL.
@@ -68,11 +68,11 @@ namespace solreDor.SP.EventHandlers
                         {
                             // Lookup prefers the Id, then falls back to name, class, assembly and
                             // type matching.
-                            SPEventReceiverDefinition definition2 = ItemReceiverHelper.FindEventReceiver(record.Id, list.EventReceivers, record.Name, record.Class, record.Assembly, type);
-                            if (definition2 != null)
+                            SPEventReceiverDefinition existing = ItemReceiverHelper.FindEventReceiver(record.Id, list.EventReceivers, record.Name, record.Class, record.Assembly, type);
+                            if (existing != null)
                             {
-                                definition2.Delete();
-                                this.Trace(string.Format("Event receiver deleted: {0} ({1})", definition2.Name, definition2.Id));
+                                existing.Delete();
+                                this.Trace(string.Format("Event receiver deleted: {0} ({1})", existing.Name, existing.Id));
                             }
                             else
                             {
@@ -92,28 +92,28 @@ namespace solreDor.SP.EventHandlers
         /// </summary>
         public override void Run()
         {
-            foreach (string current in this.ObjectUrls)
+            foreach (string objectUrl in this.ObjectUrls)
             {
                 try
                 {
-                    this.Log(string.Format("Processing {0}", current));
-                    this.ProcessObjectUrl(current);
+                    this.Log(string.Format("Processing {0}", objectUrl));
+                    this.ProcessObjectUrl(objectUrl);
                 }
                 catch (Exception exception)
                 {
                     this.LogError(exception);
                 }
-                this.Log(string.Format("Finished {0}", current));
+                this.Log(string.Format("Finished {0}", objectUrl));
             }
         }
 
         public override List<AbstractInstruction> GetSamples()
         {
             EventReceiversInstruction sample = new EventReceiversInstruction { Tags = "aaa,bbb".Split(new char[] { ',' }) };
-            ((LoggedClass) sample).InstanceId = "groupname/projectname/instancename";
+            sample.InstanceId = "groupname/projectname/instancename";
             sample.ObjectUrls.Add("http://portal.example/sites/site/Lists/List");
             AbstractInstruction[] instructions = new AbstractInstruction[] { sample };
-            return instructions.ToList<AbstractInstruction>();
+            return instructions.ToList();
         }
 
         public List<SPEventReceiverDefinitionRecord> Receivers
