@@ -40,8 +40,8 @@ namespace solreDor.SP.EventHandlers
         {
             if (list.EventReceivers.Count > 0)
             {
-                int num = list.EventReceivers.Count;
-                for (int i = 0; i < num; i += 1)
+                int count = list.EventReceivers.Count;
+                for (int i = 0; i < count; i++)
                 {
                     try
                     {
@@ -62,26 +62,26 @@ namespace solreDor.SP.EventHandlers
         /// Returns null when nothing matches. Without a usable id and with an empty name, the first
         /// receiver of the given type is returned, of the class and assembly when they are given.
         /// </summary>
-        public static SPEventReceiverDefinition FindEventReceiver(Guid id, SPEventReceiverDefinitionCollection list, string name, string classN, string assembly, SPEventReceiverType type)
+        public static SPEventReceiverDefinition FindEventReceiver(Guid id, SPEventReceiverDefinitionCollection receivers, string name, string className, string assembly, SPEventReceiverType type)
         {
             SPEventReceiverDefinition item = null;
-            if (id != Guid.Empty && list.EventReceiverDefinitionExist(id))
+            if (id != Guid.Empty && receivers.EventReceiverDefinitionExist(id))
             {
-                item = list[id];
+                item = receivers[id];
             }
             else
             {
                 if (!string.IsNullOrEmpty(name))
                 {
-                    item = (from d in list.OfType<SPEventReceiverDefinition>()
-                            where (((d.Name == name) && (d.Type == type)) && (d.Class == classN)) && (d.Assembly == assembly)
-                            select d).FirstOrDefault<SPEventReceiverDefinition>();
+                    item = (from d in receivers.OfType<SPEventReceiverDefinition>()
+                            where d.Name == name && d.Type == type && d.Class == className && d.Assembly == assembly
+                            select d).FirstOrDefault();
                 }
                 else
                 {
-                    item = (from d in list.OfType<SPEventReceiverDefinition>()
-                            where (d.Type == type) && (string.IsNullOrEmpty(classN) || (d.Class == classN)) && (string.IsNullOrEmpty(assembly) || (d.Assembly == assembly))
-                            select d).FirstOrDefault<SPEventReceiverDefinition>();
+                    item = (from d in receivers.OfType<SPEventReceiverDefinition>()
+                            where (d.Type == type) && (string.IsNullOrEmpty(className) || (d.Class == className)) && (string.IsNullOrEmpty(assembly) || (d.Assembly == assembly))
+                            select d).FirstOrDefault();
                 }
             }
             return item;
