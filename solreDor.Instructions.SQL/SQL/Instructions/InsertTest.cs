@@ -23,7 +23,7 @@ namespace solreDor.Instructions.SQL.Instructions
         /// Gives one ready-made instance with tags, an instance id and a single output parameter,
         /// so a tool can show a filled-in example.
         /// </summary>
-        public override     List<AbstractInstruction>                               GetSamples()
+        public override List<AbstractInstruction> GetSamples()
         {
             InsertTest test = new InsertTest{
 
@@ -48,51 +48,51 @@ namespace solreDor.Instructions.SQL.Instructions
         /// Runs the request procedure on a connection it opens itself and returns the count from
         /// ExecuteNonQuery; the command and connection are disposed when the method returns.
         /// </summary>
-        public override     object                                                  RunCommand(Database objDB)
+        public override object RunCommand(Database db)
         {
             var sqlCmd = "pr_RequestDetails";
 
-            using ( var cmd = objDB.GetStoredProcCommand(sqlCmd))
-            using ( var conn = objDB.CreateConnection())
+            using ( var cmd = db.GetStoredProcCommand(sqlCmd))
+            using ( var conn = db.CreateConnection())
             {
                 // ExecuteNonQuery needs an open connection, so opening comes before any parameter
                 // is added or the command runs.
                 conn.Open();
-                // The command comes from objDB without a connection, so it must be bound to the
+                // The command comes from db without a connection, so it must be bound to the
                 // opened one before it runs.
                 cmd.Connection = conn;
-                var param1 = cmd.CreateParameter();
+                var custId = cmd.CreateParameter();
                 
-                param1.DbType =DbType.Int32;
-                param1.Direction = ParameterDirection.Input;
-                param1.ParameterName = "@in_custid";
-                param1.Value =(2);
-                var res1 = cmd.Parameters.Add(param1);
-                var param2 = cmd.CreateParameter();
-                param2.DbType =DbType.String;
-                param2.Direction = ParameterDirection.Input;
-                param2.ParameterName = "@in_requestdate";
-                param2.Value ="2014-06-12";
-                var res2 = cmd.Parameters.Add(param2);
-                var param3 = cmd.CreateParameter();
-                param3.DbType =DbType.Int32;
-                param3.Direction = ParameterDirection.Input;
-                param3.ParameterName = "@in_attempt";
-                param3.Value ="0";
-                var res3 = cmd.Parameters.Add(param3);
-                var param5 = cmd.CreateParameter();
-                param5.DbType =DbType.String;
-                param5.Direction = ParameterDirection.Output;
-                param5.ParameterName = "@o_RetVal";
+                custId.DbType =DbType.Int32;
+                custId.Direction = ParameterDirection.Input;
+                custId.ParameterName = "@in_custid";
+                custId.Value = 2;
+                cmd.Parameters.Add(custId);
+                var requestDate = cmd.CreateParameter();
+                requestDate.DbType =DbType.String;
+                requestDate.Direction = ParameterDirection.Input;
+                requestDate.ParameterName = "@in_requestdate";
+                requestDate.Value ="2014-06-12";
+                cmd.Parameters.Add(requestDate);
+                var attempt = cmd.CreateParameter();
+                attempt.DbType =DbType.Int32;
+                attempt.Direction = ParameterDirection.Input;
+                attempt.ParameterName = "@in_attempt";
+                attempt.Value ="0";
+                cmd.Parameters.Add(attempt);
+                var retVal = cmd.CreateParameter();
+                retVal.DbType =DbType.String;
+                retVal.Direction = ParameterDirection.Output;
+                retVal.ParameterName = "@o_RetVal";
                 // The output value starts as DBNull, so nothing is sent in for it.
-                param5.Value = DBNull.Value;
-                var res5 = cmd.Parameters.Add(param5);
-                var param6 = cmd.CreateParameter();
-                param6.DbType =DbType.DateTime;
-                param6.Direction = ParameterDirection.Output;
-                param6.ParameterName = "o_today";
-                param6.Value = DateTime.Now;
-                var res6 = cmd.Parameters.Add(param6);
+                retVal.Value = DBNull.Value;
+                cmd.Parameters.Add(retVal);
+                var today = cmd.CreateParameter();
+                today.DbType =DbType.DateTime;
+                today.Direction = ParameterDirection.Output;
+                today.ParameterName = "o_today";
+                today.Value = DateTime.Now;
+                cmd.Parameters.Add(today);
                 return cmd.ExecuteNonQuery();
             }
         }
