@@ -47,7 +47,7 @@ namespace solreDor.Instructions.SQL {
 	using(var con = db.CreateConnection()){
 	  con.Open();
 	  command.Connection = con;
-	  command = CommandParameter(command, Parameters);
+	  command = AddParameters(command, Parameters);
 	  if (ResultType == Resulttype.DataSet) {
 	    DataSet ds = new DataSet();
 
@@ -56,13 +56,11 @@ namespace solreDor.Instructions.SQL {
 	  }
 
 	  if (ResultType == Resulttype.NonQuery) {
-	    int records = db.ExecuteNonQuery(command);
-	    return records;
+	    return db.ExecuteNonQuery(command);
 	  }
 
 	  if (ResultType == Resulttype.Scalar) {
-	    object result = db.ExecuteScalar(command);
-	    return result;
+	    return db.ExecuteScalar(command);
 	  }
 
 	  return null;
@@ -72,9 +70,8 @@ namespace solreDor.Instructions.SQL {
     #endregion
 
     #region Encryption
-    internal string DecryptConnectionString() {
-      string encryptedConnectionString = EncodedData.Encrypt(ConnectionString, secret);
-      return encryptedConnectionString;
+    internal string EncryptConnectionString() {
+      return EncodedData.Encrypt(ConnectionString, secret);
     }
 
     protected void InternalRun(Type dbType) {
@@ -110,8 +107,8 @@ namespace solreDor.Instructions.SQL {
     }
     #endregion
 
-    private DbCommand CommandParameter(DbCommand command, List<CommandParameter> paras){
-      foreach (var p in paras){
+    private DbCommand AddParameters(DbCommand command, List<CommandParameter> parameters){
+      foreach (var p in parameters){
 	DbParameter dbParameter = p.ToDbParameter(command);
 	command.Parameters.Add(dbParameter);
       }
