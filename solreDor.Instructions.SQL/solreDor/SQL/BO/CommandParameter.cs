@@ -42,10 +42,10 @@ namespace solreDor.SQL.BO {
 
     public DbParameter ToDbParameter(DbCommand command){
       DbParameter dbParameter = command.CreateParameter();
-      dbParameter.ParameterName = (this.ParameterName);
-      dbParameter.DbType = (this.DbType.RealValue); 
-      dbParameter.Direction = (this.Direction.RealValue);
-      dbParameter.Size = (this.Size);
+      dbParameter.ParameterName = this.ParameterName;
+      dbParameter.DbType = this.DbType.RealValue;
+      dbParameter.Direction = this.Direction.RealValue;
+      dbParameter.Size = this.Size;
       if (this.Value == null ||this.Value is DBNull ) {
 				dbParameter.Value = DBNull.Value;
       } else {
