@@ -34,10 +34,10 @@ namespace solreDor.Instructions.SQL.Instructions {
       };
 
 
-      return (new AbstractInstruction[] { s, s2, Sample1(), s3 }).ToList();
+      return (new AbstractInstruction[] { s, s2, SampleWithParameters(), s3 }).ToList();
     }
 
-    OleDBInstruction Sample1() {
+    OleDBInstruction SampleWithParameters() {
       var s = new OleDBInstruction() {
 	CallType = CommandType.StoredProcedure,
 	ResultType = Resulttype.NonQuery,
@@ -47,45 +47,45 @@ namespace solreDor.Instructions.SQL.Instructions {
 	InstanceId = 0x9C5.ToString()
       };
 
-      var p1 = new CommandParameter() {
+      var parameter = new CommandParameter() {
 	ParameterName = "REPLACE_ME",
 	Direction = ParameterDirection.Input,
 	DbType = DbType.String,
 	Value = 20,
       };
-      s.Parameters.Add(p1);
+      s.Parameters.Add(parameter);
 
-      p1 = new CommandParameter() {
+      parameter = new CommandParameter() {
 	ParameterName = "REPLACE_ME",
 	Direction = ParameterDirection.Input,
 	DbType = DbType.String,
 	Value = "REPLACE_ME",
       };
-      s.Parameters.Add(p1);
+      s.Parameters.Add(parameter);
 
-      p1 = new CommandParameter() {
+      parameter = new CommandParameter() {
 	ParameterName = "REPLACE_ME",
 	Direction = ParameterDirection.Output,
 	DbType = DbType.String,
 	Value = "REPLACE_ME",
       };
-      s.Parameters.Add(p1);
+      s.Parameters.Add(parameter);
 
-      p1 = new CommandParameter() {
+      parameter = new CommandParameter() {
 	ParameterName = "REPLACE_ME",
 	Direction = ParameterDirection.Output,
 	DbType = DbType.DateTime,
 	Value = DBNull.Value,
       };
-      s.Parameters.Add(p1);
+      s.Parameters.Add(parameter);
 
-      p1 = new CommandParameter() {
+      parameter = new CommandParameter() {
 	ParameterName = "REPLACE_ME",
 	Direction = ParameterDirection.Output,
 	DbType = DbType.DateTime,
 	Value = DateTime.Now,
       };
-      s.Parameters.Add(p1);
+      s.Parameters.Add(parameter);
       return s;
 
 
