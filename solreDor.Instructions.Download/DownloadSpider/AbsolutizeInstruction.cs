@@ -6,7 +6,6 @@ using solreDor.Instructions.BO;
 using solreDor.Instructions.DTO;
 using System.Xml;
 using System.Xml.Serialization;
-using solreDor.Instructions.GUI;
 using solreDor.Instructions.Helpers;
 using Newtonsoft.Json;
 using solreDor.Instructions.Download;
