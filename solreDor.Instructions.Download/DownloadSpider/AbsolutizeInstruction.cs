@@ -27,13 +27,13 @@ namespace solreDor.Instructions.DownloadSpider
 
 		public override List<AbstractInstruction> GetSamples()
 		{
-			var a = new AbsolutizeInstruction()
+			var sample = new AbsolutizeInstruction()
 			{
 				Tags = new[] { "Absolutize" },
 				InstanceId = "aka_test1_test1",
 			};
 
-			return new[] { a }.ToList<AbstractInstruction>();
+			return new[] { sample }.ToList<AbstractInstruction>();
 		}
 
 		/// <summary>
@@ -117,8 +117,8 @@ namespace solreDor.Instructions.DownloadSpider
 			foreach (var link in fixLinks.OrderByDescending(x => x.Key.Length).ToList())
 			{
 				Log($@"[URL] {link.Key} -> {link.Value}");
-				var cont = ReplaceLink(ref rawHtml, link.Key, link.Value, UrlDelimiters);
-				if (!cont)
+				var replaced = ReplaceLink(ref rawHtml, link.Key, link.Value, UrlDelimiters);
+				if (!replaced)
 				{
 					Log($@"Failed to replace link: [{link.Key}]");
 				}
