@@ -105,8 +105,6 @@ namespace solreDor.Instructions.SPServer.Helpers
 			return UpgradeUrls(oldUrl, content, docs, comparisonFunc);
 		}
 
-		// From the copy of this class that stood in solreDor.Instructions.SPServer: absolute links before the startFun
-		// markers, and links upgraded by the end of their address.
 		/// <summary>
 		/// Rewrites links that sit before one of the two startFun markers so they point at their
 		/// absolute URL; other links are only logged.
