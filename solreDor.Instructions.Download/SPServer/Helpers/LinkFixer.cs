@@ -21,10 +21,9 @@ namespace solreDor.Instructions.SPServer.Helpers
 		{
 			Log($@"Upgrading URLs");
 			var rh = ResourceHelper.Get();
-			var doclist = rh.GetUrlsOfContent(oldUrl, content, DownloadSpider.Helpers.UrlType.NonStrict);
+			var doclist = rh.GetUrlsOfContent(oldUrl, content, UrlType.NonStrict);
 
-			var tmp = "\"|'";
-			var urlDelimiters = tmp.Split(new char[] { '|' }).ToList();
+			var urlDelimiters = "\"|'".Split(new char[] { '|' }).ToList();
 			foreach (var doc in doclist)
 			{
 				string urlok = null;
@@ -132,8 +131,7 @@ namespace solreDor.Instructions.SPServer.Helpers
 
 					if (!handled)
 					{
-						string s = string.Format("Could not process link {0} ({1}) on page {2}", kvp.Key, kvp.Value, pageUrl);
-						this.LogWarning(s);
+						this.LogWarning(string.Format("Could not process link {0} ({1}) on page {2}", kvp.Key, kvp.Value, pageUrl));
 					}
 				}
 			}
