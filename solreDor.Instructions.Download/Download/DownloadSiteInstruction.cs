@@ -147,43 +147,43 @@ namespace solreDor.Instructions.Download
         {
             // Iterating over a copy lets items be removed from urls inside the loop without
             // breaking the enumeration.
-            List<string> extensions = urls.Distinct().ToList();
+            List<string> urlsCopy = urls.Distinct().ToList();
 
-            foreach (var extensionType in extensions)
+            foreach (var url in urlsCopy)
             {
                 string extensionName = string.Empty;
                 // These checks match the text anywhere in the URL, not only at the end, so
                 // "a.css?v=2" is dropped as well.
-                if (extensionType.Contains(".css"))
+                if (url.Contains(".css"))
                 {
-                    urls.Remove(extensionType);
+                    urls.Remove(url);
                 }
-                else if (extensionType.Contains(".js"))
+                else if (url.Contains(".js"))
                 {
-                    urls.Remove(extensionType);
+                    urls.Remove(url);
                 }
-                else if (extensionType.Contains(".png"))
+                else if (url.Contains(".png"))
                 {
-                    urls.Remove(extensionType);
+                    urls.Remove(url);
                 }
                 else
                 {
                     try
                     {
-                        extensionName = resourceHelper.GetResourceExtensionType(extensionType);
+                        extensionName = resourceHelper.GetResourceExtensionType(url);
                     }
                     catch (Exception ex)
                     {
-                        LogMessage(this, "{0} getting extension of {1}".FormatWith(ex.Message, extensionType));
+                        LogMessage(this, "{0} getting extension of {1}".FormatWith(ex.Message, url));
                         LogException(this, ex);
                         // Rethrowing aborts filtering for the whole page; Run catches and logs it
                         // for that page.
                         throw;
                     }
                     if (ExtensionsToIgnore.Contains(extensionName))
-                        urls.Remove(extensionType);
-                    else if (HostsToCrawl.FirstOrDefault(host => resourceHelper.GetHost(extensionType).Contains(host)) == null)
-                        urls.Remove(extensionType);
+                        urls.Remove(url);
+                    else if (HostsToCrawl.FirstOrDefault(host => resourceHelper.GetHost(url).Contains(host)) == null)
+                        urls.Remove(url);
                 }
             }
             return urls;
@@ -194,9 +194,9 @@ namespace solreDor.Instructions.Download
             resourceHelper.SetPreDownloadHandler(handler);
         }
 
-        IEnumerable<DownloadDocument> GetDocumentsBySourceUrl(string SourceUrl, List<DownloadDocument> dDocuments)
+        IEnumerable<DownloadDocument> GetDocumentsBySourceUrl(string sourceUrl, List<DownloadDocument> documentList)
         {
-            return dDocuments.Where(x => x.SourceUrl == SourceUrl);
+            return documentList.Where(x => x.SourceUrl == sourceUrl);
              
         }
         
@@ -343,21 +343,21 @@ namespace solreDor.Instructions.Download
 
     private string GetFilePath(string sourceUrl, string local)
     {
-        string localFilePath = resourceHelper.GetResourceFileName(sourceUrl);
+        string fileName = resourceHelper.GetResourceFileName(sourceUrl);
         // A URL with no file name, such as a site root, is saved as index.html.
-        if (string.IsNullOrEmpty(localFilePath))
+        if (string.IsNullOrEmpty(fileName))
             {
-                localFilePath = "index.html";
+                fileName = "index.html";
             }
 
-            string localDir = string.Empty;
+            string filePath = string.Empty;
             try
             {
-                localDir = Path.Combine(local, localFilePath); //Get full local path;
+                filePath = Path.Combine(local, fileName); //Get full local path;
             }
             catch (Exception ex)
             {
-                LogMessage(this, "Could not see what I can do to: Cache.Path.Combine(local:'{0}',localFilePath: '{1}')".FormatWith(local,localFilePath));
+                LogMessage(this, "Could not see what I can do to: Cache.Path.Combine(local:'{0}',localFilePath: '{1}')".FormatWith(local,fileName));
                 LogException(this, ex);
                 throw;
             }
@@ -365,18 +365,18 @@ namespace solreDor.Instructions.Download
             int counter = 1;
             // Name clashes get a counter prefix: with index.html present the next file is
             // 1index.html, then 2index.html.
-            while (File.Exists(localDir))
+            while (File.Exists(filePath))
             {
-                localDir = Path.Combine(local, (counter++).ToString() + localFilePath);
+                filePath = Path.Combine(local, (counter++).ToString() + fileName);
             }
-            return localDir;
+            return filePath;
     }
 
-	private Dictionary<string, string> NonCrossDomainUrlsToDownload(Dictionary<string, string> extensions)
+	private Dictionary<string, string> NonCrossDomainUrlsToDownload(Dictionary<string, string> urls)
 	{
 	//give the 'good stuff' a chance to remain in the dictionary
-	var urlsToDownload = new string[extensions.Keys.Count];
-	extensions.Keys.CopyTo(urlsToDownload, 0);
+	var urlsToDownload = new string[urls.Keys.Count];
+	urls.Keys.CopyTo(urlsToDownload, 0);
 
 	for (int i = 0; i < urlsToDownload.Length; i++)
 	{
@@ -384,15 +384,15 @@ namespace solreDor.Instructions.Download
 	    string extensionName = string.Empty;
 	    if (key.Contains(".css"))
 	    {
-		extensions.Remove(key);
+		urls.Remove(key);
 	    }
 	    else if (key.Contains(".js"))
 	    {
-		extensions.Remove(key);
+		urls.Remove(key);
 	    }
 	    else if (key.Contains(".png"))
 	    {
-		extensions.Remove(key);
+		urls.Remove(key);
 	    }
 	    else
 	    {
@@ -409,7 +409,7 @@ namespace solreDor.Instructions.Download
 
 		if (ExtensionsToIgnore.Contains(extensionName))
 		{
-		    extensions.Remove(key);
+		    urls.Remove(key);
 		}
 		else
 		{
@@ -418,12 +418,12 @@ namespace solreDor.Instructions.Download
 		    // URL.
 		    if (HostsToCrawl.FirstOrDefault(pattern => host.Contains(pattern)) == null)
 		    {
-			extensions.Remove(key);
+			urls.Remove(key);
 		    }
 		}
 	    }
 	}
-	return extensions;
+	return urls;
 	}
 
 	public override List<AbstractInstruction> GetSamples()
