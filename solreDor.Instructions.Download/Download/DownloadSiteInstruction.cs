@@ -435,12 +435,11 @@ namespace solreDor.Instructions.Download
 	    instruction.DownloadDocumentPath = Path.Combine(LocalDirectory, "docsToDownload.json");
 
 	    instruction.Tags = new[] { "Downloader", };
-	    var item = instruction;
-	    item.ExtensionsToIgnore.AddRange("pdf,doc,docx,jpg".Split(','));
-	    item.HostsToCrawl.Add("https://www.sample-site.example");
-	    item.UrlsToCrawl.Add("https://www.sample-site.example");
+	    instruction.ExtensionsToIgnore.AddRange("pdf,doc,docx,jpg".Split(','));
+	    instruction.HostsToCrawl.Add("https://www.sample-site.example");
+	    instruction.UrlsToCrawl.Add("https://www.sample-site.example");
 
-	    return (new[] { item }).ToList<AbstractInstruction>();
+	    return (new[] { instruction }).ToList<AbstractInstruction>();
 	}
 
     private void AddInitialDocument(string url)
