@@ -10,23 +10,23 @@
     ///S/ </summary>
     public enum InternalLinksActions
     {
-        ///R/ <summary>
-        ///R/ Internal links will be listed.
-        ///R/ </summary>
+        ///E/ <summary>
+        ///E/ Internal links will be listed.
+        ///E/ </summary>
         ///S/ <summary>
         ///S/ 内部链接将被列出。
         ///S/ </summary>
         ListAll,
-        ///L/ <summary>
-        ///L/ Internal links will be listed only for some files.
-        ///L/ </summary>
+        ///E/ <summary>
+        ///E/ Internal links will be listed only for some files.
+        ///E/ </summary>
         ///S/ <summary>
         ///S/ 仅对部分文件列出内部链接。
         ///S/ </summary>
         ListFiltered, 
-        ///L/ <summary>
-        ///L/ Internal links will not be listed.
-        ///L/ </summary>
+        ///E/ <summary>
+        ///E/ Internal links will not be listed.
+        ///E/ </summary>
         ///S/ <summary>
         ///S/ 内部链接将不被列出。
         ///S/ </summary>
