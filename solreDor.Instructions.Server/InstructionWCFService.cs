@@ -113,17 +113,17 @@ namespace solreDor.Instructions.Server
             base.OnShutdown();
         }
 
-        private void myHost_Faulted(object sender1, EventArgs e1)
+        private void myHost_Faulted(object sender, EventArgs e)
         {
             loggerClass.NotifyError("Host Faulted");
         }
 
-        private void myHost_Opened(object sender2, EventArgs e2)
+        private void myHost_Opened(object sender, EventArgs e)
         {
             loggerClass.NotifyVerbose("Host Opened");
         }
 
-        private void myHost_UnknownMessageReceived(object sender3, System.ServiceModel.UnknownMessageReceivedEventArgs e3)
+        private void myHost_UnknownMessageReceived(object sender, System.ServiceModel.UnknownMessageReceivedEventArgs e)
         {
             loggerClass.NotifyWarning("UnknownMessageReceived");
         }
