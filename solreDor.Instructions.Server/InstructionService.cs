@@ -91,9 +91,7 @@ namespace solreDor.Instructions.Server
 
             Settings settings = new Settings();
 
-            String requestQueue = settings.RequestQueue;
-
-            logWorker = new MSMQWorker(requestQueue, settings.ResponseQueue);
+            logWorker = new MSMQWorker(settings.RequestQueue, settings.ResponseQueue);
             logWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(logWorker_RunWorkerCompleted);
             logWorker.RunWorkerAsync();
 
