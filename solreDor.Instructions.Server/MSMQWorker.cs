@@ -94,15 +94,15 @@ namespace solreDor.Instructions.Server
           // Receive and Send join this queue transaction (Mono's queues have no Automatic
           // transactions), so the request is removed and the reply queued together, or neither
           // if the transaction is disposed without Commit.
-          using (MessageQueueTransaction scope = new MessageQueueTransaction())
+          using (MessageQueueTransaction transaction = new MessageQueueTransaction())
           {
-            scope.Begin();
+            transaction.Begin();
             loggerClass.NotifyVerbose("start receive request message queue");
 
             Message requestMsg = null;
             try
             {
-              requestMsg = requestMsgQ.Receive(TimeSpan.FromSeconds(1), scope);
+              requestMsg = requestMsgQ.Receive(TimeSpan.FromSeconds(1), transaction);
             }
             catch (MessageQueueException ex) when (ex.MessageQueueErrorCode == MessageQueueErrorCode.IOTimeout || ex.MessageQueueErrorCode == MessageQueueErrorCode.Generic)
             {
@@ -117,11 +117,11 @@ namespace solreDor.Instructions.Server
               // transaction without Commit and rolls the request back onto its queue.
               string responseString = instructionEngine.ProcessRequest((RequestBase)requestMsg.Body);
               Message responseMessage = new Message(responseString, new XmlMessageFormatter(new string[] { typeof(string).FullName }));
-              responseMsgQ.Send(responseMessage, scope);
+              responseMsgQ.Send(responseMessage, transaction);
             }
             // Commit is reached even when no message was handled, so an empty pass still
             // commits.
-            scope.Commit();
+            transaction.Commit();
             loggerClass.NotifyVerbose("end receive request message queue");
           }
         }
