@@ -6,7 +6,7 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
     public static class TermConstants
     {
         /// <summary>The language (LCID) terms are created in.</summary>
-        public const int SegelClasseniffrering = 1033;
+        public const int Lcid = 1033;
 
         public const string CouldNotFindTermStore = "Could not find the term store.";
 

@@ -111,7 +111,7 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
             if (terms == null)
             {
                 // Create the term when none exists yet
-                terms = termSet.CreateTerm(title, TermConstants.SegelClasseniffrering);
+                terms = termSet.CreateTerm(title, TermConstants.Lcid);
                 // CommitAll persists every pending change in the term store, not only the new
                 // term.
                 termStore.CommitAll();
