@@ -222,7 +222,7 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
 			}
 			else
 			{
-				terms1 = parentTerm.GetTerms(name, 1033, false, StringMatchOption.ExactMatch, 5000, true);
+				terms1 = parentTerm.GetTerms(name, TermConstants.Lcid, false, StringMatchOption.ExactMatch, 5000, true);
 				if (terms1.Count > 0)
 				{
 					term = terms1.First<Term>();
@@ -244,24 +244,24 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
 				{
 					if (item.Id != Guid.Empty)
 					{
-						term = parentTerm.CreateTerm(item.Name, 1033, item.Id);
+						term = parentTerm.CreateTerm(item.Name, TermConstants.Lcid, item.Id);
 					}
 					else
 					{
-						term = parentTerm.CreateTerm(item.Name, 1033);
+						term = parentTerm.CreateTerm(item.Name, TermConstants.Lcid);
 					}
 				}
 				else if (item.Id != Guid.Empty)
 				{
-					term = termSet.CreateTerm(item.Name, 1033, item.Id);
+					term = termSet.CreateTerm(item.Name, TermConstants.Lcid, item.Id);
 				}
 				else
 				{
-					term = termSet.CreateTerm(item.Name, 1033);
+					term = termSet.CreateTerm(item.Name, TermConstants.Lcid);
 				}
 				if (item.Name != item.Label)
 				{
-					Label label = term.CreateLabel(item.Label, 1033, false);
+					Label label = term.CreateLabel(item.Label, TermConstants.Lcid, false);
 				}
 				term.IsAvailableForTagging = item.IsAvailableForTagging;
 				this.Info(string.Format("Le terme '{0}' a été créé avec succès ({1}) ", term.Name, item.Label));

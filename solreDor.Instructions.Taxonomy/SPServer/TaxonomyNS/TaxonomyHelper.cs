@@ -247,7 +247,7 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
                             // New terms are created with the untrimmed-then-trimmed original
                             // label, not the normalized name, and committed at once so the term id
                             // is usable for the field value below.
-                            existingTerm = termSet.CreateTerm(label.Trim(), 1033);
+                            existingTerm = termSet.CreateTerm(label.Trim(), TermConstants.Lcid);
                             termStore.CommitAll();
                         }
                     }
@@ -430,7 +430,7 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
             Term exoff = termSet.GetAllTerms().FirstOrDefault(x => x.Name == title);
             if (exoff == null)
             {
-                exoff = termSet.CreateTerm(title, 1033);
+                exoff = termSet.CreateTerm(title, TermConstants.Lcid);
                 termStore.CommitAll();
             }
             return exoff;
@@ -446,7 +446,7 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
             Term term = termSet.GetTerms(name, false).FirstOrDefault();
             if (term == null)
             {
-                term = termSet.CreateTerm(name, 1033);
+                term = termSet.CreateTerm(name, TermConstants.Lcid);
                 LogInfo("Term created: '{0}'", term.Name);
             }
             return term;
