@@ -42,8 +42,8 @@ namespace Installer.TaxonomyConverter.Controls
             this.btnLoadTermGroups = new System.Windows.Forms.Button();
             this.btnSaveInstruction = new System.Windows.Forms.Button();
             this.btnFilePick = new System.Windows.Forms.Button();
-            this.YTermGroups = new System.Windows.Forms.ComboBox();
-            this.Termgroups = new System.Windows.Forms.Label();
+            this.clbTermGroups = new System.Windows.Forms.ComboBox();
+            this.lblTermgroups = new System.Windows.Forms.Label();
             this.tbSiteUrl = new System.Windows.Forms.TextBox();
             this.lblSiteUrl = new System.Windows.Forms.Label();
             this.splitContainer1.Panel1.SuspendLayout();
@@ -62,8 +62,8 @@ namespace Installer.TaxonomyConverter.Controls
             this.splitContainer1.Panel1.Controls.Add(this.btnLoadTermGroups);
             this.splitContainer1.Panel1.Controls.Add(this.btnSaveInstruction);
             this.splitContainer1.Panel1.Controls.Add(this.btnFilePick);
-            this.splitContainer1.Panel1.Controls.Add(this.YTermGroups);
-            this.splitContainer1.Panel1.Controls.Add(this.Termgroups);
+            this.splitContainer1.Panel1.Controls.Add(this.clbTermGroups);
+            this.splitContainer1.Panel1.Controls.Add(this.lblTermgroups);
             this.splitContainer1.Panel1.Controls.Add(this.tbSiteUrl);
             this.splitContainer1.Panel1.Controls.Add(this.lblSiteUrl);
             this.splitContainer1.Size = new System.Drawing.Size(408, 171);
@@ -106,26 +106,26 @@ namespace Installer.TaxonomyConverter.Controls
             // 
             // clbTermgroups
             // 
-            this.YTermGroups.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
+            this.clbTermGroups.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
             | System.Windows.Forms.AnchorStyles.Right)));
-            this.YTermGroups.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
-            this.YTermGroups.DropDownWidth = 276;
-            this.YTermGroups.FormattingEnabled = true;
-            this.YTermGroups.Location = new System.Drawing.Point(128, 116);
-            this.YTermGroups.Margin = new System.Windows.Forms.Padding(2);
-            this.YTermGroups.Name = "clbTermGroups";
-            this.YTermGroups.Size = new System.Drawing.Size(276, 21);
-            this.YTermGroups.TabIndex = 3;
+            this.clbTermGroups.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
+            this.clbTermGroups.DropDownWidth = 276;
+            this.clbTermGroups.FormattingEnabled = true;
+            this.clbTermGroups.Location = new System.Drawing.Point(128, 116);
+            this.clbTermGroups.Margin = new System.Windows.Forms.Padding(2);
+            this.clbTermGroups.Name = "clbTermGroups";
+            this.clbTermGroups.Size = new System.Drawing.Size(276, 21);
+            this.clbTermGroups.TabIndex = 3;
             // 
             // lblTermgroups
             // 
-            this.Termgroups.AutoSize = true;
-            this.Termgroups.Location = new System.Drawing.Point(4, 116);
-            this.Termgroups.Margin = new System.Windows.Forms.Padding(2);
-            this.Termgroups.Name = "lblTermgroups";
-            this.Termgroups.Size = new System.Drawing.Size(89, 13);
-            this.Termgroups.TabIndex = 4;
-            this.Termgroups.Text = "$Termgroups";
+            this.lblTermgroups.AutoSize = true;
+            this.lblTermgroups.Location = new System.Drawing.Point(4, 116);
+            this.lblTermgroups.Margin = new System.Windows.Forms.Padding(2);
+            this.lblTermgroups.Name = "lblTermgroups";
+            this.lblTermgroups.Size = new System.Drawing.Size(89, 13);
+            this.lblTermgroups.TabIndex = 4;
+            this.lblTermgroups.Text = "$Termgroups";
             // 
             // tbSiteUrl
             // 
@@ -165,8 +165,8 @@ namespace Installer.TaxonomyConverter.Controls
         #endregion
 
         private System.Windows.Forms.SplitContainer splitContainer1;
-        private System.Windows.Forms.ComboBox YTermGroups;
-        private System.Windows.Forms.Label Termgroups;
+        private System.Windows.Forms.ComboBox clbTermGroups;
+        private System.Windows.Forms.Label lblTermgroups;
         private System.Windows.Forms.TextBox tbSiteUrl;
         private System.Windows.Forms.Label lblSiteUrl;
         private System.Windows.Forms.Button btnLoadTermGroups;

@@ -59,7 +59,7 @@ namespace Installer.TaxonomyConverter.Controls
             // appended (with its group and store), so the list holds term sets, not groups, from all stores.
             store.Groups.ToList().ForEach((group)=>
                 {
-                    this.YTermGroups.Items.AddRange(group.TermSets.Select(set => new SPTermSetItem { Group = group, Name = set.Name, TermSet = set, TermStore = store }).ToArray());
+                    this.clbTermGroups.Items.AddRange(group.TermSets.Select(set => new SPTermSetItem { Group = group, Name = set.Name, TermSet = set, TermStore = store }).ToArray());
                 });
         }
 
@@ -72,7 +72,7 @@ namespace Installer.TaxonomyConverter.Controls
                 var session = new Microsoft.SharePoint.Taxonomy.TaxonomySession(site);
                 // Cleared before loading, so a second click replaces the list instead of appending
                 // duplicates.
-                this.YTermGroups.Items.Clear();
+                this.clbTermGroups.Items.Clear();
 
                 session.TermStores.ToList().ForEach(this.LoadTermGroups);
             }
@@ -113,7 +113,7 @@ namespace Installer.TaxonomyConverter.Controls
 
             // Only an SPTermSetItem selection sets the ids; with no selection the instruction
             // carries only the site address and the file.
-            var group = this.YTermGroups.SelectedItem as SPTermSetItem;
+            var group = this.clbTermGroups.SelectedItem as SPTermSetItem;
 
             if (group != null)
             {
