@@ -490,8 +490,7 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
         /// <returns>The TermSet containing the values for the TaxonomyField instance</returns>
         internal TermSet GetTermSet(TermStore termStore, Guid termSetId)
         {
-            TermSet ret = termStore.GetTermSet(termSetId);
-            return ret;
+            return termStore.GetTermSet(termSetId);
         }
 
         /// <summary>

@@ -53,9 +53,7 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
                         // a taxonomy session can be made for it.
                         string siteUrl = webApplication.GetResponseUri(SPUrlZone.Default).AbsoluteUri;
 
-                        SPSite site = null;
-
-                        site = new SPSite(siteUrl);
+                        SPSite site = new SPSite(siteUrl);
 
                         TaxonomySession session = new TaxonomySession(site);
 
@@ -83,8 +81,7 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
 
         public List<TermStore> GetAllTermStoresInFarm()
         {
-            List<TermStore> termStores = GetAllTermStores();
-            return termStores;
+            return GetAllTermStores();
         }
 
         /// <summary>
@@ -125,8 +122,7 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
             // it holds.
             session = new TaxonomySession(site);
             // First() throws InvalidOperationException when the site has no term stores.
-            TermStore termStore = session.TermStores.First();
-            return termStore;
+            return session.TermStores.First();
         }
 
         public TermStore GetTermStore(SPSite site, Guid termStoreId)
@@ -143,8 +139,7 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
 
         internal TermSet GetTermSet(TermStore termStore, Guid termSetId)
         {
-            TermSet termSet = termStore.GetTermSet(termSetId);
-            return termSet;
+            return termStore.GetTermSet(termSetId);
         }
 
         internal void RefreshTaxonomyField(SPSite site, Term branchTerm)
@@ -175,7 +170,7 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
             var oSPFieldType = typeof(TaxonomyField);
             MethodInfo methodinfo = oSPFieldType.GetMethod(
             "AddTerm",
-            (BindingFlags)(BindingFlags.Static | BindingFlags.NonPublic),
+            BindingFlags.Static | BindingFlags.NonPublic,
             null,
               new Type[] {
       typeof(SPSite),          // The first parameter 
