@@ -204,7 +204,7 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
 		internal void ImportTerm(SPTerm item, SPSite site, TermSet termSet, Term parentTerm, TermStoreHelper nativeHelper)
 		{
 			TermCollection terms = null;
-			TermCollection terms1 = null;
+			TermCollection childTerms = null;
 			string name;
 			if (string.IsNullOrWhiteSpace(item.Label))
 			{
@@ -222,10 +222,10 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
 			}
 			else
 			{
-				terms1 = parentTerm.GetTerms(name, TermConstants.Lcid, false, StringMatchOption.ExactMatch, 5000, true);
-				if (terms1.Count > 0)
+				childTerms = parentTerm.GetTerms(name, TermConstants.Lcid, false, StringMatchOption.ExactMatch, 5000, true);
+				if (childTerms.Count > 0)
 				{
-					term = terms1.First<Term>();
+					term = childTerms.First<Term>();
 				}
 			}
 			if (term != null)
@@ -261,7 +261,7 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
 				}
 				if (item.Name != item.Label)
 				{
-					Label label = term.CreateLabel(item.Label, TermConstants.Lcid, false);
+					term.CreateLabel(item.Label, TermConstants.Lcid, false);
 				}
 				term.IsAvailableForTagging = item.IsAvailableForTagging;
 				this.Info(string.Format("Le terme '{0}' a été créé avec succès ({1}) ", term.Name, item.Label));
