@@ -418,7 +418,7 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
 
             List<string> objVal = ParseChoiceValues(rawValue);
             objVal.ForEach((x) => { LogInfo("mvv : " + x); });
-            SPListItem v = SetValues(objVal, li, site, dest, termStore, termSet, commit, createIfNotFound);
+            SetValues(objVal, li, site, dest, termStore, termSet, commit, createIfNotFound);
         }
 
         #endregion

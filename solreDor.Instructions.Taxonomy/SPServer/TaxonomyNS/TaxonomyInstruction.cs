@@ -196,7 +196,7 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
 
                             // Site-level fields created above are also added to the list, so every
                             // scope ends with the column on the list itself.
-                            string listInternalName = list.Fields.Add(taxonomyField);
+                            list.Fields.Add(taxonomyField);
                             list.Update();
                             // The field is fetched back from the list because the instance that
                             // was added is not the one the list holds.
@@ -238,7 +238,7 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
                                 if (web.AvailableFields.ContainsField(TaxonomyFieldName))
                                 {
                                     taxonomyField = (TaxonomyField)web.AvailableFields.GetField(TaxonomyFieldName);
-                                    string listInternalName = list.Fields.Add(taxonomyField);
+                                    list.Fields.Add(taxonomyField);
                                     list.Update();
                                     AppendLog("TAXONOMY FIELD WAS ADDED");
                                 }
@@ -322,7 +322,7 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
                     List<string> values = taxonomyHelper.ParseChoiceValues(item[from.Id]);
 
                     // Saved, creating the terms not found.
-                    SPListItem updatedItem = taxonomyHelper.UpdateTaxonomyListItem(values, item, site, dest, termStore, termSet, true, true);
+                    taxonomyHelper.UpdateTaxonomyListItem(values, item, site, dest, termStore, termSet, true, true);
                 }
                 catch (Exception ex)
                 {

@@ -61,7 +61,7 @@ namespace solreDor.Instructions.SPServer.Taxonomy.Controls
                         // heading.
                         lvg = new ListViewGroup(tStoreText, item.TermStore.Name);
                         lvg.Header = item.TermStore.Name;
-                        var idx = lstSites.Groups.Add(lvg);
+                        lstSites.Groups.Add(lvg);
                     }
 
                     // selected is never added to, so this check never skips an item; duplicate
@@ -74,10 +74,10 @@ namespace solreDor.Instructions.SPServer.Taxonomy.Controls
                         // set the sub/child values accordingly. see http://msdn.microsoft.com/en-us/library/system.windows.forms.listview.listviewsubitemcollection.add.aspx [complete example]
 
                         // Create the sub text for the Term Set
-                        var tSetSub = lvi.SubItems.Add(item.TermSet.Name);
+                        lvi.SubItems.Add(item.TermSet.Name);
 
                         // Create the sub text for the term set id
-                        var desc = lvi.SubItems.Add(item.TermSet.Id.ToString());
+                        lvi.SubItems.Add(item.TermSet.Id.ToString());
 
                         // set the listview item tag to the item
                         lvi.Tag = item;
