@@ -11,7 +11,7 @@ namespace solreDor.Instructions.DTO
         /// <summary>
         /// Starts empty rather than null, so term sets can be added right away.
         /// </summary>
-        public System.Collections.Generic.List<solreDor.Instructions.DTO.SPTermSet> TermSets = new System.Collections.Generic.List<solreDor.Instructions.DTO.SPTermSet>();
+        public List<SPTermSet> TermSets = new List<SPTermSet>();
 
         #endregion Fields
 

@@ -51,7 +51,7 @@ namespace solreDor.Instructions.SPServer.Taxonomy
 		///  Term store guid id
 		/// </summary>
 		 
-		public System.Guid TermStoreId;
+		public Guid TermStoreId;
 
 		private bool processed;
 
