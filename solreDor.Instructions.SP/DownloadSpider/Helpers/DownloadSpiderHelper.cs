@@ -121,7 +121,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                     string destUrl = this.GetSharePointUrl(key, ddd);
 
                     // An address already below SharePointUrl (as GetSharePointUrl makes it) is kept.
-                    if (! ExtendLongHelper.StartsWith(destUrl, "LocalMigrationOnlyLocation" , StringComparison.CurrentCultureIgnoreCase) && ! ExtendLongHelper.StartsWith(destUrl, SharePointUrl, StringComparison.OrdinalIgnoreCase)) 
+                    if (! StringHelper.StartsWith(destUrl, "LocalMigrationOnlyLocation" , StringComparison.CurrentCultureIgnoreCase) && ! StringHelper.StartsWith(destUrl, SharePointUrl, StringComparison.OrdinalIgnoreCase)) 
                         destUrl = string.Format("{0}/{1}", SharePointUrl.TrimEnd('/'), destUrl.TrimStart('/'));
 
                     ddd.EffectiveSPSite = destUrl;
@@ -185,7 +185,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                 {
                     if (term.Predicate == SelectionPredicate.isEqual)
                     {
-                        if (CWICaseInsens.CompareIgnoreCase(term.Property, "directory"))
+                        if (CompareHelper.CompareIgnoreCase(term.Property, "directory"))
                         {
 
                             retValue = retValue.Where(x => UrlCleanSelectionUrlProperty(x.Source.SourceUrl).Equals(term.Argument)).ToList();
@@ -194,9 +194,9 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                         }
                         else
                         {
-                            if (CWICaseInsens.CompareIgnoreCase(term.Property, "filename"))
+                            if (CompareHelper.CompareIgnoreCase(term.Property, "filename"))
                                 retValue = retValue.Where(x => x.Source.Filename.Equals(term.Argument)).ToList();
-                            if (CWICaseInsens.CompareIgnoreCase(term.Property, "folderName"))
+                            if (CompareHelper.CompareIgnoreCase(term.Property, "folderName"))
                             {
                                 retValue = retValue.Where(x => x.Source.FolderName.Equals(term.Argument)).ToList();
                             }
@@ -206,7 +206,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                     else if (term.Predicate == SelectionPredicate.isNotEqual)
                     {
 
-                        if (CWICaseInsens.CompareIgnoreCase(term.Property, "directory"))
+                        if (CompareHelper.CompareIgnoreCase(term.Property, "directory"))
                         {
 
                             retValue = retValue.Where(x => !UrlCleanSelectionUrlProperty(x.Source.SourceUrl).Equals(term.Argument)).ToList();
@@ -215,9 +215,9 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                         }
                         else
                         {
-                            if (CWICaseInsens.CompareIgnoreCase(term.Property, "filename"))
+                            if (CompareHelper.CompareIgnoreCase(term.Property, "filename"))
                                 retValue = retValue.Where(x => !x.Source.Filename.Equals(term.Argument)).ToList();
-                            if (CWICaseInsens.CompareIgnoreCase(term.Property, "folderName"))
+                            if (CompareHelper.CompareIgnoreCase(term.Property, "folderName"))
                                 retValue = retValue.Where(x => !x.Source.FolderName.Equals(term.Argument)).ToList();
                         }
                     }
@@ -226,31 +226,31 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                         // For isNull, isNotNull and isSet, the filename and folderName checks run
                         // even when the property is "directory". The names differ, so only one
                         // filter applies.
-                        if (CWICaseInsens.CompareIgnoreCase(term.Property, "directory"))
+                        if (CompareHelper.CompareIgnoreCase(term.Property, "directory"))
                         {
 
-                            retValue = retValue.Where(x => ExtendLongHelper.IsNullOrEmpty(UrlCleanSelectionUrlProperty(x.Source.SourceUrl))).ToList();
+                            retValue = retValue.Where(x => StringHelper.IsNullOrEmpty(UrlCleanSelectionUrlProperty(x.Source.SourceUrl))).ToList();
 
 
                         }
-                            if (CWICaseInsens.CompareIgnoreCase(term.Property, "filename"))
-                                retValue = retValue.Where(x => ExtendLongHelper.IsNullOrEmpty(x.Source.Filename)).ToList();
-                            if (CWICaseInsens.CompareIgnoreCase(term.Property, "folderName"))
-                                retValue = retValue.Where(x => ExtendLongHelper.IsNullOrEmpty(x.Source.FolderName)).ToList();
+                            if (CompareHelper.CompareIgnoreCase(term.Property, "filename"))
+                                retValue = retValue.Where(x => StringHelper.IsNullOrEmpty(x.Source.Filename)).ToList();
+                            if (CompareHelper.CompareIgnoreCase(term.Property, "folderName"))
+                                retValue = retValue.Where(x => StringHelper.IsNullOrEmpty(x.Source.FolderName)).ToList();
                     }
                     else if (term.Predicate == SelectionPredicate.isNotNull)
                     {
-                        if (CWICaseInsens.CompareIgnoreCase(term.Property, "directory"))
+                        if (CompareHelper.CompareIgnoreCase(term.Property, "directory"))
                         {
 
-                            retValue = retValue.Where(x => !ExtendLongHelper.IsNullOrEmpty(UrlCleanSelectionUrlProperty(x.Source.SourceUrl))).ToList();
+                            retValue = retValue.Where(x => !StringHelper.IsNullOrEmpty(UrlCleanSelectionUrlProperty(x.Source.SourceUrl))).ToList();
 
 
                         }
-                            if (CWICaseInsens.CompareIgnoreCase(term.Property, "filename"))
-                                retValue = retValue.Where(x => !ExtendLongHelper.IsNullOrEmpty(x.Source.Filename)).ToList();
-                            if (CWICaseInsens.CompareIgnoreCase(term.Property, "folderName"))
-                                retValue = retValue.Where(x => !ExtendLongHelper.IsNullOrEmpty(x.Source.FolderName)).ToList();
+                            if (CompareHelper.CompareIgnoreCase(term.Property, "filename"))
+                                retValue = retValue.Where(x => !StringHelper.IsNullOrEmpty(x.Source.Filename)).ToList();
+                            if (CompareHelper.CompareIgnoreCase(term.Property, "folderName"))
+                                retValue = retValue.Where(x => !StringHelper.IsNullOrEmpty(x.Source.FolderName)).ToList();
                     }
                     else if (term.Predicate == SelectionPredicate.isMatch)
                     {
@@ -260,17 +260,17 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                     }
                     else if (term.Predicate == SelectionPredicate.isSet)
                     {
-                        if (CWICaseInsens.CompareIgnoreCase(term.Property, "directory"))
+                        if (CompareHelper.CompareIgnoreCase(term.Property, "directory"))
                         {
 
-                            retValue = retValue.Where(x => !ExtendLongHelper.IsNullOrEmpty(UrlCleanSelectionUrlProperty(x.Source.SourceUrl))).ToList();
+                            retValue = retValue.Where(x => !StringHelper.IsNullOrEmpty(UrlCleanSelectionUrlProperty(x.Source.SourceUrl))).ToList();
 
 
                         }
-                            if (CWICaseInsens.CompareIgnoreCase(term.Property, "filename"))
-                                retValue = retValue.Where(x => ! ExtendLongHelper.IsNullOrEmpty(x.Source.Filename)).ToList();
-                            if (CWICaseInsens.CompareIgnoreCase(term.Property, "folderName"))
-                                retValue = retValue.Where(x => !ExtendLongHelper.IsNullOrEmpty(x.Source.FolderName)).ToList();
+                            if (CompareHelper.CompareIgnoreCase(term.Property, "filename"))
+                                retValue = retValue.Where(x => ! StringHelper.IsNullOrEmpty(x.Source.Filename)).ToList();
+                            if (CompareHelper.CompareIgnoreCase(term.Property, "folderName"))
+                                retValue = retValue.Where(x => !StringHelper.IsNullOrEmpty(x.Source.FolderName)).ToList();
                     }
                 }
             }
@@ -431,7 +431,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                 while (true)
                 {
 
-                    tok = EMath.Increment("DefaultZeroBaseNumericPathPartOffsetToSchemaDocLibToken", tok);
+                    tok = MathHelper.Increment("DefaultZeroBaseNumericPathPartOffsetToSchemaDocLibToken", tok);
 
                     string url = UrlHelper.UrlPlusEncodedPath(zz, tok).ToString();
 

@@ -5,7 +5,7 @@ namespace solreDor.Instructions.Helpers
     /// <summary>
     /// Text tests that take a null text as not matching (StartsWith) or empty (IsNullOrEmpty).
     /// </summary>
-    public static class ExtendLongHelper
+    public static class StringHelper
     {
         public static bool StartsWith(string text, string value, StringComparison comparison)
         {

@@ -2,7 +2,7 @@ using System;
 
 namespace solreDor.Instructions.Helpers
 {
-    public static class CWICaseInsens
+    public static class CompareHelper
     {
         /// <summary>
         /// Whether the value's text (a Prop's value) equals the text, ignoring case.

@@ -2,7 +2,7 @@ using System.Globalization;
 
 namespace solreDor.Instructions.Helpers
 {
-    public static class EMath
+    public static class MathHelper
     {
         /// <summary>
         /// The next value of a one-digit counter (the key names it): 0 to 9, then 0 again.
