@@ -206,7 +206,7 @@ namespace solreDor.Instructions.SP
                 SetContext(site.Url);
                 if (Action.Value == UserAccessAction.ListAllUsers)
                 {
-                    var snapshot = new Snapshot1();
+                    var snapshot = new Snapshot();
                     List<string> Accounts = new List<string>();
                     // ListAllUsers overrides AccountNames with every user of the web before
                     // calculating permissions.

@@ -9,7 +9,7 @@ namespace solreDor.Instructions.SP.Templates
     /// The report SPUserAccessInstruction renders from its table: an HTML table, one row per
     /// table row under a header of the column names.
     /// </summary>
-    public class Snapshot1
+    public class Snapshot
     {
         public DataTable Table { get; set; }
 
