@@ -44,7 +44,7 @@ namespace solreDor.Instructions.SP.Instructions
             SPImportSettings impSettings = new SPImportSettings();
             // The cast assumes the builder hands back the settings object it was given, or another
             // SPImportSettings.
-            impSettings = (SPImportSettings) SharePointBuilder.SetRawEncryptionConfiguration(impSettings, this);
+            impSettings = (SPImportSettings) SharePointBuilder.FillSettings(impSettings, this);
             // Disposing the SPSite at the end of this block also releases what it opened; the web
             // is still disposed explicitly below.
             using (var sPSite = new SPSite(SiteUrl))

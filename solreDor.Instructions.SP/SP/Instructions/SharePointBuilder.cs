@@ -11,7 +11,7 @@ namespace solreDor.Instructions.SP.Instructions
         /// Copies each set property of the instruction into the settings' property of the same
         /// name (an EnumProp gives its value); gives back the settings.
         /// </summary>
-        public static object SetRawEncryptionConfiguration(object settings, AbstractInstruction instruction)
+        public static object FillSettings(object settings, AbstractInstruction instruction)
         {
             foreach (var source in instruction.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly))
             {
