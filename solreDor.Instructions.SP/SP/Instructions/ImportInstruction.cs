@@ -47,23 +47,23 @@ namespace solreDor.Instructions.SP.Instructions
             impSettings = (SPImportSettings) SharePointBuilder.FillSettings(impSettings, this);
             // Disposing the SPSite at the end of this block also releases what it opened; the web
             // is still disposed explicitly below.
-            using (var sPSite = new SPSite(SiteUrl))
+            using (var site = new SPSite(SiteUrl))
             {
                 var context = new ImportContext();
                 context.Instruction = this;
                 // Opening with no argument gives the web at the site URL; WebUrl is not used here.
-                context.Web = sPSite.OpenWeb();
+                context.Web = site.OpenWeb();
                 try
                 {
                     // Handlers must be attached before Run, because the events fire only while Run
                     // is executing.
-                    var sPImport = new SPImport(impSettings);
-                    sPImport.Error += this.onDeploymentError;
+                    var import = new SPImport(impSettings);
+                    import.Error += this.onDeploymentError;
                     // The Started event goes to the context, which keeps the opened web and this
                     // instruction for that handler.
-                    sPImport.Started += context.OnImportStarted;
-                    sPImport.ObjectImported += this.onDeploymentObjectImported;
-                    sPImport.Run();
+                    import.Started += context.OnImportStarted;
+                    import.ObjectImported += this.onDeploymentObjectImported;
+                    import.Run();
                 }
                 finally
                 {
