@@ -26,16 +26,16 @@ namespace fenmemex.SPServices.Instructions
             : base()
         {
             // A change of the ExtensionData property cancels any running workers.
-            PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(twlink_Target_PropertyChanged);
+            PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(WebIterator_PropertyChanged);
         }
         public override List<AbstractInstruction> GetSamples()
         {
-            OnTheFlyInstruction instruction4 = new OnTheFlyInstruction();
-            instruction4.InstanceId = @"292a8c6a-23ee-4194-8dac-706418a0e0a3";
-            instruction4.Tags = @"test".Split(new char[] { ',' }).ToArray();
-            instruction4.LoggingMethod = @"test";
+            OnTheFlyInstruction sample = new OnTheFlyInstruction();
+            sample.InstanceId = @"292a8c6a-23ee-4194-8dac-706418a0e0a3";
+            sample.Tags = @"test".Split(new char[] { ',' }).ToArray();
+            sample.LoggingMethod = @"test";
             return new AbstractInstruction[]{
-                instruction4
+                sample
             }.ToList();
         }
         public event WebActionHandler WebAction;
@@ -80,7 +80,7 @@ namespace fenmemex.SPServices.Instructions
             }
             else
             {
-                twlink_Target_PropertyChanged();
+                RunMultiThreaded();
             }
         }
 
@@ -88,21 +88,21 @@ namespace fenmemex.SPServices.Instructions
         /// CancelAsync only sets a flag on each worker; the web loop inside DoWork does not check
         /// it, so running work continues.
         /// </summary>
-        private void twlink_Target_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        private void WebIterator_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName.Equals("ExtensionData") && twlink_Target != null)
-                twlink_Target.ForEach(q => q.CancelAsync());
+            if (e.PropertyName.Equals("ExtensionData") && workers != null)
+                workers.ForEach(q => q.CancelAsync());
         }
 
-        private List<BackgroundWorker> twlink_Target;
+        private List<BackgroundWorker> workers;
 
         /// <summary>
         /// Spreads the webs round-robin over the workers and blocks until every worker signals
         /// done.
         /// </summary>
-        private void twlink_Target_PropertyChanged()
+        private void RunMultiThreaded()
         {
-            twlink_Target = new List<BackgroundWorker>();
+            workers = new List<BackgroundWorker>();
 
             List<string>[] sectors = new List<string>[NumberOfThreads];
 
@@ -165,15 +165,15 @@ namespace fenmemex.SPServices.Instructions
                             semaphore.Set();
                         }
                     });
-                    twlink_Target.Add(Worker);
+                    workers.Add(Worker);
                 }
             }
-            List<AutoResetEvent> _colsem = new List<AutoResetEvent>();
-            for (int thread = 0; thread < twlink_Target.Count; thread++)
+            List<AutoResetEvent> doneEvents = new List<AutoResetEvent>();
+            for (int thread = 0; thread < workers.Count; thread++)
             {
                 AutoResetEvent sem = new AutoResetEvent(false);
-                _colsem.Add(sem);
-                twlink_Target[thread].RunWorkerAsync(new object[]
+                doneEvents.Add(sem);
+                workers[thread].RunWorkerAsync(new object[]
                     {
                         sem, 
                         sectors[thread],
@@ -181,9 +181,9 @@ namespace fenmemex.SPServices.Instructions
                     });
             }
             // WaitAll rejects more than 64 handles, which limits the number of threads.
-            bool allsemaphoreSet = WaitHandle.WaitAll(_colsem.ToArray());
-            twlink_Target.ForEach(q => q.Dispose());
-            twlink_Target.Clear();
+            WaitHandle.WaitAll(doneEvents.ToArray());
+            workers.ForEach(q => q.Dispose());
+            workers.Clear();
         }
     }
 }
