@@ -58,17 +58,17 @@ namespace fenmemex.SPServices.Instructions
 					{
 						// Names come from every web in the site collection, unless TargetWebs is
 						// non-empty, in which case only those are used.
-						var webIds = site.AllWebs.Names;
+						var webNames = site.AllWebs.Names;
 						if(TargetWebs.Count>0)
-							webIds = TargetWebs.ToArray();
+							webNames = TargetWebs.ToArray();
 
-						var webGuidsIndex = 0;
-						for (int i = 0; i < webIds.Length; i++)
+						var webIndex = 0;
+						for (int i = 0; i < webNames.Length; i++)
 						{
 							// Round-robin split. With 5 webs and 2 threads, list 0 gets webs 0, 2
 							// and 4, and list 1 gets webs 1 and 3. A slot stays null when there
 							// are fewer webs than threads.
-							var threadListIndex = webGuidsIndex++ % NumberOfThreads;
+							var threadListIndex = webIndex++ % NumberOfThreads;
 							var threadedWebList = threadedWebLists[threadListIndex];
 							if (threadedWebList == null)
 							{
@@ -76,7 +76,7 @@ namespace fenmemex.SPServices.Instructions
 								threadedWebLists[threadListIndex] = threadedWebList;
 							}
 
-							threadedWebList.Add(webIds[i]);
+							threadedWebList.Add(webNames[i]);
 						}
 
 						for (int threadIndex = 0; threadIndex < NumberOfThreads; threadIndex++)
@@ -130,7 +130,7 @@ namespace fenmemex.SPServices.Instructions
 				// Blocks until every done event is signalled, and only then are the workers
 				// disposed and cleared. WaitAll accepts at most 64 handles, so NumberOfThreads
 				// above 64 makes it throw.
-				var allEvents = WaitHandle.WaitAll(doneEvents.ToArray());
+				WaitHandle.WaitAll(doneEvents.ToArray());
 				m_workers.ForEach(w => w.Dispose());
 				m_workers.Clear();
 				return;
