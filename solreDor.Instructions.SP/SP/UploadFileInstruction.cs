@@ -29,7 +29,7 @@ namespace solreDor.Instructions.SP
 
 		public override List<AbstractInstruction> GetSamples()
 		{
-			UploadFileInstruction uploadFileInstruction = new UploadFileInstruction
+			UploadFileInstruction sample = new UploadFileInstruction
 			{
 				Tags = "test, dentro, extracontent".Split(new char[]
 				{
@@ -39,7 +39,6 @@ namespace solreDor.Instructions.SP
 				Url = StringTable.Get(23482),
 				InstanceId = StringTable.Get(23549)
 			};
-			UploadFileInstruction sample = uploadFileInstruction;
 			return new AbstractInstruction[]
 			{
 				sample
