@@ -33,7 +33,7 @@ namespace fenmemex.SPServices.Instructions
 
 		public override List<AbstractInstruction> GetSamples()
 		{
-			OnTheFlyInstruction onTheFlyInstruction = new OnTheFlyInstruction
+			OnTheFlyInstruction sample = new OnTheFlyInstruction
 			{
 				Tags = "test, dentro, extracontent".Split(new char[]
 				{
@@ -41,7 +41,6 @@ namespace fenmemex.SPServices.Instructions
 				}).ToArray<string>(),
 				InstanceId = StringTable.Get(23637)
 			};
-			OnTheFlyInstruction sample = onTheFlyInstruction;
 			sample.WithText(StringTable.Get(23686));
 			return new AbstractInstruction[]
 			{
@@ -59,7 +58,7 @@ namespace fenmemex.SPServices.Instructions
 
 		public override void Run()
 		{
-			List<string> list = new List<string>();
+			List<string> siteUrls = new List<string>();
 			// When no WebApp is given, it is resolved from the site at WebAppUrl.
 			if (this.WebApp == null)
 			{
@@ -71,13 +70,13 @@ namespace fenmemex.SPServices.Instructions
 			// Site URLs are built from the default-zone response URL and collected before any site
 			// is opened.
 			string webAppUrl = this.WebApp.AlternateUrls.GetResponseUrl(SPUrlZone.Default).Uri.ToString();
-			this.WebApp.Sites.Names.ToList<string>().ForEach(new Action<string>(delegate(string s)
+			this.WebApp.Sites.Names.ToList<string>().ForEach(s =>
 			{
-				list.Add(SPUrlUtility.CombineUrl(webAppUrl, s));
-			}));
-			foreach (string text in list)
+				siteUrls.Add(SPUrlUtility.CombineUrl(webAppUrl, s));
+			});
+			foreach (string siteUrl in siteUrls)
 			{
-				using (SPSite spSite2 = new SPSite(text))
+				using (SPSite spSite = new SPSite(siteUrl))
 				{
 					// Cancelled is checked after the site is opened, so the site that sees the
 					// flag is disposed without being processed.
@@ -89,7 +88,7 @@ namespace fenmemex.SPServices.Instructions
 					// collection.
 					try
 					{
-						this.ProcessSite(spSite2);
+						this.ProcessSite(spSite);
 					}
 					catch (Exception ex)
 					{
