@@ -24,12 +24,12 @@ namespace fenmemex.SPServices.Instructions
             // This is a sample only, run against every web of the local root site with no feature
             // actions.
             string RootWebUrl = "http://localhost";
-            WebFeaturesInstruction wf = new WebFeaturesInstruction();
-            wf.WebUrls.Add(new WebSelection { Weburl = RootWebUrl, Scope=WebScope.All });
-            wf.Sites.Add(RootWebUrl);
-            wf.Tags = new string[] { "" };
-            wf.InstanceId = "e72e7e36-4969-4d0f-91c1-e71eaebbe5ba";
-            return new[] { (solreDor.Instructions.AbstractInstruction)wf }.ToList();
+            WebFeaturesInstruction sample = new WebFeaturesInstruction();
+            sample.WebUrls.Add(new WebSelection { Weburl = RootWebUrl, Scope=WebScope.All });
+            sample.Sites.Add(RootWebUrl);
+            sample.Tags = new string[] { "" };
+            sample.InstanceId = "e72e7e36-4969-4d0f-91c1-e71eaebbe5ba";
+            return new[] { (solreDor.Instructions.AbstractInstruction)sample }.ToList();
         }
 
         public List<WebSelection> WebUrls = new List<WebSelection>();
@@ -81,15 +81,15 @@ namespace fenmemex.SPServices.Instructions
             // definition's display name, so a name supplied alongside a valid id is replaced.
             if (feature.FeatureId != Guid.Empty)
             {
-                var cfdef = site.FeatureDefinitions.FirstOrDefault(x => x.Id == feature.FeatureId);
-                if (cfdef == null)
+                var definition = site.FeatureDefinitions.FirstOrDefault(x => x.Id == feature.FeatureId);
+                if (definition == null)
                 {
                     this.Warning(string.Format("({0}) seems to be an invalid feature id.", feature.FeatureId));
                     valid = false;
                 }
                 else
                 {
-                    feature.FeatureName = cfdef.DisplayName;
+                    feature.FeatureName = definition.DisplayName;
                 }
             }
             // A feature given only by name gets its id filled in here. The same FeatureInstruction
@@ -97,15 +97,15 @@ namespace fenmemex.SPServices.Instructions
             // webs and later selections.
             if (!string.IsNullOrWhiteSpace(feature.FeatureName))
             {
-                var cfdef = site.FeatureDefinitions.FirstOrDefault(x => x.DisplayName == feature.FeatureName);
-                if (cfdef == null)
+                var definition = site.FeatureDefinitions.FirstOrDefault(x => x.DisplayName == feature.FeatureName);
+                if (definition == null)
                 {
                     this.Warning(string.Format("({0}) seems to be an invalid feature id.", feature.FeatureName));
                     valid = false;
                 }
                 else
                 {
-                    feature.FeatureId = cfdef.Id;
+                    feature.FeatureId = definition.Id;
                 }
             }
             // An unknown id or name skips only this web. The sub-web pass below still runs, and each
