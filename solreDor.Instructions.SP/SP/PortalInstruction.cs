@@ -27,7 +27,7 @@ namespace solreDor.Instructions.SP
 		public bool Delete;
 		public string WebUrl = string.Empty;
 		private byte[] fakeFile;
-		private Guid platForm = Guid.Empty;
+		private Guid startWebId = Guid.Empty;
 		/// <summary>
 		/// A fixed seed makes every instance produce the same sequence of values.
 		/// </summary>
@@ -52,26 +52,26 @@ namespace solreDor.Instructions.SP
 				WebUrl = StringTable.Get(7094),
 				Delete = (ConstantLookup.Get(2976) != 0)
 			};
-			Installer.Instructions.WebInstruction webInstruction3 = new Installer.Instructions.WebInstruction();
-			webInstruction3.DisplayName = StringTable.Get(35);
-			webInstruction3.Description = StringTable.Get(1);
-			webInstruction3.LegacyUrl = StringTable.Get(208);
-			webInstruction3.Lists.Add(new Installer.Instructions.ListInstruction
+			Installer.Instructions.WebInstruction webInstruction = new Installer.Instructions.WebInstruction();
+			webInstruction.DisplayName = StringTable.Get(35);
+			webInstruction.Description = StringTable.Get(1);
+			webInstruction.LegacyUrl = StringTable.Get(208);
+			webInstruction.Lists.Add(new Installer.Instructions.ListInstruction
 			{
 				Description = StringTable.Get(22636),
 				ListTemplate = StringTable.Get(22645),
 				Name = StringTable.Get(22652),
 				Title = StringTable.Get(22667)
 			});
-			webInstruction3.Webs.Add(new Installer.Instructions.WebInstruction(StringTable.Get(22684))
+			webInstruction.Webs.Add(new Installer.Instructions.WebInstruction(StringTable.Get(22684))
 			{
 				SiteDefinition = StringTable.Get(22695)
 			});
-			webInstruction3.Webs.Add(new Installer.Instructions.WebInstruction(StringTable.Get(22706))
+			webInstruction.Webs.Add(new Installer.Instructions.WebInstruction(StringTable.Get(22706))
 			{
 				SiteDefinition = StringTable.Get(22717)
 			});
-			portalInstruction.Web = webInstruction3;
+			portalInstruction.Web = webInstruction;
 			return new AbstractInstruction[]
 			{
 				portalInstruction
@@ -154,7 +154,7 @@ namespace solreDor.Instructions.SP
 		/// </summary>
 		public void Run(SPWeb currentSPweb)
 		{
-			this.platForm = currentSPweb.ID;
+			this.startWebId = currentSPweb.ID;
 			this.ProcessWeb(currentSPweb, this.Web);
 		}
 
@@ -173,7 +173,7 @@ namespace solreDor.Instructions.SP
 				spWeb.Description = inst.Description;
 			}
 			spWeb.Update();
-			this.ActHtmlFoldering(spWeb, inst);
+			this.ProcessListsAndSubWebs(spWeb, inst);
 		}
 
 		private void LogThis(solreDor.Instructions.DTO.LogEntry entry)
@@ -185,7 +185,7 @@ namespace solreDor.Instructions.SP
 		/// Processes each list instruction, then the web's own properties, then its child webs. An
 		/// exception on one list is logged and the loop moves on to the next list.
 		/// </summary>
-		private void ActHtmlFoldering(SPWeb spWeb, Installer.Instructions.WebInstruction webInst)
+		private void ProcessListsAndSubWebs(SPWeb spWeb, Installer.Instructions.WebInstruction webInst)
 		{
 			foreach (Installer.Instructions.ListInstruction listInstruction in webInst.Lists)
 			{
@@ -201,29 +201,29 @@ namespace solreDor.Instructions.SP
 							listInstruction.Name,
 							listInstruction.Title
 						});
-						Guid pageLibrary = Guid.Empty;
+						Guid listId = Guid.Empty;
 						if (!string.IsNullOrEmpty(listInstruction.ListTemplate))
 						{
 							// Template resolution falls through in order: a built-in
 							// SPListTemplateType name, then a web template matched by Name or
 							// InternalName, then a site custom template, and finally a fixed
 							// fallback Add.
-							bool flag = false;
+							bool notBuiltIn = false;
 							try
 							{
 								SPListTemplateType listTemplateType = (SPListTemplateType)Enum.Parse(typeof(SPListTemplateType), listInstruction.ListTemplate);
-								pageLibrary = spWeb.Lists.Add(listInstruction.Name, listInstruction.Description, listTemplateType);
+								listId = spWeb.Lists.Add(listInstruction.Name, listInstruction.Description, listTemplateType);
 							}
 							catch (Exception)
 							{
-								flag = true;
+								notBuiltIn = true;
 							}
-							if (flag)
+							if (notBuiltIn)
 							{
 								SPListTemplate spListTemplate = spWeb.ListTemplates.OfType<SPListTemplate>().FirstOrDefault<SPListTemplate>((SPListTemplate x) => x.Name == listInstruction.ListTemplate || x.InternalName == listInstruction.ListTemplate);
 								if (spListTemplate != null)
 								{
-									pageLibrary = spWeb.Lists.Add(listInstruction.Name, string.Empty, spListTemplate);
+									listId = spWeb.Lists.Add(listInstruction.Name, string.Empty, spListTemplate);
 								}
 								else
 								{
@@ -240,8 +240,8 @@ namespace solreDor.Instructions.SP
 										});
 									}
 									SPListTemplateCollection spListTemplateCollection = spWeb.Site.GetCustomListTemplates(spWeb);
-									SPListTemplate spListTemplate2 = spListTemplateCollection.OfType<SPListTemplate>().FirstOrDefault<SPListTemplate>((SPListTemplate x) => x.Name == listInstruction.ListTemplate || x.InternalName == listInstruction.ListTemplate);
-									if (spListTemplate2 == null)
+									SPListTemplate customTemplate = spListTemplateCollection.OfType<SPListTemplate>().FirstOrDefault<SPListTemplate>((SPListTemplate x) => x.Name == listInstruction.ListTemplate || x.InternalName == listInstruction.ListTemplate);
+									if (customTemplate == null)
 									{
 										this.LogWarning(StringTable.Get(22951), new object[]
 										{
@@ -264,11 +264,11 @@ namespace solreDor.Instructions.SP
 												message
 											});
 										}
-										pageLibrary = spWeb.Lists.Add(listInstruction.Name, string.Empty, listInstruction.Name, StringTable.Get(23069), ConstantLookup.Get(3052), StringTable.Get(23142));
+										listId = spWeb.Lists.Add(listInstruction.Name, string.Empty, listInstruction.Name, StringTable.Get(23069), ConstantLookup.Get(3052), StringTable.Get(23142));
 									}
 									else
 									{
-										pageLibrary = spWeb.Lists.Add(listInstruction.Name, string.Empty, spListTemplate2);
+										listId = spWeb.Lists.Add(listInstruction.Name, string.Empty, customTemplate);
 									}
 								}
 							}
@@ -276,13 +276,13 @@ namespace solreDor.Instructions.SP
 						else
 						{
 							// A list with no ListTemplate gets a fixed default template type.
-							pageLibrary = spWeb.Lists.Add(listInstruction.Name, string.Empty, (SPListTemplateType)ConstantLookup.Get(3056));
+							listId = spWeb.Lists.Add(listInstruction.Name, string.Empty, (SPListTemplateType)ConstantLookup.Get(3056));
 						}
-						if (pageLibrary != Guid.Empty)
+						if (listId != Guid.Empty)
 						{
 							// Add takes Name, so the display Title is applied afterwards, and only
 							// when it is non-empty.
-							spList = spWeb.Lists[pageLibrary];
+							spList = spWeb.Lists[listId];
 							if (!string.IsNullOrEmpty(listInstruction.Title))
 							{
 								spList.Title = listInstruction.Title;
@@ -319,29 +319,29 @@ namespace solreDor.Instructions.SP
 			{
 				// A name that contains the separator character is cut to start at a marker
 				// character and then trimmed before the lookup and the creation.
-				string text = webInstruction.Name;
-				if (text.Contains((char)ConstantLookup.Get(3072)))
+				string webName = webInstruction.Name;
+				if (webName.Contains((char)ConstantLookup.Get(3072)))
 				{
-					text = text.Substring(text.IndexOf((char)ConstantLookup.Get(3076)));
-					text = text.Trim(new char[]
+					webName = webName.Substring(webName.IndexOf((char)ConstantLookup.Get(3076)));
+					webName = webName.Trim(new char[]
 					{
 						(char)ConstantLookup.Get(3088)
 					});
 				}
 				// The indexer returns an object even when no such web exists, so Exists is checked
 				// below instead of null.
-				SPWeb spWeb2 = spWeb.Webs[text];
+				SPWeb subWeb = spWeb.Webs[webName];
 				if (this.Delete)
 				{
 					try
 					{
 						// In delete mode, any child webs are processed first, and then the web
 						// itself is deleted. Any failure skips to the next entry without logging.
-						if (spWeb2.Webs.Count > 0)
+						if (subWeb.Webs.Count > 0)
 						{
-							this.ProcessWeb(spWeb2, webInstruction);
+							this.ProcessWeb(subWeb, webInstruction);
 						}
-						spWeb2.Delete();
+						subWeb.Delete();
 						continue;
 					}
 					catch (Exception)
@@ -350,31 +350,31 @@ namespace solreDor.Instructions.SP
 					}
 				}
 				this.LogVerbose(string.Format(StringTable.Get(23218), webInstruction.Name));
-				if (spWeb2.Exists)
+				if (subWeb.Exists)
 				{
 					this.LogVerbose(string.Format(StringTable.Get(23249), webInstruction.Name));
-					this.ActHtmlFoldering(spWeb2, webInstruction);
+					this.ProcessListsAndSubWebs(subWeb, webInstruction);
 				}
 				else if (!string.IsNullOrEmpty(webInstruction.SiteDefinition))
 				{
 					// Creates the web from the site definition. The LCID and the last flag come
 					// from constants.
-					spWeb2 = spWeb.Webs.Add(text, webInstruction.DisplayName, webInstruction.Description, (uint)ConstantLookup.Get(3096), webInstruction.SiteDefinition, webInstruction.BreakInheritance, ConstantLookup.Get(3100) != 0);
-					this.ActHtmlFoldering(spWeb2, webInstruction);
+					subWeb = spWeb.Webs.Add(webName, webInstruction.DisplayName, webInstruction.Description, (uint)ConstantLookup.Get(3096), webInstruction.SiteDefinition, webInstruction.BreakInheritance, ConstantLookup.Get(3100) != 0);
+					this.ProcessListsAndSubWebs(subWeb, webInstruction);
 				}
 				else
 				{
 					// With no site definition, only the name is used, and ProcessWeb then sets the
 					// title and description.
-					spWeb2 = spWeb.Webs.Add(text);
-					this.ProcessWeb(spWeb2, webInstruction);
+					subWeb = spWeb.Webs.Add(webName);
+					this.ProcessWeb(subWeb, webInstruction);
 				}
 			}
 			// Finally, every remaining subweb below this web is removed.
 			if (this.Delete)
 			{
 				this.LogVerbose(string.Format(StringTable.Get(23292), webInst.Name));
-				this.ProcessWeb(spWeb);
+				this.DeleteWebTree(spWeb);
 			}
 		}
 
@@ -382,16 +382,16 @@ namespace solreDor.Instructions.SP
 		/// Works depth-first, so children are deleted before their parent. The web whose ID matches
 		/// the one recorded in Run is kept.
 		/// </summary>
-		private void ProcessWeb(SPWeb spWeb)
+		private void DeleteWebTree(SPWeb spWeb)
 		{
 			if (spWeb.Webs.Count > 0)
 			{
-				foreach (SPWeb spWeb2 in spWeb.Webs)
+				foreach (SPWeb subWeb in spWeb.Webs)
 				{
-					this.ProcessWeb(spWeb2);
+					this.DeleteWebTree(subWeb);
 				}
 			}
-			if (spWeb.ID != this.platForm)
+			if (spWeb.ID != this.startWebId)
 			{
 				spWeb.Delete();
 			}
