@@ -47,56 +47,56 @@ namespace solreDor.Instructions.SP
 
         public override List<AbstractInstruction> GetSamples()
         {
-            SPUserAccessInstruction instruction1 = new SPUserAccessInstruction();
-            instruction1.Tags = new string[] { @"test" };
-            instruction1.InstanceId = @"1e15bb58-f40a-40fe-9538-0e4c1d310b40";
+            SPUserAccessInstruction sample = new SPUserAccessInstruction();
+            sample.Tags = new string[] { @"test" };
+            sample.InstanceId = @"1e15bb58-f40a-40fe-9538-0e4c1d310b40";
             return new AbstractInstruction[]{
-                instruction1
+                sample
             }.ToList();
         }
         /// <summary>
         /// Emits one row per site user, filling only the first three of the five columns. The user
         /// source depends on the membership provider.
         /// </summary>
-        private void InspectWeb(SPWeb site)
+        private void InspectWeb(SPWeb web)
         {
             SPUserCollection users = null;
-            if (Sharepoint.IsUsingActiveDirectoryMembershipProvider(site))
-                users = Sharepoint.GetUsers(site);
+            if (Sharepoint.IsUsingActiveDirectoryMembershipProvider(web))
+                users = Sharepoint.GetUsers(web);
             else
             {
-                users = site.SiteUsers;
+                users = web.SiteUsers;
             }
-            DataTable _dt = Sharepoint.BuildDataTable(this, "AccountName,DisplayName,Id,PermissionLevel,Site".Split(','));
+            DataTable table = Sharepoint.BuildDataTable(this, "AccountName,DisplayName,Id,PermissionLevel,Site".Split(','));
             foreach (SPUser user in users)
             {
                 if (StopProcessing()) break;
-                _dt.Rows.Add(user.LoginName,
+                table.Rows.Add(user.LoginName,
                     user.Name, user.ID.ToString()
                     );
             }
-            Sharepoint.Normalize(_dt);
-            Completed(this, _dt);
+            Sharepoint.Normalize(table);
+            Completed(this, table);
         }
         /// <summary>
         /// Adds a row only when the account holds some permission on the object; an empty mask
         /// leaves the table unchanged.
         /// </summary>
-        private void InspectSecurable(SPSecurableObject site, string url, string sitetype, string id, string UserName)
+        private void InspectSecurable(SPSecurableObject securable, string url, string type, string id, string UserName)
         {
-            SPPermissionInfo info = site.GetUserEffectivePermissionInfo(UserName);
-            string PermissionPrefix = "";
+            SPPermissionInfo info = securable.GetUserEffectivePermissionInfo(UserName);
+            string roleNames = "";
             // Joins the role definition names of every assignment into one comma list, e.g.
             // "Read,Contribute," trimmed to "Read,Contribute".
             if (info.RoleAssignments != null)
                 if (info.RoleAssignments.Count > 0)
                     info.RoleAssignments.ToList().ForEach(p =>
-                        PermissionPrefix += p.RoleDefinitionBindings.Cast<SPRoleDefinition>().Aggregate("", (c, d) => c + d.Name + ",")
+                        roleNames += p.RoleDefinitionBindings.Cast<SPRoleDefinition>().Aggregate("", (c, d) => c + d.Name + ",")
                         );
             if (info.EffectivePermissions != SPBasePermissions.EmptyMask)
                 dt.Rows.Add(url,
-                    PermissionPrefix.TrimEnd(",".ToCharArray()),
-                    sitetype,
+                    roleNames.TrimEnd(",".ToCharArray()),
+                    type,
                     info.EffectivePermissions.ToString(),
                     id, UserName);
         }
@@ -105,13 +105,13 @@ namespace solreDor.Instructions.SP
         /// into files and subfolders. StopProcessing is checked along the way so a cancelled run
         /// ends early.
         /// </summary>
-        private void InspectSecurable(object site, string AccountName)
+        private void InspectSecurable(object securable, string AccountName)
         {
-            if (site == null) return;
+            if (securable == null) return;
             if (StopProcessing()) return;
-            if (site is SPFolder)
+            if (securable is SPFolder)
             {
-                SPFolder folder = site as SPFolder;
+                SPFolder folder = securable as SPFolder;
                 // A folder with an empty UniqueId has no list item behind it; only the web's root
                 // folder is then handled, by inspecting the web itself.
                 if (folder.UniqueId != Guid.Empty)
@@ -139,38 +139,38 @@ namespace solreDor.Instructions.SP
                     }
                 }
             }
-            else if (site is SPWeb)
+            else if (securable is SPWeb)
             {
-                SPWeb site3 = site as SPWeb;
-                Debug("Inspecting Web {0}", site3.Url);
-                InspectSecurable(site3, site3.Url, @"Web", site3.ID.ToString(), AccountName);
-                foreach (SPList list in site3.Lists)
+                SPWeb web = securable as SPWeb;
+                Debug("Inspecting Web {0}", web.Url);
+                InspectSecurable(web, web.Url, @"Web", web.ID.ToString(), AccountName);
+                foreach (SPList list in web.Lists)
                     InspectSecurable(list, AccountName);
             }
-            else if (site is SPListItem)
+            else if (securable is SPListItem)
             {
-                SPListItem item = site as SPListItem;
+                SPListItem item = securable as SPListItem;
                 Debug("Inspecting Item {0}", item.Title);
                 // Item.Url is relative to the web, so it is combined with the web URL to give an
                 // absolute address.
                 InspectSecurable(item, new Uri(new Uri(item.Web.Url + "/"), item.Url).ToString(), @"ListItem", item.UniqueId.ToString(), AccountName);
                 if (item.Folder != null)
                 {
-                    SPFolder item1 = item.Folder;
-                    foreach (SPFile file in item1.Files)
+                    SPFolder itemFolder = item.Folder;
+                    foreach (SPFile file in itemFolder.Files)
                     {
                         if (StopProcessing()) return;
                         if (file.Item.HasUniqueRoleAssignments)
                             InspectSecurable(file.Item, AccountName);
                     }
-                    foreach (SPFolder subfolder in item1.SubFolders)
+                    foreach (SPFolder subfolder in itemFolder.SubFolders)
                         if (subfolder.Item != null)
                             InspectSecurable(subfolder.Item, AccountName);
                 }
             }
-            else if (site is SPList)
+            else if (securable is SPList)
             {
-                SPList list = site as SPList;
+                SPList list = securable as SPList;
                 string identifier = list.RootFolder.ServerRelativeUrl;
 
                 Debug("Inspecting List {0};", identifier);
@@ -201,8 +201,8 @@ namespace solreDor.Instructions.SP
             {
                 // The URL may point to a web, list, folder or item; the resolved object is where
                 // the permission walk starts.
-                var controller = web.GetObject(SharePointUrl);
-                Info("Processing {0}", controller.GetType().Name);
+                var target = web.GetObject(SharePointUrl);
+                Info("Processing {0}", target.GetType().Name);
                 SetContext(site.Url);
                 if (Action.Value == UserAccessAction.ListAllUsers)
                 {
@@ -215,11 +215,11 @@ namespace solreDor.Instructions.SP
                     AccountNames = Accounts.ToArray();
                     dt = Sharepoint.BuildDataTable(this, "Site,PermissionLevel,Type,Permissions,Id,AccountName".Split(','));
                     foreach (string AccountName in AccountNames)
-                        this.InspectSecurable(controller, AccountName);
+                        this.InspectSecurable(target, AccountName);
                     Sharepoint.Normalize(dt);
                     snapshot.Table = dt;
                     string content = snapshot.TransformText();
-                    var dttm = System.DateTime.Now;
+                    var now = System.DateTime.Now;
                     // The folder is regenerated when it has been cleared after construction, so
                     // the report always has a target.
                     if (ReportFolder.IsEmpty())
@@ -228,7 +228,7 @@ namespace solreDor.Instructions.SP
                     // "HardPSiteUserAccess-202435-97.xlsx".
                     var file = ReportFolder.FillUpPath(
                         String.Format(@"HardPSiteUserAccess-{0}{1}{2}-{3}{4}.xlsx"
-                        , dttm.Year, dttm.Month, dttm.Day, dttm.Hour, dttm.Minute));
+                        , now.Year, now.Month, now.Day, now.Hour, now.Minute));
                     Info("Archiving HardPSiteUserAccess in {0}", file);
                     File.WriteAllText(file, content);
                     RecordProcessingReport(this, RecordReport(@"Site Security Labeled Report", file));
@@ -238,7 +238,7 @@ namespace solreDor.Instructions.SP
                     this.dt = Sharepoint.BuildDataTable(this, "Site,PermissionLevel,Type,Permissions,Id,AccountName".Split(','));
 
                     foreach (string AccountName in AccountNames)
-                        this.InspectSecurable(controller, AccountName);
+                        this.InspectSecurable(target, AccountName);
                 }
                 else if (Action.Value == UserAccessAction.ListMembership)
                 {
@@ -271,27 +271,27 @@ namespace solreDor.Instructions.SP
         /// is not a site admin itself, admin members whose login names contain "Administrators" and
         /// which the role provider reports as roles of the account.
         /// </summary>
-        private DataTable InspectWeb(SPWeb site, string UserName, DataTable _dt)
+        private DataTable InspectWeb(SPWeb web, string UserName, DataTable table)
         {
             // EnsureUser adds the account to the web when it is not yet known, so this call can
             // change the site.
-            SPUser user = site.EnsureUser(UserName);
+            SPUser user = web.EnsureUser(UserName);
             Debug("Inspecting {0}", user.ID);
 
-            bool AdministratorsCollection = user.IsSiteAdmin;
+            bool isSiteAdmin = user.IsSiteAdmin;
             RecordProcessingReport(this, RecordReport(user));
 
-            foreach (SPGroup group in site.Groups)
+            foreach (SPGroup group in web.Groups)
             {
                 foreach (SPUser Member in group.Users)
                 {
                     if (Member.ID == user.ID)
                     {
-                        _dt.Rows.Add(
+                        table.Rows.Add(
                                 group.Name, @"Member", UserName);
                         Info("{0} has no administrative rights", group.Name, group.LoginName);
                     }
-                    else if (!AdministratorsCollection)
+                    else if (!isSiteAdmin)
                     {
                         if (Member.IsSiteAdmin)
                         {
@@ -301,17 +301,17 @@ namespace solreDor.Instructions.SP
                                 // The part before the backslash is the domain, used as the role
                                 // provider name; Roles.Providers returns null for an unknown name,
                                 // and that member is passed over.
-                                string[] groups = login.Split(new char[] { '\\' });
-                                string domain = groups[0];
+                                string[] loginParts = login.Split(new char[] { '\\' });
+                                string domain = loginParts[0];
                                 System.Web.Security.RoleProvider roleProvider = Roles.Providers[domain];
                                 if (roleProvider == null)
                                     continue;
                                 // Roles are looked up by the account name without its domain
                                 // prefix.
-                                string[] strArrays = roleProvider.GetRolesForUser(user.LoginName.Split(new char[] { '\\' }).Last());
-                                if (strArrays.FirstOrDefault((string p) => Member.LoginName == p) != null)
+                                string[] roles = roleProvider.GetRolesForUser(user.LoginName.Split(new char[] { '\\' }).Last());
+                                if (roles.FirstOrDefault((string p) => Member.LoginName == p) != null)
                                 {
-                                    _dt.Rows.Add(
+                                    table.Rows.Add(
                                         group.Name, string.Format(@"This user is local administrator by group {0}", Member.Name), UserName);
 
                                     Info(@"Local administrator; {0}/{1}/{2}",
@@ -322,7 +322,7 @@ namespace solreDor.Instructions.SP
                     }
                 }
             }
-            return _dt;
+            return table;
         }    
     }  
 }
