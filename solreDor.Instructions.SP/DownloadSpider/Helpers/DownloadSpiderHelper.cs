@@ -49,17 +49,17 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
             // the cached list even for a different URL.
             if (this.availSites.Count == 0)
             {
-                SPSite sSite = SharePointHelper.GetSPSite(SharePointSiteUrl);
+                SPSite site = SharePointHelper.GetSPSite(SharePointSiteUrl);
 
                 try
                 {
-                    string[] sites = SharePointHelper.GetSites(sSite).ToArray();
+                    string[] sites = SharePointHelper.GetSites(site).ToArray();
                     this.availSites.AddRange(sites);
                 }
                 finally
                 {
-                    if (sSite != null)
-                        sSite.Dispose();
+                    if (site != null)
+                        site.Dispose();
                 }
             }
 
@@ -76,19 +76,19 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
         {
             var retValue = new SDictionary<string, List<KeyValuePair<DownloadDocument, SPDestination>>>();
 
-            foreach (DocEnvelope key in docs)
+            foreach (DocEnvelope envelope in docs)
             {
                 // Runs first so that SourceState and LocalFilePath are current before the failure
                 // check below. When LocalMigrationOnly is false this can download.
-                GetDocumentContent(key.Source, LocalMigrationOnly, LocalDirectory);
+                GetDocumentContent(envelope.Source, LocalMigrationOnly, LocalDirectory);
                 // Documents with no destination get exactly one, with ParentLibrary set either
                 // from a sibling's library path or from SharePointUrl. DocumentLibraryPath is not
                 // set on it here.
-                if (key.Destinations.Count == 0)
+                if (envelope.Destinations.Count == 0)
                 {
                     //do I have a destination mapping already!
 
-                    var sourceKey = resourceHelper.GetResource(key.Source.SourceUrl);
+                    var sourceKey = resourceHelper.GetResource(envelope.Source.SourceUrl);
                
                     
                     // Looks for another envelope in the same list, one with a destination, whose
@@ -97,14 +97,14 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                     // used as returned.
                     DocEnvelope matchDest = docs.FirstOrDefault(x => x.Destinations.Count > 0 && x.Source.SourceUrl.ToLower().Contains(sourceKey));
 
-                    string lmURL = SharePointUrl;
+                    string libraryUrl = SharePointUrl;
                     
                     if (matchDest != null)
                     {
-                        lmURL = matchDest.Destinations[0].DocumentLibraryPath;
+                        libraryUrl = matchDest.Destinations[0].DocumentLibraryPath;
                     }
 
-                    key.Destinations.Add(new SPDestination{ ParentLibrary = lmURL });
+                    envelope.Destinations.Add(new SPDestination{ ParentLibrary = libraryUrl });
                 }
 
 
@@ -112,38 +112,38 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                 // Unreadable sources and sources that never got a local file are marked
                 // MigrationFailed on every destination. They are still grouped below, so the map
                 // holds them and the later migration step reads the state.
-                if (key.Source.SourceState == SourceStateEnum.FoundUnreadable || FileNameHelper.StringEmpty(key.Source.LocalFilePath))
+                if (envelope.Source.SourceState == SourceStateEnum.FoundUnreadable || FileNameHelper.StringEmpty(envelope.Source.LocalFilePath))
                 {
-                    key.Destinations.ForEach((x) => x.MigrationState = DestinationStateEnum.MigrationFailed);
+                    envelope.Destinations.ForEach((x) => x.MigrationState = DestinationStateEnum.MigrationFailed);
                 }
-                foreach (SPDestination ddd in key.Destinations)
+                foreach (SPDestination destination in envelope.Destinations)
                 {
-                    string destUrl = this.GetSharePointUrl(key, ddd);
+                    string destUrl = this.GetSharePointUrl(envelope, destination);
 
                     // An address already below SharePointUrl (as GetSharePointUrl makes it) is kept.
                     if (! StringHelper.StartsWith(destUrl, "LocalMigrationOnlyLocation" , StringComparison.CurrentCultureIgnoreCase) && ! StringHelper.StartsWith(destUrl, SharePointUrl, StringComparison.OrdinalIgnoreCase)) 
                         destUrl = string.Format("{0}/{1}", SharePointUrl.TrimEnd('/'), destUrl.TrimStart('/'));
 
-                    ddd.EffectiveSPSite = destUrl;
+                    destination.EffectiveSPSite = destUrl;
 
                     //construct
-                    List<KeyValuePair<DownloadDocument, SPDestination>> specRef = new List<KeyValuePair<DownloadDocument, SPDestination>>();
+                    List<KeyValuePair<DownloadDocument, SPDestination>> siteDocuments = new List<KeyValuePair<DownloadDocument, SPDestination>>();
                     // Destinations that resolve to the same EffectiveSPSite share one list, so the
                     // map is keyed by site and keeps documents in input order within each key.
                     if (retValue.ContainsKey(destUrl))
                     {
-                        specRef = retValue[destUrl];
+                        siteDocuments = retValue[destUrl];
                     }
-                    specRef.Add(new KeyValuePair<DownloadDocument, SPDestination>(key.Source, ddd));
+                    siteDocuments.Add(new KeyValuePair<DownloadDocument, SPDestination>(envelope.Source, destination));
 
                     //demand add/upsert
                     if (!retValue.ContainsKey(destUrl))
                     {
-                        retValue.Add(destUrl, specRef);
+                        retValue.Add(destUrl, siteDocuments);
                     }
                     else
                     {
-                        retValue[destUrl] = specRef;
+                        retValue[destUrl] = siteDocuments;
                     }
 
                 }
@@ -363,12 +363,12 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                     List<string> urlCollection = UrlHelper.GetUrlCollection(doc.SourceUrl.TrimEnd('/'));
 
 
-                    foreach (var v in urlCollection)
+                    foreach (var parentUrl in urlCollection)
                     {
                         try
                         {
 
-                            var newUrl = UrlHelper.GenerateUri(v).ToString();
+                            var newUrl = UrlHelper.GenerateUri(parentUrl).ToString();
 
                             Log("newUrl to search against ", newUrl);
 
@@ -419,9 +419,9 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
             {
 
 
-                Uri zz = UrlHelper.GenerateUri(Url);
+                Uri uri = UrlHelper.GenerateUri(Url);
 
-                retValue.Add(UrlHelper.GetSiteUrlFromUrl(zz));
+                retValue.Add(UrlHelper.GetSiteUrlFromUrl(uri));
 
 
                 string tok = "1";
@@ -433,7 +433,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
 
                     tok = MathHelper.Increment("DefaultZeroBaseNumericPathPartOffsetToSchemaDocLibToken", tok);
 
-                    string url = UrlHelper.UrlPlusEncodedPath(zz, tok).ToString();
+                    string url = UrlHelper.UrlPlusEncodedPath(uri, tok).ToString();
 
                     if (retValue.Contains(url))
                         break;
