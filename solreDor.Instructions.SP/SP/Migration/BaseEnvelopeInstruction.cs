@@ -73,16 +73,16 @@ namespace solreDor.Instructions.SP.Migration
 
 		public virtual bool IsDocument(string fileName)
 		{
-			var fileRef = System.IO.Path.GetExtension(fileName).ToLower().TrimStart('.');
+			var extension = System.IO.Path.GetExtension(fileName).ToLower().TrimStart('.');
 			var formats = "gif,jpeg,png,x-png,jpg".Split(',');
-			return formats.FirstOrDefault(it=>it.Equals(fileRef)) ==null;
+			return formats.FirstOrDefault(it=>it.Equals(extension)) ==null;
 		}
 
 		public virtual bool IsImage(string fileName)
 		{
-			var fileRef = System.IO.Path.GetExtension(fileName).ToLower().TrimStart('.');
+			var extension = System.IO.Path.GetExtension(fileName).ToLower().TrimStart('.');
 			var formats = "jpeg,gif,png,x-png,jpg".Split(',');
-			return formats.FirstOrDefault(it => it.Equals(fileRef)) != null;
+			return formats.FirstOrDefault(it => it.Equals(extension)) != null;
 		}
 
 		void ProcessWeb(AbstractInstruction pInstruction, Microsoft.SharePoint.SPWeb pWeb)
@@ -191,28 +191,28 @@ namespace solreDor.Instructions.SP.Migration
 			// Groups by normalized source name. Each destination becomes its own pair, so a
 			// document with three destinations appears three times under its key. A document with
 			// no destinations adds no pairs, though its key is still created.
-			var ret = _helperInput.GetSelection(documents, this.SelectionTerms);
+			var selection = _helperInput.GetSelection(documents, this.SelectionTerms);
             
-			Trace("Suggestion Computed from input : {0}", Serializer.ToXmlString(ret));
+			Trace("Suggestion Computed from input : {0}", Serializer.ToXmlString(selection));
 			// Compute the destination
-			var tmp = new Dictionary<string, List<KeyValuePair<DownloadDocument, SPDestination>>>();
+			var byWeb = new Dictionary<string, List<KeyValuePair<DownloadDocument, SPDestination>>>();
 			var spSite = new Uri(this.SharePointUrl);
-			ret.ForEach(it =>
+			selection.ForEach(it =>
 				{
 					var keyWebName = NormalizeName(it.Source.SourceName);
 					List<KeyValuePair<DownloadDocument, SPDestination>> existing;
-					if (tmp.TryGetValue(keyWebName, out existing))
+					if (byWeb.TryGetValue(keyWebName, out existing))
 					{
 						existing.AddRange(from dest in it.Destinations select new KeyValuePair<DownloadDocument, SPDestination>(it.Source, dest));
-						tmp[keyWebName] = existing;
+						byWeb[keyWebName] = existing;
 					}
 					else
 					{
-						tmp.Add(keyWebName, (from dest in it.Destinations select new KeyValuePair<DownloadDocument, SPDestination>(it.Source, dest)).ToList());
+						byWeb.Add(keyWebName, (from dest in it.Destinations select new KeyValuePair<DownloadDocument, SPDestination>(it.Source, dest)).ToList());
 					}
 
 				});
-			return tmp;
+			return byWeb;
 		}
 
 
