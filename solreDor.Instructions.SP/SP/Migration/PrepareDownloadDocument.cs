@@ -56,16 +56,16 @@ namespace solreDor.Instructions.SP.Migration
 
         public virtual bool IsDocument(string fileName)
         {
-            var fileRef = System.IO.Path.GetExtension(fileName).ToLower().TrimStart('.');
+            var extension = System.IO.Path.GetExtension(fileName).ToLower().TrimStart('.');
             var formats = "gif,jpeg,png,x-png,jpg".Split(',');
-            return formats.FirstOrDefault(it => it.Equals(fileRef)) == null;
+            return formats.FirstOrDefault(it => it.Equals(extension)) == null;
         }
 
         public virtual bool IsImage(string fileName)
         {
-            var fileRef = System.IO.Path.GetExtension(fileName).ToLower().TrimStart('.');
+            var extension = System.IO.Path.GetExtension(fileName).ToLower().TrimStart('.');
             var formats = "jpeg,gif,png,x-png,jpg".Split(',');
-            return formats.FirstOrDefault(it => it.Equals(fileRef)) != null;
+            return formats.FirstOrDefault(it => it.Equals(extension)) != null;
         }
 
         #region Events
