@@ -21,14 +21,14 @@ namespace solreDor.Instructions.SP.Migration
 
         public override System.Collections.Generic.List<AbstractInstruction> GetSamples()
 		{
-			var i = new SPSimpleMigrationStrategy()
+			var sample = new SPSimpleMigrationStrategy()
 			{
 				SPSiteUrl = "http://sharepoint.example:500",
 				DownloadDocumentPathIn = "E:\\Downloads.cvs",
 				DownloadDocumentPathOut = "E:\\Downloads.cvs",
 				Tags = new string[] { "mapping" }
 			};
-			return new[] { i }.ToList<AbstractInstruction>();
+			return new[] { sample }.ToList<AbstractInstruction>();
 		}
 
 
@@ -66,8 +66,7 @@ namespace solreDor.Instructions.SP.Migration
                 var sorted = (from url in myUrls orderby url descending select url).ToList();
                 if (sorted.Count() != 0)
                 {
-                    var extract = sorted.First();
-                    return extract;
+                    return sorted.First();
                 }
             }
             catch (Exception ex)
