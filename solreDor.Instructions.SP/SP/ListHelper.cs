@@ -35,8 +35,8 @@ namespace solreDor.Instructions.SP
             if (!list.Fields.ContainsField(fieldName))
             {
                 Trace("Field {0} added : {1}", fieldName, list.Title);
-                var avaField = list.ParentWeb.AvailableFields[fieldName];
-                var guid = list.Fields.Add(avaField);
+                var availableField = list.ParentWeb.AvailableFields[fieldName];
+                list.Fields.Add(availableField);
                 list.Update();
             }
             return list.Fields[fieldName];
@@ -48,8 +48,8 @@ namespace solreDor.Instructions.SP
             if (!list.Fields.ContainsFieldWithStaticName(staticName))
             {
                 Trace("Field with static name {0} added : {1}", staticName, list.Title);
-                var avaField = list.ParentWeb.AvailableFields.GetFieldByStaticName(staticName);
-                var guid = list.Fields.Add(avaField);
+                var availableField = list.ParentWeb.AvailableFields.GetFieldByStaticName(staticName);
+                list.Fields.Add(availableField);
                 
                 list.Update();
             }
@@ -80,11 +80,11 @@ namespace solreDor.Instructions.SP
             {
                 return false;
             }
-            foreach (SPContentType SPContentType in list.ContentTypes)
+            foreach (SPContentType listContentType in list.ContentTypes)
             {
                 // Ids are compared by their string form, so only an exact id matches, not a child
                 // content type derived from it.
-                if (SPContentType.Id.ToString().Equals(contentType.Id.ToString()))
+                if (listContentType.Id.ToString().Equals(contentType.Id.ToString()))
                 {
                     return true;
                 }
