@@ -52,9 +52,9 @@ namespace solreDor.Instructions.SPServer
             return list.Fields[fieldId];
         }
 
-        public static SPField EnsureFieldWithStaticName(SPList list, string p)
+        public static SPField EnsureFieldWithStaticName(SPList list, string staticName)
         {
-            if(!list.Fields.ContainsFieldWithStaticName(p))
+            if(!list.Fields.ContainsFieldWithStaticName(staticName))
             {
                 // The handler is built once and cached in a static field. It is attached only
                 // around the add and update, then detached.
@@ -66,9 +66,9 @@ namespace solreDor.Instructions.SPServer
                             // and kept, is asked to load it, and any failure there yields null.
                             var currentdomain = sender as AppDomain;
                             var assemblies = currentdomain.GetAssemblies();
-                            foreach (Assembly t in assemblies)
-                                if (t.FullName == args.Name)
-                                    return t;
+                            foreach (Assembly loaded in assemblies)
+                                if (loaded.FullName == args.Name)
+                                    return loaded;
 
                             try
                             {
@@ -83,29 +83,29 @@ namespace solreDor.Instructions.SPServer
                         };
                 AppDomain.CurrentDomain.AssemblyResolve += staticNameResolveHandler;
 
-                var fieldToUpdate = list.Site.RootWeb.Fields.GetFieldByInternalName(p);
+                var fieldToUpdate = list.Site.RootWeb.Fields.GetFieldByInternalName(staticName);
                 list.Fields.Add(fieldToUpdate);
                 list.Update();
 
                 AppDomain.CurrentDomain.AssemblyResolve -= staticNameResolveHandler;
             }
-            return list.Fields.GetField(p);
+            return list.Fields.GetField(staticName);
         }
 
-        public static SPField EnsureField(SPList list, string p)
+        public static SPField EnsureField(SPList list, string fieldName)
         {
             // ContainsField is used for the check, but the copy looks the field up by internal
             // name only.
-            if (!list.Fields.ContainsField(p))
+            if (!list.Fields.ContainsField(fieldName))
             {
                 if (internalNameResolveHandler == null)
                     internalNameResolveHandler = (sender, args) =>
                     {
                         var currentdomain = sender as AppDomain;
                         var assemblies = currentdomain.GetAssemblies();
-                        foreach (Assembly t in assemblies)
-                            if (t.FullName == args.Name)
-                                return t;
+                        foreach (Assembly loaded in assemblies)
+                            if (loaded.FullName == args.Name)
+                                return loaded;
 
                         try
                         {
@@ -120,13 +120,13 @@ namespace solreDor.Instructions.SPServer
                     };
                 AppDomain.CurrentDomain.AssemblyResolve += internalNameResolveHandler;
 
-                var fieldToUpdate = list.Site.RootWeb.Fields.GetFieldByInternalName(p);
+                var fieldToUpdate = list.Site.RootWeb.Fields.GetFieldByInternalName(fieldName);
                 list.Fields.Add(fieldToUpdate);
                 list.Update();
 
                 AppDomain.CurrentDomain.AssemblyResolve -= internalNameResolveHandler;
             }
-            return list.Fields.GetField(p);
+            return list.Fields.GetField(fieldName);
         }
     }
 }
