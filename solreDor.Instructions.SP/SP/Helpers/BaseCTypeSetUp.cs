@@ -118,7 +118,7 @@ namespace solreDor.Instructions.SP.Helpers
         {
             var xmlReader = XmlReader.Create(stream);
             // Skips the declaration, whitespace and comments so Load starts at the root element.
-            var nodeType = xmlReader.MoveToContent();
+            xmlReader.MoveToContent();
 
             var xmlDoc = new XmlDocument();
             xmlDoc.Load(xmlReader);
@@ -175,7 +175,7 @@ namespace solreDor.Instructions.SP.Helpers
                         // collection.
                         ContentTypesHelper.SetContentTypeScope(cType, web);
 
-                        var returnedct = web.ContentTypes.Add(cType);
+                        web.ContentTypes.Add(cType);
 
                         web.Update();
                     }
@@ -220,7 +220,7 @@ namespace solreDor.Instructions.SP.Helpers
                 // Give a group name so that it's easy for the user to find it
                 field.Group = FieldGroup;
 
-                var xml = web.Fields.Add(field);
+                web.Fields.Add(field);
 
                 web.Update();
 
@@ -280,7 +280,7 @@ namespace solreDor.Instructions.SP.Helpers
 
                 cType.Group = ContentTypeGroup;
 
-                var returnedct = web.ContentTypes.Add(cType);
+                web.ContentTypes.Add(cType);
 
                 LogMessage("Created the Available Content Type - "
                     + cTypeName + "] Web [" + web.ID.ToString() + "] --- " + web.Title);
@@ -313,7 +313,7 @@ namespace solreDor.Instructions.SP.Helpers
 
                 cType.Group = ContentTypeGroup;
 
-                var returnedct = web.ContentTypes.Add(cType);
+                web.ContentTypes.Add(cType);
 
                 LogMessage("Created the Available Content Type - "
                     + cTypeName + "] Web [" + web.ID.ToString() + "] --- " + web.Title);
