@@ -41,11 +41,9 @@ namespace solreDor.Instructions.SP.Helpers
                     // Nodes without a FieldID attribute are skipped silently.
                     if (attribute != null)
                     {
-                        var fieldID = new Guid();
-
                         // An invalid GUID throws FormatException, which is logged by the catch
                         // like any other error for this node.
-                        fieldID = new Guid(attribute.Value);
+                        var fieldID = new Guid(attribute.Value);
 
                         // Existing fields are matched by ID only and left unchanged.
                         if (web.Fields.Contains(fieldID))
@@ -63,7 +61,7 @@ namespace solreDor.Instructions.SP.Helpers
 
                             LogMessage("Done Creating the field! [" + fieldName + "]");
 
-                            var field = web.Fields.GetField(fieldName);
+                            web.Fields.GetField(fieldName);
                         }
                     }
                 }
@@ -85,7 +83,7 @@ namespace solreDor.Instructions.SP.Helpers
         public void SetUpFromFile(Stream stream, SPSite site, SPWeb web)
         {
             var xmlReader = XmlReader.Create(stream);
-            var nodeType = xmlReader.MoveToContent();
+            xmlReader.MoveToContent();
 
             var xmlDoc = new XmlDocument();
             xmlDoc.Load(xmlReader);
@@ -152,19 +150,19 @@ namespace solreDor.Instructions.SP.Helpers
 
             }
 
-            foreach (var ff in fieldsToBeFixed)
+            foreach (var lookupField in fieldsToBeFixed)
             {
                 try
                 {
-                    LogMessage("Fixing Lookup for " + ff.LookupList);
-                    FixLookupField(ff, rootWeb);
+                    LogMessage("Fixing Lookup for " + lookupField.LookupList);
+                    FixLookupField(lookupField, rootWeb);
                 }
                 catch (Exception ex)
                 {
                     LogException(ex);
                 }
 
-                LogMessage("-----xx-----" + ff.LookupList);
+                LogMessage("-----xx-----" + lookupField.LookupList);
             }
 
 
@@ -173,9 +171,7 @@ namespace solreDor.Instructions.SP.Helpers
 
         private void FixLookupField(SPFieldLookup field, SPWeb web)
         {
-            var fLookup = field;
-
-            var listName = fLookup.LookupList;
+            var listName = field.LookupList;
 
             var oldListName = listName;
 
@@ -183,8 +179,7 @@ namespace solreDor.Instructions.SP.Helpers
             // is used as the list title.
             if (listName.Contains("{DynamicListName}"))
             {
-                var realName = listName.Split(new[] { ".", ";" }, StringSplitOptions.None)[0];
-                listName = realName;
+                listName = listName.Split(new[] { ".", ";" }, StringSplitOptions.None)[0];
             }
 
             // If no list has that title, myList is null and the ID read below throws; FixFields
@@ -192,11 +187,11 @@ namespace solreDor.Instructions.SP.Helpers
             var myList = web.Lists.TryGetList(listName);
 
 
-            fLookup.LookupWebId = web.ID;
+            field.LookupWebId = web.ID;
 
-            fLookup.Update();
+            field.Update();
 
-            var xmlSchema = fLookup.SchemaXml;
+            var xmlSchema = field.SchemaXml;
 
             // The old list name is replaced in the raw schema because LookupList cannot be set
             // once the field has a value.
@@ -208,8 +203,8 @@ namespace solreDor.Instructions.SP.Helpers
 
             var newSchema = xmlSchema.Replace(oldValue, newValue);
 
-            fLookup.SchemaXml = newSchema;
-            fLookup.Update(true);
+            field.SchemaXml = newSchema;
+            field.Update(true);
 
         }
 
