@@ -38,7 +38,7 @@ namespace solreDor.Instructions.SP.Helpers
         {
             ////Ugly, ahh
 
-            MethodInfo MyMethod = ctype.GetType().GetMethod("LoadContentTypeFromXml",
+            MethodInfo loadMethod = ctype.GetType().GetMethod("LoadContentTypeFromXml",
                                                                                BindingFlags.Public |
                                                                                BindingFlags.NonPublic |
                                                                                BindingFlags.Instance |
@@ -48,7 +48,7 @@ namespace solreDor.Instructions.SP.Helpers
                                                                                null);
 
             //// Invoke method and pass arguments
-            object result = MyMethod.Invoke(ctype, new object[] { xmlReader });
+            loadMethod.Invoke(ctype, new object[] { xmlReader });
         }
 
 
@@ -77,7 +77,7 @@ namespace solreDor.Instructions.SP.Helpers
 
             // Removes a trailing slash from the scope, e.g. "/sites/a/" becomes "/sites/a"; for
             // the root web "/" becomes "".
-            object result = methodInfo.Invoke(ctype, new object[] { newScope });
+            methodInfo.Invoke(ctype, new object[] { newScope });
             PropertyInfo parentWeb = ctype.Group?.GetType().GetProperty("ParentWeb",
                                                                     BindingFlags.NonPublic |
                                                                     BindingFlags.Instance,
@@ -86,12 +86,12 @@ namespace solreDor.Instructions.SP.Helpers
             // string, where that object has one (a group name, a string, has none).
             parentWeb?.SetValue(ctype.Group, newScope, null);
 
-            PropertyInfo parentWeb2 = ctype.GetType().GetProperty("ParentWeb",
+            PropertyInfo ctypeParentWeb = ctype.GetType().GetProperty("ParentWeb",
                                                                  BindingFlags.NonPublic |
                                                                  BindingFlags.Instance,
                                                                  null, typeof(SPWeb), System.Type.EmptyTypes, null);
             // Ties the content type to the web so a later Add on web.ContentTypes accepts it.
-            parentWeb2.SetValue(ctype, web, null);
+            ctypeParentWeb.SetValue(ctype, web, null);
         }
     }
 }
