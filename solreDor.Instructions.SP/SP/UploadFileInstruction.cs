@@ -31,10 +31,7 @@ namespace solreDor.Instructions.SP
 		{
 			UploadFileInstruction sample = new UploadFileInstruction
 			{
-				Tags = "test, dentro, extracontent".Split(new char[]
-				{
-					','
-				}).ToArray<string>(),
+				Tags = "test, dentro, extracontent".Split(','),
 				LocalFilePath = StringTable.Get(23459),
 				Url = StringTable.Get(23482),
 				InstanceId = StringTable.Get(23549)

@@ -35,10 +35,7 @@ namespace fenmemex.SPServices.Instructions
 		{
 			OnTheFlyInstruction sample = new OnTheFlyInstruction
 			{
-				Tags = "test, dentro, extracontent".Split(new char[]
-				{
-					','
-				}).ToArray<string>(),
+				Tags = "test, dentro, extracontent".Split(','),
 				InstanceId = StringTable.Get(23637)
 			};
 			sample.WithText(StringTable.Get(23686));
