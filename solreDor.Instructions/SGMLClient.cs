@@ -73,10 +73,10 @@ namespace solreDor.Instructions {
 
         XmlDocument FromHtml(TextReader reader) {
             // setup SgmlReader
-            I.SgmlReader sgmlReader = new I.SgmlReader();
+            Sgml.SgmlReader sgmlReader = new Sgml.SgmlReader();
             sgmlReader.DocType = "HTML";
             sgmlReader.WhitespaceHandling = WhitespaceHandling.All;
-            sgmlReader.CaseFolding = I.CaseFolding.ToLower;
+            sgmlReader.CaseFolding = Sgml.CaseFolding.ToLower;
             sgmlReader.InputStream = reader;
 
             // create document

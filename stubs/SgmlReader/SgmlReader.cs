@@ -1,6 +1,6 @@
-// Stand-in for the SGML reader behind I.SgmlReader (an HTML-to-XML reader), which no package
+// Stand-in for the SGML reader Sgml.SgmlReader (an HTML-to-XML reader), which no package
 // registry here serves. Compiled into solreDor.Instructions, since it uses the internal enum
-// I.CaseFolding. Only the members SGMLClient calls: the HTML is parsed by HtmlAgilityPack, turned
+// Sgml.CaseFolding. Only the members SGMLClient calls: the HTML is parsed by HtmlAgilityPack, turned
 // into an XmlDocument and read back through an XmlNodeReader.
 using System;
 using System.IO;
@@ -8,7 +8,7 @@ using System.Linq;
 using System.Xml;
 using HtmlAgilityPack;
 
-namespace I
+namespace Sgml
 {
     internal class SgmlReader : XmlReader
     {

@@ -1,4 +1,4 @@
-namespace I {
+namespace Sgml {
     /// <summary>
     /// These are internal, so they are visible only inside this assembly.
     /// </summary>
