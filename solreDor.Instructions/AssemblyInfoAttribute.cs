@@ -1,5 +1,5 @@
 using System;
-namespace A{
+namespace solreDor.Instructions {
 	/// <summary>
 	/// The constructor argument is accepted and discarded; nothing is stored.
 	/// </summary>
