@@ -57,9 +57,9 @@ namespace solreDor.Instructions.Helpers {
 
             try {
                 string normCurrentUrl = currentUrl.TrimEnd('/');
-                string[] normCutrentUrlParts = normCurrentUrl.Split('/');
+                string[] normCurrentUrlParts = normCurrentUrl.Split('/');
                 Uri currentUri = null;
-                if (normCutrentUrlParts[normCutrentUrlParts.Length - 1].Contains(".")) {
+                if (normCurrentUrlParts[normCurrentUrlParts.Length - 1].Contains(".")) {
                     currentUri = new Uri(currentUrl);
                 } else {
                     currentUri = new Uri(currentUrl + "/");
@@ -75,43 +75,43 @@ namespace solreDor.Instructions.Helpers {
 
 
             if (link.StartsWith("/") || link.StartsWith(".")) {
-                string finalStr1 = host.TrimEnd('/');
-                string final2 = finalStr1 + "/" + link.TrimStart('/');
-                return final2.TrimEnd('/');
+                string root = host.TrimEnd('/');
+                string fullLink = root + "/" + link.TrimStart('/');
+                return fullLink.TrimEnd('/');
             } else {
-                string finalStr1 = path.TrimEnd('/');
-                string final2 = finalStr1 + "/" + link.TrimStart('/');
-                return final2.TrimEnd('/');
+                string root = path.TrimEnd('/');
+                string fullLink = root + "/" + link.TrimStart('/');
+                return fullLink.TrimEnd('/');
             }
         }
 
         public string GetHost(string url) {
             string s = url;
             int start = 0;
-            string[] mmm;
+            string[] parts;
 
             if (url.Contains("://")) {
                 start = url.IndexOf("://") + 3;
                 s = url.Substring(start);
             }
 
-            mmm = s.Split('/');
-            string host = mmm[0];
+            parts = s.Split('/');
+            string host = parts[0];
 
             return url.Substring(0, url.IndexOf(host)) + host;
         }
 
         public string NewGetPath(string url) {
 
-            string withuotT = url.Replace("://", string.Empty).TrimEnd('/');
-            if (withuotT.Contains("/")) {
+            string withoutDelimiter = url.Replace("://", string.Empty).TrimEnd('/');
+            if (withoutDelimiter.Contains("/")) {
 
-                var parts = withuotT.Split("/".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).ToList();
+                var parts = withoutDelimiter.Split("/".ToCharArray(), StringSplitOptions.RemoveEmptyEntries).ToList();
                 if (parts.Count > 1) {
 
                     string lastPart = parts.Last();
                     if (lastPart.Contains(".")) {
-                        var startidx = url.LastIndexOf($"{'/'}{lastPart}");
+                        var startidx = url.LastIndexOf("/" + lastPart);
                         if (startidx < 0) return url;
                         return url.Substring(0, startidx);
                     }
@@ -122,12 +122,12 @@ namespace solreDor.Instructions.Helpers {
         }
 
         public string GetPath(string url) {
-            string withuotT = url.Replace("://", string.Empty);
+            string withoutDelimiter = url.Replace("://", string.Empty);
 
-            string[] parts = withuotT.Split("/".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            string[] parts = withoutDelimiter.Split("/".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
             if (parts.Length > 1) {
                 string lastPart = parts[parts.Length - 1];
-                var startidx = url.LastIndexOf($"{'/'}{lastPart}");
+                var startidx = url.LastIndexOf("/" + lastPart);
                 return url.Substring(0, startidx);
             } else {
                 return url;
@@ -135,14 +135,14 @@ namespace solreDor.Instructions.Helpers {
         }
 
         public string GetRelativePath(string url) {
-            string withuotT = url.Replace("://", string.Empty);
-            withuotT = withuotT.TrimEnd('/');
-            if (withuotT.Contains("/")) {
-                withuotT = withuotT.Substring(withuotT.IndexOf('/'));
+            string withoutDelimiter = url.Replace("://", string.Empty);
+            withoutDelimiter = withoutDelimiter.TrimEnd('/');
+            if (withoutDelimiter.Contains("/")) {
+                withoutDelimiter = withoutDelimiter.Substring(withoutDelimiter.IndexOf('/'));
             } else {
-                withuotT = "/";
+                withoutDelimiter = "/";
             }
-            return withuotT;
+            return withoutDelimiter;
         }
 
         public string GetExtension(string input) {
@@ -292,7 +292,6 @@ namespace solreDor.Instructions.Helpers {
 
             string pattern = @"<(\s?)script[^>]*>(.*?)<(\s?)/(\s?)script(\s?)>";
             var rg = new Regex(pattern, RegexOptions.IgnoreCase);
-            var mmm = rg.Matches(str);
             if (rg.Match(str).Success) {
                 str = rg.Replace(str, string.Empty);
             }
