@@ -53,13 +53,13 @@ namespace solreDor.Instructions.Server
                 try
                 {
                     NotifyVerbose("Loading assembly {0}", file.FullName);
-                    InstructionBatch test = new InstructionBatch();
+                    InstructionBatch loader = new InstructionBatch();
                 // The handler is removed only on success; if Load or the scan throws, the
                 // temporary batch keeps its handler.
-                test.NotifyEvent += NotifyGeneric ;
-                    asm = test.Load(file.FullName);
+                loader.NotifyEvent += NotifyGeneric ;
+                    asm = loader.Load(file.FullName);
                     LoadFromAssembly(asm);
-                test.NotifyEvent -= NotifyGeneric;
+                loader.NotifyEvent -= NotifyGeneric;
             }
             catch (Exception ex)
                 {
@@ -98,11 +98,11 @@ namespace solreDor.Instructions.Server
                     // The name is recorded before scanning, so an assembly whose scan fails is not
                     // retried later.
                     assemblies.Add(name);
-                    InstructionBatch test = new InstructionBatch();
-                    test.NotifyEvent += NotifyGeneric;
-                    List<Type> types = test.GetInstructions(assembly, true).ToList();
+                    InstructionBatch loader = new InstructionBatch();
+                    loader.NotifyEvent += NotifyGeneric;
+                    List<Type> types = loader.GetInstructions(assembly, true).ToList();
                     LoadFromList(types);
-                    test.NotifyEvent -= NotifyGeneric;
+                    loader.NotifyEvent -= NotifyGeneric;
                 }                
             }
             catch (Exception ex)

@@ -27,13 +27,13 @@ namespace solreDor.Instructions.Server {
 
 
             instr = null;
-            AutoResetEvent mre = null;
+            AutoResetEvent done = null;
             if (e.Argument is AbstractInstruction) {
                 instr = e.Argument as AbstractInstruction;
             } else {
-                var objArr = e.Argument as object[];
-                instr = objArr[0] as AbstractInstruction;
-                mre = objArr[1] as AutoResetEvent;
+                var args = e.Argument as object[];
+                instr = args[0] as AbstractInstruction;
+                done = args[1] as AutoResetEvent;
             }
 
             try {
@@ -43,8 +43,8 @@ namespace solreDor.Instructions.Server {
                 base.ReportProgress(98, new[] { "Response", instr.Response });
                 base.ReportProgress(99, new object[] { "ResulTable", instr.ResultTable });
             } finally {
-                if (mre != null) {
-                    mre.Set();
+                if (done != null) {
+                    done.Set();
                 }
             }
         }

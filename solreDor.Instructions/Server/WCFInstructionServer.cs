@@ -74,7 +74,7 @@ namespace solreDor.Instructions.Server {
                 return res;
             }
 
-            public string InstructionStatus(string rawInst) {
+            public string InstructionStatus(string id) {
                 throw new NotImplementedException();
             }
 
@@ -152,9 +152,9 @@ namespace solreDor.Instructions.Server {
                 }
 
             }
-            private void RunInfo(ExecutionInfo info1) {
+            private void RunInfo(ExecutionInfo submitted) {
                 ThreadPool.QueueUserWorkItem(delegate (object o) {
-                    var info = GetInfo(info1.Id);
+                    var info = GetInfo(submitted.Id);
                     info.Instruction.NotifyEvent += delegate (LogEntry entry) {
                         NotifyGeneric(entry);
                         lock (LogLock) { info.Logs.Add(entry); };
@@ -179,7 +179,7 @@ namespace solreDor.Instructions.Server {
                     TryNext();
 
                 });
-                info1.Status = "Running";
+                submitted.Status = "Running";
             }
             private void RunInfoOld(ExecutionInfo info) {
             }
@@ -192,8 +192,8 @@ namespace solreDor.Instructions.Server {
                 }
             }
 
-            public string InstructionStatus(string rawInst) {
-                var info = GetInfo(rawInst);
+            public string InstructionStatus(string id) {
+                var info = GetInfo(id);
                 if (info != null) {
                     return info.Status;
                 }
@@ -240,8 +240,8 @@ namespace solreDor.Instructions.Server {
             return proxy.Cancel(id);
         }
 
-        public string InstructionStatus(string rawInst) {
-            return proxy.InstructionStatus(rawInst);
+        public string InstructionStatus(string id) {
+            return proxy.InstructionStatus(id);
         }
 
         System.Data.DataTable IInstructionServer.GetResultTable(string id) {
