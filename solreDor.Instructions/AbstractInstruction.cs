@@ -80,8 +80,7 @@ namespace solreDor.Instructions
         public abstract void Run();
         public virtual string Serialize()
         {
-            var b = SerializationExtensions.Serialize((object)this);
-            return b;
+            return SerializationExtensions.Serialize(this);
         }
 
         /// <summary>
@@ -127,16 +126,16 @@ namespace solreDor.Instructions
         /// </summary>
         public System.Data.DataTable DefineDataTable(string[] headers)
         {
-            var a = new System.Data.DataTable("row");
-            a.RemotingFormat = SerializationFormat.Xml;
+            var table = new System.Data.DataTable("row");
+            table.RemotingFormat = SerializationFormat.Xml;
             foreach (var head in headers)
             {
                 var col = new System.Data.DataColumn(head);
                 col.ColumnMapping = MappingType.Attribute;
-                a.Columns.Add(col);
+                table.Columns.Add(col);
             }
-            a.AcceptChanges();
-            return a;
+            table.AcceptChanges();
+            return table;
         }
 
         public event InspectHandler OnInspect;

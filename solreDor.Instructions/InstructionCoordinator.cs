@@ -33,23 +33,23 @@ namespace solreDor.Instructions
             XmlDocument doc = new XmlDocument();
             // With no resolver, external DTDs and entities in the text are not fetched.
             doc.XmlResolver = null;
-            string fqtn = string.Empty;
+            string rootName = string.Empty;
             try
             {
                 doc.LoadXml(xml);
                 // A parse failure leaves the name empty, which matches no known type and falls
                 // through to AbstractInstruction.
-                fqtn = doc.DocumentElement.LocalName;
+                rootName = doc.DocumentElement.LocalName;
             }
             catch (Exception ex)
             {
                 System.Diagnostics.Trace.WriteLine(ex.Message);
             }
-            if (fqtn == "InstructionBatch")
+            if (rootName == "InstructionBatch")
                 return typeof(InstructionBatch);
             // Matching uses the short type name only, so two known types with the same Name
             // resolve to whichever was registered first.
-            var type = DTO.SerializationExtensions.KnownTypes.FirstOrDefault(i => i.Name == fqtn);
+            var type = DTO.SerializationExtensions.KnownTypes.FirstOrDefault(i => i.Name == rootName);
             if (type == null)
                 return typeof(AbstractInstruction);
             return type;
@@ -69,10 +69,10 @@ namespace solreDor.Instructions
 
             // Extra types are merged with the cleaned known types and deduplicated before the
             // serializer is built.
-            var knowntypes = new List<Type>(DTO.SerializationExtensions.CleanKnownTypes().ToArray());
+            var allTypes = new List<Type>(DTO.SerializationExtensions.CleanKnownTypes().ToArray());
             if (types != null && types.Length > 0)
-                knowntypes.AddRange(types);
-            var knownTypes = knowntypes.Distinct().ToArray();
+                allTypes.AddRange(types);
+            var knownTypes = allTypes.Distinct().ToArray();
             var serializer = GetSerializer(obj.GetType(), knownTypes);
             var value = string.Empty;
             using (var stream = new MemoryStream())
@@ -87,8 +87,7 @@ namespace solreDor.Instructions
         }
         public static string Serialize(object obj)
         {
-            string value = InstructionCoordinator.Serialize(obj, null);
-            return value;
+            return InstructionCoordinator.Serialize(obj, null);
         }
        
         public virtual string Serialize()
