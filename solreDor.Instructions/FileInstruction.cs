@@ -15,16 +15,16 @@ namespace solreDor.Instructions {
 
         bool bubbleUp = true;
         public FileInstruction() {
-            this.PropertyChanged += new PropertyChangedEventHandler(this.OnTheFlyInstruction_PropertyChanged);
+            this.PropertyChanged += new PropertyChangedEventHandler(this.FileInstruction_PropertyChanged);
         }
         public override List<AbstractInstruction> GetSamples() {
-            List<AbstractInstruction> instr = new List<AbstractInstruction>();
+            List<AbstractInstruction> samples = new List<AbstractInstruction>();
 
-            FileInstruction gc = new FileInstruction();
-            gc.InstanceId = "File Instruction";
-            instr.Add(gc);
+            FileInstruction sample = new FileInstruction();
+            sample.InstanceId = "File Instruction";
+            samples.Add(sample);
 
-            return instr;
+            return samples;
         }
 
 
@@ -57,7 +57,7 @@ namespace solreDor.Instructions {
             this.Inspect(prop, e);
         }
 
-        void OnTheFlyInstruction_PropertyChanged(object sender, PropertyChangedEventArgs e) {
+        void FileInstruction_PropertyChanged(object sender, PropertyChangedEventArgs e) {
             // Stop requests reach the loaded step only while it exists; before Run loads it, instr
             // is null and the change is ignored.
             if (e.PropertyName == "StopPending" && instr != null) {

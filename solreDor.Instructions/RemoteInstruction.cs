@@ -24,9 +24,9 @@ namespace solreDor.Instructions
         /// The DNS identity must match the name the server presents, or the secure channel is
         /// refused.
         /// </summary>
-        public InstructionServerClient GetSecureClient(string url, string identitiy, string userName, string password)
+        public InstructionServerClient GetSecureClient(string url, string identity, string userName, string password)
         {
-            var epa = new EndpointAddress(new Uri(url), EndpointIdentity.CreateDnsIdentity(identitiy), new AddressHeader[] { });
+            var address = new EndpointAddress(new Uri(url), EndpointIdentity.CreateDnsIdentity(identity), new AddressHeader[] { });
             var wsHttpBinding = new WSHttpBinding
                                     {
                                         MaxReceivedMessageSize = int.MaxValue,
@@ -46,7 +46,7 @@ namespace solreDor.Instructions
             wsHttpBinding.Security.Mode = SecurityMode.Message;
             wsHttpBinding.Security.Message.ClientCredentialType = MessageCredentialType.UserName;
 
-            var cli = new InstructionServerClient(wsHttpBinding, epa);
+            var cli = new InstructionServerClient(wsHttpBinding, address);
             cli.ClientCredentials.UserName.UserName = userName;
             cli.ClientCredentials.ServiceCertificate.Authentication.CertificateValidationMode = System.ServiceModel.Security.X509CertificateValidationMode.ChainTrust;
             cli.ClientCredentials.UserName.Password = password;

@@ -173,14 +173,14 @@ public class Sample1 : AbstractInstruction
             if (this.StopPending) this.NotifyVerbose("Cancelling Remote Instruction: {0}", cli.Cancel(id)); // Cancel instruction if abort is requested.
 
             // get last logs.
-            var logList1 = cli.GetLogs(id).ToList();
+            var remainingLogs = cli.GetLogs(id).ToList();
             // Keeps reading until an empty batch comes back, so logs written just before
             // completion or cancellation are still shown.
-            while (logList1.Count > 0)
+            while (remainingLogs.Count > 0)
             {
                 System.Threading.Thread.Sleep(500);
-                logList1.ForEach(i => this.NotifyGeneric(i));
-                logList1 = cli.GetLogs(id).ToList();
+                remainingLogs.ForEach(i => this.NotifyGeneric(i));
+                remainingLogs = cli.GetLogs(id).ToList();
             }
             this.NotifyVerbose("======================");
 

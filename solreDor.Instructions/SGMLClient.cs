@@ -13,8 +13,8 @@ namespace solreDor.Instructions {
                 string html = wc.DownloadString(url);
 
                 //The html needs to be cleaned up
-                int idxx = html.IndexOf(@"</head>", StringComparison.OrdinalIgnoreCase);
-                if (idxx >= 0) html = html.Substring(idxx);
+                int headIndex = html.IndexOf(@"</head>", StringComparison.OrdinalIgnoreCase);
+                if (headIndex >= 0) html = html.Substring(headIndex);
 
                 html = html.Replace(@"</head>", string.Empty).Replace(@"</html>", string.Empty);
 
@@ -31,8 +31,8 @@ namespace solreDor.Instructions {
 
         public XmlDocument GetBody(string html) {
             //The html needs to be cleaned up
-            int idxx = html.IndexOf(@"</head>", StringComparison.OrdinalIgnoreCase);
-            if (idxx >= 0) html = html.Substring(idxx);
+            int headIndex = html.IndexOf(@"</head>", StringComparison.OrdinalIgnoreCase);
+            if (headIndex >= 0) html = html.Substring(headIndex);
 
             html = html.Replace(@"</head>", string.Empty).Replace(@"</html>", string.Empty);
 
@@ -61,8 +61,8 @@ namespace solreDor.Instructions {
             }
 
             //The html needs to be cleaned up
-            int idxx = html.IndexOf(@"</head>", StringComparison.OrdinalIgnoreCase);
-            if (idxx >= 0) html = html.Substring(idxx);
+            int headIndex = html.IndexOf(@"</head>", StringComparison.OrdinalIgnoreCase);
+            if (headIndex >= 0) html = html.Substring(headIndex);
 
             html = html.Replace(@"</head>", string.Empty).Replace(@"</html>", string.Empty);
 
