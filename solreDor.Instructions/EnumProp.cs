@@ -12,10 +12,6 @@ namespace solreDor.Instructions
         public EnumProp(){ }
 		public EnumProp(T val)
         {
-            if (val != null)
-            {
-                Type ts = val.GetType();
-            }
             this.Value = val;
         }
 

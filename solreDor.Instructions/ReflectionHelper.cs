@@ -64,8 +64,6 @@ namespace solreDor.Instructions
                     if (type.IsGenericType
                         && type.Name.TrimEnd("`1".ToCharArray()).Equals("EnumProp"))
                     {
-                        var genTypes = type.GetGenericArguments();
-                        var genType = genTypes[0];
                         var valueProperty = type.GetProperty("Value");
                         value = valueProperty.GetValue(value, null);
                     }

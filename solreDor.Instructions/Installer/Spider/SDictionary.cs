@@ -71,7 +71,7 @@ namespace Installer.Spider
             // An empty element such as <dict/> has no end tag, so we must return right after
             // reading it.
             var wasEmpty = reader.IsEmptyElement;
-            var wasRead = reader.Read();
+            reader.Read();
             if (wasEmpty)
                 return;
             
@@ -93,7 +93,7 @@ namespace Installer.Spider
                 reader.ReadEndElement();
 
                 // Skips whitespace so the loop test sees the next item or the end tag.
-                var nodeType = reader.MoveToContent();
+                reader.MoveToContent();
             }
 
             reader.ReadEndElement();
@@ -139,8 +139,7 @@ namespace Installer.Spider
             string output = string.Empty;
             try
             {
-                XmlSerializer xs = null;
-                xs = new XmlSerializer(GetType());
+                XmlSerializer xs = new XmlSerializer(GetType());
                 sw = new System.IO.StringWriter();
                 xs.Serialize(sw, this);
                 textWriter = new XmlTextWriter(sw);
