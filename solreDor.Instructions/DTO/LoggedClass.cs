@@ -211,11 +211,6 @@ namespace solreDor.Instructions.DTO
             NotifyException(ex);
         }
 
-        public void ArbitraryStuff(object sender, Exception ex)
-        {
-            NotifyException(ex);
-        }
-
         /// <summary>
         /// An object read back from its text: XML (an envelope file) when the text starts with '&lt;',
         /// else JSON (the download spider's documents file).

@@ -390,7 +390,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                         {
                             // A failing candidate URL is logged and skipped, so one bad address
                             // does not stop the search.
-                            ArbitraryStuff(this, ex);
+                            LogException(this, ex);
                         }
 
                         if (doc.SourceState == SourceStateEnum.FoundUnreadable)
@@ -444,7 +444,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
             }
             catch (Exception ex)
             {
-                ArbitraryStuff(this, ex);
+                LogException(this, ex);
                 retValue.Add(Url);
             }
             return retValue;
