@@ -34,9 +34,9 @@ namespace solreDor.Instructions {
             instr.ResultTable = this.ResultTable;
             instr.Response = this.Response;
             instr.NotifyEvent += new BubbleUpLogEvent(this.NotifyGeneric);
-            instr.PropertyChanged += new PropertyChangedEventHandler((s1, e1) => {
+            instr.PropertyChanged += new PropertyChangedEventHandler((sender, e) => {
                 if (bubbleUp) {
-                    this.BubbleUpOnPropertyChanged(s1 as AbstractInstruction, e1.PropertyName);
+                    this.BubbleUpOnPropertyChanged(sender as AbstractInstruction, e.PropertyName);
                 }
             });
 
