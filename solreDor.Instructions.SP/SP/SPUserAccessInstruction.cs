@@ -12,7 +12,6 @@ using System.IO;
 
 using System.Xml;
 using solreDor.Instructions.SP.Templates;
-using solreDor.Instructions.SP.EventHandlers;
 using solreDor.Instructions;
 
 namespace solreDor.Instructions.SP

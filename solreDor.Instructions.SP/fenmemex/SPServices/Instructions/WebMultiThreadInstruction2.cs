@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading;
 using Microsoft.SharePoint;
-using solreDor.Basis;
 using solreDor.Instructions;
 
 namespace fenmemex.SPServices.Instructions
