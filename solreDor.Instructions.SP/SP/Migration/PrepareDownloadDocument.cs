@@ -37,10 +37,6 @@ namespace solreDor.Instructions.SP.Migration
 		/// </summary>																						
 		public string DownloadDocumentPathOut = string.Empty;
 
-        PreProcessDocuments _preprocessDocuments;
-
-        ProcessDocumentHandler _onProcessDocument;
-
         List<string> _webNames;
 
         #endregion
@@ -73,68 +69,12 @@ namespace solreDor.Instructions.SP.Migration
         /// <summary>
         /// Prepossed event
         /// </summary>
-        public event PreProcessDocuments OnDocumentsLoad
-        {
-            // Lock-free subscribe. CompareExchange only stores the combined delegate if no other
-            // thread changed the field since it was read; otherwise the loop retries with the
-            // newer value.
-            add
-            {
-                PreProcessDocuments handler = _preprocessDocuments;
-                PreProcessDocuments prevHandler;
-                do
-                {
-                    prevHandler = handler;
-                    PreProcessDocuments newHandler = (PreProcessDocuments)System.Delegate.Combine(prevHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref _preprocessDocuments, newHandler, prevHandler);
-                }
-                while (handler != prevHandler);
-            }
-            // Lock-free unsubscribe, with the same retry rule as add.
-            remove
-            {
-                PreProcessDocuments handler = _preprocessDocuments;
-                PreProcessDocuments prevHandler;
-                do
-                {
-                    prevHandler = handler;
-                    PreProcessDocuments newHandler = (PreProcessDocuments)System.Delegate.Remove(prevHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref _preprocessDocuments, newHandler, prevHandler);
-                }
-                while (handler != prevHandler);
-            }
-        }
+        public event PreProcessDocuments OnDocumentsLoad;
 
         /// <summary>
         /// ProcessDocument
         /// </summary>
-        public event ProcessDocumentHandler OnProcessDocument
-        {
-            add
-            {
-                ProcessDocumentHandler handler = _onProcessDocument;
-                ProcessDocumentHandler prevHandler;
-                do
-                {
-                    prevHandler = handler;
-                    ProcessDocumentHandler newHandler = (ProcessDocumentHandler)System.Delegate.Combine(prevHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref _onProcessDocument, newHandler, prevHandler);
-                }
-                while (handler != prevHandler);
-            }
-            remove
-            {
-                ProcessDocumentHandler handler = _onProcessDocument;
-                ProcessDocumentHandler prevHandler;
-                do
-                {
-                    prevHandler = handler;
-                    ProcessDocumentHandler newHandler = (ProcessDocumentHandler)System.Delegate.Remove(prevHandler, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref _onProcessDocument, newHandler, prevHandler);
-                }
-                while (handler != prevHandler);
-            }
-        }
+        public event ProcessDocumentHandler OnProcessDocument;
 
 
         #endregion
@@ -156,12 +96,12 @@ namespace solreDor.Instructions.SP.Migration
             // Read destination or write destination
             List<DownloadDocument> documents = ReadDocuments();
 
-            if (_preprocessDocuments != null)
+            if (OnDocumentsLoad != null)
             {
                 Trace("Suggestions before load documents : {0}", Serializer.ToXmlString(documents));
                 // The handler may return a different list. With several subscribers, only the last
                 // one's return value is kept.
-                documents = _preprocessDocuments(documents);
+                documents = OnDocumentsLoad(documents);
                 Trace("Suggestions after load documents : {0}", Serializer.ToXmlString(documents));
             }
             // Get the list of destinations
@@ -210,11 +150,11 @@ namespace solreDor.Instructions.SP.Migration
                 // The same cached list is handed to every document, so a handler that changes it
                 // affects the documents after it.
                 args.SPUrls = this.WebNames;
-                if (_onProcessDocument != null)
+                if (OnProcessDocument != null)
                 {
                     // The handler may replace the envelope. Setting Cancel drops the document from
                     // the result.
-                    env = _onProcessDocument(env, doc, args);
+                    env = OnProcessDocument(env, doc, args);
                 }
                 if (!args.Cancel)
                 {
