@@ -9,7 +9,6 @@ using solreDor.Instructions.DownloadSpider.Helpers;
 using solreDor.Instructions.DTO;
 using solreDor.Instructions.Helpers;
 using solreDor.Instructions.SP;
-using Resource2010 = Microsoft.SharePoint.Publishing;
 
 namespace solreDor.Instructions.SPServer.Helpers
 {
@@ -100,15 +99,12 @@ namespace solreDor.Instructions.SPServer.Helpers
             Log("ProcessSite {0}: {1} chunks", url, chunks.Count());
             foreach(List<KeyValuePair<DownloadDocument, SPDestination>> chunk in chunks)
             {
-                int index = i;
-                ++i;
-                Log("ProcessSite chunk #  {0}", index);
+                Log("ProcessSite chunk #  {0}", i++);
                 // A failure in one batch is logged and the next batch still runs.
                 try
                 {
 
-                    List<KeyValuePair<DownloadDocument, SPDestination>> list =
-                                                        ProcessChunk(
+                    ProcessChunk(
                                                                     url,
                                                                     chunk,
                                                                     envelopes,
@@ -142,8 +138,6 @@ namespace solreDor.Instructions.SPServer.Helpers
                 {
                     PublishingWeb pWeb = PublishingWeb.GetPublishingWeb(web);
 
-                    int start = 0;
-
                     foreach (var kv in destinations)
                     {
                         if(StopPending == true)
@@ -166,11 +160,6 @@ namespace solreDor.Instructions.SPServer.Helpers
                         // Raised for every document, successful or not, so listeners see each
                         // result once.
                         NotifyCompleted(kv);
-                        start++;
-                    }
-                    if (StopPending == true)
-                    {
-                        return destinations;
                     }
                     return destinations;
                 }
