@@ -51,27 +51,27 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                 XElement xElement = _QuickLinksHelper.GetXElem(pageContent);
                 // Only elements marked with a quicklink attribute are considered. The images found
                 // here are reported but never changed; the page is saved when it has such links.
-                var links = xElement.Descendants((XName)"a").Where<XElement>((Func<XElement, bool>)(link => (link.Attribute((XName)"href") != null && link.Attribute((XName)"quicklink") != null)));
-                var images = xElement.Descendants((XName)"img").Where<XElement>((Func<XElement, bool>)(link => (link.Attribute((XName)"src") != null && link.Attribute((XName)"quicklink") != null)));
+                var links = xElement.Descendants("a").Where(link => link.Attribute("href") != null && link.Attribute("quicklink") != null);
+                var images = xElement.Descendants("img").Where(link => link.Attribute("src") != null && link.Attribute("quicklink") != null);
                 string dbg = "";
 
                 // ToList takes a snapshot, so the query is not re-run against the tree while
                 // looping.
-                foreach (var elem in images.ToList<XElement>())
+                foreach (var elem in images.ToList())
                 {
-                    XAttribute xAttribute = elem.Attribute((XName)"src");
+                    XAttribute xAttribute = elem.Attribute("src");
                     if (xAttribute == null)
                         continue;
-                    string str2 = xAttribute.Value;
+                    string src = xAttribute.Value;
 
-                    if (str2.StartsWith("http://"))
-                        if (!str2.ToLowerInvariant().Contains(archiveUrlRoot.ToLowerInvariant()))
-                            dbg += "Bad Location: " + str2 + ", ";
+                    if (src.StartsWith("http://"))
+                        if (!src.ToLowerInvariant().Contains(archiveUrlRoot.ToLowerInvariant()))
+                            dbg += "Bad Location: " + src + ", ";
                         else
-                            dbg += "Archive Location: " + str2 + ", ";
+                            dbg += "Archive Location: " + src + ", ";
                 }
 
-                (links.ToList<XElement>()).ForEach(new Action<XElement>(this._FixLink));
+                links.ToList().ForEach(this._FixLink);
                 if (links.Any())
                 {
                     _PageHelper.SetPageContent(page, _QuickLinksHelper.GetContent(xElement));
@@ -79,14 +79,14 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                 }
                 if (dbg.HasText())
                 {
-                    this.Log("Bad Urls on {0} to the Archive Site: {1}", (object)page.ListItem.File.ServerRelativeUrl, (object)dbg);
+                    this.Log("Bad Urls on {0} to the Archive Site: {1}", page.ListItem.File.ServerRelativeUrl, dbg);
                 }
             }
         }
 
         public void FixLinks(SPWeb web, List<DocEnvelope> documents)
         {
-            this.Log("Fixing Links on pages in site {0}", (object)web.EnsureUerUrl());
+            this.Log("Fixing Links on pages in site {0}", web.EnsureUerUrl());
             Dictionary<string, string> dictionary = UrlMap(documents);
             PublishingWeb publishingWeb = web.PublishingWeb();
             PublishingPageCollection publishingPages = publishingWeb.GetPublishingPages();
@@ -119,12 +119,12 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
             string contentHtml = _PageHelper.GetPageContent(page);
 
             SPListItem pageItem = page.ListItem;
-            this.Log("Fixing Links on page  {0}", (object)pageItem.File.ServerRelativeUrl);
+            this.Log("Fixing Links on page  {0}", pageItem.File.ServerRelativeUrl);
             
             XElement xNode = _QuickLinksHelper.GetXElem(pageItem);
             // Only img elements are handed to _FixLink on this path.
-            List<XElement> links = xNode.Descendants((XName)"img").ToList<XElement>();
-            this.Log("Links count: {0}", (object)links.Count);
+            List<XElement> links = xNode.Descendants("img").ToList();
+            this.Log("Links count: {0}", links.Count);
                             
             links.ForEach(_FixLink);
             
@@ -176,7 +176,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
         public void FixLinks(Dictionary<string, string> docs, PublishingPage page)
         {
 
-            this.Log("Fixing Links on page {0}", (object)page.ListItem.File.ServerRelativeUrl);
+            this.Log("Fixing Links on page {0}", page.ListItem.File.ServerRelativeUrl);
 
             // Get the HTML of the page
             string contentHtml = _PageHelper2.GetPageContent(page);
@@ -215,11 +215,11 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
         {
 
             SPListItem item = page.Item;
-            this.Log("Fixing Links on page {0}", (object)page.ServerRelativeUrl);
+            this.Log("Fixing Links on page {0}", page.ServerRelativeUrl);
 
             // Get the HTML of the page
             string contentHtml = _PageHelper2.GetPageContent(item);
-            this.Log("Url lengh: {0}", (object)contentHtml.Length);
+            this.Log("Url lengh: {0}", contentHtml.Length);
             
             // An empty base address is passed, so only links that can be resolved without a page
             // location are repaired.
@@ -231,24 +231,24 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
 
         public void FixLinks(SPFile file, List<solreDor.Instructions.BO.DocEnvelope> documents)
         {
-            this.Log("Fixing Links on pages in site {0}", (object)file.Url);
+            this.Log("Fixing Links on pages in site {0}", file.Url);
             Dictionary<string, string> dictionary = new Dictionary<string, string>();
-            foreach (DocEnvelope doc in documents.Where(new Func<DocEnvelope, bool>(FixLinksHelper.ShouldFileBeRedirected)).ToList())
+            foreach (DocEnvelope doc in documents.Where(ShouldFileBeRedirected).ToList())
             {
-                dictionary[doc.Source.FullUrl] = doc.Destinations.First<Destination>().DestinationUrl;
+                dictionary[doc.Source.FullUrl] = doc.Destinations.First().DestinationUrl;
             }
             this.FixLinks(dictionary, file);
         }
 
         internal void FixPageLinks(PublishingPage page, string oldUrl, string newUrl)
         {
-            this.Log("Fixing links on page {0}", (object)page.ListItem.File.ServerRelativeUrl);
+            this.Log("Fixing links on page {0}", page.ListItem.File.ServerRelativeUrl);
             string contentHtml = _PageHelper2.GetPageContent(page);
             // The match is ordinal and case-sensitive. Every occurrence is replaced, and the page
             // is saved only when at least one was found.
             if (contentHtml.Contains(oldUrl))
             {
-                this.Log("Replacing link {0}", (object)oldUrl);
+                this.Log("Replacing link {0}", oldUrl);
                 contentHtml = contentHtml.Replace(oldUrl, newUrl);
                 this._PageHelper2.SetPageContent(page, contentHtml);
                 // Keywords are set before SafeUpdate so that they are saved in the same update as
@@ -264,10 +264,10 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
         internal static Dictionary<string, string> UrlMap(IEnumerable<DocEnvelope> documents)
         {
             Dictionary<string, string> dictionary = new Dictionary<string, string>();
-            foreach (DocEnvelope doc in documents.Where(new Func<DocEnvelope, bool>(FixLinksHelper.ShouldPageBeRedirected)).ToList())
+            foreach (DocEnvelope doc in documents.Where(ShouldPageBeRedirected).ToList())
             {
                 // If two documents share a source, the later one wins.
-                dictionary[doc.Source.FullUrl] = doc.Destinations.First<Destination>().DestinationUrl;
+                dictionary[doc.Source.FullUrl] = doc.Destinations.First().DestinationUrl;
             }
             return dictionary;
         }
@@ -302,7 +302,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
             // after; the result is rooted at the server again.
             url = url.Trim(new char[] { '/' });
             url = "/" + url.Replace("/Pages/", "/").Trim(new char[] { '/' });
-            this.Log("Link changed: {0} -> {1}", (object)attribute.Value, (object)url);
+            this.Log("Link changed: {0} -> {1}", attribute.Value, url);
             attribute.Value = url;
         }
 
