@@ -212,7 +212,7 @@ namespace solreDor.Instructions.SPServer.Helpers
                     {
                         SPContentType contentType = null;
 
-                        List<SPContentType> spList =
+                        List<SPContentType> pagesContentTypes =
                             publishingWeb.PagesList.ContentTypes.OfType<SPContentType>()
                                 .ToList();
 
@@ -220,7 +220,7 @@ namespace solreDor.Instructions.SPServer.Helpers
                         // list, ignoring case, wins; later names are not checked.
                         foreach (string ct in contentTypes)
                         {
-                            contentType = spList.FirstOrDefault(s => s.Name.CaseInsensitiveEquals(ct));
+                            contentType = pagesContentTypes.FirstOrDefault(s => s.Name.CaseInsensitiveEquals(ct));
 
                             if (contentType != null) break;
                         }
@@ -275,9 +275,9 @@ namespace solreDor.Instructions.SPServer.Helpers
 
             // This takes the first layout tied to the redirect content type and throws if the web
             // offers none.
-            PageLayout skipPageLayout = pageLayouts[0];
+            PageLayout redirectPageLayout = pageLayouts[0];
 
-            PublishingPage pubPage = publishingWeb.GetPublishingPages().Add("RedirectPage" + FileExtension.ASPX, skipPageLayout);
+            PublishingPage pubPage = publishingWeb.GetPublishingPages().Add("RedirectPage" + FileExtension.ASPX, redirectPageLayout);
 
             SPFieldUrlValue url = new SPFieldUrlValue();
 
@@ -286,19 +286,19 @@ namespace solreDor.Instructions.SPServer.Helpers
 
             pubPage.ListItem["RedirectURL"] = url;
 
-            SPFile @file = pubPage.ListItem.File;
+            SPFile file = pubPage.ListItem.File;
 
             pubPage.ListItem.Update();
 
             // A checked-out page must be checked in before it can be published.
-            if (@file.CheckOutType != SPFile.SPCheckOutType.None) @file.CheckIn("");
+            if (file.CheckOutType != SPFile.SPCheckOutType.None) file.CheckIn("");
 
-            @file.Publish("");
+            file.Publish("");
             // Approve fails when the list has no content approval, and that failure is ignored so
             // the page is still returned.
             try
             {
-                @file.Approve("");
+                file.Approve("");
             }
             catch
             {
@@ -308,7 +308,7 @@ namespace solreDor.Instructions.SPServer.Helpers
             // belongs to the caller's web.
             publishingWeb.Close();
 
-            return @file;
+            return file;
         }
 
         /// <summary>
@@ -318,14 +318,9 @@ namespace solreDor.Instructions.SPServer.Helpers
         /// </summary>
         public void CheckOut(SPListItem page)
         {
-            bool flag1 = page.ParentList.ForceCheckout;
-
-            if (flag1)
+            if (page.ParentList.ForceCheckout)
             {
-                bool flag2 = page.File.CheckOutType ==
-                             SPFile.SPCheckOutType.None;
-
-                if (flag2) page.File.CheckOut();
+                if (page.File.CheckOutType == SPFile.SPCheckOutType.None) page.File.CheckOut();
             }
         }
 
@@ -387,13 +382,11 @@ namespace solreDor.Instructions.SPServer.Helpers
 
         public void SetPageContent(SPListItem li, string content)
         {
-            string value = content;
-
             // A failure to set the field is logged and swallowed; nothing is saved here, so the
             // caller must Update or commit.
             try
             {
-                li["PublishingPageContent"] = value;
+                li["PublishingPageContent"] = content;
             }
             catch (Exception ex)
             {
@@ -421,45 +414,30 @@ namespace solreDor.Instructions.SPServer.Helpers
         /// </summary>
         public void CommitChanges(SPFile pageFile)
         {
-            Exception ex;
-
             try
             {
                 // A file that is already at the published level is not checked in again.
                 if (pageFile.Level != SPFileLevel.Published)
                     pageFile.CheckIn(this.COMMIT_CHANGES_PAGE_DEFINITE_SAVE_COMMENT);
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
-                ex = ex1;
-
                 this.Log(ex);
             }
 
             try
             {
-                string str = this.COMMIT_CHANGES_PAGE_APPROVAL_COMMENT_START;
-
-                DateTime now = DateTime.Now;
-
-                string stringHelper = now.ToShortDateString();
-
-                string cOMMITCHANGESPAGEAPPROVALCOMMENTMIDDLE = this.COMMIT_CHANGES_PAGE_APPROVAL_COMMENT_MIDDLE;
-
-                now = DateTime.Now;
-
                 // The approval comment reads as START + short date + MIDDLE + short time;
                 // DateTime.Now is read twice, so the two parts can differ across a minute
                 // boundary.
-                string str1 = string.Concat(str, stringHelper, cOMMITCHANGESPAGEAPPROVALCOMMENTMIDDLE, now.ToShortTimeString());
+                string approvalComment = string.Concat(this.COMMIT_CHANGES_PAGE_APPROVAL_COMMENT_START, DateTime.Now.ToShortDateString(),
+                    this.COMMIT_CHANGES_PAGE_APPROVAL_COMMENT_MIDDLE, DateTime.Now.ToShortTimeString());
 
                 if (pageFile.Item.ParentList.EnableModeration)
-                    pageFile.Approve(str1);
+                    pageFile.Approve(approvalComment);
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                ex = ex2;
-
                 this.Log(ex);
             }
 
@@ -469,10 +447,8 @@ namespace solreDor.Instructions.SPServer.Helpers
             {
                 pageFile.Approve(this.COMMIT_CHANGES_PAGE_APPROVAL_COMMENT_END);
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
-                ex = ex3;
-
                 this.Log(ex);
             }
         }
@@ -542,9 +518,7 @@ namespace solreDor.Instructions.SPServer.Helpers
         {
             SPLimitedWebPartManager webPartManager = page.File.GetLimitedWebPartManager(PersonalizationScope.Shared);
 
-            MemoryStream inputStream = new MemoryStream(Encoding.UTF8.GetBytes(xmlWebPart));
-
-            try
+            using (MemoryStream inputStream = new MemoryStream(Encoding.UTF8.GetBytes(xmlWebPart)))
             {
                 XmlTextReader xmlTextReader = new XmlTextReader(inputStream);
 
@@ -552,9 +526,9 @@ namespace solreDor.Instructions.SPServer.Helpers
                 // in the supplied XML.
                 xmlTextReader.XmlResolver = null;
 
-                string empty = string.Empty;
+                string errorMessage;
 
-                WebPart wp = webPartManager.ImportWebPart(xmlTextReader, out empty);
+                WebPart wp = webPartManager.ImportWebPart(xmlTextReader, out errorMessage);
 
                 // The part is inserted at position 0 of the zone, ahead of existing parts, and
                 // SaveChanges persists it at once.
@@ -562,34 +536,27 @@ namespace solreDor.Instructions.SPServer.Helpers
 
                 webPartManager.SaveChanges(wp);
             }
-            finally
-            {
-                if (inputStream != null)
-                {
-                    inputStream.Dispose();
-                }
-            }
         }
 
         public void AddWebPart(SPListItem page, string zoneId, WebPart webPart)
         {
             // Shared scope, as for import and removal, so every user sees the part.
-            SPLimitedWebPartManager personalizationScope = page.File.GetLimitedWebPartManager(PersonalizationScope.Shared);
+            SPLimitedWebPartManager webPartManager = page.File.GetLimitedWebPartManager(PersonalizationScope.Shared);
 
-            personalizationScope.AddWebPart(webPart, zoneId, 0);
+            webPartManager.AddWebPart(webPart, zoneId, 0);
 
-            personalizationScope.SaveChanges(webPart);
+            webPartManager.SaveChanges(webPart);
 
-            personalizationScope.Dispose();
+            webPartManager.Dispose();
         }
 
         public void RemoveWebPartByTitleNType(SPListItem page, string title, Type type)
         {
-            SPLimitedWebPartManager personalizationScope = page.File.GetLimitedWebPartManager(PersonalizationScope.Shared);
+            SPLimitedWebPartManager webPartManager = page.File.GetLimitedWebPartManager(PersonalizationScope.Shared);
 
             // Title matching is case-sensitive and the type must match exactly, not a subclass;
             // only the first match is deleted.
-            WebPart webPart = personalizationScope.WebParts.OfType<WebPart>().FirstOrDefault(x =>
+            WebPart webPart = webPartManager.WebParts.OfType<WebPart>().FirstOrDefault(x =>
                x.Title.Equals(title) && x.GetType() == type
             );
 
@@ -597,27 +564,27 @@ namespace solreDor.Instructions.SPServer.Helpers
             {
                 LogHelper.Debug(this, this.REMOVE_WEB_PART_LOG_MESSAGE, new object[] {title, page.File.Url});
 
-                personalizationScope.DeleteWebPart(webPart);
+                webPartManager.DeleteWebPart(webPart);
             }
 
             // The manager's web and the manager itself are disposed whether or not a part was
             // found.
-            personalizationScope.Web.Dispose();
+            webPartManager.Web.Dispose();
 
-            personalizationScope.Dispose();
+            webPartManager.Dispose();
         }
 
         public void RemoveWebPartByTitle(SPListItem page, string title)
         {
-            SPLimitedWebPartManager personalizationScope = page.File.GetLimitedWebPartManager(PersonalizationScope.Shared);
+            SPLimitedWebPartManager webPartManager = page.File.GetLimitedWebPartManager(PersonalizationScope.Shared);
 
-            WebPart webPart = personalizationScope.WebParts.OfType<WebPart>().FirstOrDefault(x =>
+            WebPart webPart = webPartManager.WebParts.OfType<WebPart>().FirstOrDefault(x =>
                x.Title.Equals(title)
             );
 
             if (webPart != null)
             {
-                personalizationScope.DeleteWebPart(webPart);
+                webPartManager.DeleteWebPart(webPart);
             }
         }
 
