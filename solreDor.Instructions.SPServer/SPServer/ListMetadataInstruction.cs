@@ -42,9 +42,8 @@ namespace solreDor.Instructions.SPServer
                 InstanceId = "OverwriteAllPersons",
                 Tags = "Metadata,Scale,Users,Content Availability,Content Quality,Title,SortTitle".Split(new char[] { ',' })
             };
-            ListMetadataInstruction item = instruction;
-            item.ListUrls.Add("http://SP/s/Assets");
-            return new List<AbstractInstruction> { item }.ToList<AbstractInstruction>();
+            instruction.ListUrls.Add("http://SP/s/Assets");
+            return new List<AbstractInstruction> { instruction };
         }
 
         [XmlElement("Items")]
@@ -107,7 +106,7 @@ namespace solreDor.Instructions.SPServer
                 SPField field = spList.Fields.GetFieldByInternalName(mapRec.TargetField);
                 XAttribute attribute = (from q in fields.Attributes()
                                         where q.Name.LocalName.Equals(mapRec.SourceField)
-                                        select q).FirstOrDefault<XAttribute>();
+                                        select q).FirstOrDefault();
                 // A row without the attribute (a field left empty at export) leaves the field as
                 // it is.
                 if (attribute == null) return;
@@ -118,9 +117,9 @@ namespace solreDor.Instructions.SPServer
                     // SPFieldUserValue entry of the collection.
                     string spString = attribute.Value.ToSPString();
                     char[] separator = new char[] { ';' };
-                    foreach (string str3 in spString.ToStringArray<string>(separator))
+                    foreach (string userValue in spString.ToStringArray<string>(separator))
                     {
-                        values.Add(new SPFieldUserValue(webFromUrl, str3));
+                        values.Add(new SPFieldUserValue(webFromUrl, userValue));
                     }
                     item[mapRec.TargetField] = values;
                 }
@@ -128,13 +127,13 @@ namespace solreDor.Instructions.SPServer
                 {
                     if (field is SPFieldMultiChoice)
                     {
-                        SPFieldMultiChoiceValue value4 = new SPFieldMultiChoiceValue();
+                        SPFieldMultiChoiceValue choices = new SPFieldMultiChoiceValue();
                         // Multi-choice values are split on ';' too, one choice per part.
-                        foreach (string str6 in attribute.Value.ToStringArray<string>(new char[] { ';' }))
+                        foreach (string choice in attribute.Value.ToStringArray<string>(new char[] { ';' }))
                         {
-                            value4.Add(str6);
+                            choices.Add(choice);
                         }
-                        item[mapRec.TargetField] = value4;
+                        item[mapRec.TargetField] = choices;
                     }
                     else
                     {
@@ -179,8 +178,7 @@ namespace solreDor.Instructions.SPServer
         private SPListItemCollection AddSelectionResultsToItems(XElement row, SPList sourceSpList)
         {
             string selectionQuery = this.AddQueryFields(row);
-            SPList list = sourceSpList;
-            SPListItemCollection spItems = list.GetItems(new SPQuery { Query = selectionQuery });
+            SPListItemCollection spItems = sourceSpList.GetItems(new SPQuery { Query = selectionQuery });
             base.Log("\"{0}\" resulted in {1} items", new object[] { this.SelectionQuery, spItems.Count });
             return spItems;
         }
@@ -222,7 +220,7 @@ namespace solreDor.Instructions.SPServer
                             // on and saved first.
                             if (!spList.AllowDeletion)
                             {
-                                base.Log("Allowing deletion of list.", new object[0]);
+                                base.Log("Allowing deletion of list.");
                                 spList.AllowDeletion = true;
                                 spList.Update();
                             }
@@ -251,11 +249,11 @@ namespace solreDor.Instructions.SPServer
             }
             if (items == null)
             {
-                base.Log("No items.", new object[0]);
+                base.Log("No items.");
             }
             else if (items.Count == 0)
             {
-                base.Log("Selection query returns no items.", new object[0]);
+                base.Log("Selection query returns no items.");
             }
             else
             {
@@ -263,14 +261,14 @@ namespace solreDor.Instructions.SPServer
                 {
                     // Discovery serializes the items through a different conversion from the
                     // attribute-mapped DataTable used by Export.
-                    this.Items = items.Cast<SPListItem>().ToList<SPListItem>().ToDataTable<SPListItem>().ToXml();
+                    this.Items = items.Cast<SPListItem>().ToList().ToDataTable().ToXml();
                 }
                 else
                 {
                     DataTable data = items.ToDataTable();
                     if (data == null)
                     {
-                        base.Log("No data to Export.", new object[0]);
+                        base.Log("No data to Export.");
                         return;
                     }
                     // Table name "schema" makes each row an element named schema, which ParseItems
@@ -278,28 +276,20 @@ namespace solreDor.Instructions.SPServer
                     data.TableName = "schema";
                     // Columns written as attributes so each row is one element whose attributes
                     // ParseItems and AddMetadata read by name.
-                    data.Columns.Cast<DataColumn>().ToList<DataColumn>().ForEach(c => c.ColumnMapping = MappingType.Attribute);
-                    MemoryStream stream = new MemoryStream();
-                    try
+                    data.Columns.Cast<DataColumn>().ToList().ForEach(c => c.ColumnMapping = MappingType.Attribute);
+                    using (MemoryStream stream = new MemoryStream())
                     {
                         data.WriteXml(stream, XmlWriteMode.WriteSchema);
                         this.Items = Encoding.UTF8.GetString(stream.ToArray());
-                    }
-                    finally
-                    {
-                        if (stream != null)
-                        {
-                            stream.Dispose();
-                        }
                     }
                 }
                 // Every attribute seen becomes an identity FieldMap entry, unless a mapping with
                 // that source already exists.
                 List<XElement> elements = this.ParseItems(this.Items);
                 elements.ForEach(delegate (XElement itemRow) {
-                    itemRow.Attributes().ToList<XAttribute>().ForEach(delegate (XAttribute attribute) {
+                    itemRow.Attributes().ToList().ForEach(delegate (XAttribute attribute) {
                         FieldMapRec item = new FieldMapRec(attribute.Name.LocalName, attribute.Name.LocalName);
-                        if (this.FieldMap.FirstOrDefault<FieldMapRec>(fmr => fmr.SourceField.Equals(attribute.Name.LocalName)) == null)
+                        if (this.FieldMap.FirstOrDefault(fmr => fmr.SourceField.Equals(attribute.Name.LocalName)) == null)
                         {
                             this.FieldMap.Add(item);
                         }
@@ -324,16 +314,16 @@ namespace solreDor.Instructions.SPServer
         {
             if (itemsToTag != null)
             {
-                string spString = list.RootFolder.ServerRelativeUrl;
-                string str2 = string.Empty;
+                string folderUrl = list.RootFolder.ServerRelativeUrl;
+                string itemsText = string.Empty;
                 foreach (SPListItem item in itemsToTag)
                 {
                     // Each item is prepended, so the log lists items in reverse of enumeration
                     // order.
-                    str2 = string.Format("{2}<b>{0}</b>:{1}<br/>", item.Title, item.ID, str2);
+                    itemsText = string.Format("{2}<b>{0}</b>:{1}<br/>", item.Title, item.ID, itemsText);
                 }
-                str2 = string.Format("<b>ListMetadataInstruction</b><br/>Location: {0}<br/><br/>{1}", spString, str2);
-                base.Log(str2);
+                itemsText = string.Format("<b>ListMetadataInstruction</b><br/>Location: {0}<br/><br/>{1}", folderUrl, itemsText);
+                base.Log(itemsText);
             }
         }
 
@@ -385,10 +375,10 @@ namespace solreDor.Instructions.SPServer
             XDocument document = XDocument.Parse(items);
             XElement source = document.Root;
             XNamespace msdata = "urn:schemas-microsoft-com:xml-msdata";
-            List<XElement> list = source.Elements(msdata + "schema").ToList<XElement>();
-            if (list.Count<XElement>() == 0)
+            List<XElement> list = source.Elements(msdata + "schema").ToList();
+            if (list.Count() == 0)
             {
-                list = source.Elements("schema").ToList<XElement>();
+                list = source.Elements("schema").ToList();
             }
             return list;
         }
