@@ -18,7 +18,7 @@ namespace solreDor.Instructions.SPServer
 
         public override List<AbstractInstruction> GetSamples() => 
             new List<AbstractInstruction> { new FixAllLinks { 
-                InstanceId = "1", Tags = new string[] { "links" }, SharePointUrl = "http://inc79987sp13/int/com", UrlMapPath = "c:\\temp\\map.xml", TargetWebs = "test.path1;test.path2".Split(new char[] { ';' }).ToList<string>()
+                InstanceId = "1", Tags = new string[] { "links" }, SharePointUrl = "http://inc79987sp13/int/com", UrlMapPath = "c:\\temp\\map.xml", TargetWebs = "test.path1;test.path2".Split(new char[] { ';' }).ToList()
              } };
 
         public override void RunWebAction(SPWeb web, LoggedClass logger)
@@ -28,27 +28,26 @@ namespace solreDor.Instructions.SPServer
             SPList list = web.Lists[PublishingPageHelper.STR_PagesLibrary];
             // The message labels do not match these values: they are check-out, moderation and
             // minor-version flags.
-            object[] args = new object[] { list.ForceCheckout, list.EnableModeration, list.EnableMinorVersions };
-            this.LogDebug("old values: MasterPageUrl({0}), ThemeUrl({1}), css({2})", args);
+            this.LogDebug("old values: MasterPageUrl({0}), ThemeUrl({1}), css({2})", list.ForceCheckout, list.EnableModeration, list.EnableMinorVersions);
             // Each setting is switched off only when it was on, and the flag remembers which ones
             // to restore.
-            bool flag = list.ForceCheckout;
-            if (flag)
+            bool forceCheckout = list.ForceCheckout;
+            if (forceCheckout)
             {
                 list.ForceCheckout = false;
             }
-            bool flag2 = list.EnableModeration;
-            if (flag2)
+            bool enableModeration = list.EnableModeration;
+            if (enableModeration)
             {
                 list.EnableModeration = false;
             }
-            bool flag3 = list.EnableMinorVersions;
-            if (flag3)
+            bool enableMinorVersions = list.EnableMinorVersions;
+            if (enableMinorVersions)
             {
                 list.EnableMinorVersions = false;
             }
             // Update is called only when something changed, sparing a write to the list.
-            if (flag2 || (flag || flag3))
+            if (enableModeration || forceCheckout || enableMinorVersions)
             {
                 list.Update();
             }
@@ -65,49 +64,47 @@ namespace solreDor.Instructions.SPServer
                     // overwritten.
                     if (file.CheckOutType != SPFile.SPCheckOutType.None)
                     {
-                        object[] objArray2 = new object[] { file.Url, file.CheckedOutByUser.LoginName };
-                        this.LogDebug("Ignoring {0} -> {1}", objArray2);
+                        this.LogDebug("Ignoring {0} -> {1}", file.Url, file.CheckedOutByUser.LoginName);
                     }
                     else
                     {
-                        object[] objArray3 = new object[] { listItem.Url };
-                        this.LogDebug("Processing {0}!", objArray3);
+                        this.LogDebug("Processing {0}!", listItem.Url);
                         // Modified is captured before link rewriting so the original date can be
                         // written back.
-                        object version = file.Item["Modified"];
+                        object modified = file.Item["Modified"];
                         this._flh.FixLinks(this.UrlMap, file);
                         SPListItem li = file.Item;
                         // Reassigning the field marks it changed so the save includes it.
                         li["Page Content"] = li["Page Content"];
-                        li["Modified"] = version;
+                        li["Modified"] = modified;
                         // Saves without creating a new version, keeping history and the restored
                         // Modified value.
                         li.UpdateOverwriteVersion();
                     }
                 }
             }
-            catch (Exception exception1)
+            catch (Exception ex)
             {
                 // Errors are logged, not rethrown, so iteration over other webs continues.
-                this.LogError(exception1);
+                this.LogError(ex);
             }
             finally
             {
                 // Restore runs whether the loop finishes or fails, so the settings are not left
                 // off.
-                if (flag)
+                if (forceCheckout)
                 {
                     list.ForceCheckout = true;
                 }
-                if (flag3)
+                if (enableMinorVersions)
                 {
                     list.EnableMinorVersions = true;
                 }
-                if (flag2)
+                if (enableModeration)
                 {
                     list.EnableModeration = true;
                 }
-                if (flag2 || (flag || flag3))
+                if (enableModeration || forceCheckout || enableMinorVersions)
                 {
                     list.Update();
                 }
