@@ -117,8 +117,8 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                 // Removes each percent-encoded sequence ("%" and two hexadecimal digits).
                 pageNameNew = System.Text.RegularExpressions.Regex.Replace(pageNameNew, "%[0-9A-Fa-f]{2}", string.Empty);
 
-                string pageName2 = publishingWeb.Web.ServerRelativeUrl.TrimEnd('/') + "/Pages/" + pageNameNew + ".aspx";
-                file = publishingWeb.Web.GetFile(pageName2);
+                string pageUrl = publishingWeb.Web.ServerRelativeUrl.TrimEnd('/') + "/Pages/" + pageNameNew + ".aspx";
+                file = publishingWeb.Web.GetFile(pageUrl);
                 if (file.Exists)
                 {
                     string url = string.Empty;
@@ -270,9 +270,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
             {
                 throw new ArgumentNullException("page.ListItem");
             }
-            string result;
-            result = GetPageContent(page.ListItem);
-            return result;
+            return GetPageContent(page.ListItem);
         }
 
         public string GetPageContent(SPListItem li)
@@ -284,10 +282,9 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
 
         public void SetPageContent(SPListItem li, string content)
         {
-            string val = content;
             try
             {
-                li["PublishingPageContent"] = val;
+                li["PublishingPageContent"] = content;
                 li.Update();
             }
             catch (Exception ex)
