@@ -22,7 +22,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
     public partial class MigrationHelper : LoggedClass
     {
         LinkFixer lf;
-        ItemMetadataInstruction cf;
+        ItemMetadataInstruction metadataInstruction;
         PageHelper ph;
         ResourceHelper rh;
         InputHelper ih;
@@ -33,7 +33,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
         public MigrationHelper()
         {
             lf = new LinkFixer();
-            cf = new ItemMetadataInstruction();
+            metadataInstruction = new ItemMetadataInstruction();
             ph = new PageHelper();
             rh = new ResourceHelper();
             ih = new InputHelper();
@@ -49,7 +49,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
             qlh.NotifyEvent += NotifyGeneric;
             rh.NotifyEvent += NotifyGeneric;
             ph.NotifyEvent += NotifyGeneric;
-            cf.NotifyEvent += NotifyGeneric;
+            metadataInstruction.NotifyEvent += NotifyGeneric;
         }
 
         #region File Upload
@@ -71,7 +71,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
             // metadata, replaces the file name taken from the source url.
             filename = name == null ? rh.GetFileName(source.SourceUrl) : name.Value;
 
-            var SDF = root.Url;
+            var folderUrl = root.Url;
             SPListItem fileitem = null;
 
             try
@@ -109,7 +109,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
             {
                 NotifyError(Resources.MigrationHelperErrorDocument, filename,
                                                                     source.LocalFilePath,
-                                                                    SDF);
+                                                                    folderUrl);
 
                 // On failure the error is recorded on the document and null is returned, so
                 // callers must handle a null item.
@@ -251,11 +251,11 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
             // #######################
             var pageName = rh.GetFileName(fileName);
             var ext = Path.GetExtension(pageName);
-            var fromNot = Path.GetFileNameWithoutExtension(pageName);
+            var nameWithoutExtension = Path.GetFileNameWithoutExtension(pageName);
 
-            if (fromNot.Length > 100)
+            if (nameWithoutExtension.Length > 100)
             {
-                pageName = string.Concat(fromNot.Substring(0, 100), ext);
+                pageName = string.Concat(nameWithoutExtension.Substring(0, 100), ext);
             }
 
             return pageName;
@@ -308,10 +308,9 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
         /// </summary>
         public string SetAbsoluteLinks(string html)
         {
-            var lh = qlh;
             // Links are rewritten on the parsed document and written back through the same helper,
             // so the returned markup is the serialised form, not the input string.
-            var doc = lh.GetXElem(html);
+            var doc = qlh.GetXElem(html);
 
             var linkElements = doc.Descendants("a").ToList();
 
@@ -336,7 +335,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                 }
             });
 
-            return lh.GetContent(doc);
+            return qlh.GetContent(doc);
         }
 
         #endregion
