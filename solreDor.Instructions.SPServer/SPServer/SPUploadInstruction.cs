@@ -112,7 +112,7 @@ namespace solreDor.Instructions.SPServer
                 // Links are fixed against the page's source URL before the white space is
                 // compressed.
                 result = lf.AbsoluteUrls(page.SourceUrl, result);
-                result = result.GZipCompress();
+                result = result.CompressWhiteSpace();
             }
             catch (Exception ex)
             {
@@ -321,16 +321,15 @@ namespace solreDor.Instructions.SPServer
                             OverWritePageContents, 
                             GetHtml);
             }
-            catch (Exception exx)
+            catch (Exception ex)
             {
-                var mess = exx.ToString();
-                this.LogError(mess);
+                this.LogError(ex.ToString());
             }
             finally
             {
                 // Signalled in finally so whoever waits on the event is released even when the
                 // migration throws.
-                var t = are.Set();
+                are.Set();
             }
         }
 

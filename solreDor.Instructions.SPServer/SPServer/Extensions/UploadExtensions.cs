@@ -13,7 +13,7 @@ namespace solreDor.Instructions.SPServer.Extensions
         /// <summary>
         /// The HTML with each run of white space made one space.
         /// </summary>
-        public static string GZipCompress(this string html)
+        public static string CompressWhiteSpace(this string html)
         {
             return Regex.Replace(html, @"\s+", " ").Trim();
         }
