@@ -67,22 +67,17 @@ namespace Installer.Spider
                 rawHtml = string.Format("<div id='junk'>{0}</div>", rawHtml);
             }
             XmlDocument doc = WebPageHelper.LoadHtmlDoc(rawHtml);
-            XElement xElem = XElement.Parse(doc.OuterXml, LoadOptions.PreserveWhitespace);
-
-            return xElem;
+            return XElement.Parse(doc.OuterXml, LoadOptions.PreserveWhitespace);
         }
         public XElement GetXElem(SPListItem li)
         {
             string rawHtml = pageHelper.GetPageContent(li);
-            XElement xElem = GetXElem(rawHtml);
-
-            return xElem;
+            return GetXElem(rawHtml);
         }
 
 
         public void RemoveHeader(SPListItem li)
         {
-            bool update = false;
             XElement xElem = GetXElem(li);
 
             // Only direct div children of the root are searched, and the id is matched
@@ -118,10 +113,10 @@ namespace Installer.Spider
                     // The header is removed by string replacement over the whole inner content, so
                     // every identical fragment goes, not just the first. The update runs without a
                     // check-out.
-                    string headerContent = GetContent(xElem);
-                    string innerHtml = GetContent(header);
-                    headerContent = headerContent.Replace(innerHtml, string.Empty);
-                    pageHelper.UpdatePageContent(li, headerContent);
+                    string content = GetContent(xElem);
+                    string headerHtml = GetContent(header);
+                    content = content.Replace(headerHtml, string.Empty);
+                    pageHelper.UpdatePageContent(li, content);
                 }
             }
         }
@@ -159,15 +154,15 @@ namespace Installer.Spider
 
                 Dictionary<string, string> configuration = FlipXElement(metadata);
 
-                SummaryLinkWebPart weWant = CreateSummaryLink(configuration);
-                weWant.ID = "WPMetadata";
+                SummaryLinkWebPart summaryLinkWebPart = CreateSummaryLink(configuration);
+                summaryLinkWebPart.ID = "WPMetadata";
 
                 // The page is checked out before the web part changes and checked in only after
                 // the content update below.
                 pageHelper.CheckOut(li);
                 pageHelper.AddWebPartToWPZone(li, "WPMetadata", typeof(SummaryLinkWebPart));
                 string zone = "Header";
-                pageHelper.UpdateWebPart(li, zone, weWant);
+                pageHelper.UpdateWebPart(li, zone, summaryLinkWebPart);
                 update = true;
 
                 if (removeSection == true)
@@ -204,9 +199,7 @@ namespace Installer.Spider
         {
             XmlReader reader = elem.CreateReader();
             reader.MoveToContent();
-            string content = reader.ReadInnerXml();
-
-            return content;
+            return reader.ReadInnerXml();
         }
 
         /// <summary>
@@ -217,8 +210,6 @@ namespace Installer.Spider
         {
             SummaryLinkWebPart webPart = new SummaryLinkWebPart();
             SummaryLinkFieldValue summaryLinks = new SummaryLinkFieldValue();
-
-            string localName = string.Empty;
 
             foreach (KeyValuePair<string, string> item in links)
             {
