@@ -36,8 +36,8 @@ namespace solreDor.Instructions.SPServer.Extensions
         /// </summary>
         public static XElement GetXElem(this SPListItem li)
         {
-            PageHelper cacheHelper = new PageHelper();
-            string rawHtml = cacheHelper.GetPageContent(li);
+            PageHelper pageHelper = new PageHelper();
+            string rawHtml = pageHelper.GetPageContent(li);
             return rawHtml.GetXElem();
         }
     }
