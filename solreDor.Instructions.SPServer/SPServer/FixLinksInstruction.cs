@@ -23,6 +23,6 @@ namespace solreDor.Instructions.SPServer
         public override List<AbstractInstruction> GetSamples() => 
             new AbstractInstruction[] { new FixLinksInstruction { 
                 Tags = new string[] { "links" }, InstanceId = "1"
-             } }.ToList<AbstractInstruction>();
+             } }.ToList();
     }
 }

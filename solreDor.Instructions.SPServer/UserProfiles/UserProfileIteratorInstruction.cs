@@ -74,7 +74,7 @@ namespace solreDor.Instructions.UserProfiles
               // it, compared case-sensitively under the current culture.
               if (!String.IsNullOrEmpty(Filter))
               {
-                if (!((string)profile[PropertyConstants.AccountName].Value.ToString()).StartsWith(Filter))
+                if (!profile[PropertyConstants.AccountName].Value.ToString().StartsWith(Filter))
                 {
                   continue;
                 }

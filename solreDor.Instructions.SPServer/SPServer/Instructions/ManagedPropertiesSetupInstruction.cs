@@ -21,14 +21,14 @@ namespace solreDor.Instructions.SPServer.Instructions
             List<Dictionary<string, string>> propertyRecords = new List<Dictionary<string, string>>();
             // One record per managed property with name, PID and managed type, returned as XML in
             // Result.
-            managedProperties.OfType<ManagedProperty>().ToList<ManagedProperty>().ForEach(delegate (ManagedProperty managedProperty) {
+            managedProperties.OfType<ManagedProperty>().ToList().ForEach(delegate (ManagedProperty managedProperty) {
                 Dictionary<string, string> dict = new Dictionary<string, string>();
                 dict.Add("Name:", managedProperty.Name.ToSPString());
                 dict.Add("PID:", managedProperty.PID.ToSPString());
                 dict.Add("Category:", managedProperty.ManagedType.ToSPString());
                 propertyRecords.Add(dict);
             });
-            base.Result = propertyRecords.ToDataTable<Dictionary<string, string>>().ToXml();
+            base.Result = propertyRecords.ToDataTable().ToXml();
         }
     }
 }
