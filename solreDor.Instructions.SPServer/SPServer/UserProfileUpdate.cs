@@ -676,12 +676,12 @@ namespace solreDor.Instructions.SPServer
                 {
                     if (value == null && prop.Values.Count > 0)
                     {
-                        string value2 = prop.Values.First();
+                        string newValue = prop.Values.First();
                         // Only the first supplied value is stored, cut to the core property's
                         // length.
-                        if (value2.Length > prfProperty.CoreProperty.Length)
-                            value2 = value2.Substring(0, prfProperty.CoreProperty.Length);
-                        oProfile[prfProperty.Name].Value = value2;
+                        if (newValue.Length > prfProperty.CoreProperty.Length)
+                            newValue = newValue.Substring(0, prfProperty.CoreProperty.Length);
+                        oProfile[prfProperty.Name].Value = newValue;
                     }
                 }
                 else if (prop.UpdateType == UserProfilePropertySetType.Overwrite)
@@ -691,10 +691,10 @@ namespace solreDor.Instructions.SPServer
                     oProfile[prfProperty.Name].Value = string.Empty;
                     if (prop.Values.Count > 0)
                     {
-                        string value2 = prop.Values.First();
-                        if (value2.Length > prfProperty.CoreProperty.Length)
-                            value2 = value2.Substring(0, prfProperty.CoreProperty.Length);
-                        oProfile[prfProperty.Name].Value = value2;
+                        string newValue = prop.Values.First();
+                        if (newValue.Length > prfProperty.CoreProperty.Length)
+                            newValue = newValue.Substring(0, prfProperty.CoreProperty.Length);
+                        oProfile[prfProperty.Name].Value = newValue;
                     }
                 }
                 else if (prop.UpdateType == UserProfilePropertySetType.Clear)
@@ -708,10 +708,10 @@ namespace solreDor.Instructions.SPServer
                     // The new value is joined straight onto the old one with no separator, and the
                     // total is cut to the core length, so the added text is the part that gets
                     // lost. For example, with length 10, "abcdefgh" plus "xyz" gives "abcdefghxy".
-                    string value2 = oProfile[prfProperty.Name].Value + prop.Values.FirstOrDefault();
-                    if (value2.Length > prfProperty.CoreProperty.Length)
-                        value2 = value2.Substring(0, prfProperty.CoreProperty.Length);
-                    oProfile[prfProperty.Name].Value = value2;
+                    string newValue = oProfile[prfProperty.Name].Value + prop.Values.FirstOrDefault();
+                    if (newValue.Length > prfProperty.CoreProperty.Length)
+                        newValue = newValue.Substring(0, prfProperty.CoreProperty.Length);
+                    oProfile[prfProperty.Name].Value = newValue;
                 }
             }
             else if (prfProperty.CoreProperty.Type == "ntext")
@@ -722,13 +722,13 @@ namespace solreDor.Instructions.SPServer
                 {
                     if (value == null && prop.Values.Count > 0)
                     {
-                        string value2 = prop.Values.First();
+                        string newValue = prop.Values.First();
                         // Line breaks are removed before truncation, so the length limit counts
                         // only the characters that remain.
-                        value2 = value2.Replace("\r\n", string.Empty);
-                        if (value2.Length > prfProperty.CoreProperty.Length)
-                            value2 = value2.Substring(0, prfProperty.CoreProperty.Length);
-                        oProfile[prfProperty.Name].Value = value2;
+                        newValue = newValue.Replace("\r\n", string.Empty);
+                        if (newValue.Length > prfProperty.CoreProperty.Length)
+                            newValue = newValue.Substring(0, prfProperty.CoreProperty.Length);
+                        oProfile[prfProperty.Name].Value = newValue;
                     }
                 }
                 else if (prop.UpdateType == UserProfilePropertySetType.Overwrite)
@@ -736,11 +736,11 @@ namespace solreDor.Instructions.SPServer
                     oProfile[prfProperty.Name].Value = string.Empty;
                     if (prop.Values.Count > 0)
                     {
-                        string value2 = prop.Values.First();
-                        value2 = value2.Replace("\r\n", string.Empty);
-                        if (value2.Length > prfProperty.CoreProperty.Length)
-                            value2 = value2.Substring(0, prfProperty.CoreProperty.Length);
-                        oProfile[prfProperty.Name].Value = value2;
+                        string newValue = prop.Values.First();
+                        newValue = newValue.Replace("\r\n", string.Empty);
+                        if (newValue.Length > prfProperty.CoreProperty.Length)
+                            newValue = newValue.Substring(0, prfProperty.CoreProperty.Length);
+                        oProfile[prfProperty.Name].Value = newValue;
                     }
                 }
                 else if (prop.UpdateType == UserProfilePropertySetType.Clear)
@@ -751,13 +751,13 @@ namespace solreDor.Instructions.SPServer
                 {
                     if (oProfile[prfProperty.Name].Value == null)
                         oProfile[prfProperty.Name].Value = string.Empty;
-                    string value2 = oProfile[prfProperty.Name].Value + prop.Values.FirstOrDefault();
+                    string newValue = oProfile[prfProperty.Name].Value + prop.Values.FirstOrDefault();
                     // CRLF is stripped from the joined text, so any line breaks already in the
                     // stored value are removed as well.
-                    value2 = value2.Replace("\r\n", string.Empty);
-                    if (value2.Length > prfProperty.CoreProperty.Length)
-                        value2 = value2.Substring(0, prfProperty.CoreProperty.Length);
-                    oProfile[prfProperty.Name].Value = value2;
+                    newValue = newValue.Replace("\r\n", string.Empty);
+                    if (newValue.Length > prfProperty.CoreProperty.Length)
+                        newValue = newValue.Substring(0, prfProperty.CoreProperty.Length);
+                    oProfile[prfProperty.Name].Value = newValue;
                 }
             }
             else
