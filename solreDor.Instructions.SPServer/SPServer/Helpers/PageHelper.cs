@@ -146,13 +146,13 @@ namespace solreDor.Instructions.SPServer.Helpers
 
             spQuery.Query = string.Format(SPAttributes.URL_LEAF_NAME_LIKE, oldUrl);
 
-            SPListItemCollection li = publishingWeb.PagesList.GetItems(spQuery);
+            SPListItemCollection items = publishingWeb.PagesList.GetItems(spQuery);
 
             // A page whose leaf name matches oldUrl is reused as is; pageName, pageLayout and
             // contentTypes are then ignored.
-            if (li.Count > 0)
+            if (items.Count > 0)
             {
-                pageFile = li[0].File;
+                pageFile = items[0].File;
             }
             else
             {
