@@ -70,7 +70,6 @@ namespace solreDor.Instructions.SPServer
                                                     "Title:{0} AND Path:http://portal.example/sites/vitality/action-plan/Pages/strategies/impede.aspx",
                                                     "IMPEDING THE INJURED"
                                                 );
-                    int position = query.QueryText.IndexOf("Path:");
                     Microsoft.Office.Server.Search.Query.ResultTableCollection resultCollection = query.Execute();
                     // Filter takes the internal-results table from the returned collection.
                     Microsoft.Office.Server.Search.Query.ResultTable table = resultCollection.Filter(ResultType.InternalResults);
