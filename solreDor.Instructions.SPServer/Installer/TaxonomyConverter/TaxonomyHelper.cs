@@ -325,7 +325,7 @@ namespace Installer.TaxonomyConverter
         internal void CheckTermCodes(SPSite site, Term term)
         {
             int[] wssIds = TaxonomyField.GetWssIdsOfTerm(site, term.TermStore.Id, term.TermSet.Id, term.Id, true, 1);
-            string info = string.Format("{0}: {1}", term.Name, (object)this.GetTaxonomyCodes(site.RootWeb, term.Id));
+            string info = string.Format("{0}: {1}", term.Name, this.GetTaxonomyCodes(site.RootWeb, term.Id));
         }
 
         internal int AddTermToWss(SPSite site, Term term, bool isKeywordField)
