@@ -85,7 +85,7 @@ namespace solreDor.Instructions.SPServer
             if (item.ID == 0)
             {
                 item.Update();
-                base.Log("Updated Webection : {0}", new object[] { item.ID });
+                base.Log("Updated Webection : {0}", item.ID);
             }
             SPQuery spQuery = new SPQuery();
             // The extra "Title" argument is never used by the format string.
@@ -179,7 +179,7 @@ namespace solreDor.Instructions.SPServer
         {
             string selectionQuery = this.AddQueryFields(row);
             SPListItemCollection spItems = sourceSpList.GetItems(new SPQuery { Query = selectionQuery });
-            base.Log("\"{0}\" resulted in {1} items", new object[] { this.SelectionQuery, spItems.Count });
+            base.Log("\"{0}\" resulted in {1} items", this.SelectionQuery, spItems.Count);
             return spItems;
         }
 
@@ -233,8 +233,8 @@ namespace solreDor.Instructions.SPServer
 
         public void Export(string selectionQuery, ListMetadataAction action, SPList spList)
         {
-            base.Log("{0}: {1}", new object[] { action.ToSPString(), spList.Title });
-            base.Log("{0}", new object[] { selectionQuery });
+            base.Log("{0}: {1}", action.ToSPString(), spList.Title);
+            base.Log("{0}", selectionQuery);
             SPListItemCollection items = null;
             // An empty query exports every item in the list.
             if (string.IsNullOrEmpty(selectionQuery))
@@ -305,7 +305,7 @@ namespace solreDor.Instructions.SPServer
                 base.AddSubInstruction(clone);
                 string fileName = AbstractInstructionHelper.GetFileName(base.GetType(), clone.GetType());
                 base.AddFile(fileName, clone.GetType());
-                base.Log("Export Item Attributes to {0}", new object[] { fileName });
+                base.Log("Export Item Attributes to {0}", fileName);
                 this.LogItems(items, spList);
             }
         }
