@@ -105,14 +105,14 @@ namespace solreDor.Instructions.SPServer.Helpers
                 {
 
                     ProcessChunk(
-                                                                    url,
-                                                                    chunk,
-                                                                    envelopes,
-                                                                    localDirectory,
-                                                                    overWritePageContents,
-                                                                    getHtml,
-                                                                    LocalOnly
-                                                                    );
+                                 url,
+                                 chunk,
+                                 envelopes,
+                                 localDirectory,
+                                 overWritePageContents,
+                                 getHtml,
+                                 LocalOnly
+                                 );
                 }
 	            catch (Exception ex)
 	            {
