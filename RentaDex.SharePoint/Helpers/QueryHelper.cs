@@ -63,8 +63,7 @@ namespace RentaDex.SharePoint.Helpers
 
         public static string FormatOrderQuery(string field, bool ascending)
         {
-            string[] sa = new string[] { field };
-            return FormatOrderQuery(sa, new bool[] { ascending });
+            return FormatOrderQuery(new string[] { field }, new bool[] { ascending });
         }
 
         /// <summary>
