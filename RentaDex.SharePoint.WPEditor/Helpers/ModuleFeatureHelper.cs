@@ -25,7 +25,7 @@ namespace RentaDex.SharePoint.WPEditor.Helpers
     {
         private ModuleFeatureHelperSettings _settings;
         private string _redirectPagePath;
-        private Dictionary<Guid, ListContext> _listContetxtMap = new Dictionary<Guid,ListContext>();
+        private Dictionary<Guid, ListContext> _listContextMap = new Dictionary<Guid,ListContext>();
         /// <summary>
         /// Keys are server-relative paths with the file name dropped, compared case-insensitively,
         /// so every file in one folder costs only one SPSite open.
@@ -303,11 +303,11 @@ namespace RentaDex.SharePoint.WPEditor.Helpers
             return els;
         }
 
-        private XElement GetPropertyNode(string properyName, string propertyValue)
+        private XElement GetPropertyNode(string propertyName, string propertyValue)
         {
             var n = new XElement(
                 "Property",
-                new XAttribute("Name", properyName),
+                new XAttribute("Name", propertyName),
                 new XAttribute("Value", propertyValue ?? ""));
 
             return n;
@@ -464,17 +464,17 @@ namespace RentaDex.SharePoint.WPEditor.Helpers
                 }
                 else
                 {
-                    XsltListViewWebPart part2 = null;
+                    XsltListViewWebPart viewPart = null;
 
                     var cdata = (XCData)wpElement.Nodes().Where(n => n is XCData).FirstOrDefault();
                     if (cdata != null)
                     {
                         // The cast throws if the CDATA holds any other kind of web part.
-                        part2 = (XsltListViewWebPart)ImportWebPart(manager, cdata.Value);
+                        viewPart = (XsltListViewWebPart)ImportWebPart(manager, cdata.Value);
                     }
                     else
                     {
-                        part2 = new XsltListViewWebPart();
+                        viewPart = new XsltListViewWebPart();
                     }
 
                     var list = wpElement.GetAttributeValueOrNull("List");
@@ -490,12 +490,12 @@ namespace RentaDex.SharePoint.WPEditor.Helpers
                         {
                             var web = file.ParentFolder.ParentWeb;
                             var spList = web.GetList(web.ServerRelativeUrl.TrimEnd(new[] { '/' }) + "/" + list);
-                            part2.ListName = spList.ID.ToString("B").ToUpper();
-                            part2.XmlDefinition = spList.GetUncustomizedViewByBaseViewId(baseViewIdValue).HtmlSchemaXml;
+                            viewPart.ListName = spList.ID.ToString("B").ToUpper();
+                            viewPart.XmlDefinition = spList.GetUncustomizedViewByBaseViewId(baseViewIdValue).HtmlSchemaXml;
                             // The old view id is cleared so it cannot point at a view belonging to
                             // another list.
-                            if (!string.IsNullOrEmpty(part2.ViewGuid)) part2.ViewGuid = string.Empty;
-                            part = part2;
+                            if (!string.IsNullOrEmpty(viewPart.ViewGuid)) viewPart.ViewGuid = string.Empty;
+                            part = viewPart;
                         }
                         catch { }
                     }
@@ -657,13 +657,13 @@ namespace RentaDex.SharePoint.WPEditor.Helpers
 
         private SPList GetListForLibraryFolder(SPFolder folder)
         {
-            var gid = folder.ContainingDocumentLibrary;
-            if (gid.Equals(Guid.Empty))
+            var libraryId = folder.ContainingDocumentLibrary;
+            if (libraryId.Equals(Guid.Empty))
             {
                 return null;
             }
 
-            var list = folder.ParentWeb.Lists[gid];
+            var list = folder.ParentWeb.Lists[libraryId];
             // The library root itself counts as a library folder.
             if (String.Compare(list.RootFolder.ServerRelativeUrl, folder.ServerRelativeUrl, true) == 0)
             {
@@ -688,11 +688,11 @@ namespace RentaDex.SharePoint.WPEditor.Helpers
 
         private ListContext GetListContext(SPList list)
         {
-            if (!_listContetxtMap.ContainsKey(list.ID))
+            if (!_listContextMap.ContainsKey(list.ID))
             {
-                _listContetxtMap[list.ID] = new ListContext(list);
+                _listContextMap[list.ID] = new ListContext(list);
             }
-            return _listContetxtMap[list.ID];
+            return _listContextMap[list.ID];
         }
 
 
@@ -743,65 +743,65 @@ namespace RentaDex.SharePoint.WPEditor.Helpers
             var host = uri.GetComponents(UriComponents.HostAndPort, UriFormat.Unescaped);
             var schemeHost = uri.GetComponents(UriComponents.SchemeAndServer, UriFormat.Unescaped);
 
-            Uri u2 = null;
-            var s = url;
+            Uri absoluteUri = null;
+            var path = url;
 
-            string host2 = null;
-            if (Uri.TryCreate(s, UriKind.Absolute, out u2))
+            string urlHost = null;
+            if (Uri.TryCreate(path, UriKind.Absolute, out absoluteUri))
             {
-                host2 = u2.GetComponents(UriComponents.HostAndPort, UriFormat.Unescaped);
+                urlHost = absoluteUri.GetComponents(UriComponents.HostAndPort, UriFormat.Unescaped);
                 // Absolute URLs on another host are returned unchanged; only the path and query
                 // are used for this host.
-                if (string.Compare(host2, host, true) != 0)
+                if (string.Compare(urlHost, host, true) != 0)
                 {
                     return url;
                 }
-                s = u2.PathAndQuery;
+                path = absoluteUri.PathAndQuery;
             }
 
-            s = s.TrimEnd('/');
+            path = path.TrimEnd('/');
 
-            if (string.Compare(s, siteUrl, true) == 0)
+            if (string.Compare(path, siteUrl, true) == 0)
             {
                 return "~SiteCollection/";
             }
 
-            if (string.Compare(s, webUrl, true) == 0)
+            if (string.Compare(path, webUrl, true) == 0)
             {
                 return "~Site/";
             }
 
-            string wt = null;
-            string rp = null;
+            string token = null;
+            string relativePath = null;
 
             // A prefix test alone would also match "/sites/ab" against "/sites/a", so the owning
             // web is looked up to confirm it.
-            if (s.StartsWith(webUrl, StringComparison.OrdinalIgnoreCase)
-               || s.StartsWith(siteUrl, StringComparison.OrdinalIgnoreCase))
+            if (path.StartsWith(webUrl, StringComparison.OrdinalIgnoreCase)
+               || path.StartsWith(siteUrl, StringComparison.OrdinalIgnoreCase))
             {
-                var pathinfo = GetPathSiteInfo(schemeHost, s);
+                var pathinfo = GetPathSiteInfo(schemeHost, path);
                 if (web.ID == pathinfo.WebID)
                 {
-                    wt = web.IsRootWeb ? "~SiteCollection/" : "~Site/";
+                    token = web.IsRootWeb ? "~SiteCollection/" : "~Site/";
                     // When this web is the root web, webUrl equals siteUrl, so either token names
                     // the same place, e.g. "/sites/a/Pages/x.aspx" becomes
                     // "~SiteCollection/Pages/x.aspx".
-                    rp = s.Substring(webUrl.Length);
+                    relativePath = path.Substring(webUrl.Length);
                 }
                 else if (web.Site.ID == pathinfo.SiteID)
                 {
-                    wt = "~SiteCollection/";
-                    rp = s.Substring(siteUrl.Length);
+                    token = "~SiteCollection/";
+                    relativePath = path.Substring(siteUrl.Length);
                 }
             }
 
-            if (wt != null)
+            if (token != null)
             {   
-                return wt + rp.TrimStart('/');
+                return token + relativePath.TrimStart('/');
             }
 
             // Paths that cannot be tokenized stay server-relative with exactly one leading slash.
-            return "/" + s.TrimStart('/');
+            return "/" + path.TrimStart('/');
         }
 
         private PathSiteInfo GetPathSiteInfo(string host, string path)
@@ -828,7 +828,7 @@ namespace RentaDex.SharePoint.WPEditor.Helpers
                 return _pathSiteInfoMap[truncatedPath];
             }
 
-            var info = default(PathSiteInfo);
+            PathSiteInfo info = null;
             
             var url = host.TrimEnd('/') + "/" + truncatedPath.TrimStart('/');
             try
