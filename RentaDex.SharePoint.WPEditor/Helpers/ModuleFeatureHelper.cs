@@ -154,7 +154,7 @@ namespace RentaDex.SharePoint.WPEditor.Helpers
             var moduleDoc = System.Xml.Linq.XDocument.Parse(
                 ResolveSiteAndResourceTokens(file.ParentFolder.ParentWeb, moduleFilePath));
 
-            var urls = moduleDoc.Root.Elements()
+            return moduleDoc.Root.Elements()
                 .Where(modEl => modEl.Name.LocalName == "Module")
                 .SelectMany(
                     modEl => modEl.Elements().Where(fileEl => fileEl.Name.LocalName == "File"),
@@ -162,8 +162,6 @@ namespace RentaDex.SharePoint.WPEditor.Helpers
                 .Distinct()
                 .OrderBy(s => s)
                 .ToArray();
-
-            return urls;
         }
 
         private void GenerateFeature(string folderUrl, params XElement[] fileElements)
@@ -205,11 +203,9 @@ namespace RentaDex.SharePoint.WPEditor.Helpers
             // The empty Description in the template is left as it is.
             doc.Root.SetAttributeValue("Id", _settings.FeatureID.ToString());
 
-            string xml =
+            return
 @"<?xml version=""1.0"" encoding=""utf-8""?>
 " + doc.ToString();
-
-            return xml;
         }
 
         private string GenerateElementsFile(string folderUrl, params XElement[] fileElements)
@@ -226,12 +222,11 @@ namespace RentaDex.SharePoint.WPEditor.Helpers
 
         private XElement GetModuleElement(string folderUrl)
         {
-            XElement module = new XElement(
+            return new XElement(
                     "Module",
                     new XAttribute("Url", folderUrl),
                     new XAttribute("Name", "wp" + Guid.NewGuid().ToString().Replace("-", "").ToUpper())
             );
-            return module;
         }
 
         private XElement GetFileElement(SPFile file, SPList library)
@@ -305,12 +300,10 @@ namespace RentaDex.SharePoint.WPEditor.Helpers
 
         private XElement GetPropertyNode(string propertyName, string propertyValue)
         {
-            var n = new XElement(
+            return new XElement(
                 "Property",
                 new XAttribute("Name", propertyName),
                 new XAttribute("Value", propertyValue ?? ""));
-
-            return n;
         }
 
         private List<XElement> GetWebPartElements(SPFile file)
@@ -526,9 +519,7 @@ namespace RentaDex.SharePoint.WPEditor.Helpers
                 string err;
                 // On failure the error text is dropped and the caller gets whatever the manager
                 // returns.
-                var part = manager.ImportWebPart(txtReader, out err);
-
-                return part;
+                return manager.ImportWebPart(txtReader, out err);
             }
         }
 
@@ -651,8 +642,7 @@ namespace RentaDex.SharePoint.WPEditor.Helpers
                 fileElement.GetAttributeValueOrNull("Url")
             };
 
-            var url = string.Join("/", urlParts.Where(u => !string.IsNullOrEmpty(u)).Select(u => u.Trim(new[] { '/' })).ToArray());
-            return url;
+            return string.Join("/", urlParts.Where(u => !string.IsNullOrEmpty(u)).Select(u => u.Trim(new[] { '/' })).ToArray());
         }
 
         private SPList GetListForLibraryFolder(SPFolder folder)

@@ -17,13 +17,11 @@ namespace RentaDex.SharePoint.WPEditor.Providers
 
             if (isFolder)
             {
-                SPFolder spFolder = Web.GetFolder(absolutePath);
-                PrimaryObject = spFolder;
+                PrimaryObject = Web.GetFolder(absolutePath);
             }
             else
             {
-                SPFile spFile = Web.GetFile(absolutePath);
-                PrimaryObject = spFile;
+                PrimaryObject = Web.GetFile(absolutePath);
             }
         }
     }

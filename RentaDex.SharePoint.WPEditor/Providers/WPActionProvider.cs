@@ -485,9 +485,7 @@ namespace RentaDex.SharePoint.WPEditor.Providers
             // "//_catalogs/wp".
             var wpList = rootWeb.GetList(rootWeb.ServerRelativeUrl.TrimEnd(new char[] { '/' }) + "/_catalogs/wp");
             SPListItemCollection wpItems = wpList.GetItems(queryDefs);
-            var wpFiles = wpItems.Cast<SPListItem>().Select(it => new WPAddData() { Title = it.Title, Url = it.Url }).OrderBy(wp => wp.Title).ToList();
-
-            return wpFiles;
+            return wpItems.Cast<SPListItem>().Select(it => new WPAddData() { Title = it.Title, Url = it.Url }).OrderBy(wp => wp.Title).ToList();
         }
 
 
