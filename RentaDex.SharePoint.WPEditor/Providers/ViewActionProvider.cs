@@ -37,7 +37,7 @@ namespace RentaDex.SharePoint.WPEditor.Providers
         /// </summary>
         public ActionResult UpdateView(HierarchyNode node, ObjectWrapper wrapper, string method)
         {
-            SPView view = (SPView)(object)wrapper.PrimaryObject;
+            SPView view = (SPView)wrapper.PrimaryObject;
 
             view.Update();
 

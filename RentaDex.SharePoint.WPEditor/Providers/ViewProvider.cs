@@ -32,7 +32,7 @@ namespace RentaDex.SharePoint.WPEditor.Providers {
     }
     public ObjectWrapper GetObjectWrapperFromNode(HierarchyNode node) {
       // Expects exactly the three '|' parts written by GetNodeData: site url, list id, view id.
-      string[] key = ((RentaDex.Core.HierarchyProvider.BaseHierarchyNode)node).Key.Split('|');
+      string[] key = node.Key.Split('|');
 
       return new ViewWrapper(key[0], new Guid(key[1]), new Guid(key[2]));
     }

@@ -15,8 +15,8 @@ namespace RentaDex.SharePoint.WPEditor.Providers
         /// SecondaryObjects holds the manager at index 0 and the file at index 1; keep this order
         /// in step with the constructor.
         /// </summary>
-        public SPLimitedWebPartManager LimitedWPManager { get { return (SPLimitedWebPartManager)((object[])SecondaryObjects)[0]; } }
-        public SPFile File { get { return (SPFile)((object[])SecondaryObjects)[1]; } }
+        public SPLimitedWebPartManager LimitedWPManager { get { return (SPLimitedWebPartManager)SecondaryObjects[0]; } }
+        public SPFile File { get { return (SPFile)SecondaryObjects[1]; } }
 
         public WPObjectWrapper(string url, string wpID)
             : base(url, false)
