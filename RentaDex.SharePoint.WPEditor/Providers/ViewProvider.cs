@@ -9,7 +9,7 @@ using RentaDex.Core.HierarchyProvider;
 
 namespace RentaDex.SharePoint.WPEditor.Providers {
   public class ViewWrapper : RentaDex.SharePoint.Providers.WebObjectWrapper {
-    public SPView WebPart {
+    public SPView View {
       get {
         return (SPView)PrimaryObject;
       }
@@ -62,8 +62,8 @@ namespace RentaDex.SharePoint.WPEditor.Providers {
         // Either id stays empty when the web part is neither list view type, so no child is added
         // and an empty array is returned.
         if (listId != Guid.Empty && viewId != Guid.Empty) {
-          SPList list2 = web.Lists[listId];
-          SPView view = list2.Views[viewId];
+          SPList viewList = web.Lists[listId];
+          SPView view = viewList.Views[viewId];
 
           list.Add(GetNodeData(view));
         }

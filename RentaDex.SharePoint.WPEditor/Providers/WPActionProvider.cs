@@ -107,7 +107,7 @@ namespace RentaDex.SharePoint.WPEditor.Providers
                                 break;
                         }
                     },
-                    PropertyChangedMethod = (snd2, pcargs) => 
+                    PropertyChangedMethod = (snd, pcargs) => 
                     {
                         if (pcargs.PropertyName == "elementsPath")
                         {
@@ -770,7 +770,7 @@ namespace RentaDex.SharePoint.WPEditor.Providers
             // change is made on the part object and is not saved to the page.
             part.ExportMode = WebPartExportMode.All;
 
-            string wpPart = ExportWP(manager, part);
+            string wpDefinition = ExportWP(manager, part);
 
             string fileName = part.Title;
             // Parts without a title are saved as "noname" plus the extension.
@@ -779,7 +779,7 @@ namespace RentaDex.SharePoint.WPEditor.Providers
             // A definition that contains the v3 web part namespace is saved as .webpart, and any
             // other as .dwp. The test is "> 0" because the XML text begins with '<', so the
             // namespace can never sit at position 0.
-            if (wpPart.IndexOf("http://schemas.microsoft.com/webpart/v3", StringComparison.OrdinalIgnoreCase) > 0)
+            if (wpDefinition.IndexOf("http://schemas.microsoft.com/webpart/v3", StringComparison.OrdinalIgnoreCase) > 0)
                 fileName += ".webpart";
             else
                 fileName += ".dwp";
@@ -799,7 +799,7 @@ namespace RentaDex.SharePoint.WPEditor.Providers
                 fileName = GetUniqueFileName(fileName);
             }
 
-            File.WriteAllText(fileName, wpPart);
+            File.WriteAllText(fileName, wpDefinition);
         }
 
         private static string GetUniqueFileName(string path)
