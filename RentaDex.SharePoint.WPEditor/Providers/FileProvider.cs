@@ -24,13 +24,13 @@ namespace RentaDex.SharePoint.WPEditor.Providers
             // decides which wrapper to build.
             if (node.Type == "Folder")
             {
-            return new FileObjectWrapper(RentaDex.SharePoint.Providers.Helper.GetFirstSepPart(node.Key),
-                                         true);
+                return new FileObjectWrapper(RentaDex.SharePoint.Providers.Helper.GetFirstSepPart(node.Key),
+                                             true);
             }
             else
             {
-            return new FileObjectWrapper(RentaDex.SharePoint.Providers.Helper.GetFirstSepPart(node.Key),
-                                         false);
+                return new FileObjectWrapper(RentaDex.SharePoint.Providers.Helper.GetFirstSepPart(node.Key),
+                                             false);
             }
         }
 
@@ -75,7 +75,7 @@ namespace RentaDex.SharePoint.WPEditor.Providers
             }
 
             return list.OrderBy(nd => nd.Title).ToArray();
-                }
+        }
 
         private Core.HierarchyProvider.HierarchyNodeData GetNodeDataFromFolder(SPFolder folder)
         {
@@ -95,5 +95,5 @@ namespace RentaDex.SharePoint.WPEditor.Providers
                 ImageResource = file.Level == SPFileLevel.Checkout ? "RentaDex.SharePoint.WPEditor.Resources.file_co.gif, " + Assembly.GetExecutingAssembly().FullName : null
             };
         }
-}
+    }
 }
