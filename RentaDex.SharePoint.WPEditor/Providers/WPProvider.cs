@@ -20,7 +20,7 @@ namespace RentaDex.SharePoint.WPEditor.Providers
         public void Initialize(Core.Forms.UIContext uiContext)
         {
             // Subscribed once per initialization; initializing twice would show the warning twice.
-            uiContext.TreeView.AfterSelect += new TreeViewEventHandler(TreeView_AfterSelect);
+            uiContext.TreeView.AfterSelect += TreeView_AfterSelect;
         }
 
         public Core.HierarchyProvider.ObjectWrapper GetObjectWrapperFromNode(Core.HierarchyProvider.HierarchyNode node)
