@@ -98,11 +98,10 @@ namespace RentaDex.SharePoint.Helpers
         public static string LocalizeString(this string s, string defaultResourceFile, uint language)
         {
             // Each token is resolved separately. Text outside the tokens is kept as is.
-            s = ResourceRE.Replace(s, m =>
+            return ResourceRE.Replace(s, m =>
             {
                 return SPUtility.GetLocalizedString(m.Value, defaultResourceFile, language);
             });
-            return s;
         }
 
         /// <summary>
@@ -145,7 +144,7 @@ namespace RentaDex.SharePoint.Helpers
         /// </summary>
         public static XElement CloneElementWOComments(XElement element)
         {
-            return new XElement(element.Name, element.Attributes(), element.Nodes().Select<XNode, XNode>(n =>
+            return new XElement(element.Name, element.Attributes(), element.Nodes().Select(n =>
             {
                 if (n is XComment)
                     return null;
@@ -176,7 +175,7 @@ namespace RentaDex.SharePoint.Helpers
             return new XElement(element.Name, element.Attributes()
                 .Where(a => !a.IsNamespaceDeclaration && a.Name != Xsi.schemaLocation && a.Name != Xsi.noNamespaceSchemaLocation)
                 .OrderBy(a => a.Name.NamespaceName)
-                .ThenBy(a => a.Name.LocalName), element.Nodes().Select<XNode, XNode>(n =>
+                .ThenBy(a => a.Name.LocalName), element.Nodes().Select(n =>
                 {
                     if (n is XComment)
                         return null;
