@@ -14,8 +14,8 @@ namespace RentaDex.SharePoint.Providers
 
         public static string GetLastSepPart(string key)
         {
-            string[] s = key.Split('|');
-            return s[s.Length - 1];
+            string[] parts = key.Split('|');
+            return parts[parts.Length - 1];
         }
     }
 }
