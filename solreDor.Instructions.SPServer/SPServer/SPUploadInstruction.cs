@@ -38,12 +38,12 @@ namespace solreDor.Instructions.SPServer
         private FixLinksHelper FLHelper = new FixLinksHelper();
 
         /// <summary>
-        /// Static, so the lock and the idle flag are shared by every instance in the process, not
+        /// Static, so the lock and the saving flag are shared by every instance in the process, not
         /// just by this instruction's workers.
         /// </summary>
         static Object thread_Locker = new Object();
 
-        static bool idle = false;
+        static bool saving = false;
 
         DateTime lastTime;
 
@@ -190,7 +190,7 @@ namespace solreDor.Instructions.SPServer
                 {
                     var sm = new SiteMigrator { SharePointUrl = job.Key, LocalOnly = LocalMigrationOnly };
                     sm.SetParent(NotifyGeneric);
-                    sm.OnNotifyCompleted += MigratePort;
+                    sm.OnNotifyCompleted += SaveProgress;
                     Migrators.Add(sm);
                     var worker = new BackgroundWorker { WorkerSupportsCancellation = true };
                     Threads.Add(worker);
@@ -336,7 +336,7 @@ namespace solreDor.Instructions.SPServer
         /// <summary>
         /// Process migration steps and save progress from time to time
         /// </summary>
-        void MigratePort(SiteMigrator sm, KeyValuePair<DownloadDocument, SPDestination> work)
+        void SaveProgress(SiteMigrator sm, KeyValuePair<DownloadDocument, SPDestination> work)
         {
             // Reload newer version based on source document envelope
             var envelope = SiteDocuments.FirstOrDefault(doc => doc.Destinations != null && doc.Destinations.FirstOrDefault(d => d == work.Value) != null);
@@ -347,21 +347,21 @@ namespace solreDor.Instructions.SPServer
             DateTime now = DateTime.Now;
             // A save is attempted only at second zero of a minute, when no other save is running
             // and more than 10 seconds have passed, so it runs at most about once a minute.
-            if (now.Second == 0 && !idle)
+            if (now.Second == 0 && !saving)
             {
                 TimeSpan d = DateTime.Now - lastTime;
                 if (d.TotalSeconds > 10)
                 {
                     try
                     {
-                        // The idle flag is checked again inside the lock because another worker
+                        // The saving flag is checked again inside the lock because another worker
                         // may have started and finished a save between the first check and taking
                         // the lock.
                         lock (thread_Locker)
                         {
-                            if (!idle)
+                            if (!saving)
                             {
-                                idle = true;
+                                saving = true;
 
                                 try
                                 {
@@ -374,7 +374,7 @@ namespace solreDor.Instructions.SPServer
                                     // This runs even when the save throws, so a failing save is
                                     // not retried until the next window.
                                     lastTime = DateTime.Now;
-                                    idle = false;
+                                    saving = false;
                                 }
                             }
                         }
@@ -413,8 +413,8 @@ namespace solreDor.Instructions.SPServer
         private void CreateConsumerThread(BackgroundWorker worker, object argument)
         {
             // Set up the event handlers.
-            worker.DoWork += new DoWorkEventHandler(bw_DoWork);
-            worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(w_RunWorkerCompleted);
+            worker.DoWork += bw_DoWork;
+            worker.RunWorkerCompleted += w_RunWorkerCompleted;
             worker.RunWorkerAsync(argument);
         }
         #endregion ThreadPool stuff
