@@ -25,7 +25,7 @@ namespace solreDor.Instructions.SPServer
             return new List<AbstractInstruction> { instruction };
         }
 
-        private string GetFolderPath(SPListItem item)
+        private string GetFileName(SPListItem item)
         {
             // Takes the text after the last '/' of the encoded absolute URL, decoded: the file
             // name, e.g. ".../Draft/a%20b.docx" gives "a b.docx".
@@ -38,7 +38,7 @@ namespace solreDor.Instructions.SPServer
         {
             foreach (SPListItem item in spList.Items)
             {
-                string newUrl = target + "/" + GetFolderPath(item);
+                string newUrl = target + "/" + GetFileName(item);
                 if (this.Action == ItemAction.Move)
                 {
                     // Overwrite is true, so a file of the same name at the target is replaced.
