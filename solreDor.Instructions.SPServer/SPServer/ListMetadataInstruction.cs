@@ -79,7 +79,7 @@ namespace solreDor.Instructions.SPServer
 
         private void AddMetadata(SPListItem item, XElement fields, SPList spList)
         {
-            SPWeb webFromUrl = spList.ParentWeb;
+            SPWeb parentWeb = spList.ParentWeb;
             // A new item has ID 0 until first saved; saving first gives it an ID so it can be
             // looked up again below.
             if (item.ID == 0)
@@ -115,11 +115,11 @@ namespace solreDor.Instructions.SPServer
                     SPFieldUserValueCollection values = new SPFieldUserValueCollection();
                     // User values are a semicolon-separated list, each turned into one
                     // SPFieldUserValue entry of the collection.
-                    string spString = attribute.Value.ToSPString();
+                    string userValues = attribute.Value.ToSPString();
                     char[] separator = new char[] { ';' };
-                    foreach (string userValue in spString.ToStringArray<string>(separator))
+                    foreach (string userValue in userValues.ToStringArray<string>(separator))
                     {
-                        values.Add(new SPFieldUserValue(webFromUrl, userValue));
+                        values.Add(new SPFieldUserValue(parentWeb, userValue));
                     }
                     item[mapRec.TargetField] = values;
                 }
@@ -185,15 +185,15 @@ namespace solreDor.Instructions.SPServer
 
         public override void Run()
         {
-            this.ListUrls.ForEach(delegate (string webUrl) {
-                using (SPSite theSite = new SPSite(webUrl))
+            this.ListUrls.ForEach(delegate (string listUrl) {
+                using (SPSite site = new SPSite(listUrl))
                 {
-                    using (SPWeb rootWeb = theSite.OpenWeb())
+                    using (SPWeb web = site.OpenWeb())
                     {
                         // Each URL points at a list or a folder in it; the owning list is found
                         // through the folder's ParentListId.
-                        SPFolder folder = rootWeb.GetFolder(webUrl);
-                        SPList spList = rootWeb.Lists[folder.ParentListId];
+                        SPFolder folder = web.GetFolder(listUrl);
+                        SPList spList = web.Lists[folder.ParentListId];
                         if ((this.Action == ListMetadataAction.Export) || (this.Action == ListMetadataAction.Discovery))
                         {
                             this.Export(this.SelectionQuery, this.Action, spList);
