@@ -72,7 +72,7 @@ namespace solreDor.Instructions.SPServer.Helpers
             // rather than throwing.
             if (!PageLayouts.ContainsKey(name))
             {
-                Log("PageHelper/101", new object[] {name, pubWeb.Url});
+                Log("PageHelper/101", name, pubWeb.Url);
                 return null;
             }
             return PageLayouts[name];
@@ -169,11 +169,11 @@ namespace solreDor.Instructions.SPServer.Helpers
 
                 SPWeb web = publishingWeb.Web;
 
-                string referringPageUrl = publishingWeb.PagesList.RootFolder.ServerRelativeUrl;
+                string pagesFolderUrl = publishingWeb.PagesList.RootFolder.ServerRelativeUrl;
 
                 // cleanedName already ends in FileExtension.ASPX; the page would be added to the
                 // Pages library, so that is where an existing one is looked for.
-                pageFile = web.GetFile(string.Format("{0}/{1}", referringPageUrl.TrimEnd('/'), cleanedName));
+                pageFile = web.GetFile(string.Format("{0}/{1}", pagesFolderUrl.TrimEnd('/'), cleanedName));
 
                 if (pageFile.Exists)
                 {
