@@ -72,7 +72,6 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
             if (page.ListItem.File.CheckOutStatus != SPFile.SPCheckOutStatus.None)
                 page.CheckIn("");
             page.CheckOut();
-            string currentPage = RemoveInvalidCharactersFromPageUrl(url);
 
             SetPageContent(page, html);
             CommitPageChanges(page);
