@@ -22,7 +22,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
         private QuickLinksHelper _QuickLinksHelper;
         public bool StopPending;
         private solreDor.Instructions.SPServer.Helpers.LinkFixer _LinkFixer;
-        private solreDor.Instructions.SPServer.Helpers.PageHelper _PageHelper2;
+        private solreDor.Instructions.SPServer.Helpers.PageHelper _UnloggedPageHelper;
 
         // ------------------------------------ Functions ------------------------------------
         public FixLinksHelper()
@@ -31,10 +31,10 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
             _QuickLinksHelper = new Installer.Spider.QuickLinksHelper();
             StopPending = false;
             _LinkFixer = new solreDor.Instructions.SPServer.Helpers.LinkFixer();
-            _PageHelper2 = new solreDor.Instructions.SPServer.Helpers.PageHelper();
+            _UnloggedPageHelper = new solreDor.Instructions.SPServer.Helpers.PageHelper();
 
-            // These helpers pass their log messages up to this class. _PageHelper2 is not hooked
-            // up here, so its messages do not reach this log.
+            // These helpers pass their log messages up to this class. _UnloggedPageHelper is not
+            // hooked up here, so its messages do not reach this log.
             _QuickLinksHelper.SetParent(new solreDor.Instructions.DTO.BubbleUpLogEvent(this.NotifyGeneric));
             _PageHelper.SetParent(new solreDor.Instructions.DTO.BubbleUpLogEvent(this.NotifyGeneric));
             _LinkFixer.SetParent(new solreDor.Instructions.DTO.BubbleUpLogEvent(this.NotifyGeneric));
@@ -179,7 +179,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
             this.Log("Fixing Links on page {0}", page.ListItem.File.ServerRelativeUrl);
 
             // Get the HTML of the page
-            string contentHtml = _PageHelper2.GetPageContent(page);
+            string contentHtml = _UnloggedPageHelper.GetPageContent(page);
             string FullUrl = string.Empty;
             try
             {
@@ -204,11 +204,11 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
             // Fix all links on the page
             contentHtml = this._LinkFixer.UpgradeUrls(FullUrl, contentHtml, docs);
             // Set item's original content html
-            this._PageHelper2.SetPageContent(page, contentHtml);
+            this._UnloggedPageHelper.SetPageContent(page, contentHtml);
             // set the keywords
             page.SetMetaKeywordsNoRepair();
             // Update with user keywords
-            this._PageHelper2.SafeUpdate(page);
+            this._UnloggedPageHelper.SafeUpdate(page);
         }
 
         public void FixLinks(Dictionary<string, string> docs, SPFile page)
@@ -218,7 +218,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
             this.Log("Fixing Links on page {0}", page.ServerRelativeUrl);
 
             // Get the HTML of the page
-            string contentHtml = _PageHelper2.GetPageContent(item);
+            string contentHtml = _UnloggedPageHelper.GetPageContent(item);
             this.Log("Url lengh: {0}", contentHtml.Length);
             
             // An empty base address is passed, so only links that can be resolved without a page
@@ -226,7 +226,7 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
             string url = string.Empty;
             contentHtml = this._LinkFixer.UpgradeUrls(url, contentHtml, docs);
             // Set item's original content html
-            this._PageHelper2.SetPageContent(item, contentHtml);
+            this._UnloggedPageHelper.SetPageContent(item, contentHtml);
         }
 
         public void FixLinks(SPFile file, List<solreDor.Instructions.BO.DocEnvelope> documents)
@@ -243,18 +243,18 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
         internal void FixPageLinks(PublishingPage page, string oldUrl, string newUrl)
         {
             this.Log("Fixing links on page {0}", page.ListItem.File.ServerRelativeUrl);
-            string contentHtml = _PageHelper2.GetPageContent(page);
+            string contentHtml = _UnloggedPageHelper.GetPageContent(page);
             // The match is ordinal and case-sensitive. Every occurrence is replaced, and the page
             // is saved only when at least one was found.
             if (contentHtml.Contains(oldUrl))
             {
                 this.Log("Replacing link {0}", oldUrl);
                 contentHtml = contentHtml.Replace(oldUrl, newUrl);
-                this._PageHelper2.SetPageContent(page, contentHtml);
+                this._UnloggedPageHelper.SetPageContent(page, contentHtml);
                 // Keywords are set before SafeUpdate so that they are saved in the same update as
                 // the new HTML.
                 page.SetMetaKeywordsNoRepair();
-                this._PageHelper2.SafeUpdate(page);
+                this._UnloggedPageHelper.SafeUpdate(page);
             }
         }
 
