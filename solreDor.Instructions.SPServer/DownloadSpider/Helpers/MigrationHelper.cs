@@ -222,11 +222,11 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
                 pageContent = SetAbsoluteLinks(page);
             }
 
-            var valTabFieldValueTo = meta.FirstOrDefault(x => x.Key.CaseInsensitiveEquals("ValueTabFieldValues"));
+            var tabFieldValuesEntry = meta.FirstOrDefault(x => x.Key.CaseInsensitiveEquals("ValueTabFieldValues"));
             var tabFieldValues = new List<String>();
-            if (valTabFieldValueTo != null)
+            if (tabFieldValuesEntry != null)
             {
-                var tabFieldValue = valTabFieldValueTo.Value;
+                var tabFieldValue = tabFieldValuesEntry.Value;
                 // Tab values are separated by "#", so "A#B#C" gives three values; with no entry an
                 // empty list is passed.
                 tabFieldValues = tabFieldValue.Split(new[] { '#' }).ToList();
