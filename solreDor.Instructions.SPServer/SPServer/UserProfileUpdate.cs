@@ -99,13 +99,13 @@ namespace solreDor.Instructions.SPServer
                            
                             if (value != null && propertyvalue.Values.Count() > 0) ////is not empty
                             {
-                                var a = propertyvalue.Values.First();//// should have only one value
+                                var newValue = propertyvalue.Values.First();//// should have only one value
                               
                                 // Values longer than MaxCharacters are cut to that length, e.g. a
                                 // 300-character text with MaxCharacters 256 keeps its first 256
                                 // characters.
-                                if (a.Count () > property.CoreProperty.MaxCharacters) a = a.Left(property.CoreProperty.MaxCharacters);//// no more than the mac char of the property
-                                value.Add(a); //// add it
+                                if (newValue.Count () > property.CoreProperty.MaxCharacters) newValue = newValue.Left(property.CoreProperty.MaxCharacters);//// no more than the mac char of the property
+                                value.Add(newValue); //// add it
                             }
                             break;
                         // Clearing happens before the empty check, so replace with no values
@@ -114,30 +114,30 @@ namespace solreDor.Instructions.SPServer
                             value.Clear(); //// remove everything
                            
                             if (propertyvalue.Values.Count() == 0) break; ////if no values break
-                            var myval = propertyvalue.Values.First(); ////there is only one
-                            if (myval.Count() > property.CoreProperty.MaxCharacters) myval = myval.Left(property.CoreProperty.MaxCharacters);//// preserve the maz char length
-                            value.Add(myval);
+                            var replacement = propertyvalue.Values.First(); ////there is only one
+                            if (replacement.Count() > property.CoreProperty.MaxCharacters) replacement = replacement.Left(property.CoreProperty.MaxCharacters);//// preserve the maz char length
+                            value.Add(replacement);
                             break;
                         // Update keeps every existing value except one equal to the incoming
                         // value, then appends the incoming value. For existing "A;B;C" and input
                         // "B" the result is "A;C;B": no duplicate, and the moved value goes to the
                         // end.
                         case UserProfilePropertySetType.update:
-                           var aval = value.ValueCollection();
+                           var existingValues = value.ValueCollection();
                             // The comparison uses the untrimmed input while the added value is
                             // trimmed, so an over-long input that already exists in trimmed form
                             // is added a second time.
-                            var newval = aval.Where(x => x != propertyvalue.Values.FirstOrDefault()).ToList(); //// eliminate existing value=
+                            var newValues = existingValues.Where(x => x != propertyvalue.Values.FirstOrDefault()).ToList(); //// eliminate existing value=
                             value.Clear(); //// remove everything
                             if (propertyvalue.Values.Count() > 0)//// that those values are not empty
                             {
-                                var aa = propertyvalue.Values.First();////there is only one
-                                if (aa.Count() > property.CoreProperty.MaxCharacters) aa = aa.Left(property.CoreProperty.MaxCharacters);////preserve the maz char length
-                                newval.Add(aa);//// add the new value 
+                                var newValue = propertyvalue.Values.First();////there is only one
+                                if (newValue.Count() > property.CoreProperty.MaxCharacters) newValue = newValue.Left(property.CoreProperty.MaxCharacters);////preserve the maz char length
+                                newValues.Add(newValue);//// add the new value 
                                
                             }
 
-                            foreach (var s in newval) //// and recreate all values
+                            foreach (var s in newValues) //// and recreate all values
                             {
                                 value.Add(s);
                             }
@@ -186,9 +186,9 @@ namespace solreDor.Instructions.SPServer
 
                             if (value != null && propertyvalue.Values.Count() > 0)//// is not empty
                             {
-                                var a=propertyvalue.Values.First();
-                                if (a.Count () >property.CoreProperty.MaxCharacters) a = a.Left(property.CoreProperty.MaxCharacters);//// keep the maximum len of the property
-                                value.Value=a;
+                                var newValue=propertyvalue.Values.First();
+                                if (newValue.Count () >property.CoreProperty.MaxCharacters) newValue = newValue.Left(property.CoreProperty.MaxCharacters);//// keep the maximum len of the property
+                                value.Value=newValue;
                             }
                             break;
                         case UserProfilePropertySetType.replace:
@@ -197,11 +197,11 @@ namespace solreDor.Instructions.SPServer
                                 value.Value=string.Empty;////remove the value
                                 if (propertyvalue.Values.Count() > 0)//// if there is a value
                                 {
-                                    var a = propertyvalue.Values.First();
+                                    var newValue = propertyvalue.Values.First();
                                    
-                                    if (a.Count() > property.CoreProperty.MaxCharacters) a = a.Left(property.CoreProperty.MaxCharacters);//// keep the maximum len of thr property
+                                    if (newValue.Count() > property.CoreProperty.MaxCharacters) newValue = newValue.Left(property.CoreProperty.MaxCharacters);//// keep the maximum len of thr property
                                    
-                                    value.Value = a;
+                                    value.Value = newValue;
                                 }
                            
                            break;
@@ -210,9 +210,9 @@ namespace solreDor.Instructions.SPServer
                             value.Value=string.Empty;////wipe the value
                             if (propertyvalue.Values.Count() > 0) //// if some valaues exist
                             {
-                                var a = propertyvalue.Values.First();
-                               if (a.Count() > property.CoreProperty.MaxCharacters) a = a.Left(property.CoreProperty.MaxCharacters);/// preserve the maximum len of the property
-                                value.Value = a; ////give it its value
+                                var newValue = propertyvalue.Values.First();
+                               if (newValue.Count() > property.CoreProperty.MaxCharacters) newValue = newValue.Left(property.CoreProperty.MaxCharacters);/// preserve the maximum len of the property
+                                value.Value = newValue; ////give it its value
                             }
                             
                             break;
@@ -262,33 +262,33 @@ namespace solreDor.Instructions.SPServer
                             if (value != null && propertyvalue.Values.Count() > 0)//// if value not empty
                             {
 
-                                var a = propertyvalue.Values.First().Replace("T", " ");
-                                if (a.Count() > property.CoreProperty.MaxCharacters) a = a.Left(property.CoreProperty.MaxCharacters);////preserve the maximum len
-                                value.Add(a);////add
+                                var newValue = propertyvalue.Values.First().Replace("T", " ");
+                                if (newValue.Count() > property.CoreProperty.MaxCharacters) newValue = newValue.Left(property.CoreProperty.MaxCharacters);////preserve the maximum len
+                                value.Add(newValue);////add
                             }
                             break;
                         case UserProfilePropertySetType.replace:
                             value.Clear(); //// remove everything
                             if (propertyvalue.Values.Count() == 0) break;////if no values break
-                            var myval = propertyvalue.Values.First().Replace("T", " ");////not if no value, wnat to keep, but otherwise open for enh
-                            if (myval.Count() > property.CoreProperty.MaxCharacters) myval = myval.Left(property.CoreProperty.MaxCharacters);
-                            value.Add(myval);
+                            var replacement = propertyvalue.Values.First().Replace("T", " ");////not if no value, wnat to keep, but otherwise open for enh
+                            if (replacement.Count() > property.CoreProperty.MaxCharacters) replacement = replacement.Left(property.CoreProperty.MaxCharacters);
+                            value.Add(replacement);
                             break;
                         case UserProfilePropertySetType.update:
-                            var aval = value.ValueCollection();
+                            var existingValues = value.ValueCollection();
                             // The existing values are compared with the raw input, which still
                             // contains any "T", while the added value has it as a space.
-                            var newval = aval.Where(x => x != propertyvalue.Values.FirstOrDefault()).ToList(); //// eliminate existing value=
+                            var newValues = existingValues.Where(x => x != propertyvalue.Values.FirstOrDefault()).ToList(); //// eliminate existing value=
                             value.Clear(); //// remove everything
                             if (propertyvalue.Values.Count() > 0)//// that those values are not empty
                             {
-                                var aa = propertyvalue.Values.First().Replace("T", " ");////there is only one
-                                if (aa.Count() > property.CoreProperty.MaxCharacters) aa = aa.Left(property.CoreProperty.MaxCharacters);//// preserve the maz char length
-                                newval.Add(aa);//// add the new value 
+                                var newValue = propertyvalue.Values.First().Replace("T", " ");////there is only one
+                                if (newValue.Count() > property.CoreProperty.MaxCharacters) newValue = newValue.Left(property.CoreProperty.MaxCharacters);//// preserve the maz char length
+                                newValues.Add(newValue);//// add the new value 
                             
                             }
 
-                            foreach (var s in newval) //// and recreate all values
+                            foreach (var s in newValues) //// and recreate all values
                             {
                                 value.Add(s);
                             }
@@ -333,9 +333,9 @@ namespace solreDor.Instructions.SPServer
 
                             if (value != null && propertyvalue.Values.Count() > 0)//// is not empty
                             {
-                                var a = propertyvalue.Values.First().Replace("T", " ");
-                                if (a.Count() > property.CoreProperty.MaxCharacters) a = a.Left(property.CoreProperty.MaxCharacters);//// keep the maximum len of the property
-                                value.Value = DateUtils.ParseDate(a);
+                                var newValue = propertyvalue.Values.First().Replace("T", " ");
+                                if (newValue.Count() > property.CoreProperty.MaxCharacters) newValue = newValue.Left(property.CoreProperty.MaxCharacters);//// keep the maximum len of the property
+                                value.Value = DateUtils.ParseDate(newValue);
                             }
                             break;
                         case UserProfilePropertySetType.replace:
@@ -344,9 +344,9 @@ namespace solreDor.Instructions.SPServer
                             value.Value = string.Empty;//// remove value
                             if (propertyvalue.Values.Count() > 0)//// if there are value
                             {
-                                var a = propertyvalue.Values.First().Replace("T", " ");
-                                if (a.Count() > property.CoreProperty.MaxCharacters) a = a.Left(property.CoreProperty.MaxCharacters);//// keep the maximum len of thr property
-                                value.Value = DateUtils.ParseDate(a); ////update
+                                var newValue = propertyvalue.Values.First().Replace("T", " ");
+                                if (newValue.Count() > property.CoreProperty.MaxCharacters) newValue = newValue.Left(property.CoreProperty.MaxCharacters);//// keep the maximum len of thr property
+                                value.Value = DateUtils.ParseDate(newValue); ////update
                                 
                             }
 
@@ -356,9 +356,9 @@ namespace solreDor.Instructions.SPServer
                             value.Value = string.Empty; 
                             if (propertyvalue.Values.Count() > 0)
                             {
-                                var a = propertyvalue.Values.First().Replace("T", " ");
-                                if (a.Count() > property.CoreProperty.MaxCharacters) a = a.Left(property.CoreProperty.MaxCharacters);/// preserve the maximum len of the property
-                                value.Value = DateUtils.ParseDate(a);
+                                var newValue = propertyvalue.Values.First().Replace("T", " ");
+                                if (newValue.Count() > property.CoreProperty.MaxCharacters) newValue = newValue.Left(property.CoreProperty.MaxCharacters);/// preserve the maximum len of the property
+                                value.Value = DateUtils.ParseDate(newValue);
                             }
                            
                             break;
@@ -410,38 +410,38 @@ namespace solreDor.Instructions.SPServer
                                 if (propertyvalue.Values.Count () > 0)//// if not empty
                                 { 
                                     
-                                    var a = propertyvalue.Values.First();
+                                    var newValue = propertyvalue.Values.First();
 
-                                    if (a.Count() > property.CoreProperty.MaxCharacters) a = a.Left(property.CoreProperty.MaxCharacters);//// preserve the maximum len of the property
+                                    if (newValue.Count() > property.CoreProperty.MaxCharacters) newValue = newValue.Left(property.CoreProperty.MaxCharacters);//// preserve the maximum len of the property
 
-                                    value.Add(a.TryToIntAuto());//// and add it, tirytoint to produce an empty int if it does not parse
+                                    value.Add(newValue.TryToIntAuto());//// and add it, tirytoint to produce an empty int if it does not parse
                                 }
                             }
                             break;
                         case UserProfilePropertySetType.replace:
                             value.Clear(); //// remove all values
                             if (propertyvalue.Values.Count() == 0) break; //// if no values break
-                            var myval = propertyvalue.Values.First();
+                            var replacement = propertyvalue.Values.First();
 
-                            if (myval.Count() > property.CoreProperty.MaxCharacters) myval = myval.Left(property.CoreProperty.MaxCharacters);//// preserve the maximum len of the property
+                            if (replacement.Count() > property.CoreProperty.MaxCharacters) replacement = replacement.Left(property.CoreProperty.MaxCharacters);//// preserve the maximum len of the property
 
-                            value.Add(myval.TryToIntAuto());////add
+                            value.Add(replacement.TryToIntAuto());////add
                             break;
                         case UserProfilePropertySetType.update:
-                            var aval = value.ValueCollection();
+                            var existingValues = value.ValueCollection();
                             // Existing values are compared with the raw input string, and every
                             // kept value is converted again with TryToIntAuto when it is added
                             // back.
-                            var newval = aval.Where(x => x != propertyvalue.Values.FirstOrDefault()).ToList(); //// eliminate existing value=
+                            var newValues = existingValues.Where(x => x != propertyvalue.Values.FirstOrDefault()).ToList(); //// eliminate existing value=
                             value.Clear(); //// remove everything
                             if (propertyvalue.Values.Count() > 0)//// that those values are not empty
                             {
-                                var aa = propertyvalue.Values.First();////there is only one
-                                if (aa.Count() > property.CoreProperty.MaxCharacters) aa = aa.Left(property.CoreProperty.MaxCharacters);//// preserve the maz char length
-                                newval.Add(aa.TryToIntAuto().ToString());//// add the new value 
+                                var newValue = propertyvalue.Values.First();////there is only one
+                                if (newValue.Count() > property.CoreProperty.MaxCharacters) newValue = newValue.Left(property.CoreProperty.MaxCharacters);//// preserve the maz char length
+                                newValues.Add(newValue.TryToIntAuto().ToString());//// add the new value 
                             }
 
-                            foreach (var s in newval) //// and recreate all values
+                            foreach (var s in newValues) //// and recreate all values
                             {
                                 value.Add(s.TryToIntAuto());
                             }
@@ -492,9 +492,9 @@ namespace solreDor.Instructions.SPServer
                                 if (propertyvalue.Values.Count()>0) //// if not empty
                                 { 
                                 
-                                    var a = propertyvalue.Values.First();
-                                    if (a.Count() > property.CoreProperty.MaxCharacters) a = a.Left(property.CoreProperty.MaxCharacters);//// keep the maximum len of the property
-                                    value.Value = a.TryToIntAuto();
+                                    var newValue = propertyvalue.Values.First();
+                                    if (newValue.Count() > property.CoreProperty.MaxCharacters) newValue = newValue.Left(property.CoreProperty.MaxCharacters);//// keep the maximum len of the property
+                                    value.Value = newValue.TryToIntAuto();
                                 }
                             }
                             break;
@@ -502,11 +502,11 @@ namespace solreDor.Instructions.SPServer
                             value.Value = string.Empty;
                             if (propertyvalue.Values.Count() > 0)
                             {   
-                                var a = propertyvalue.Values.First();
+                                var newValue = propertyvalue.Values.First();
                                
-                                if (a.Count() > property.CoreProperty.MaxCharacters) a = a.Left(property.CoreProperty.MaxCharacters);//// keep the maximum len of thr property
+                                if (newValue.Count() > property.CoreProperty.MaxCharacters) newValue = newValue.Left(property.CoreProperty.MaxCharacters);//// keep the maximum len of thr property
                                 
-                                value.Value = a.TryToIntAuto();
+                                value.Value = newValue.TryToIntAuto();
                             }
 
                             break;
@@ -515,9 +515,9 @@ namespace solreDor.Instructions.SPServer
                             value.Value = string.Empty;
                             if (propertyvalue.Values.Count() > 0)
                             {
-                                var a = propertyvalue.Values.First();
-                                if (a.Count() > property.CoreProperty.MaxCharacters) a = a.Left(property.CoreProperty.MaxCharacters);/// preserve the maximum len of the property
-                                value.Value = a.TryToIntAuto();
+                                var newValue = propertyvalue.Values.First();
+                                if (newValue.Count() > property.CoreProperty.MaxCharacters) newValue = newValue.Left(property.CoreProperty.MaxCharacters);/// preserve the maximum len of the property
+                                value.Value = newValue.TryToIntAuto();
                             }
 
                             break;
@@ -572,15 +572,15 @@ namespace solreDor.Instructions.SPServer
                                 if (propertyvalue.Values.Count() > 0) //// if not empty
                                 {
 
-                                    var a = propertyvalue.Values.First();
+                                    var newValue = propertyvalue.Values.First();
                                     
-                                    if (!a.IsBool())
+                                    if (!newValue.IsBool())
                                     {
                                         this.WriteToLog("Value not a valid boolean value - should be true or false.");
                                         break;
                                     }
-                                    value.Value = a.ParseBool();
-                                    this.WriteToLog("The update value is {0}", a);
+                                    value.Value = newValue.ParseBool();
+                                    this.WriteToLog("The update value is {0}", newValue);
                                 }
                                 
                             }
@@ -593,15 +593,15 @@ namespace solreDor.Instructions.SPServer
                             if (propertyvalue.Values.Count() > 0)
                             {
                                 
-                                var a = propertyvalue.Values.First();
-                                if (!a.IsBool())
+                                var newValue = propertyvalue.Values.First();
+                                if (!newValue.IsBool())
                                 {
                                     this.WriteToLog("Value not a valid boolean value - should be true or false.");
                                     break;
                                 }
                                ;
-                                value.Value = a.ParseBool();
-                                this.WriteToLog("The replace  value is {0}", a);
+                                value.Value = newValue.ParseBool();
+                                this.WriteToLog("The replace  value is {0}", newValue);
                             }
 
                             break;
@@ -610,14 +610,14 @@ namespace solreDor.Instructions.SPServer
                             value.Value = string.Empty;
                             if (propertyvalue.Values.Count() > 0)
                             {
-                                var a = propertyvalue.Values.First();
-                                if (!a.IsBool())
+                                var newValue = propertyvalue.Values.First();
+                                if (!newValue.IsBool())
                                 {
                                     this.WriteToLog("Value not a valid boolean value - should be true or false.");
                                     break;
                                 }
 
-                                value.Value = a.ParseBool();
+                                value.Value = newValue.ParseBool();
                             }
 
                             break;
