@@ -45,7 +45,7 @@ namespace solreDor.Instructions.SPServer
                         }
                    }
                    
-            }.ToList<AbstractInstruction>();
+            }.ToList();
         }
 
 
@@ -664,7 +664,7 @@ namespace solreDor.Instructions.SPServer
             // The profile property is matched by exact, case-sensitive name; an unknown name
             // leaves this null and the next line throws, which Update logs before it moves on to
             // the next record.
-            var prfProperty = (oProfile.Properties.ToList<ProfileSubtypeProperty>()).FirstOrDefault(x => x.Name == prop.Name);
+            var prfProperty = oProfile.Properties.ToList().FirstOrDefault(x => x.Name == prop.Name);
             // Properties whose core type is bigint are skipped and never written.
             if (prfProperty.CoreProperty.Type == "bigint")
                 return;
@@ -816,17 +816,17 @@ namespace solreDor.Instructions.SPServer
                         
                     }
 
-                    records.ToList().ForEach(prec =>
+                    records.ToList().ForEach(record =>
                     {
                         UserProfile profile= null;
 
-                        this.WriteToLog("UPDATE_PROFILE " + prec.UserName);
+                        this.WriteToLog("UPDATE_PROFILE " + record.UserName);
                        
 
                         //// For updating properties, it is better to sue the user profile manager to perform operation accross application
 
 
-                        string profileaccountname = this.FormatAccountName(prec.UserName);//// if not provide with tthe content database
+                        string profileaccountname = this.FormatAccountName(record.UserName);//// if not provide with tthe content database
                         try
                         {                           
 
@@ -859,7 +859,7 @@ namespace solreDor.Instructions.SPServer
                         }
 
 
-                        prec.Properties.ForEach(property =>
+                        record.Properties.ForEach(property =>
                         {
                             // UpdateProperty only ever uses the first value, so lists of more than
                             // one value are split here.
