@@ -108,7 +108,7 @@ namespace solreDor.Instructions.SPServer
                     EnvelopesPathIn = @"ENTER_ENVELOPE_FOLDER",
                     EnvelopesPathOut = @"ENTER_DESTINATION_ENVELOPE_FOLDER",
                 },
-            }.Cast<AbstractInstruction>().ToList();
+            };
         }
 
         #region Generic Helpers

@@ -44,7 +44,7 @@ namespace solreDor.Instructions.SPServer
                     NewDocumentPath="{md}/url2?template=files",
                     Tags = new string[]{ "Debug" }
                 },
-            }.Cast<AbstractInstruction>().ToList();
+            };
         }
         /// <summary>
         /// Entries in the new map that pass the selection terms update or extend the main map, and

@@ -29,7 +29,7 @@ namespace solreDor.Instructions.SPServer
                     Tags = new string[]{ "Replace" },
                     InstanceId = "813b63fb-031b-4fae-806d-24e6998a6a5f",
                 },
-            }.Cast<AbstractInstruction>().ToList();
+            };
         }
 
         /// <summary>
