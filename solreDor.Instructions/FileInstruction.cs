@@ -15,7 +15,7 @@ namespace solreDor.Instructions {
 
         bool bubbleUp = true;
         public FileInstruction() {
-            this.PropertyChanged += new PropertyChangedEventHandler(this.FileInstruction_PropertyChanged);
+            this.PropertyChanged += this.FileInstruction_PropertyChanged;
         }
         public override List<AbstractInstruction> GetSamples() {
             List<AbstractInstruction> samples = new List<AbstractInstruction>();
@@ -33,15 +33,15 @@ namespace solreDor.Instructions {
             instr = InstructionCoordinator.DesearilizeFromFile(Path);
             instr.ResultTable = this.ResultTable;
             instr.Response = this.Response;
-            instr.NotifyEvent += new BubbleUpLogEvent(this.NotifyGeneric);
-            instr.PropertyChanged += new PropertyChangedEventHandler((sender, e) => {
+            instr.NotifyEvent += this.NotifyGeneric;
+            instr.PropertyChanged += (sender, e) => {
                 if (bubbleUp) {
                     this.BubbleUpOnPropertyChanged(sender as AbstractInstruction, e.PropertyName);
                 }
-            });
+            };
 
             
-            instr.OnInspect += new InspectHandler(instr_OnInspect);
+            instr.OnInspect += instr_OnInspect;
             
             instr.Execute();
             

@@ -26,7 +26,7 @@ namespace solreDor.Instructions
             {
                 if (StopPending) break;
                 NotifyVerbose("Running {0}", instruction.ToString());
-                instruction.NotifyEvent += new BubbleUpLogEvent(this.NotifyGeneric);
+                instruction.NotifyEvent += this.NotifyGeneric;
                 instruction.Execute();
                 this.Response = instruction.Response;
                 this.ResultTable = instruction.ResultTable;

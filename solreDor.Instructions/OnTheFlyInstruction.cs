@@ -101,7 +101,7 @@ namespace solreDor.Instructions
             instr = (AbstractInstruction)Activator.CreateInstance(type);
             instr.ResultTable = this.ResultTable;
             instr.Response = this.Response;
-            instr.NotifyEvent += new BubbleUpLogEvent(this.NotifyGeneric);
+            instr.NotifyEvent += this.NotifyGeneric;
             instr.OnInspect += (prop, e) => this.Inspect(prop, e);
             instr.StopPending = this.StopPending;
             instr.Execute();

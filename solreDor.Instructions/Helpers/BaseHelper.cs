@@ -300,7 +300,7 @@ namespace solreDor.Instructions.Helpers {
         }
 
         public ResourceHelper() {
-            this.NotifyEvent += new BubbleUpLogEvent(ResourceHelper_NotifyEvent);
+            this.NotifyEvent += ResourceHelper_NotifyEvent;
 
         }
 

@@ -16,12 +16,12 @@ namespace solreDor.Instructions.Server {
 
         public WCFInstructionServer(string queuePath, string responseQueuePath) {
             MSMQProxy prox = new MSMQProxy(queuePath, responseQueuePath);
-            prox.NotifyEvent += new BubbleUpLogEvent(NotifyGeneric);
+            prox.NotifyEvent += NotifyGeneric;
             this.proxy = prox;
         }
         public WCFInstructionServer() {
             InternalProxy prox = new InternalProxy();
-            prox.NotifyEvent += new BubbleUpLogEvent(NotifyGeneric);
+            prox.NotifyEvent += NotifyGeneric;
             this.proxy = prox;
         }
 
