@@ -116,8 +116,7 @@ namespace solreDor.Instructions
             // Raising MaxJsonLength avoids the InvalidOperationException that JavaScriptSerializer
             // throws when output exceeds its default limit.
             var oSerializer = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
-            var json = oSerializer.Serialize(obj);
-            return json;
+            return oSerializer.Serialize(obj);
         }
 
         /// <summary>
@@ -305,8 +304,7 @@ namespace solreDor.Instructions
                 string fullname = System.Reflection.Assembly.ReflectionOnlyLoadFrom(name).FullName;
                 try
                 {
-                    var alreadyLoaded = System.Reflection.Assembly.Load(fullname);
-                    return alreadyLoaded;
+                    return System.Reflection.Assembly.Load(fullname);
                 }
                 catch (Exception e)
                 {
@@ -318,8 +316,7 @@ namespace solreDor.Instructions
             dom.AssemblyResolve += this.dom_AssemblyResolve;
             try
             {
-                var file = Assembly.LoadFrom(name);
-                return file;
+                return Assembly.LoadFrom(name);
             }
             catch (Exception ex)
             {
@@ -421,8 +418,7 @@ namespace solreDor.Instructions
         public Dictionary<Type, List<Type>> GetGuis(Assembly assembly)
         {
             var allTypes = this.LoadAllTypesFromAssembly(assembly);
-            var map = GetGuisInternal(allTypes);
-            return map;
+            return GetGuisInternal(allTypes);
         }
 
         /// <summary>

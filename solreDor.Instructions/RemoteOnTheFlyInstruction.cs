@@ -133,9 +133,8 @@ public class Sample1 : AbstractInstruction
                                                   MaxNameTableCharCount = 16384
                                               }
                                   };
-            var client = new InstructionServerClient(httpBinding,
-                                                     new EndpointAddress(this.RemoteServerUrl));
-            return client;
+            return new InstructionServerClient(httpBinding,
+                                               new EndpointAddress(this.RemoteServerUrl));
         }
 
         private void InternalRun()

@@ -20,10 +20,7 @@ namespace solreDor.Instructions {
 
                 using (StringReader reader = new StringReader(html)) {
 
-                    XmlDocument clean = FromHtml(reader);
-
-
-                    return clean;
+                    return FromHtml(reader);
                 }
             }
         }
@@ -37,10 +34,7 @@ namespace solreDor.Instructions {
             html = html.Replace(@"</head>", string.Empty).Replace(@"</html>", string.Empty);
 
             using (StringReader reader = new StringReader(html)) {
-                XmlDocument clean = FromHtml(reader);
-
-
-                return clean;
+                return FromHtml(reader);
 
             }
         }
@@ -52,9 +46,7 @@ namespace solreDor.Instructions {
 
             using(StringReader reader= new StringReader(html)) {
                 try {
-                    XmlDocument clean = FromHtml(reader);
-
-                    return clean;
+                    return FromHtml(reader);
                 }catch(Exception) {
 
                 }

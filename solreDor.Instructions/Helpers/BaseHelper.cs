@@ -67,8 +67,7 @@ namespace solreDor.Instructions.Helpers {
 
                 Uri relUri = new Uri(link, UriKind.Relative);
                 Uri fullUri = new Uri(currentUri, relUri);
-                string url = fullUri.AbsoluteUri;
-                return url;
+                return fullUri.AbsoluteUri;
             } catch (Exception) {
             }
 
@@ -148,8 +147,7 @@ namespace solreDor.Instructions.Helpers {
         public string GetExtension(string input) {
             try {
                 string fileName = GetFileName(input);
-                var res = Path.GetExtension(fileName);
-                return res;
+                return Path.GetExtension(fileName);
             } catch (Exception) {
                 throw;
             }

@@ -45,10 +45,7 @@ namespace solreDor.Instructions.Server {
 
             public string RunInstruction(string rawInst) {
 
-                string msgId = msmqClient.SendMessage(rawInst);
-
-
-                return msgId;
+                return msmqClient.SendMessage(rawInst);
             }
 
             public List<LogEntry> GetLogs(string id) {

@@ -21,8 +21,7 @@ namespace solreDor.Instructions.DTO.Extensions
         {
             // Errors from the SGML conversion or from FenmeMex_DocToElem reach the caller.
             var doc = rawHtml.GetXmlDocument();
-            var element = doc.FenmeMex_DocToElem();
-            return element;
+            return doc.FenmeMex_DocToElem();
         }
 
         /// <summary>
@@ -41,10 +40,9 @@ namespace solreDor.Instructions.DTO.Extensions
             // A document is kept when its SourceUrl or any redirect passes evaluation. Order is
             // kept, and the input list is left unchanged. A null Redirects list throws. A matching
             // null redirect is not counted, because FirstOrDefault returns null.
-            var filtered = docs.Where(i => evaluation(i.SourceUrl) || (
+            return docs.Where(i => evaluation(i.SourceUrl) || (
                 i.Redirects.FirstOrDefault(k => evaluation(k)) != null)
                 ).ToList();
-            return filtered;
         }
 
         /// <summary>
@@ -55,8 +53,7 @@ namespace solreDor.Instructions.DTO.Extensions
         public static XmlDocument GetXmlDocument(this string rawHtml)
         {
             var sgmlhelper = new SGMLClient();
-            var doc = sgmlhelper.GetXmlFromRawHtml(rawHtml);
-            return doc;
+            return sgmlhelper.GetXmlFromRawHtml(rawHtml);
         }
 
         /// <summary>
@@ -67,8 +64,7 @@ namespace solreDor.Instructions.DTO.Extensions
         public static XmlDocument FenmeMex_GetBody(this string rawHtml)
         {
             var sgmlhelper = new SGMLClient();
-            var doc = sgmlhelper.GetBody(rawHtml);
-            return doc;
+            return sgmlhelper.GetBody(rawHtml);
         }
 
         /// <summary>
@@ -80,8 +76,7 @@ namespace solreDor.Instructions.DTO.Extensions
         {
             // The result is rooted at body, so content outside body is not included.
             var doc = rawHtml.FenmeMex_GetBody();            
-            var element = doc.FenmeMex_DocToElem();
-            return element;
+            return doc.FenmeMex_DocToElem();
         }
 
         /// <summary>
