@@ -115,8 +115,8 @@ namespace solreDor.Instructions
         {
             // Raising MaxJsonLength avoids the InvalidOperationException that JavaScriptSerializer
             // throws when output exceeds its default limit.
-            var oSerializer = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
-            return oSerializer.Serialize(obj);
+            var serializer = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
+            return serializer.Serialize(obj);
         }
 
         /// <summary>
@@ -792,11 +792,11 @@ namespace solreDor.Instructions
         /// holds DBNull there. Example: [{a:1},{b:2}] gives columns a and b, rows (1, null) and
         /// (null, 2). A null list throws.
         /// </summary>
-        public System.Data.DataTable ListToTable(List<Dictionary<string, string>> dic)
+        public System.Data.DataTable ListToTable(List<Dictionary<string, string>> rows)
         {
             var dt = new System.Data.DataTable("Results");
 
-            dic.ForEach(props =>
+            rows.ForEach(props =>
                         {
                             props.ToList().ForEach(i =>
                                                    {
@@ -876,26 +876,26 @@ namespace solreDor.Instructions
         /// Sorts ascending into a copy with the same schema, leaving the input table as it was.
         /// Columns of other types than string, int and DateTime are sorted by their values' own order.
         /// </summary>
-        public System.Data.DataTable Sort(string dir, System.Data.DataTable table, DataColumn sortRow)
+        public System.Data.DataTable Sort(string dir, System.Data.DataTable table, DataColumn sortColumn)
         {
             var newTable = table.Clone();
             EnumerableRowCollection<DataRow> query = null;
 
-            if (sortRow.DataType == typeof(string))
+            if (sortColumn.DataType == typeof(string))
             {
-                query = from order in table.AsEnumerable() orderby order.Field<string>(sortRow.ColumnName) select order;
+                query = from order in table.AsEnumerable() orderby order.Field<string>(sortColumn.ColumnName) select order;
             }
-            else if (sortRow.DataType == typeof(int))
+            else if (sortColumn.DataType == typeof(int))
             {
-                query = from order in table.AsEnumerable() orderby order.Field<int>(sortRow.ColumnName) select order;
+                query = from order in table.AsEnumerable() orderby order.Field<int>(sortColumn.ColumnName) select order;
             }
-            else if (sortRow.DataType == typeof(DateTime))
+            else if (sortColumn.DataType == typeof(DateTime))
             {
-                query = from order in table.AsEnumerable() orderby order.Field<DateTime>(sortRow.ColumnName) select order;
+                query = from order in table.AsEnumerable() orderby order.Field<DateTime>(sortColumn.ColumnName) select order;
             }
             else
             {
-                query = from order in table.AsEnumerable() orderby order[sortRow] select order;
+                query = from order in table.AsEnumerable() orderby order[sortColumn] select order;
             }
 
             query.ToList().ForEach(i => newTable.ImportRow(i));

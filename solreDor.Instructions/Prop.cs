@@ -14,11 +14,11 @@ namespace solreDor.Instructions
         public string[] ValidValues = new string[] { };
         
         public Prop() {  }
-        public Prop(string[] Vals) { ValidValues = Vals; }
+        public Prop(string[] validVals) { ValidValues = validVals; }
         /// <summary>
         /// Throws on a null val.
         /// </summary>
-        public Prop(string val, string[] Vals) { Value = val.ToString(); ValidValues = Vals; }
+        public Prop(string val, string[] validVals) { Value = val.ToString(); ValidValues = validVals; }
 
         public string Value 
         {

@@ -158,8 +158,8 @@ namespace solreDor.Instructions.Helpers {
 
             if (input.Contains("/")) {
                 string[] parts;
-                string inter = input.Trim('/');
-                parts = inter.Split('/');
+                string trimmed = input.Trim('/');
+                parts = trimmed.Split('/');
                 input = parts[parts.Length - 1];
             }
 
@@ -183,8 +183,8 @@ namespace solreDor.Instructions.Helpers {
 
             if (returnVal.Contains("/")) {
                 string[] parts;
-                string inter = returnVal.Trim('/');
-                parts = inter.Split('/');
+                string trimmed = returnVal.Trim('/');
+                parts = trimmed.Split('/');
                 returnVal = parts[parts.Length - 1];
             }
             return returnVal.Replace("..", ".");
@@ -232,9 +232,9 @@ namespace solreDor.Instructions.Helpers {
                 content = DownloadResource(url, out mimeType, out rspUri);
                 responseUri = rspUri;
                 return true;
-            } catch (Exception Ex) {
-                NotifyException(Ex);
-                error = Ex.Message;
+            } catch (Exception ex) {
+                NotifyException(ex);
+                error = ex.Message;
                 return false;
             }
         }
@@ -331,12 +331,12 @@ namespace solreDor.Instructions.Helpers {
 
             var xElem = html.FenmeMex_GetXElem();
 
-            var interRes = xElem.Descendants().Where(i => i.Attributes("src").Count() > 0 || i.Attributes("href").Count() > 0);
+            var linkElements = xElem.Descendants().Where(i => i.Attributes("src").Count() > 0 || i.Attributes("href").Count() > 0);
             var attribNames = "href|src".Split('|').ToList();
-            interRes.ToList().ForEach(i => {
-                foreach (string itAttrib in attribNames) {
-                    if (i.Attributes(itAttrib).Count() > 0) {
-                        string val = i.Attribute(itAttrib).Value.Trim();
+            linkElements.ToList().ForEach(i => {
+                foreach (string attribName in attribNames) {
+                    if (i.Attributes(attribName).Count() > 0) {
+                        string val = i.Attribute(attribName).Value.Trim();
                         if (!result.Contains(val)) result.Add(val);
                     }
                 }
@@ -353,11 +353,11 @@ namespace solreDor.Instructions.Helpers {
 
             string pattern = "(src|href)=['\"][^'\"]*['\"]";
             Regex re = new Regex(pattern, RegexOptions.IgnoreCase);
-            MatchCollection matchCol = re.Matches(spHtml);
-            foreach (Match match in matchCol) {
-                string itm = match.ToString().Substring(match.Groups[1].Length + 1);
-                itm = itm.Replace("'", string.Empty).Replace("\"", string.Empty).Trim();
-                if (!result.Contains(itm)) result.Add(itm);
+            MatchCollection matches = re.Matches(spHtml);
+            foreach (Match match in matches) {
+                string link = match.ToString().Substring(match.Groups[1].Length + 1);
+                link = link.Replace("'", string.Empty).Replace("\"", string.Empty).Trim();
+                if (!result.Contains(link)) result.Add(link);
             }
 
             return result;
@@ -376,11 +376,11 @@ namespace solreDor.Instructions.Helpers {
             string host = GetHost(url);
             string path = NewGetPath(url);
 
-            Dictionary<string, string> dct = new Dictionary<string, string>();
+            Dictionary<string, string> resources = new Dictionary<string, string>();
 
-            foreach (string itm in urls) {
+            foreach (string link in urls) {
                 try {
-                    string fullPath = GetFullLink(itm, host, path, url);
+                    string fullPath = GetFullLink(link, host, path, url);
                     if (urlType == UrlType.FullPath) {
                         fullPath = GetFullPath(fullPath);
                     }else if (urlType == UrlType.FullUrl) {
@@ -389,12 +389,12 @@ namespace solreDor.Instructions.Helpers {
 
 
 
-                    if (!dct.ContainsKey(itm)) dct.Add(itm, fullPath);
+                    if (!resources.ContainsKey(link)) resources.Add(link, fullPath);
                 } catch {
                 }
             }
 
-            return dct;
+            return resources;
         }
 
 

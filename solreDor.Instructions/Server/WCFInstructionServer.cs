@@ -30,9 +30,9 @@ namespace solreDor.Instructions.Server {
             MSMQCoordinator msmqClient;
 
             public MSMQProxy(string queuePath, string responseQueuePath) {
-                string conVal = queuePath.Trim();
-                string respQueVal = responseQueuePath.Trim();
-                msmqClient = new MSMQCoordinator(conVal, respQueVal);
+                string queue = queuePath.Trim();
+                string responseQueue = responseQueuePath.Trim();
+                msmqClient = new MSMQCoordinator(queue, responseQueue);
                 msmqClient.NotifyEvent += NotifyGeneric;
             }
             public string Cancel(string id) {
@@ -53,13 +53,13 @@ namespace solreDor.Instructions.Server {
                 List<LogEntry> res = new List<LogEntry>();
                 if (msmqClient.TryGetResponse(id, 5, out msg)) {
                     if(msg.Body is LogEntry) {
-                        var enObj = msg.Body as LogEntry;
-                        NotifyGeneric(enObj);
-                        res.Add(enObj);
+                        var entry = msg.Body as LogEntry;
+                        NotifyGeneric(entry);
+                        res.Add(entry);
                     }else if(msg.Body is List<LogEntry>) {
-                        var enObjCol = msg.Body as List<LogEntry>;
+                        var entries = msg.Body as List<LogEntry>;
 
-                        enObjCol.ForEach(i => {
+                        entries.ForEach(i => {
                             NotifyGeneric(i);
                             res.Add(i);
                         });
@@ -89,7 +89,7 @@ namespace solreDor.Instructions.Server {
             private bool loaded = false;
             AssemblyManager assemblyManager;
 
-            private static object myLock = new object();
+            private static object RunsLock = new object();
             private static string ServerAvailable = "Available";
             private static string SubmittedStatus = "Submitted";
             private static string CompletedStatus = "Completed";
@@ -97,7 +97,7 @@ namespace solreDor.Instructions.Server {
 
             private static object LogLock = new object();
 
-            List<ExecutionInfo> map = new List<ExecutionInfo>();
+            List<ExecutionInfo> runs = new List<ExecutionInfo>();
 
 
             public InternalProxy() {
@@ -143,7 +143,7 @@ namespace solreDor.Instructions.Server {
             }
 
             private void SubmitInfo(ExecutionInfo info) {
-                lock (myLock) map.Add(info);
+                lock (RunsLock) runs.Add(info);
                 if (GetServerStatus() == ServerAvailable) {
                     RunInfo(info);
                 }
@@ -164,8 +164,8 @@ namespace solreDor.Instructions.Server {
                         info.Instruction.Execute();
                         info.Response = info.Instruction.Response;
                         info.ResultTable = info.Instruction.ResultTable;
-                    } catch (Exception Ex) {
-                        info.Instruction.NotifyException(Ex);
+                    } catch (Exception ex) {
+                        info.Instruction.NotifyException(ex);
                     }
                     info.EndTime = DateTime.Now;
                     info.Instruction.NotifyVerbose("Remote End Time: {0}", info.EndTime.Value.ToString());
@@ -183,7 +183,7 @@ namespace solreDor.Instructions.Server {
 
             private void TryNext() {
                 ExecutionInfo cur;
-                lock (myLock) cur = map.FirstOrDefault(i => i.Status == SubmittedStatus);
+                lock (RunsLock) cur = runs.FirstOrDefault(i => i.Status == SubmittedStatus);
                 if (cur != null) {
                     RunInfo(cur);
                 }
@@ -199,7 +199,7 @@ namespace solreDor.Instructions.Server {
 
             private ExecutionInfo GetInfo(string id) {
                 ExecutionInfo info;
-                lock (myLock) info = map.FirstOrDefault(i => i.Id == id);
+                lock (RunsLock) info = runs.FirstOrDefault(i => i.Id == id);
                 return info;
             }
 

@@ -124,9 +124,9 @@ namespace Installer.Spider
             }
         }
         
-        public void SaveToFile(string FilePath)
+        public void SaveToFile(string filePath)
         {
-            System.IO.File.WriteAllText(FilePath, SaveToString());
+            System.IO.File.WriteAllText(filePath, SaveToString());
         }
 
         /// <summary>
