@@ -121,7 +121,7 @@ namespace solreDor.Instructions.Server {
             }
 
             public string GetServerStatus() {
-                return "Available";
+                return ServerAvailable;
             }
 
             public string RunInstruction(string rawInst) {
@@ -170,7 +170,7 @@ namespace solreDor.Instructions.Server {
                     info.EndTime = DateTime.Now;
                     info.Instruction.NotifyVerbose("Remote End Time: {0}", info.EndTime.Value.ToString());
                     Thread.Sleep(1000);
-                    info.Status = "Completed";
+                    info.Status = CompletedStatus;
 
 
                     TryNext();
