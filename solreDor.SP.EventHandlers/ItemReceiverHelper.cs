@@ -80,7 +80,7 @@ namespace solreDor.SP.EventHandlers
                 else
                 {
                     item = (from d in receivers.OfType<SPEventReceiverDefinition>()
-                            where (d.Type == type) && (string.IsNullOrEmpty(className) || (d.Class == className)) && (string.IsNullOrEmpty(assembly) || (d.Assembly == assembly))
+                            where d.Type == type && (string.IsNullOrEmpty(className) || d.Class == className) && (string.IsNullOrEmpty(assembly) || d.Assembly == assembly)
                             select d).FirstOrDefault();
                 }
             }
