@@ -112,8 +112,7 @@ namespace solreDor.SP.EventHandlers
             EventReceiversInstruction sample = new EventReceiversInstruction { Tags = "aaa,bbb".Split(new char[] { ',' }) };
             sample.InstanceId = "groupname/projectname/instancename";
             sample.ObjectUrls.Add("http://portal.example/sites/site/Lists/List");
-            AbstractInstruction[] instructions = new AbstractInstruction[] { sample };
-            return instructions.ToList();
+            return new AbstractInstruction[] { sample }.ToList();
         }
 
         public List<SPEventReceiverDefinitionRecord> Receivers
