@@ -75,7 +75,7 @@ namespace solreDor.Instructions.SP
 			return new AbstractInstruction[]
 			{
 				portalInstruction
-			}.ToList<AbstractInstruction>();
+			}.ToList();
 		}
 
 		/// <summary>
@@ -220,7 +220,7 @@ namespace solreDor.Instructions.SP
 							}
 							if (notBuiltIn)
 							{
-								SPListTemplate spListTemplate = spWeb.ListTemplates.OfType<SPListTemplate>().FirstOrDefault<SPListTemplate>((SPListTemplate x) => x.Name == listInstruction.ListTemplate || x.InternalName == listInstruction.ListTemplate);
+								SPListTemplate spListTemplate = spWeb.ListTemplates.OfType<SPListTemplate>().FirstOrDefault(x => x.Name == listInstruction.ListTemplate || x.InternalName == listInstruction.ListTemplate);
 								if (spListTemplate != null)
 								{
 									listId = spWeb.Lists.Add(listInstruction.Name, string.Empty, spListTemplate);
@@ -240,7 +240,7 @@ namespace solreDor.Instructions.SP
 										});
 									}
 									SPListTemplateCollection spListTemplateCollection = spWeb.Site.GetCustomListTemplates(spWeb);
-									SPListTemplate customTemplate = spListTemplateCollection.OfType<SPListTemplate>().FirstOrDefault<SPListTemplate>((SPListTemplate x) => x.Name == listInstruction.ListTemplate || x.InternalName == listInstruction.ListTemplate);
+									SPListTemplate customTemplate = spListTemplateCollection.OfType<SPListTemplate>().FirstOrDefault(x => x.Name == listInstruction.ListTemplate || x.InternalName == listInstruction.ListTemplate);
 									if (customTemplate == null)
 									{
 										this.LogWarning(StringTable.Get(22951), new object[]
@@ -251,7 +251,7 @@ namespace solreDor.Instructions.SP
 										// so far. For templates A/a and B/b the result is "B, b -
 										// 'A, a - '''". An empty collection gives an empty string,
 										// and nothing is logged.
-										string message = spListTemplateCollection.OfType<SPListTemplate>().ToList<SPListTemplate>().Aggregate(string.Empty, (string x, SPListTemplate y) => string.Format("{0}, {1} - '{2}'", new object[]
+										string message = spListTemplateCollection.OfType<SPListTemplate>().ToList().Aggregate(string.Empty, (x, y) => string.Format("{0}, {1} - '{2}'", new object[]
 										{
 											y.Name,
 											y.InternalName,

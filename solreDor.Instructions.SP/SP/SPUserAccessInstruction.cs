@@ -308,7 +308,7 @@ namespace solreDor.Instructions.SP
                                 // Roles are looked up by the account name without its domain
                                 // prefix.
                                 string[] roles = roleProvider.GetRolesForUser(user.LoginName.Split(new char[] { '\\' }).Last());
-                                if (roles.FirstOrDefault((string p) => Member.LoginName == p) != null)
+                                if (roles.FirstOrDefault(p => Member.LoginName == p) != null)
                                 {
                                     table.Rows.Add(
                                         group.Name, string.Format(@"This user is local administrator by group {0}", Member.Name), UserName);

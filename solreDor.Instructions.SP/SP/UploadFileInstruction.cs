@@ -39,7 +39,7 @@ namespace solreDor.Instructions.SP
 			return new AbstractInstruction[]
 			{
 				sample
-			}.ToList<AbstractInstruction>();
+			}.ToList();
 		}
 
 		public override void Run()

@@ -42,7 +42,7 @@ namespace fenmemex.SPServices.Instructions
 			return new AbstractInstruction[]
 			{
 				sample
-			}.ToList<AbstractInstruction>();
+			}.ToList();
 		}
 
 		private void ProcessSite(SPSite site)
@@ -67,7 +67,7 @@ namespace fenmemex.SPServices.Instructions
 			// Site URLs are built from the default-zone response URL and collected before any site
 			// is opened.
 			string webAppUrl = this.WebApp.AlternateUrls.GetResponseUrl(SPUrlZone.Default).Uri.ToString();
-			this.WebApp.Sites.Names.ToList<string>().ForEach(s =>
+			this.WebApp.Sites.Names.ToList().ForEach(s =>
 			{
 				siteUrls.Add(SPUrlUtility.CombineUrl(webAppUrl, s));
 			});
