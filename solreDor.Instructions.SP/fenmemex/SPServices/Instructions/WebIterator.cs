@@ -26,13 +26,13 @@ namespace fenmemex.SPServices.Instructions
             : base()
         {
             // A change of the ExtensionData property cancels any running workers.
-            PropertyChanged += new System.ComponentModel.PropertyChangedEventHandler(WebIterator_PropertyChanged);
+            PropertyChanged += WebIterator_PropertyChanged;
         }
         public override List<AbstractInstruction> GetSamples()
         {
             OnTheFlyInstruction sample = new OnTheFlyInstruction();
             sample.InstanceId = @"292a8c6a-23ee-4194-8dac-706418a0e0a3";
-            sample.Tags = @"test".Split(new char[] { ',' }).ToArray();
+            sample.Tags = @"test".Split(',');
             sample.LoggingMethod = @"test";
             return new AbstractInstruction[]{
                 sample
@@ -137,15 +137,15 @@ namespace fenmemex.SPServices.Instructions
                         WorkerReportsProgress = true,
                         WorkerSupportsCancellation = true
                     };
-                    Worker.DoWork += new DoWorkEventHandler((tw, e) =>
+                    Worker.DoWork += (sender, e) =>
                     {
-                        var twargs = e.Argument as object[];
-                        AutoResetEvent semaphore = twargs[0] as AutoResetEvent;
-                        List<string> uricollection = twargs[1] as List<string>;
+                        var workerArgs = e.Argument as object[];
+                        AutoResetEvent semaphore = workerArgs[0] as AutoResetEvent;
+                        List<string> webUrls = workerArgs[1] as List<string>;
                         try
                         {
-                            if (uricollection != null)
-                                uricollection.ForEach(WebUrl =>
+                            if (webUrls != null)
+                                webUrls.ForEach(WebUrl =>
                                 {
                                     // Each web opens from its own SPSite because SharePoint
                                     // objects are not shared across threads.
@@ -164,7 +164,7 @@ namespace fenmemex.SPServices.Instructions
                             // WaitAll blocked forever.
                             semaphore.Set();
                         }
-                    });
+                    };
                     workers.Add(Worker);
                 }
             }

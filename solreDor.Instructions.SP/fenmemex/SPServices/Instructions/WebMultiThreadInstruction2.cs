@@ -32,7 +32,7 @@ namespace fenmemex.SPServices.Instructions
         {
             var result = new solreDor.Instructions.OnTheFlyInstruction()
             { 
-                Tags = "SP|BATCH".Split('|').ToArray(),
+                Tags = "SP|BATCH".Split('|'),
                 BlockOnFail = "solreDor.Instructions.SP.WebMultiThreadInstruction2"
             };
             return new List<AbstractInstruction> { result };
