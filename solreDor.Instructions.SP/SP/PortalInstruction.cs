@@ -407,8 +407,7 @@ namespace solreDor.Instructions.SP
 		public void UploadDocumentToList(string fullPath, byte[] bits, SPWeb spWeb, SPList spList)
 		{
 			SPFile spFile = spList.RootFolder.Files.Add(Path.GetFileName(fullPath), bits);
-			SPListItem spListItem = spFile.Item;
-			spListItem.Update();
+			spFile.Item.Update();
 		}
 
 		public override void Run()

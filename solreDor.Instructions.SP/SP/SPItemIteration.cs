@@ -37,7 +37,7 @@ namespace solreDor.Instructions.SP
             return new List<AbstractInstruction>
             {
                 sample
-            }.ToList();
+            };
         }
 
         public void IterateAllItems(SPList list)

@@ -72,9 +72,8 @@ namespace solreDor.Instructions.SPServer
 
                             try
                             {
-                                AppDomain microsoftSharepointInstructionsDomain = instructionsDomain ?? (instructionsDomain = AppDomain.CreateDomain("Microsoft.SharePoint.Instructions"));
-                                Assembly assembly = microsoftSharepointInstructionsDomain.Load(args.Name);
-                                return assembly;
+                                AppDomain domain = instructionsDomain ?? (instructionsDomain = AppDomain.CreateDomain("Microsoft.SharePoint.Instructions"));
+                                return domain.Load(args.Name);
                             }
                             catch (Exception)
                             {
@@ -109,9 +108,8 @@ namespace solreDor.Instructions.SPServer
 
                         try
                         {
-                            AppDomain microsoftSharepointInstructionsDomain = instructionsDomain ?? (instructionsDomain = AppDomain.CreateDomain("Microsoft.SharePoint.Instructions"));
-                            Assembly assembly = microsoftSharepointInstructionsDomain.Load(args.Name);
-                            return assembly;
+                            AppDomain domain = instructionsDomain ?? (instructionsDomain = AppDomain.CreateDomain("Microsoft.SharePoint.Instructions"));
+                            return domain.Load(args.Name);
                         }
                         catch (Exception)
                         {

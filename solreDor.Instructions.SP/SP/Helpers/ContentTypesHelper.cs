@@ -18,17 +18,13 @@ namespace solreDor.Instructions.SP.Helpers
         public static SPContentType CreateEmptyContentType()
         {
             ////Yes, it's ugly, but works
-            ConstructorInfo spContentTypeConstructor;
-            SPContentType ctype;
             // Content types built this way have no parent collection until the XML load and
             // SetContentTypeScope fill them in.
-            spContentTypeConstructor = typeof(SPContentType).GetConstructor(
+            ConstructorInfo spContentTypeConstructor = typeof(SPContentType).GetConstructor(
                 BindingFlags.NonPublic | BindingFlags.Instance, null,
                                 System.Type.EmptyTypes, null);
 
-            ctype = (SPContentType)spContentTypeConstructor.Invoke(new object[] { });
-
-            return ctype;
+            return (SPContentType)spContentTypeConstructor.Invoke(new object[] { });
         }
 
         /// <summary>
