@@ -37,9 +37,9 @@ namespace solreDor.Instructions.DownloadSpider.Helpers
         /// <summary>
         /// Determines any site mapping that we need to notice at this time!
         /// </summary>
-        private string GetSharePointUrl(DocEnvelope e, SPDestination s)
+        private string GetSharePointUrl(DocEnvelope envelope, SPDestination destination)
         {
-            return UrlHelper.UrlPlusEncodedPath(UrlHelper.GenerateUri(SharePointUrl), s.DocumentLibraryPath).ToString();
+            return UrlHelper.UrlPlusEncodedPath(UrlHelper.GenerateUri(SharePointUrl), destination.DocumentLibraryPath).ToString();
 
         }
 

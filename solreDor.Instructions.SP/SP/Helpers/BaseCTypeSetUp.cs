@@ -359,11 +359,11 @@ namespace solreDor.Instructions.SP.Helpers
 
 
 
-        public void AddCTypeToPages(SPWeb web, List<string> cTypeName)
+        public void AddCTypeToPages(SPWeb web, List<string> cTypeNames)
         {
 
             // Throws if the list is empty, since the first name is read for the log.
-            LogMessage("START - AddCTypeToPages() [" + web.ID.ToString() + "]" + web.Url + "] [" + cTypeName[0] + "]");
+            LogMessage("START - AddCTypeToPages() [" + web.ID.ToString() + "]" + web.Url + "] [" + cTypeNames[0] + "]");
 
             try
             {
@@ -378,7 +378,7 @@ namespace solreDor.Instructions.SP.Helpers
 
                     var updated = false;
 
-                    cTypeName.ForEach(x => {//for each Content Type
+                    cTypeNames.ForEach(x => {//for each Content Type
 
                         if (!spDoc.ContentTypes.Cast<SPContentType>().Select(y => y.Name).Contains(x))
                         {

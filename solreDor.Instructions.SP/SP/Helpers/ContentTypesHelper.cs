@@ -62,7 +62,7 @@ namespace solreDor.Instructions.SP.Helpers
             var newScope = serverRelativeUrl.TrimEnd('/');
 
             ////Ugly, ahh
-            MethodInfo methodInfo = ctype.GetType().GetMethod("SetScope",
+            MethodInfo setScopeMethod = ctype.GetType().GetMethod("SetScope",
                                                               BindingFlags.Public |
                                                               BindingFlags.NonPublic |
                                                               BindingFlags.Instance |
@@ -73,7 +73,7 @@ namespace solreDor.Instructions.SP.Helpers
 
             // Removes a trailing slash from the scope, e.g. "/sites/a/" becomes "/sites/a"; for
             // the root web "/" becomes "".
-            methodInfo.Invoke(ctype, new object[] { newScope });
+            setScopeMethod.Invoke(ctype, new object[] { newScope });
             PropertyInfo parentWeb = ctype.Group?.GetType().GetProperty("ParentWeb",
                                                                     BindingFlags.NonPublic |
                                                                     BindingFlags.Instance,

@@ -121,11 +121,11 @@ namespace solreDor.Instructions.SP.Helpers
             ////Get all lookup fields and check if their ID exists or not.
             foreach (SPField field in rootWeb.Fields)
             {
-                var fName = field.InternalName + "";
+                var internalName = field.InternalName + "";
                 // E.g. "Proj_Owner" gives the prefix "proj".
-                var fieldName = fName.Split(' ', '_')[0].ToLower();
+                var prefix = internalName.Split(' ', '_')[0].ToLower();
 
-                if (!fieldName.Equals(scope))
+                if (!prefix.Equals(scope))
                 {
                     continue;
                 }
@@ -182,9 +182,9 @@ namespace solreDor.Instructions.SP.Helpers
                 listName = listName.Split(new[] { ".", ";" }, StringSplitOptions.None)[0];
             }
 
-            // If no list has that title, myList is null and the ID read below throws; FixFields
+            // If no list has that title, lookupList is null and the ID read below throws; FixFields
             // logs it and continues.
-            var myList = web.Lists.TryGetList(listName);
+            var lookupList = web.Lists.TryGetList(listName);
 
 
             field.LookupWebId = web.ID;
@@ -199,7 +199,7 @@ namespace solreDor.Instructions.SP.Helpers
 
             var oldValue = listAttribute + oldListName;
 
-            var newValue = listAttribute + myList.ID.ToString();
+            var newValue = listAttribute + lookupList.ID.ToString();
 
             var newSchema = xmlSchema.Replace(oldValue, newValue);
 

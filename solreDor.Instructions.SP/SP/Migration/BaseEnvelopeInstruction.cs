@@ -196,7 +196,7 @@ namespace solreDor.Instructions.SP.Migration
 			Trace("Suggestion Computed from input : {0}", Serializer.ToXmlString(selection));
 			// Compute the destination
 			var byWeb = new Dictionary<string, List<KeyValuePair<DownloadDocument, SPDestination>>>();
-			var spSite = new Uri(this.SharePointUrl);
+			var siteUri = new Uri(this.SharePointUrl);
 			selection.ForEach(it =>
 				{
 					var keyWebName = NormalizeName(it.Source.SourceName);
@@ -224,16 +224,16 @@ namespace solreDor.Instructions.SP.Migration
             System.IO.File.WriteAllText(path, value);
         }
 
-        List<DocEnvelope> ReadEnvelopes(string envelopes)
+        List<DocEnvelope> ReadEnvelopes(string path)
         {
             var ret = new List<DocEnvelope>();
             // An empty path or a missing file gives an empty list. A file holding another type
             // gives null, because of the "as" cast.
-            if (!string.IsNullOrEmpty(envelopes))
+            if (!string.IsNullOrEmpty(path))
             {
-                if (System.IO.File.Exists(envelopes))
+                if (System.IO.File.Exists(path))
                 {
-                    ret = Deserialize(ret.GetType(), System.IO.File.ReadAllText(envelopes)) as List<DocEnvelope>;
+                    ret = Deserialize(ret.GetType(), System.IO.File.ReadAllText(path)) as List<DocEnvelope>;
                 }
             }
             Trace("Registered {0}", Serializer.ToXmlString(ret));

@@ -193,14 +193,14 @@ namespace solreDor.Instructions.SP.Migration
             return result;
         }
 
-        List<DocEnvelope> ReadEnvelopes(string envelopes)
+        List<DocEnvelope> ReadEnvelopes(string path)
         {
             var ret = new List<DocEnvelope>();
-            if (!string.IsNullOrEmpty(envelopes))
+            if (!string.IsNullOrEmpty(path))
             {
-                if (System.IO.File.Exists(envelopes))
+                if (System.IO.File.Exists(path))
                 {
-                    ret = Deserialize(ret.GetType(), System.IO.File.ReadAllText(envelopes)) as List<DocEnvelope>;
+                    ret = Deserialize(ret.GetType(), System.IO.File.ReadAllText(path)) as List<DocEnvelope>;
                 }
             }
             Trace("Registered {0}", Serializer.ToXmlString(ret));

@@ -34,7 +34,7 @@ namespace solreDor.Instructions.SP.Migration
 
         #region Process Document
 
-        DocEnvelope ProcessDocument(DocEnvelope e, DownloadDocument doc, ProcessDownloadDocumentArgs args)
+        DocEnvelope ProcessDocument(DocEnvelope envelope, DownloadDocument doc, ProcessDownloadDocumentArgs args)
         {
             // Each call adds exactly one destination, marked to migrate, that points at the
             // downloaded local file.
@@ -46,24 +46,24 @@ namespace solreDor.Instructions.SP.Migration
             };
 
             // Search for the suggested SPSite
-            dest.EffectiveSPSite = FindEffectiveSharePoint(e, dest, args.SPUrls);
+            dest.EffectiveSPSite = FindEffectiveSharePoint(envelope, dest, args.SPUrls);
         
             // Update the envelope
-            e.Destinations.Add(dest);
-            return e;
+            envelope.Destinations.Add(dest);
+            return envelope;
         }
 
-        string FindEffectiveSharePoint(DocEnvelope e, SPDestination it, List<string> urls)
+        string FindEffectiveSharePoint(DocEnvelope envelope, SPDestination destination, List<string> urls)
         {
             try
             {
-                var refSpSite = NormalizeName(e.Source.SourceUrl).ToLower();
-                var myUrls = (from url in urls
+                var refSpSite = NormalizeName(envelope.Source.SourceUrl).ToLower();
+                var matchingUrls = (from url in urls
                               where (refSpSite + "/").StartsWith(url.TrimEnd('/') + "/", StringComparison.OrdinalIgnoreCase)
                               select url).ToList();
                 // Descending order puts a longer nested path before its parent, for example "/a/b"
                 // before "/a", so the most specific web wins.
-                var sorted = (from url in myUrls orderby url descending select url).ToList();
+                var sorted = (from url in matchingUrls orderby url descending select url).ToList();
                 if (sorted.Count() != 0)
                 {
                     return sorted.First();
@@ -79,14 +79,14 @@ namespace solreDor.Instructions.SP.Migration
 
         }
 
-        string NormalizeName(string e)
+        string NormalizeName(string sourceUrl)
         {
             // Remove the leading spsite "https" and "http"
-            var source = new Uri(this.SPSiteUrl);
-            var sitePath = source.AbsolutePath.TrimEnd('/');
+            var siteUri = new Uri(this.SPSiteUrl);
+            var sitePath = siteUri.AbsolutePath.TrimEnd('/');
 
-            var extract = (new Uri(e)).AbsolutePath.TrimStart('/');
-            return new Uri(source, string.Format("{0}/{1}", sitePath, extract)).AbsolutePath;
+            var extract = new Uri(sourceUrl).AbsolutePath.TrimStart('/');
+            return new Uri(siteUri, string.Format("{0}/{1}", sitePath, extract)).AbsolutePath;
         }
 		#endregion
 

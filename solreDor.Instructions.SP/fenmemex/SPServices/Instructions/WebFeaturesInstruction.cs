@@ -140,28 +140,28 @@ namespace fenmemex.SPServices.Instructions
             }
         }
 
-        private void WithSite(string s)
+        private void WithSite(string siteUrl)
         {
-            using (var site = new SPSite(s))
+            using (var site = new SPSite(siteUrl))
             {
                 this.SiteFeatureActions.ForEach(feature => this.ApplySiteFeature(site, feature));
             }
         }
 
-        private void WithWeb(WebSelection web)
+        private void WithWeb(WebSelection selection)
         {
-            this.Info(string.Format("Feature Actions for {0}...{1}", web.Weburl, web.Scope.ToString()));
+            this.Info(string.Format("Feature Actions for {0}...{1}", selection.Weburl, selection.Scope.ToString()));
             // Errors are logged per selection, so one bad URL does not stop the rest. The
             // completion message is logged even after a failure.
             try
             {
-                using (SPSite rootSiteCollection = new SPSite(web.Weburl))
+                using (SPSite rootSiteCollection = new SPSite(selection.Weburl))
                 {
                     // Opens the web at the given URL, and both objects are disposed when this
                     // block ends.
                     using (SPWeb rootWeb = rootSiteCollection.OpenWeb())
                     {
-                        this.WebFeatureActions.ForEach(feature => this.ApplyWebFeature(rootSiteCollection, rootWeb, feature, web.Scope));
+                        this.WebFeatureActions.ForEach(feature => this.ApplyWebFeature(rootSiteCollection, rootWeb, feature, selection.Scope));
                     }
                 }
             }
@@ -169,7 +169,7 @@ namespace fenmemex.SPServices.Instructions
             {
                 this.Error(ex);
             }
-            this.Info(string.Format("Feature Actions for {0} completed.", web.Weburl));
+            this.Info(string.Format("Feature Actions for {0} completed.", selection.Weburl));
         }
     }
 
