@@ -196,11 +196,7 @@ namespace solreDor.Instructions.SP
 					SPList spList = spWeb.Lists.TryGetList(listInstruction.Title);
 					if (spList == null)
 					{
-						this.LogInfo("Processing List: {0} ({1})", new object[]
-						{
-							listInstruction.Name,
-							listInstruction.Title
-						});
+						this.LogInfo("Processing List: {0} ({1})", listInstruction.Name, listInstruction.Title);
 						Guid listId = Guid.Empty;
 						if (!string.IsNullOrEmpty(listInstruction.ListTemplate))
 						{
@@ -227,42 +223,24 @@ namespace solreDor.Instructions.SP
 								}
 								else
 								{
-									this.LogInfo(StringTable.Get(22817), new object[]
-									{
-										listInstruction.ListTemplate
-									});
+									this.LogInfo(StringTable.Get(22817), listInstruction.ListTemplate);
 									foreach (SPListTemplate template in spWeb.ListTemplates)
 									{
-										this.LogInfo(StringTable.Get(22874), new object[]
-										{
-											template.Name,
-											template.InternalName
-										});
+										this.LogInfo(StringTable.Get(22874), template.Name, template.InternalName);
 									}
 									SPListTemplateCollection spListTemplateCollection = spWeb.Site.GetCustomListTemplates(spWeb);
 									SPListTemplate customTemplate = spListTemplateCollection.OfType<SPListTemplate>().FirstOrDefault(x => x.Name == listInstruction.ListTemplate || x.InternalName == listInstruction.ListTemplate);
 									if (customTemplate == null)
 									{
-										this.LogWarning(StringTable.Get(22951), new object[]
-										{
-											listInstruction.ListTemplate
-										});
+										this.LogWarning(StringTable.Get(22951), listInstruction.ListTemplate);
 										// Each new template is put in front of the text collected
 										// so far. For templates A/a and B/b the result is "B, b -
 										// 'A, a - '''". An empty collection gives an empty string,
 										// and nothing is logged.
-										string message = spListTemplateCollection.OfType<SPListTemplate>().ToList().Aggregate(string.Empty, (x, y) => string.Format("{0}, {1} - '{2}'", new object[]
-										{
-											y.Name,
-											y.InternalName,
-											x
-										}));
+										string message = spListTemplateCollection.OfType<SPListTemplate>().ToList().Aggregate(string.Empty, (x, y) => string.Format("{0}, {1} - '{2}'", y.Name, y.InternalName, x));
 										if (!string.IsNullOrEmpty(message))
 										{
-											this.LogInfo(StringTable.Get(23006), new object[]
-											{
-												message
-											});
+											this.LogInfo(StringTable.Get(23006), message);
 										}
 										listId = spWeb.Lists.Add(listInstruction.Name, string.Empty, listInstruction.Name, StringTable.Get(23069), ConstantLookup.Get(3052), StringTable.Get(23142));
 									}
@@ -291,11 +269,7 @@ namespace solreDor.Instructions.SP
 						}
 						else
 						{
-							this.LogWarning(StringTable.Get(23149), new object[]
-							{
-								listInstruction.Title,
-								listInstruction.Name
-							});
+							this.LogWarning(StringTable.Get(23149), listInstruction.Title, listInstruction.Name);
 						}
 					}
 					this.Process(spWeb, spList, listInstruction);

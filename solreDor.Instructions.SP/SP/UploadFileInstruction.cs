@@ -71,10 +71,7 @@ namespace solreDor.Instructions.SP
 						{
 							spFile.CheckOut();
 						}
-						this.LogInfo(StringTable.Get(23572), new object[]
-						{
-							spFile.Name
-						});
+						this.LogInfo(StringTable.Get(23572), spFile.Name);
 						spFile.SaveBinary(content, ConstantLookup.Get(3140) != 0);
 					}
 					else
