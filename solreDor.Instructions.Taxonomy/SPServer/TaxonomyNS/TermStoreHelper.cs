@@ -104,16 +104,16 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
         {
             // Matches only on the first label and uses a case-sensitive, ordinal comparison, so
             // "Finance" and "finance" count as different terms.
-            Term terms = termSet.Terms.FirstOrDefault<Term>(t => t.Labels.Count > 0 && t.Labels[0].Value.Equals(title));
-            if (terms == null)
+            Term term = termSet.Terms.FirstOrDefault(t => t.Labels.Count > 0 && t.Labels[0].Value.Equals(title));
+            if (term == null)
             {
                 // Create the term when none exists yet
-                terms = termSet.CreateTerm(title, TermConstants.Lcid);
+                term = termSet.CreateTerm(title, TermConstants.Lcid);
                 // CommitAll persists every pending change in the term store, not only the new
                 // term.
                 termStore.CommitAll();
             }
-            return terms;
+            return term;
         }
 
         public TermStore GetFirstTermStore(SPSite site)
@@ -189,7 +189,7 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
             return noOfTerms;
         }
 
-        private int GetNoOfSubordinateTerms(SPWeb spWeb, Guid guid)
+        private int GetNoOfSubordinateTerms(SPWeb spWeb, Guid termId)
         {
             int noOfsubordinateTerms = 0;
 
@@ -206,10 +206,10 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
                 SPQuery spQuery = new SPQuery();
                 // RowLimit 0 puts no limit on the number of rows returned.
                 spQuery.RowLimit = 0;
-                // Finds leaf entries whose nTermId begins with the given guid. Only the first
+                // Finds leaf entries whose nTermId begins with the given term id. Only the first
                 // match's count is read; when there are no matches the result is 0.
                 spQuery.Query = "<Where><And>" +
-                                    "<BeginsWith><FieldRef Name=\"nTermId\" /><Value Type=\"Text\">" + guid + "</Value></BeginsWith>" +
+                                    "<BeginsWith><FieldRef Name=\"nTermId\" /><Value Type=\"Text\">" + termId + "</Value></BeginsWith>" +
                                     "<Eq><FieldRef Name=\"nTermLeaf\" /><Value Type=\"Boolean\">1</Value></Eq>" +
                                 "</And></Where>";
 
