@@ -60,11 +60,11 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
                         List<TermStore> termstores_tmp = GetTermStores(session);
 
                         // Drops null entries so that callers only ever receive non-null stores.
-                        termstores_tmp = termstores_tmp.Where<TermStore>(delegate(TermStore store)
+                        termstores_tmp = termstores_tmp.Where(delegate(TermStore store)
                             {
                                 return store != null;
 
-                            }).ToList<TermStore>();
+                            }).ToList();
 
                         termStores.AddRange(termstores_tmp);
 
@@ -148,7 +148,7 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
 
             // The return value is discarded; only the refresh of the tracked count before and
             // after the call is used here.
-            int newNoOfTerms = InvokeTaxonomyFieldMethod(site, branchTerm, TermConstants.UseDottedNumberIdInLabel == "1");
+            InvokeTaxonomyFieldMethod(site, branchTerm, TermConstants.UseDottedNumberIdInLabel == "1");
             UpdateTaxonomyField(site, branchTerm);
         }
 
