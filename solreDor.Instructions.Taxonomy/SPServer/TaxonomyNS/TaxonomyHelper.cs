@@ -99,17 +99,17 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
                 {
                     int id = li.ID;
 
-                    string listUrl = id.ToString();
+                    string itemText = id.ToString();
                     // Aggregate needs at least one element, which the early return above
                     // guarantees.
                     string valoriToSet = objVal.Aggregate((xs, x) => xs + "; " + x);
 
                     if (li.File != null)
                     {
-                        listUrl = string.Concat(listUrl, string.Format(" Fichier {0}", li.File.Url));
+                        itemText = string.Concat(itemText, string.Format(" Fichier {0}", li.File.Url));
                     }
 
-                    LogInfo("Erreur lors de la mise à jour Taxonomie de l'élément '{0}' (Val : {1})", listUrl, valoriToSet);
+                    LogInfo("Erreur lors de la mise à jour Taxonomie de l'élément '{0}' (Val : {1})", itemText, valoriToSet);
                 }
                 LogStack(ex);
             }
@@ -191,14 +191,12 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
                     objValOrig = objVal.Aggregate((xs, x) => xs + "," + x);
                 }
 
-                List<string> labelValArray = objVal;
-
-                if (labelValArray.Count == 0)
+                if (objVal.Count == 0)
                     valueAsStr = string.Empty;
 
-                foreach (var labelValI in labelValArray)
+                foreach (var rawLabel in objVal)
                 {
-                    string label = labelValI.Trim();
+                    string label = rawLabel.Trim();
                     if (String.IsNullOrEmpty(label))
                         continue;
 
@@ -216,8 +214,8 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
                     {
                         // The text before the first '|' is tried as a term id; a label that is not
                         // a Guid throws here and falls through to the label and name searches.
-                        Guid gexit = new Guid(name.Split(new char[] { '|' }).First<string>());
-                        existingTerm = termSet.GetTerm(gexit);
+                        Guid termId = new Guid(name.Split(new char[] { '|' }).First());
+                        existingTerm = termSet.GetTerm(termId);
                     }
                     catch (Exception)
                     {
@@ -427,13 +425,13 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
         {
             // Searches every term at any depth by exact name, creating and committing a top-level
             // term when none matches.
-            Term exoff = termSet.GetAllTerms().FirstOrDefault(x => x.Name == title);
-            if (exoff == null)
+            Term term = termSet.GetAllTerms().FirstOrDefault(x => x.Name == title);
+            if (term == null)
             {
-                exoff = termSet.CreateTerm(title, TermConstants.Lcid);
+                term = termSet.CreateTerm(title, TermConstants.Lcid);
                 termStore.CommitAll();
             }
-            return exoff;
+            return term;
         }
 
         /// <summary>
@@ -558,22 +556,22 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
         {
             int ret = 0;
 
-            Guid lis = default(Guid);
+            Guid listId = default(Guid);
             // The hidden list id comes from a root web property; without it the count is 0.
             if (web.Properties.ContainsKey("TaxonomyHidden"))
             {
-                lis = new Guid(web.Properties["TaxonomyHidden"]);
+                listId = new Guid(web.Properties["TaxonomyHidden"]);
 
-                SPList lisObj = web.Lists[lis];
+                SPList list = web.Lists[listId];
                 SPQuery spQuery = new SPQuery();
                 spQuery.Query = string.Format("<Where><Eq><FieldRef Name='Id'/><Value Type='Text'>{0}</Value></Eq></Where>", termId);
-                SPListItemCollection spList = lisObj.GetItems(spQuery);
+                SPListItemCollection items = list.GetItems(spQuery);
 
                 // Only exactly one matching row gives a value; zero or several rows give 0.
-                if (spList.Count == 1)
+                if (items.Count == 1)
                 {
                     // int.Parse throws when the stored value is empty or not a number.
-                    ret = int.Parse(Convert.ToString(spList[0]["vLabel"]));
+                    ret = int.Parse(Convert.ToString(items[0]["vLabel"]));
                 }
             }
 
