@@ -512,7 +512,7 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
         internal void UpdateTermIds(SPSite site, Term term)
         {
             // The id array is read but not used; only the count from the hidden list is logged.
-            int[] id = TaxonomyField.GetWssIdsOfTerm(site, term.TermStore.Id, term.TermSet.Id, term.Id, true, 1);
+            TaxonomyField.GetWssIdsOfTerm(site, term.TermStore.Id, term.TermSet.Id, term.Id, true, 1);
             LogInfo("Taxonomy EmbeddedFieldId ValueTaxHTMLHidden : '{1}' of '{0}'", term.Name, CountListItemsByTerm(site.RootWeb, term.Id));
         }
 
