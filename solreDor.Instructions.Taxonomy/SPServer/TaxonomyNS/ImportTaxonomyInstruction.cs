@@ -151,18 +151,18 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
 				}
 
 
-				this.Terms.ForEach(FillInheritedPropeties);
+				this.Terms.ForEach(FillInheritedProperties);
 
-				//processs only one termStore at a Time
-				var currentTermStore = this.Terms.First(c => c.Name == termSet.Name || c.Terms.Any(t => t.Name == termSet.Name));
+				//processs only one termSet at a Time
+				var currentTermSet = this.Terms.First(c => c.Name == termSet.Name || c.Terms.Any(t => t.Name == termSet.Name));
 
-				if (!string.Equals(currentTermStore.Name, termSet.Name, StringComparison.CurrentCultureIgnoreCase))
+				if (!string.Equals(currentTermSet.Name, termSet.Name, StringComparison.CurrentCultureIgnoreCase))
 				{
-					currentTermStore = currentTermStore.GetAllTerms().First(c => c.Name == termSet.Name);
+					currentTermSet = currentTermSet.GetAllTerms().First(c => c.Name == termSet.Name);
 				}
 
 
-				foreach (var item in currentTermStore.Terms)
+				foreach (var item in currentTermSet.Terms)
 				{
 					if (this.IsInterruptedByUser())
 					{
@@ -277,7 +277,7 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
 				this.ImportTerm(child, site, termSet, term, nativeHelper);
 			}
 		}
-		private static void FillInheritedPropeties(SPTerm term)
+		private static void FillInheritedProperties(SPTerm term)
 		{
 			if (string.IsNullOrWhiteSpace(term.Label))
 			{
