@@ -225,7 +225,7 @@ namespace solreDor.Instructions.SPServer.TaxonomyNS
 				childTerms = parentTerm.GetTerms(name, TermConstants.Lcid, false, StringMatchOption.ExactMatch, 5000, true);
 				if (childTerms.Count > 0)
 				{
-					term = childTerms.First<Term>();
+					term = childTerms.First();
 				}
 			}
 			if (term != null)
