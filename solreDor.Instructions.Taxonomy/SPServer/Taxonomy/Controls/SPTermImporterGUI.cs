@@ -99,8 +99,7 @@ namespace solreDor.Instructions.SPServer.Taxonomy.Controls
         // through e.Result.
         void InitListView(object sender, DoWorkEventArgs e)
         {
-            var tsList = GetTaxonomyTree();
-            e.Result = tsList;
+            e.Result = GetTaxonomyTree();
 
         }
 
@@ -144,10 +143,10 @@ namespace solreDor.Instructions.SPServer.Taxonomy.Controls
                 try
                 {
                     string accinstr = this._drv.XmlResult;
-                    Type info = this.TypeOfInstruction();
+                    Type instructionType = this.TypeOfInstruction();
 
                     // Copy of Terms
-                    if (info == typeof(TermSetToCsvInstruction))
+                    if (instructionType == typeof(TermSetToCsvInstruction))
                     {
                         var instr = new TermSetToCsvInstruction();
                         if (lstSites.SelectedItems.Count > 0)
