@@ -113,12 +113,12 @@ namespace Installer.TaxonomyConverter.Controls
 
             // Only an SPTermSetItem selection sets the ids; with no selection the instruction
             // carries only the site address and the file.
-            var group = this.clbTermGroups.SelectedItem as SPTermSetItem;
+            var termSetItem = this.clbTermGroups.SelectedItem as SPTermSetItem;
 
-            if (group != null)
+            if (termSetItem != null)
             {
-                instr.TermSetId = group.TermSet.Id;
-                instr.TermStoreId = group.TermStore.Id;
+                instr.TermSetId = termSetItem.TermSet.Id;
+                instr.TermStoreId = termSetItem.TermStore.Id;
             }
 
             return instr;
