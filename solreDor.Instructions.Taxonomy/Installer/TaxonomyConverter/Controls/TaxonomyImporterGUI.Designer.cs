@@ -80,7 +80,7 @@ namespace Installer.TaxonomyConverter.Controls
             this.btnLoadTermGroups.TabIndex = 0;
             this.btnLoadTermGroups.Text = "$Termgroups:LoadTermGroups";
             this.btnLoadTermGroups.UseVisualStyleBackColor = true;
-            this.btnLoadTermGroups.Click += new EventHandler(this.LoadTermGroupsClick);
+            this.btnLoadTermGroups.Click += this.LoadTermGroupsClick;
             // 
             // btnSaveInstruction
             // 
@@ -91,7 +91,7 @@ namespace Installer.TaxonomyConverter.Controls
             this.btnSaveInstruction.TabIndex = 1;
             this.btnSaveInstruction.Text = "$Termgroups:CreateInstruction";
             this.btnSaveInstruction.UseVisualStyleBackColor = true;
-            this.btnSaveInstruction.Click += new EventHandler(this.btnSaveInstruction_Click);
+            this.btnSaveInstruction.Click += this.btnSaveInstruction_Click;
             // 
             // btnFilePick
             // 
@@ -102,7 +102,7 @@ namespace Installer.TaxonomyConverter.Controls
             this.btnFilePick.TabIndex = 2;
             this.btnFilePick.Text = "$Termgroups:Browse";
             this.btnFilePick.UseVisualStyleBackColor = true;
-            this.btnFilePick.Click += new EventHandler(this.BtnBrowseClick);
+            this.btnFilePick.Click += this.BtnBrowseClick;
             // 
             // clbTermgroups
             // 
