@@ -56,11 +56,11 @@ namespace solreDor.Instructions.DTO
             return sptermresult;
         }
 
-        public static SPTerm GetSPTerm(Microsoft.SharePoint.Taxonomy.TermSet term)
+        public static SPTerm GetSPTerm(Microsoft.SharePoint.Taxonomy.TermSet termSet)
         {
-            var sptermresult = TaxonomyHelper.GetOfflineItem(term) as SPTerm;
+            var sptermresult = TaxonomyHelper.GetOfflineItem(termSet) as SPTerm;
 
-            var innerterms = term.Terms;
+            var innerterms = termSet.Terms;
             innerterms.ToList().ForEach((t)=>
             {
                 sptermresult.Terms.Add(SPTerm.GetSPTerm(t));
@@ -82,9 +82,9 @@ namespace solreDor.Instructions.DTO
             {
                 yield return t;
                 var innerTerms = t.GetAllTerms();
-                foreach (var z in innerTerms)
+                foreach (var descendant in innerTerms)
                 {
-                    yield return z;
+                    yield return descendant;
                 }
             }
         }
