@@ -378,9 +378,8 @@ namespace solreDor.Instructions.Download
 	var urlsToDownload = new string[urls.Keys.Count];
 	urls.Keys.CopyTo(urlsToDownload, 0);
 
-	for (int i = 0; i < urlsToDownload.Length; i++)
+	foreach (string key in urlsToDownload)
 	{
-	    String key = urlsToDownload[i];
 	    string extensionName = string.Empty;
 	    if (key.Contains(".css"))
 	    {
