@@ -24,7 +24,7 @@ namespace solreDor.Instructions.Download
 
         public List<string> HostsToCrawl = new List<string>();
 
-        Helpers.ResourceHelper resourceHelper = new Helpers.ResourceHelper();
+        ResourceHelper resourceHelper = new ResourceHelper();
         List<DownloadDocument> documents = new List<DownloadDocument>();
 
         private string localDirectory = string.Empty;
