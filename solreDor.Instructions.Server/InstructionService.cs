@@ -41,7 +41,7 @@ namespace solreDor.Instructions.Server
         {
             InitializeComponent();
             //Added a CanShutdown to Initialize Component
-            callback = new WaitOrTimerCallback(MyTimerEvent);
+            callback = MyTimerEvent;
             bsProfile = new BooleanSwitch(ServiceTraceName, "Define whether profile information is displayed");
             loggerClass.NotifyEvent += delegate(LogEntry entry)
             {
@@ -92,7 +92,7 @@ namespace solreDor.Instructions.Server
             Settings settings = new Settings();
 
             logWorker = new MSMQWorker(settings.RequestQueue, settings.ResponseQueue);
-            logWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(logWorker_RunWorkerCompleted);
+            logWorker.RunWorkerCompleted += logWorker_RunWorkerCompleted;
             logWorker.RunWorkerAsync();
 
 
@@ -128,7 +128,7 @@ namespace solreDor.Instructions.Server
             if (logWorker != null)
             {
                 // Detach before disposing so the old worker keeps no reference to this service.
-                logWorker.RunWorkerCompleted -= new RunWorkerCompletedEventHandler(logWorker_RunWorkerCompleted);
+                logWorker.RunWorkerCompleted -= logWorker_RunWorkerCompleted;
                 logWorker.Dispose();
                 logWorker = null;
             }
@@ -189,7 +189,7 @@ namespace solreDor.Instructions.Server
         ServiceInstallerX.DisplayName = serviceName;
         Installers.Add(ServiceProcessInstallerX);
         Installers.Add(ServiceInstallerX);
-        ServiceProcessInstallerX.AfterInstall += new InstallEventHandler(ServiceProcessInstallerX_AfterInstall);
+        ServiceProcessInstallerX.AfterInstall += ServiceProcessInstallerX_AfterInstall;
       }
 
       void ServiceProcessInstallerX_AfterInstall(object sender, InstallEventArgs e)

@@ -33,7 +33,7 @@ namespace solreDor.Instructions.Server
     {
       requestQueue = reqQueue;
       responseQueue = respQueue;
-      DoWork += new DoWorkEventHandler(MSMQWorker_DoWork);
+      DoWork += MSMQWorker_DoWork;
       WorkerSupportsCancellation = true;
     }
 
@@ -111,7 +111,7 @@ namespace solreDor.Instructions.Server
             if (requestMsg != null)
             {
               InstructionEngine instructionEngine = new InstructionEngine();
-              instructionEngine.RaiseNotifyEvent += new BubbleUpLogEvent(instructionEngine_RaiseNotifyEvent);
+              instructionEngine.RaiseNotifyEvent += instructionEngine_RaiseNotifyEvent;
               loggerClass.Notify(string.Format("received new message at {0}", DateTime.Now), LogLevel.INFO, LogType.TECHNICAL);
               // A body that is not a RequestBase, or an exception from the engine, leaves the
               // transaction without Commit and rolls the request back onto its queue.

@@ -24,7 +24,7 @@ namespace solreDor.Instructions.Server
         if (args[0].Equals("wcf", StringComparison.InvariantCultureIgnoreCase))
         {
           InstructionWCFService wcfService = new InstructionWCFService();
-          wcfService.NotifyEvent += new BubbleUpLogEvent(worker_NotifyEvent);
+          wcfService.NotifyEvent += worker_NotifyEvent;
           wcfService.InitWorker();
           Console.ReadLine();
           return;
@@ -57,7 +57,7 @@ namespace solreDor.Instructions.Server
     string requestQueue = settings.RequestQueue;
     string responseQueue = settings.ResponseQueue;
     MSMQWorker worker = new MSMQWorker(requestQueue, responseQueue);
-    worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(logWorker_RunWorkerCompleted);
+    worker.RunWorkerCompleted += logWorker_RunWorkerCompleted;
     worker.RunWorkerAsync();
     // Blocks the console thread until the worker reports completion, since the worker runs on a
     // pool thread that would not keep the process alive.
