@@ -49,7 +49,7 @@ namespace solreDor.Instructions.Server
         // "B" formats the identifier with braces and hyphens, then upper case is applied.
         custReq.Customer.CustomerID = guid.ToString("B").ToUpper();
         Debug.WriteLine(string.Format("{0} {1}: {2}", custReq.Customer.LastName, custReq.Customer.FirstName, custReq.Customer.CustomerID));
-        byte[] bytes = Toolz.Utility.SerializeObject<Customer>(custReq.Customer);
+        byte[] bytes = Toolz.Utility.SerializeObject(custReq.Customer);
         return System.Text.Encoding.UTF8.GetString(bytes);
       }
       else
