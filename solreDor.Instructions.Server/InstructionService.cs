@@ -177,22 +177,22 @@ namespace solreDor.Instructions.Server
       public InstructionServiceInstaller()
       {
         string serviceName = Properties.Settings.Default.ServiceName;
-        ServiceProcessInstaller ServiceProcessInstallerX = new ServiceProcessInstaller();
-        ServiceInstaller ServiceInstallerX = new ServiceInstaller();
+        ServiceProcessInstaller processInstaller = new ServiceProcessInstaller();
+        ServiceInstaller serviceInstaller = new ServiceInstaller();
         // LocalService runs the service with limited local rights, so that account needs access to
         // both queues.
-        ServiceProcessInstallerX.Account = ServiceAccount.LocalService;
-        ServiceInstallerX.StartType = ServiceStartMode.Automatic;
+        processInstaller.Account = ServiceAccount.LocalService;
+        serviceInstaller.StartType = ServiceStartMode.Automatic;
         // Name and display name both come from settings, so the installed name matches the
         // ServiceName setting at install time.
-        ServiceInstallerX.ServiceName = serviceName;
-        ServiceInstallerX.DisplayName = serviceName;
-        Installers.Add(ServiceProcessInstallerX);
-        Installers.Add(ServiceInstallerX);
-        ServiceProcessInstallerX.AfterInstall += ServiceProcessInstallerX_AfterInstall;
+        serviceInstaller.ServiceName = serviceName;
+        serviceInstaller.DisplayName = serviceName;
+        Installers.Add(processInstaller);
+        Installers.Add(serviceInstaller);
+        processInstaller.AfterInstall += processInstaller_AfterInstall;
       }
 
-      void ServiceProcessInstallerX_AfterInstall(object sender, InstallEventArgs e)
+      void processInstaller_AfterInstall(object sender, InstallEventArgs e)
       {
       }
     }
