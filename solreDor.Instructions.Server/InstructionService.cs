@@ -91,9 +91,9 @@ namespace solreDor.Instructions.Server
 
             Settings settings = new Settings();
 
-            logWorker = new MSMQWorker(settings.RequestQueue, settings.ResponseQueue);
-            logWorker.RunWorkerCompleted += logWorker_RunWorkerCompleted;
-            logWorker.RunWorkerAsync();
+            worker = new MSMQWorker(settings.RequestQueue, settings.ResponseQueue);
+            worker.RunWorkerCompleted += worker_RunWorkerCompleted;
+            worker.RunWorkerAsync();
 
 
         }
@@ -104,10 +104,10 @@ namespace solreDor.Instructions.Server
             
             // StopWorker cancels the worker and wakes its wait, and the pending timer is dropped;
             // the worker ends later and its completion handler still runs.
-            if (logWorker != null && logWorker.IsBusy)
+            if (worker != null && worker.IsBusy)
             {
                 loggerClass.NotifyVerbose("Cancelling worker");
-                logWorker.StopWorker();
+                worker.StopWorker();
             }
 
             cancel = true;
@@ -115,7 +115,7 @@ namespace solreDor.Instructions.Server
             loggerClass.NotifyInformation("Cancelation pending");
         }
 
-        private void logWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        private void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             loggerClass.NotifyVerbose("Worker Completed");
             // Completion disposes the worker and re-arms the timer, which InitializeTimer skips
@@ -125,12 +125,12 @@ namespace solreDor.Instructions.Server
 
         private void CloseWorker()
         {
-            if (logWorker != null)
+            if (worker != null)
             {
                 // Detach before disposing so the old worker keeps no reference to this service.
-                logWorker.RunWorkerCompleted -= logWorker_RunWorkerCompleted;
-                logWorker.Dispose();
-                logWorker = null;
+                worker.RunWorkerCompleted -= worker_RunWorkerCompleted;
+                worker.Dispose();
+                worker = null;
             }
 
             InitializeTimer();
@@ -168,7 +168,7 @@ namespace solreDor.Instructions.Server
             }
         }
 
-        private MSMQWorker logWorker;
+        private MSMQWorker worker;
     }
 
     [RunInstaller(true)]

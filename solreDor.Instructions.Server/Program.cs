@@ -24,7 +24,7 @@ namespace solreDor.Instructions.Server
         if (args[0].Equals("wcf", StringComparison.InvariantCultureIgnoreCase))
         {
           InstructionWCFService wcfService = new InstructionWCFService();
-          wcfService.NotifyEvent += worker_NotifyEvent;
+          wcfService.NotifyEvent += wcfService_NotifyEvent;
           wcfService.InitWorker();
           Console.ReadLine();
           return;
@@ -36,7 +36,7 @@ namespace solreDor.Instructions.Server
         ServiceBase.Run(new ServiceBase[] { new InstructionService(), new InstructionWCFService() });
     }
 
-    static void worker_NotifyEvent(LogEntry entry)
+    static void wcfService_NotifyEvent(LogEntry entry)
     {
       Console.WriteLine(string.Format("{0}", BaseLogDestination.GetMessage(entry)));
     }
@@ -57,14 +57,14 @@ namespace solreDor.Instructions.Server
     string requestQueue = settings.RequestQueue;
     string responseQueue = settings.ResponseQueue;
     MSMQWorker worker = new MSMQWorker(requestQueue, responseQueue);
-    worker.RunWorkerCompleted += logWorker_RunWorkerCompleted;
+    worker.RunWorkerCompleted += worker_RunWorkerCompleted;
     worker.RunWorkerAsync();
     // Blocks the console thread until the worker reports completion, since the worker runs on a
     // pool thread that would not keep the process alive.
     WaitHandle.WaitAll(new AutoResetEvent[] { wait });
       }
 
-      void logWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+      void worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
       {
     loggerClass.NotifyVerbose("Worker Completed");
     wait.Set();
