@@ -54,9 +54,7 @@ namespace solreDor.Instructions.Server
       {
     loggerClass.NotifyVerbose("InitializeWorker");
     Properties.Settings settings = new Properties.Settings();
-    string requestQueue = settings.RequestQueue;
-    string responseQueue = settings.ResponseQueue;
-    MSMQWorker worker = new MSMQWorker(requestQueue, responseQueue);
+    MSMQWorker worker = new MSMQWorker(settings.RequestQueue, settings.ResponseQueue);
     worker.RunWorkerCompleted += worker_RunWorkerCompleted;
     worker.RunWorkerAsync();
     // Blocks the console thread until the worker reports completion, since the worker runs on a
